@@ -1,0 +1,12 @@
+using Android.Widget;
+
+namespace dorvefen.android.client.Views
+{
+    /// <summary>
+    /// Views that can fill an EditText from speech input.
+    /// </summary>
+    interface ISpeechable
+    {
+        void StartSpeechReconizer(EditText editText, string extraMessage = null);
+    }
+}

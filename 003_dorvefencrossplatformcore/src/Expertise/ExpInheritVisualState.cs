@@ -1,0 +1,7 @@
+namespace dorvefen.crossplatform.core.Expertise
+{
+    public class ExpInheritVisualState
+    {
+        public string DevicetypeCodeChild { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace dorvefen.crossplatform.core.Sites
+{
+    /// <summary>
+    /// Unknown is the default value.
+    /// </summary>
+    public enum DiagnosticState
+    {
+        Unknown, New, Completed
+    }
+}
