@@ -8,7 +8,7 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Core.App;
-using AndroidX.Core.View.Accessibiity;
+using AndroidX.Core.View.Accessibility;
 using Google.Android.Material.Snackbar;
 using MvvmCross.Binding.BindingContext;
 using MvvmCross.IoC;

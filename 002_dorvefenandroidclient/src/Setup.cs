@@ -7,7 +7,6 @@ using AndroidX.AppCompat.Widget;
 using dorvefen.android.client.CustomBindings;
 using dorvefen.android.client.Services;
 using dorvefen.android.client.Services.AssetInformationReader;
-using dorvefen.android.client.Views.Fragments;
 using dorvefen.client;
 using dorvefen.crossplatform.core.Interfaces.AssetInformationReader;
 using dorvefen.crossplatform.viewmodels.Interfaces;
@@ -23,6 +22,7 @@ using MvvmCross.Logging;
 using MvvmCross.Platforms.Android.Core;
 using MvvmCross.Platforms.Android.Presenters;
 using MvvmCross.Plugin.Color.Platforms.Android;
+using MvvmCross.Plugin.QrCode;
 using MvvmCross.ViewModels;
 using NLog;
 using System;
@@ -43,11 +43,12 @@ namespace dorvefen.android.client
 
         protected override void RegisterDefaultSetupDependencies(IMvxIoCProvider iocProvider)
         {
-            // The base defaults are registered first. Both services are built lazily, on first
+            // The base defaults are registered first. These services are built lazily, on first
             // resolve, and then shared.
             base.RegisterDefaultSetupDependencies(iocProvider);
             iocProvider.LazyConstructAndRegisterSingleton<IAuthService, AuthService>();
             iocProvider.LazyConstructAndRegisterSingleton<IRegexDatabaseInitializer, RegexDatabaseInitializer>();
+            iocProvider.LazyConstructAndRegisterSingleton<IMvxQrCode, QrCodeService>();
         }
 
         /// <summary>

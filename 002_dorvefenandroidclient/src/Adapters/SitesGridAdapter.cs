@@ -31,7 +31,7 @@ namespace dorvefen.android.client.Adapters
             int drawable;
             if (itemViewModel.IsTemporary)
             {
-                if (itemViewModel.DiagnosticState == DiagnosticState.Diagnosed)
+                if (itemViewModel.DiagnosticState == DiagnosticState.Completed)
                 {
                     drawable = Resource.Mipmap.background_login_tdd_diagnosed;
                 }

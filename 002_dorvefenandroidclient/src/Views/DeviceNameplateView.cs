@@ -239,12 +239,12 @@ namespace dorvefen.android.client.Views
             {
                 switch (e)
                 {
-                    case SyncPhotoType.DeviceImagePhoto:
+                    case SyncPhotoType.Device:
                         deviceImage.SetScaleType(this.ViewModel.DeviceHasImage ? ImageView.ScaleType.CenterCrop : ImageView.ScaleType.FitCenter);
                         deviceImage.DecodeSampledBitmapFromResource(this.Resources, Resource.Drawable.landscape_device, 10, 10);
                         deviceImage.DecodeSampledBitmapFromFile(this.ViewModel.DeviceImagePath, 250, 250);
                         break;
-                    case SyncPhotoType.DeviceTechnicalImagePhoto:
+                    case SyncPhotoType.Technical:
                         deviceTechnicalImage.SetScaleType(this.ViewModel.DeviceHasTechnicalImage ? ImageView.ScaleType.CenterCrop : ImageView.ScaleType.FitCenter);
                         deviceTechnicalImage.DecodeSampledBitmapFromResource(this.Resources, Resource.Drawable.landscape_device, 10, 10);
                         deviceTechnicalImage.DecodeSampledBitmapFromFile(this.ViewModel.DeviceTechnicalImagePath, 250, 250);

@@ -15,7 +15,7 @@ using MvvmCross.Platforms.Android.Views.Fragments;
 
 namespace dorvefen.android.client.Views
 {
-    [MvxTabLayoutPresentation(TabLayoutResourceId = Resource.Id.tabs, ViewPagerResourceId = Resource.Id.content_frame, ActivityHostViewModelType = typeof(DeviceDetailViewModel))]
+    [MvxTabLayoutPresentation(TabLayoutResourceId = Resource.Id.device_detail_bottom_tabs, ViewPagerResourceId = Resource.Id.deviceDetailMainViewPager, ActivityHostViewModelType = typeof(DeviceDetailViewModel))]
     [Register("FindingsView")]
     public class FindingsView : MvxFragment<FindingsViewModel>
     {

@@ -12,7 +12,7 @@ namespace dorvefen.android.client.Views
     /// <summary>
     /// Shown as a tab inside the device detail host activity.
     /// </summary>
-    [MvxTabLayoutPresentation(TabLayoutResourceId = Resource.Id.tabs, ViewPagerResourceId = Resource.Id.content_frame, ActivityHostViewModelType = typeof(DeviceDetailViewModel))]
+    [MvxTabLayoutPresentation(TabLayoutResourceId = Resource.Id.device_detail_bottom_tabs, ViewPagerResourceId = Resource.Id.deviceDetailMainViewPager, ActivityHostViewModelType = typeof(DeviceDetailViewModel))]
     [Register("MaintenancesView")]
     public class MaintenancesView : MvxFragment<MaintenancesViewModel>
     {

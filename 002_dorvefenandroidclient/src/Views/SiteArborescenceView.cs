@@ -90,7 +90,7 @@ namespace dorvefen.android.client.Views
                 return;
             }
 
-            if (ViewModel.DiagnosticState == DiagnosticState.OK)
+            if (ViewModel.DiagnosticState == DiagnosticState.Completed)
             {
                 this.SetMenuItemVisibility(Resource.Id.options_menu_diagnostic_state_ok, true);
                 this.SetMenuItemVisibility(Resource.Id.options_menu_diagnostic_state_nok, false);
