@@ -10,7 +10,7 @@ namespace dorvefen.crossplatform.core.Devices
 
         }
 
-        public DeviceMaintenance(int deviceId, string maintenanceCode, string constatCode, string date, int frequence, string commentaire, string auteur)
+        public DeviceMaintenance(int deviceId, string maintenanceCode, string constatCode, string date, int frequence, string commentaire = null, string auteur = null)
         {
             DeviceId = deviceId;
             MaintenanceCode = maintenanceCode;

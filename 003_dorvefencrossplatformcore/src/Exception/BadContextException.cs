@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 
-namespace dorvefen.crossplatform.core.Exception
+namespace dorvefen.crossplatform.core.Exceptions
 {
     /// <summary>
     /// The protected constructor keeps the exception deserializable as [Serializable] requires.

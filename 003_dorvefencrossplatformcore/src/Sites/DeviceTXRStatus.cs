@@ -12,6 +12,10 @@ namespace dorvefen.crossplatform.core.Sites
         FullyFilled = 1,
         MediumFilled = 2,
         LowFilled = 3,
-        Error = 4
+        Error = 4,
+        /// <summary>
+        /// Taken from the children (sites, sub-sites, substations); below every computed status.
+        /// </summary>
+        ToCompute = -1
     }
 }

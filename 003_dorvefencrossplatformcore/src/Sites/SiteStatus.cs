@@ -20,6 +20,16 @@ namespace dorvefen.crossplatform.core.Sites
         /// Der Standort wurde auf das Gerät vollständig Synchronisiert
         /// </summary>
         Synchronized,
+
+        /// <summary>
+        /// The diagnostic of the site is not finished (devices without a TXR status).
+        /// </summary>
+        Incomplete,
+
+        /// <summary>
+        /// The diagnostic of the site is finished.
+        /// </summary>
+        Completed
     }
 
     public enum UploadSiteStatus
@@ -30,6 +40,10 @@ namespace dorvefen.crossplatform.core.Sites
         Success,
         DeviceError,
         InternalError,
-        UploadError
+        UploadError,
+        /// <summary>
+        /// Uploaded, but some devices have no TXR status yet.
+        /// </summary>
+        SuccessWithWarnings
     }
 }

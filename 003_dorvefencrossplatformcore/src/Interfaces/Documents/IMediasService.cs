@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using dorvefen.crossplatform.core.Documents;
 
 namespace dorvefen.crossplatform.core.Interfaces.Documents
 {

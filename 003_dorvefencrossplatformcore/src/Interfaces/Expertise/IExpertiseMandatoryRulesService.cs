@@ -8,7 +8,7 @@ namespace dorvefen.crossplatform.core.Interfaces.Expertise
     /// <summary>
     /// Works out which properties must be filled in, following the expertise rules.
     /// </summary>
-    public interface IExpertiseMandatoryRulesService
+    public interface IExpertiseMandatoryRulesService : IService
     {
         /// <summary>
         /// Fill the list of mandatory property codes about rules of the expertise_rules_xxx.json

@@ -35,9 +35,9 @@ namespace dorvefen.crossplatform.core.Interfaces.Images
         void Delete(int siteId, List<Device> devices, bool useGivenDevices = false);
         void Delete(int siteId, DeviceFinding finding, bool useGivenFinding = false);
         void Delete(int siteId, List<DeviceFinding> findings, bool useGivenFindings = false);
-        void Download(int siteId, Device device, SyncPhotoType photoType, SyncPriority priority);
+        void Download(int siteId, Device device, SyncPhotoType photoType, SyncPriority priority = SyncPriority.Medium);
         void Download(int siteId, List<DeviceFinding> findings);
-        void Download(int siteId, DeviceFinding finding, SyncPriority priority);
+        void Download(int siteId, DeviceFinding finding, SyncPriority priority = SyncPriority.Medium);
         /// <summary>
         /// Device and finding ids are null when the photo does not belong to that kind of owner.
         /// </summary>
@@ -47,7 +47,7 @@ namespace dorvefen.crossplatform.core.Interfaces.Images
         /// <summary>
         /// Changes priority only for the site's items with the given action.
         /// </summary>
-        void UpdatePriorityBySiteId(int siteId, SyncAction action, SyncPriority priority);
+        void UpdatePriorityBySiteId(int siteId, SyncAction action, SyncPriority priority = SyncPriority.Medium);
         void UpdatePriorityByDeviceId(int deviceId, SyncPriority priority);
         /// <summary>
         /// Queues a file for upload; the owner ids that do not apply are null.

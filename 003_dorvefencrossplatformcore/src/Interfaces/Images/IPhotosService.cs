@@ -1,4 +1,3 @@
-using dorvefen.crossplatform.core.Documents;
 using System.Threading.Tasks;
 
 namespace dorvefen.crossplatform.core.Interfaces.Images

@@ -7,7 +7,7 @@ namespace dorvefen.crossplatform.core.Interfaces.Rest
     /// </summary>
     public interface IHttpRestService : IService
     {
-        Task<T> Get<T>(string url, bool addAuthorization, bool withRetry = true);
+        Task<T> Get<T>(string url, bool addAuthorization = false, bool withRetry = true);
         Task<bool> DownloadFile(string url, string finalFilePath, bool withRetry = true);
         Task<T> UploadFile<T>(string url, string filePath, bool withRetry = true);
         /// <summary>

@@ -7,6 +7,10 @@ namespace dorvefen.crossplatform.core.Synchronization.Photo
         /// </summary>
         Upload,
         Download,
-        Delete
+        Delete,
+        /// <summary>
+        /// Sync the photo, then remove it from the device.
+        /// </summary>
+        SyncAndDelete
     }
 }

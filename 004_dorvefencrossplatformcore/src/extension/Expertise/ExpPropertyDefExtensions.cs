@@ -9,7 +9,7 @@ namespace dorvefen.crossplatform.core.extension.Expertise
     /// </summary>
     public static bool IsProductIdentifier(this ExpPropertyDef expPropertyDef)
     {
-      return expPropertyDef.ExpPropertyDefType.IsProductIdentifier();
+      return ((ExpPropertyDefType)expPropertyDef.ExpPropertyDefType).IsProductIdentifier();
     }
   }
 }

@@ -103,21 +103,21 @@ namespace dorvefen.crossplatform.core.extensions.InstalledBase
     /// <summary>
     /// The file name, the new-photo flag and the server id always change together.
     /// </summary>
-    public static void SetImageFilePath(this Device device, string imageFilePath, int? photoId, bool isNewPhoto)
+    public static void SetImageFilePath(this Device device, string imageFilePath, int? photoId = null, bool isNewPhoto = true)
     {
       device.LocalImageName = imageFilePath;
       device.LocalImageIsNew = isNewPhoto;
       device.PhotoId = photoId;
     }
 
-    public static void SetTechnicalImageFilePath(this Device device, string imageFilePath, int? photoId, bool isNewPhoto)
+    public static void SetTechnicalImageFilePath(this Device device, string imageFilePath, int? photoId = null, bool isNewPhoto = true)
     {
       device.TechnicalImageName = imageFilePath;
       device.TechnicalImageIsNew = isNewPhoto;
       device.TechnicalPhotoId = photoId;
     }
 
-    public static void SetImminentDangerImageFilePath(this Device device, string imageFilePath, int? photoId, bool isNewPhoto)
+    public static void SetImminentDangerImageFilePath(this Device device, string imageFilePath, int? photoId = null, bool isNewPhoto = true)
     {
       device.ImminentDangerImageName = imageFilePath;
       device.ImminentDangerImageIsNew = isNewPhoto;
@@ -171,23 +171,23 @@ namespace dorvefen.crossplatform.core.extensions.InstalledBase
     /// </summary>
     public static bool HasAnyPhotoBeingDownloaded(this Device device)
     {
-      return device.HasAPhotoBeingDownloaded(SyncPhotoType.Of)
+      return device.HasAPhotoBeingDownloaded(SyncPhotoType.Device)
              || device.HasAPhotoBeingDownloaded(SyncPhotoType.Technical)
-             || device.HasAPhotoBeingDownloaded(SyncPhotoType.ImminentDanger);
+             || device.HasAPhotoBeingDownloaded(SyncPhotoType.Danger);
     }
 
     public static bool HasAPhotoBeingDownloaded(this Device device, SyncPhotoType photoType)
     {
       switch (photoType)
       {
-        case SyncPhotoType.Of:
+        case SyncPhotoType.Device:
           // An id with no local file name means the file has not been downloaded yet.
           return device.PhotoId != null && string.IsNullOrWhiteSpace(device.LocalImageName);
 
         case SyncPhotoType.Technical:
           return device.TechnicalPhotoId != null && string.IsNullOrWhiteSpace(device.TechnicalImageName);
 
-        case SyncPhotoType.ImminentDanger:
+        case SyncPhotoType.Danger:
           return device.ImminentDangerPhotoId != null && string.IsNullOrWhiteSpace(device.ImminentDangerImageName);
       }
 

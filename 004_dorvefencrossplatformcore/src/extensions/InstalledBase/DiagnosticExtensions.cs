@@ -60,7 +60,7 @@ namespace dorvefen.crossplatform.core.extensions.InstalledBase
       diagnostic.SitePhotoId = null;
     }
 
-    public static void SetImageFilePath(this Diagnostic diagnostic, string imageFilePath, int? photoId, bool isNewPhoto)
+    public static void SetImageFilePath(this Diagnostic diagnostic, string imageFilePath, int? photoId = null, bool isNewPhoto = true)
     {
       diagnostic.LocalImageName = imageFilePath;
       diagnostic.LocalImageIsNew = isNewPhoto;

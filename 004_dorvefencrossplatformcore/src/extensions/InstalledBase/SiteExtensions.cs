@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
 using dorvefen.crossplatform.core.Api;
-using dorvefen.crossplatform.core.Areas;
-using dorvefen.crossplatform.core.Authentication;
-using dorvefen.crossplatform.core.Groups;
-using dorvefen.crossplatform.core.Repositories;
-using dorvefen.crossplatform.core.Repositories.Interfaces;
 using dorvefen.crossplatform.core.Sites;
-using DSD.Tachograph.Extensions.Extensions;
-using katch.core;
 
 namespace dorvefen.crossplatform.core.extensions.InstalledBase
 {

@@ -1,0 +1,10 @@
+namespace dorvefen.crossplatform.core.Interfaces.Application
+{
+    public interface IApplicationHelper
+    {
+        /// <summary>
+        /// Empties the local databases and files of the app.
+        /// </summary>
+        void DeleteMobileData();
+    }
+}
