@@ -20,7 +20,11 @@ namespace dorvefen.crossplatform.core.Api
         public int SessionValidityTime { get; set; }
         public int SiteDeviceBulkInsertMaxQuantity { get; set; }
         public int SitesListTimerSyncCount { get; set; }
-        public int StartOfflineModeTimer { get; set; }
+        /// <summary>
+        /// How long the app waits for the web API before offering to work offline; before the
+        /// first download of these settings the app waits 5 seconds.
+        /// </summary>
+        public int StartOfflineModeTimer { get; set; } = 5000;
         public int WebTokenValiditySeconds { get; set; }
         public string TXRColorError { get; set; }
         public string TXRColorFullyFilled { get; set; }

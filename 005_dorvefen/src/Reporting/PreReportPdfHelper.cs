@@ -426,7 +426,7 @@ namespace Reporting
                     .ToList();
 
                 List<(string Code, string Color)> constats = expConstats
-                    .Select(e => new ValueTuple<string, string>(e.Code, e.ColorHexaCode))
+                    .Select(e => (Code: e.Code, Color: e.ColorHexaCode))
                     .Distinct()
                     .Where(e => results.Where(f => f.VisualState == e.Code).Select(f => f.Count).Any())
                     .ToList();
@@ -594,7 +594,7 @@ namespace Reporting
                         expDtc => expDtc.DeviceTypeCode,
                         (device, expDtc) => new { device, expDtc })
                     .Where(c => !devicesMaintenances.Any(e => e.DeviceId == c.device.Id && !string.IsNullOrEmpty(e.ConstatCode))
-                                && (c.expDtc.DeviceType == ExpDeviceType.Unknown || c.expDtc.DeviceType == ExpDeviceType.Poste))
+                                && ((ExpDeviceType)c.expDtc.DeviceType == ExpDeviceType.Unknown || (ExpDeviceType)c.expDtc.DeviceType == ExpDeviceType.Substation))
                     .Sum(c => c.device.Quantite);
 
                 if (devicesWithoutMaintenance > 0)
@@ -689,7 +689,7 @@ namespace Reporting
                 results.AddRange(childDevices.Join(expertiseService.Expertise.DeviceTypeCodes,
                                      device => device.DeviceTypeCode, expDtc => expDtc.DeviceTypeCode,
                                      (device, expDtc) => new { device, expDtc })
-                                      .Where(c => c.expDtc.DeviceType is ExpDeviceType.Unknown or ExpDeviceType.Poste)
+                                      .Where(c => (ExpDeviceType)c.expDtc.DeviceType is ExpDeviceType.Unknown or ExpDeviceType.Substation)
                                       .Where(c =>
                                                  !devicesMaintenances.Any(e =>
                                                                               e.DeviceId == c.device.Id &&
@@ -763,7 +763,7 @@ namespace Reporting
 
                 // Codes with no matching result are dropped so that the pie holds no zero slices.
                 List<(string Code, string Color)> constats = expertiseService.Expertise.GetExpObso()
-                    .Select(e => new ValueTuple<string, string>( e.Code, e.ColorHexaCode ))
+                    .Select(e => (Code: e.Code, Color: e.ColorHexaCode))
                     .Distinct()
                     .Where(e => results.Where(f => f.Obsolescence == e.Code).Select(f => f.Count).Any())
                     .ToList();
@@ -806,7 +806,7 @@ namespace Reporting
                     device => device.DeviceTypeCode,
                     expDtc => expDtc.DeviceTypeCode,
                     (device, expDtc) => new {device, expDtc})
-                .Where(c => c.expDtc.DeviceType == ExpDeviceType.Poste || c.expDtc.DeviceType == ExpDeviceType.Unknown)
+                .Where(c => (ExpDeviceType)c.expDtc.DeviceType == ExpDeviceType.Substation || (ExpDeviceType)c.expDtc.DeviceType == ExpDeviceType.Unknown)
                 .Select(c => (c.expDtc.ReportFamilyCode, c.device.ObsolescenceCode, c.device.Quantite))
                 .ToList();
             var results = devices
@@ -819,7 +819,7 @@ namespace Reporting
             {
 
                 List<(string Code, string Color)> constats = expertiseService.Expertise.GetExpObso()
-                    .Select(e => new ValueTuple<string, string>( e.Code, e.ColorHexaCode ))
+                    .Select(e => (Code: e.Code, Color: e.ColorHexaCode))
                     .Distinct()
                     .Where(constat => results.Any(r => r.Item2 == constat.Code && categories.Contains(r.Item1)))
                     .ToList();

@@ -1,4 +1,3 @@
-using dorvefen.crossplatform.core.Documents;
 using dorvefen.crossplatform.core.Interfaces;
 using dorvefen.crossplatform.core.Synchronization.Photo;
 using MvvmCross;
@@ -6,7 +5,6 @@ using MvvmCross.IoC;
 using MvvmCross.ViewModels;
 using System.Reflection;
 using dorvefen.viewmodels.Identification;
-using dorvefen.crossplatform.services.Synchronization.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Synchronization;
 using dorvefen.crossplatform.services.Synchronization;
 using dorvefen.crossplatform.core.Synchronization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using dorvefen.crossplatform.core.Documents;
 using dorvefen.crossplatform.core.extensions;
 using dorvefen.crossplatform.core.Interfaces.Documents;
 using dorvefen.crossplatform.core.Interfaces.Zip;

@@ -16,7 +16,6 @@ using dorvefen.crossplatform.core.Interfaces.Catalogue;
 using dorvefen.crossplatform.core.Interfaces.Expertise;
 using dorvefen.crossplatform.core.Interfaces.PhysicalQuantities;
 using dorvefen.resources.labels;
-using dorvefen.crossplatform.core.Controllers;
 using dorvefen.crossplatform.core.Api;
 using System.Net.Http;
 using System.Runtime.CompilerServices;

@@ -18,7 +18,6 @@ using dorvefen.crossplatform.core.Interfaces.Expertise;
 using dorvefen.crossplatform.core.Interfaces.PhysicalQuantities;
 using dorvefen.resources.labels;
 using System.Threading.Tasks;
-using dorvefen.crossplatform.core.Controllers;
 using dorvefen.crossplatform.core.Api;
 using System.Net.Http;
 using System.Linq;

@@ -1,6 +1,6 @@
 namespace dorvefen.crossplatform.core.Interfaces.Application
 {
-    public interface IApplicationHelper
+    public interface IApplicationHelper : IService
     {
         /// <summary>
         /// Empties the local databases and files of the app.

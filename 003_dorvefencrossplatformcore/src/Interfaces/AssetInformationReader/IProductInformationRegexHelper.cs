@@ -3,7 +3,7 @@ using dorvefen.crossplatform.core.AssetInformationReader.RegexModels;
 
 namespace dorvefen.crossplatform.core.Interfaces.AssetInformationReader
 {
-    public interface IProductInformationRegexHelper
+    public interface IProductInformationRegexHelper : IService
     {
         /// <summary>
         /// Finds product information (brand, range, reference, serial number) in read texts.

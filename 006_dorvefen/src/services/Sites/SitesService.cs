@@ -18,8 +18,8 @@ namespace dorvefen.services.Sites
 
         public IList<Site> GetSitesToUpload(int customerId)
         {
-            // Only sites of this customer in Uploading status that are not locked are returned.
-            return Table.Where(e => e.CustomerId == customerId && e.SiteStatus == SiteStatus.Uploading && !e.IsLocked).ToList();
+            // Only sites of this customer waiting for synchronisation that are not locked are returned.
+            return Table.Where(e => e.CustomerId == customerId && e.SiteStatus == (int)SiteStatus.WaitForSynchro && !e.IsLocked).ToList();
         }
 
         public int CountSitesToUpload(int customerId)

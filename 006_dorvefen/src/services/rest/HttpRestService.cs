@@ -36,7 +36,7 @@ namespace dorvefen.services.rest
         /// after all attempts also gives default(T). An empty or whitespace body gives default(T)
         /// too.
         /// </summary>
-        public async Task<T> Get<T>(string url, bool addAuthorization, bool withRetry = true)
+        public async Task<T> Get<T>(string url, bool addAuthorization = false, bool withRetry = true)
         {
             string apiResult;
             if (withRetry)
@@ -464,7 +464,7 @@ namespace dorvefen.services.rest
         #region Url Constructor
         private string UrlApiRefactor(string url)
         {
-            return UrlRefactor(url, "https://diagnostics.example/");
+            return UrlRefactor(url, dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://diagnostics.example/"));
         }
 
         /// <summary>

@@ -253,7 +253,7 @@ namespace dorvefen.viewmodels.Identification
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to remove auth event");
-                Tracking.Error.Track(Tracking.Error.Create(ex));
+                crossplatform.core.extensions.Tracking.Error.Track(crossplatform.core.extensions.Tracking.Error.Create(ex));
             }
         }
 

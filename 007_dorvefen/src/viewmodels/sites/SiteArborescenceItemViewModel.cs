@@ -12,6 +12,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Sites;
+using dorvefen.crossplatform.core.extensions.Expertise;
 
 namespace dorvefen.viewmodels.Sites
 {

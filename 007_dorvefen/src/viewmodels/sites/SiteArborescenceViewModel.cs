@@ -4,11 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Constants;
 using dorvefen.crossplatform.core.Devices;
-using dorvefen.crossplatform.core.Extensions;
 using dorvefen.crossplatform.core.extensions.Customers;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.extensions.InstalledBase;
-using dorvefen.crossplatform.core.extensions.Sites;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
@@ -217,7 +215,7 @@ namespace dorvefen.viewmodels.Sites
         {
             // Only the Continued to Realized change asks for confirmation. Any other state becomes
             // Continued at once. The diagnostic is saved even when the user declines.
-            if (DiagnosticState == DiagnosticState.Continued)
+            if (DiagnosticState == DiagnosticState.New)
             {
                 var confirmed = await ShowConfirm(
                     GetLabel("mobile.view.SiteArborescenceViewModel.ConfirmDiagnosticCompleted"),
@@ -227,12 +225,12 @@ namespace dorvefen.viewmodels.Sites
 
                 if (confirmed)
                 {
-                    DiagnosticState = DiagnosticState.Realized;
+                    DiagnosticState = DiagnosticState.Completed;
                 }
             }
             else
             {
-                DiagnosticState = DiagnosticState.Continued;
+                DiagnosticState = DiagnosticState.New;
             }
 
             diagnosticsService.UpdateExcept(diagnostic, Diagnostic.SyncPhotoProperties());
@@ -667,9 +665,9 @@ namespace dorvefen.viewmodels.Sites
             // A locked site keeps its status whatever the diagnostic state.
             if (site.IsLocked) return;
 
-            site.SiteStatus = DiagnosticState == DiagnosticState.Realized
-                ? (int)SiteDiagnosticStatus.DONE
-                : (int)SiteDiagnosticStatus.IN_PROGRESS;
+            site.SiteStatus = DiagnosticState == DiagnosticState.Completed
+                ? (int)SiteStatus.Completed
+                : (int)SiteStatus.Incomplete;
 
             sitesService.Update(site);
         }

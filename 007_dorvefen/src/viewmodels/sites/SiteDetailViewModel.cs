@@ -25,7 +25,7 @@ using dorvefen.crossplatform.core.extensions.InstalledBase;
 using dorvefen.crossplatform.core.Image;
 using dorvefen.crossplatform.core.Synchronization;
 using dorvefen.crossplatform.core.Synchronization.Photo;
-using dorvefen.crossplatform.viewmodels.Sites.Hubs;
+using dorvefen.crossplatform.viewmodels.Sites;
 
 namespace dorvefen.viewmodels.Sites
 {
@@ -351,7 +351,7 @@ namespace dorvefen.viewmodels.Sites
             {
                 // Only the sync entry is removed here; the local file is left for the image
                 // helper's delete callback to handle.
-                photoSyncService.Delete(diagnostic, deleteFile: false);
+                photoSyncService.Delete(diagnostic, useGivenDiagnostic: false);
 
                 RaisePropertyChanged(() => SiteImagePath);
                 RaisePropertyChanged(() => SiteHasImage);
@@ -481,26 +481,26 @@ namespace dorvefen.viewmodels.Sites
                     FillSiteAddress(placemarksResult.Placemarks.First());
                     break;
 
-                case GeocodingStatus.NotSupported:
+                case GeocodingStatus.FeatureNotSupported:
                     await ShowAlert(
                         GetLabel("mobile.view.SiteDetailView.gpsnotsupported"),
                         GetLabel("mobile.view.SiteDetailView.gpsmessagetitle"),
                         GetLabel("mobile.dialog.ok"));
                     break;
-                case GeocodingStatus.NotEnabled:
+                case GeocodingStatus.FeatureNotEnabled:
                     await ShowAlert(
                         GetLabel("mobile.view.SiteDetailView.gpsnotenabled"),
                         GetLabel("mobile.view.SiteDetailView.gpsmessagetitle"),
                         GetLabel("mobile.dialog.ok"));
                     break;
-                case GeocodingStatus.PermissionDenied:
+                case GeocodingStatus.PermissionException:
                     await ShowAlert(
                         GetLabel("mobile.view.SiteDetailView.gpspermissiondenied"),
                         GetLabel("mobile.view.SiteDetailView.gpsmessagetitle"),
                         GetLabel("mobile.dialog.ok")); 
                     break;
 
-                case GeocodingStatus.NetworkProblem:
+                case GeocodingStatus.NoInternet:
                     TranslateShowToast("mobile.view.SiteDetailView.nonetwork");
                     break;
 
@@ -562,7 +562,7 @@ namespace dorvefen.viewmodels.Sites
             // because after SetImageFilePath the old name is no longer known.
             if (SiteHasImage)
             {
-                photoSyncService.Delete(diagnostic, deleteFile:false);
+                photoSyncService.Delete(diagnostic, useGivenDiagnostic: false);
                 imageHelper.DeletePicture(diagnostic.LocalImageName);
             }
 

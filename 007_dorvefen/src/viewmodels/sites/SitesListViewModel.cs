@@ -277,7 +277,7 @@ namespace dorvefen.viewmodels.sites
                 // For example, 5 server entries that are not FOR_DELETION, of which 3 already
                 // exist locally, give SitesToDownload = 2. An empty or null result leaves the
                 // previous value in place.
-                var synchroIds = result.Where(o => o.SyncSiteStatus != SyncStatusEnum.FOR_DELETION).Select(e => e.Id);
+                var synchroIds = result.Where(o => o.SyncSiteStatus != (int)SyncSiteStatus.ForDeletion).Select(e => e.Id);
                 SitesToDownload = synchroIds.Count() - sitesService.CountSitesWithSynchros(synchroIds);
             }
 
@@ -344,7 +344,7 @@ namespace dorvefen.viewmodels.sites
                     sitesToLock.Add(site);
                 }
                 // Site isn't in the list of new synchronizations, anymore, nor does it have anything to sync, so we can delete it 
-                else if (!site.IsTemporarySite() && !synchroIds.Contains(site.SyncSiteId.Value) && site.SiteStatus != SiteStatus.WAITING_FOR_SYNCHRO)
+                else if (!site.IsTemporarySite() && !synchroIds.Contains(site.SyncSiteId.Value) && site.SiteStatus != (int)SiteStatus.WaitForSynchro)
                 {
                     sitesToDelete.Add(site);
                 }
@@ -372,7 +372,7 @@ namespace dorvefen.viewmodels.sites
             TranslateShowProgressMessage("mobile.siteslist.syncsites.start");
             //Launch downloading of data from server
             var sitesDownloadedCount = 0;
-            var toDownloadSites = listSynchros.Where(o => o.SyncSiteStatus != SyncStatusEnum.FOR_DELETION);
+            var toDownloadSites = listSynchros.Where(o => o.SyncSiteStatus != (int)SyncSiteStatus.ForDeletion);
             if (toDownloadSites.Any())
             {
                 sitesDownloadedCount = await DownloadSites(toDownloadSites, siteList);
@@ -398,7 +398,7 @@ namespace dorvefen.viewmodels.sites
                 // id is already a key, so the cache must be empty when this loop starts.
                 foreach(var site in sitesToUpload)
                 {
-                    photoSyncService.UpdatePriorityBySiteId(site.Id, SyncAction.Upload, SyncPriority.HIGH);
+                    photoSyncService.UpdatePriorityBySiteId(site.Id, SyncAction.Upload, SyncPriority.High);
                     siteSynchroCache.Add(site.Id, !photoSyncService.AnyQueueItemForSite(site.Id, SyncAction.Upload));
                 }
                 // If any site still has queued photos, every upload waits for OnSiteSynchronized.
@@ -492,22 +492,22 @@ namespace dorvefen.viewmodels.sites
                 
                 switch (await sitesHelper.UploadSite(site))
                 {
-                    case UploadSiteStatus.DEVICE_ERROR:
+                    case UploadSiteStatus.DeviceError:
                         await ShowUploadErrorDialog(site.Name, "mobile.siteslist.device.error");
                         logger.Info($"Synchronize site - Status : Device error - Sync site ID : {site.SyncSiteId}");
                         this.TrackEvent("Upload site: device status error", new Dictionary<string, string>{{"SyncId", site.SyncSiteId?.ToString() }});
                         break;
-                    case UploadSiteStatus.INTERNAL_ERROR:
+                    case UploadSiteStatus.InternalError:
                         await ShowUploadErrorDialog(site.Name, "mobile.siteslist.internal.error");
                         logger.Info($"Synchronize site - Status : Internal error - Sync site ID : {site.SyncSiteId}");
                         this.TrackEvent("Upload site: internal error", new Dictionary<string, string> { { "SyncId", site.SyncSiteId?.ToString() } });
                         break;
-                    case UploadSiteStatus.FILE_NOT_FOUND:
+                    case UploadSiteStatus.UploadError:
                         await ShowUploadErrorDialog(site.Name, "mobile.siteslist.savesite.error");
                         logger.Info($"Synchronize site - Status : Upload error - Sync site ID : {site.SyncSiteId}");
                         this.TrackEvent("Upload site: connection error", new Dictionary<string, string> { { "SyncId", site.SyncSiteId?.ToString() } });
                         break;
-                    case UploadSiteStatus.SUCCESS:
+                    case UploadSiteStatus.Success:
                     default:
                         logger.Info($"Synchronize site - Status : Success - Sync site ID : {site.SyncSiteId}");
                         break;
@@ -627,14 +627,14 @@ namespace dorvefen.viewmodels.sites
             var site = sitesService.GetById(currentSite.Id);
 
             // Change the site status
-            if (site.SiteStatus == SiteStatus.WAITING_FOR_SYNCHRO)
+            if (site.SiteStatus == (int)SiteStatus.WaitForSynchro)
             {
-                site.SiteStatus = SiteStatus.LOCAL_VERSION;
+                site.SiteStatus = (int)SiteStatus.Default;
                 currentSite.SiteIsWaitingForSynchro = false;
             }
             else
             {
-                site.SiteStatus = SiteStatus.WAITING_FOR_SYNCHRO;
+                site.SiteStatus = (int)SiteStatus.WaitForSynchro;
                 currentSite.SiteIsWaitingForSynchro = true;
             }
 

@@ -261,7 +261,7 @@ namespace dorvefen.helpers.Devices
 
             if (expDeviceTypeCode == null || user == null)
             {
-                return (int) DeviceTXRStatus.Diagnostique;
+                return (int) DeviceTXRStatus.Default;
             }
 
             var currentPropertyValues = this.devicePropertyValuesService.Get(device.Id);
@@ -284,10 +284,10 @@ namespace dorvefen.helpers.Devices
                 currentPropertyValues.Any(y => y.PropertyDefCode == x && !string.IsNullOrWhiteSpace(y.Value)));
 
             // Downloaded devices skip the mandatory check and fall through to the missing-property
-            // count, so they never get Fuite here.
+            // count, so they never get Error here.
             if (!isDownloaded && !canAccessToCatalog)
             {
-                return (int) DeviceTXRStatus.Fuite;
+                return (int) DeviceTXRStatus.Error;
             }
 
             var propertiesToCheckTxr = expDeviceTypeCode.TXRProperties;
@@ -325,22 +325,22 @@ namespace dorvefen.helpers.Devices
         }
 
         /// <summary>
-        /// 0 missing gives Conforme, exactly 1 gives NonConformesMineurs, and 2 or more give
-        /// NonConformesMajeurs. Negative counts also map to Majeurs.
+        /// 0 missing gives FullyFilled, exactly 1 gives MediumFilled, and 2 or more give
+        /// LowFilled. Negative counts also map to LowFilled.
         /// </summary>
         private static DeviceTXRStatus GetTXRStatusAccordingToNumberOfMissingProperties(int numberOfMissingProperties)
         {
             if (numberOfMissingProperties == 0)
             {
-                return DeviceTXRStatus.Conforme;
+                return DeviceTXRStatus.FullyFilled;
             }
 
             if (numberOfMissingProperties == 1)
             {
-                return DeviceTXRStatus.NonConformesMineurs;
+                return DeviceTXRStatus.MediumFilled;
             }
 
-            return DeviceTXRStatus.NonConformesMajeurs;
+            return DeviceTXRStatus.LowFilled;
         }
 
         public async Task<IList<Device>> ComputeAllSubstationIds(int diagnosticId)
@@ -424,7 +424,7 @@ namespace dorvefen.helpers.Devices
                 new List<SearchProperty>(1)
                 {
                     new SearchProperty(
-                        this.expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.COMMERCIALREFERENCE),
+                        this.expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.REFERENCE),
                         commercialReference)
                 });
 
@@ -744,7 +744,7 @@ namespace dorvefen.helpers.Devices
             var deviceDictionary = devices.ToDictionary(d => d.Id, d => d);
             var devicesToManage =
                 this.devicePropertyValuesService.GetDeviceAndPropertyContainingProperties(deviceDictionary.Keys.ToList(),
-                    this.expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.MARQUE),
+                    this.expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.BRAND),
                     this.expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.REFERENCE));
 
             var deviceTypeCache = new Dictionary<string, ExpDeviceTypeCode>();

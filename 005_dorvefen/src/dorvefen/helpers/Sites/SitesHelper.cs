@@ -128,7 +128,7 @@ namespace dorvefen.helpers.Sites
             var diagnostic = diagnosticsService.GetBySite(site.Id);
             var devices = devicesService.GetByDiagnostic(diagnostic.Id);
 
-            if (devices.Any(d => d.TXRStatus == (int)TXRStatus.Undefined))
+            if (devices.Any(d => d.TXRStatus == (int)DeviceTXRStatus.Default))
             {
                 site.SiteStatus = (int)SiteStatus.Incomplete;
                 sitesService.Update(site);
@@ -149,8 +149,8 @@ namespace dorvefen.helpers.Sites
             try
             {
                 // Next maintenance dates are refreshed before building the model so the uploaded
-                // data carries them. Failures here return PreparationError, separate from a
-                // network or server failure, which returns Error.
+                // data carries them. Failures here return InternalError, separate from a
+                // network or server failure, which returns UploadError.
                 await devicesHelper.UpdateAllNextMaintenanceDate(devices);
                 model = await CreateSiteModel(site, diagnostic, devices);
             }
@@ -159,7 +159,7 @@ namespace dorvefen.helpers.Sites
                 logger.Error(e, $"Error while update maintenance dates for site {site.Id}");
                 Error.Track(Error.WithParameter(Error.Create(e), "Site Id", site.Id));
 
-                return UploadSiteStatus.PreparationError;
+                return UploadSiteStatus.InternalError;
             }
 
             try
@@ -175,7 +175,7 @@ namespace dorvefen.helpers.Sites
                 logger.Error(e, $"Error while upload site {site.Id}");
                 Error.Track(Error.WithParameter(Error.Create(e), "Site Id", site.Id));
 
-                return UploadSiteStatus.Error;
+                return UploadSiteStatus.UploadError;
             }
         }
 
@@ -395,7 +395,7 @@ namespace dorvefen.helpers.Sites
                 || expertiseService.Expertise.IsSubSiteDeviceTypeCode(device.DeviceTypeCode)
                 || expertiseService.Expertise.IsSiteDeviceTypeCode(device.DeviceTypeCode))
             {
-                device.TXRStatus = (int)TXRStatus.ToCompute;
+                device.TXRStatus = (int)DeviceTXRStatus.ToCompute;
             }
             else
             {
@@ -444,9 +444,9 @@ namespace dorvefen.helpers.Sites
 
             // Images are copied after Insert so the copy already has its own Id when photo sync
             // jobs are queued for it.
-            CopyImage(site, deviceToCopy, SyncPhotoType.Local, deviceToCopy.PhotoId, deviceToCopy.LocalImageName);
+            CopyImage(site, deviceToCopy, SyncPhotoType.Device, deviceToCopy.PhotoId, deviceToCopy.LocalImageName);
             CopyImage(site, deviceToCopy, SyncPhotoType.Technical, deviceToCopy.TechnicalPhotoId, deviceToCopy.TechnicalImageName);
-            CopyImage(site, deviceToCopy, SyncPhotoType.ImminentDanger, deviceToCopy.ImminentDangerPhotoId, deviceToCopy.ImminentDangerImageName);
+            CopyImage(site, deviceToCopy, SyncPhotoType.Danger, deviceToCopy.ImminentDangerPhotoId, deviceToCopy.ImminentDangerImageName);
 
             IList<DevicePropertyValue> properties = devicePropertyValuesService.Get(oldDeviceId);
             List<DevicePropertyValue> propertiesToDelete = new List<DevicePropertyValue>();
@@ -484,7 +484,7 @@ namespace dorvefen.helpers.Sites
             foreach(DeviceFinding finding in findings)
             {
                 finding.DeviceId = deviceToCopy.Id;
-                CopyImage(site, finding, SyncPhotoType.FindingDevice, finding.PhotoId, finding.LocalImageName);
+                CopyImage(site, finding, SyncPhotoType.Finding, finding.PhotoId, finding.LocalImageName);
             }
 
             await deviceConstatsService.InsertAllAsync(findings);
@@ -614,16 +614,16 @@ namespace dorvefen.helpers.Sites
             }
 
             // Only a true result marks the site Uploaded; a false result leaves the local state
-            // unchanged and returns Error.
+            // unchanged and returns UploadError.
             if (result)
             {
-                site.SiteStatus = (int)SiteStatus.Uploaded;
+                site.SiteStatus = (int)SiteStatus.Synchronized;
                 site.AlreadyUploaded = true;
                 sitesService.Update(site);
                 return UploadSiteStatus.Success;
             }
 
-            return UploadSiteStatus.Error;
+            return UploadSiteStatus.UploadError;
         }
 
         private async Task<SiteModel> CreateSiteModel(Site site, Diagnostic diagnostic, IEnumerable<Device> devices)
@@ -671,7 +671,7 @@ namespace dorvefen.helpers.Sites
                 {
                     switch (photoType)
                     {
-                        case SyncPhotoType.Local:
+                        case SyncPhotoType.Device:
                             // The photo id is cleared because the copied file is a new image that
                             // has not been uploaded yet.
                             if (itemToCopy is Device devLocal) { devLocal.LocalImageName = imageName; devLocal.LocalImageIsNew = true; devLocal.PhotoId = default; }
@@ -679,10 +679,10 @@ namespace dorvefen.helpers.Sites
                         case SyncPhotoType.Technical:
                             if (itemToCopy is Device devTechnical) { devTechnical.TechnicalImageName = imageName; devTechnical.TechnicalImageIsNew = true; devTechnical.TechnicalPhotoId = default; }
                             break;
-                        case SyncPhotoType.ImminentDanger:
+                        case SyncPhotoType.Danger:
                             if (itemToCopy is Device devDanger) { devDanger.ImminentDangerImageName = imageName; devDanger.ImminentDangerImageIsNew = true; devDanger.ImminentDangerPhotoId = default; }
                             break;
-                        case SyncPhotoType.FindingDevice:
+                        case SyncPhotoType.Finding:
                             if (itemToCopy is DeviceFinding devFinding) { devFinding.LocalImageName = imageName; devFinding.LocalImageIsNew = true; devFinding.PhotoId = default; }
                             break;
                     }
@@ -722,7 +722,7 @@ namespace dorvefen.helpers.Sites
         {
             switch (photoType)
             {
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                     if (itemToCopy is Device devLocal)
                     {
                         devLocal.DeleteImage();
@@ -736,14 +736,14 @@ namespace dorvefen.helpers.Sites
                         devicesService.UpdateOnly(devTechnical, Device.TechnicalPhotoProperties());
                     }
                     break;
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     if (itemToCopy is Device devDanger)
                     {
                         devDanger.DeleteImminentDangerImage();
                         devicesService.UpdateOnly(devDanger, Device.DangerPhotoProperties());
                     }
                     break;
-                case SyncPhotoType.FindingDevice:
+                case SyncPhotoType.Finding:
                     if (itemToCopy is DeviceFinding devFinding)
                     {
                         devFinding.DeleteImage();
@@ -864,7 +864,7 @@ namespace dorvefen.helpers.Sites
             {
                 AuditType = diagnosticAuditType,
                 SiteId = siteId,
-                DiagnosticState = (int)DiagnosticState.Incomplete
+                DiagnosticState = (int)DiagnosticState.New
             };
 
             diagnosticsService.Insert(diagnostic);
@@ -889,7 +889,7 @@ namespace dorvefen.helpers.Sites
                 // keeps no image.
                 if (await photosService.Get((int)diagnosticModel.SitePhotoId, temporaryFilePath, true))
                 {
-                    diagnostic.SetImageFilePath(temporaryFilePath, diagnosticModel.SitePhotoId);
+                    diagnostic.SetImageFilePath(temporaryFilePath, diagnosticModel.SitePhotoId, false);
                 }
             }
 
@@ -964,7 +964,7 @@ namespace dorvefen.helpers.Sites
                 // had in the model.
                 if(expertiseService.Expertise.IsSubstationDeviceTypeCode(d.DeviceTypeCode))
                 {
-                    d.TXRStatus = (int)TXRStatus.ToCompute;
+                    d.TXRStatus = (int)DeviceTXRStatus.ToCompute;
                 }
                 else if (!expertiseService.Expertise.IsSiteDeviceTypeCode(d.DeviceTypeCode) && !expertiseService.Expertise.IsSubSiteDeviceTypeCode(d.DeviceTypeCode))
                 {

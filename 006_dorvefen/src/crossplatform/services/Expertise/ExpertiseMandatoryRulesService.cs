@@ -8,8 +8,6 @@ using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Exceptions;
 using dorvefen.crossplatform.core.Expertise;
 using dorvefen.crossplatform.core.extensions;
-using dorvefen.crossplatform.core.extensions.Catalogue;
-using dorvefen.crossplatform.core.extensions.Devices;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Catalogue;
 using dorvefen.crossplatform.core.Interfaces.Devices;

@@ -38,7 +38,7 @@ namespace dorvefen.crossplatform.services.Idms
                 , publicApiKey
                 , publicApiSecret);
 
-            var token = await GetAccessToken(apiBaseUrl + accessTokenApi, parameters);
+            var token = await GetAccessToken(ServerAddress.Resolve(apiBaseUrl + accessTokenApi), parameters);
             return token;
         }
 
@@ -67,7 +67,7 @@ namespace dorvefen.crossplatform.services.Idms
                 catch (Exception e)
                 {
                     logger.Error(e, "Error while getting and reading api Acess Token");
-                    Tracking.Error.Track(Tracking.Error.Create(e));
+                    core.extensions.Tracking.Error.Track(core.extensions.Tracking.Error.Create(e));
                     token = null;
                 }
 
@@ -82,7 +82,7 @@ namespace dorvefen.crossplatform.services.Idms
             if (string.IsNullOrWhiteSpace(xBFOToken))
                 return null;
 
-            string getUserApi = apiBaseUrl + userInfoApi;
+            string getUserApi = ServerAddress.Resolve(apiBaseUrl + userInfoApi);
             var apigeeAccessToken = await GetAccessToken();
 
             // The user lookup needs the gateway token; without it null is returned and no request
@@ -109,7 +109,7 @@ namespace dorvefen.crossplatform.services.Idms
                 catch (Exception e)
                 {
                     logger.Error(e, "Error while getting and reading api user info");
-                    Tracking.Error.Track(Tracking.Error.Create(e));
+                    core.extensions.Tracking.Error.Track(core.extensions.Tracking.Error.Create(e));
                     response = null;
                 }
 
@@ -131,7 +131,7 @@ namespace dorvefen.crossplatform.services.Idms
                 , "<IDENTITY_CONSUMER_SECRET>"
                 , refreshToken);
 
-            var accessToken = await GetAccessToken(identityBaseUrl + accessTokenApi , parameters);
+            var accessToken = await GetAccessToken(ServerAddress.Resolve(identityBaseUrl + accessTokenApi) , parameters);
             // Any new refresh token in the response is discarded.
             return accessToken?.access_token;
 

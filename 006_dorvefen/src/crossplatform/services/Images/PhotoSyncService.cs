@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.extensions.InstalledBase;
 using dorvefen.crossplatform.core.Exceptions;
-using dorvefen.crossplatform.core.Images;
 using dorvefen.crossplatform.core.Interfaces.Images;
 using dorvefen.crossplatform.core.Interfaces.Settings;
 using dorvefen.crossplatform.core.Interfaces.Sites;
@@ -57,21 +56,21 @@ namespace dorvefen.crossplatform.services.Images
         {
             // Only items still waiting are reprioritised; items in progress or in any other status
             // keep their priority.
-            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Queued).Where(item => item.SiteId == siteId);
+            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Waiting).Where(item => item.SiteId == siteId);
             logger.Info($"Update site {siteId} items priority to {priority}");
             UpdatePriority(itemsToPrioritize, priority);
         }
 
         public void UpdatePriorityBySiteId(int siteId, SyncAction action, SyncPriority priority)
         {
-            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Queued).Where(item => item.SiteId == siteId && item.Action == action);
+            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Waiting).Where(item => item.SiteId == siteId && item.Action == action);
             logger.Info($"Update site {siteId} items priority to {priority}");
             UpdatePriority(itemsToPrioritize, priority);
         }
 
         public void UpdatePriorityByDeviceId(int deviceId, SyncPriority priority)
         {
-            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Queued).Where(item => item.DeviceId == deviceId);
+            var itemsToPrioritize = QueueItemService.GetByStatus(SyncStatus.Waiting).Where(item => item.DeviceId == deviceId);
             logger.Info($"Update device {deviceId} items priority to {priority}");
             UpdatePriority(itemsToPrioritize, priority);
         }
@@ -109,13 +108,13 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (photoType)
             {
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                     photoId = device.PhotoId;
                     break;
                 case SyncPhotoType.Technical:
                     photoId = device.TechnicalPhotoId;
                     break;
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     photoId = device.ImminentDangerPhotoId;
                     break;
                 default:
@@ -135,7 +134,7 @@ namespace dorvefen.crossplatform.services.Images
         {
             foreach (var finding in findings)
             {
-                Download(siteId, finding, SyncPriority.Normal);
+                Download(siteId, finding, SyncPriority.Medium);
             }
         }
 
@@ -171,7 +170,7 @@ namespace dorvefen.crossplatform.services.Images
         {
             var diag = useGivenDiagnostic ? diagnostic : diagnosticsService.GetById(diagnostic.Id);
             // The delete is queued from the values read before DeleteImage clears them.
-            Delete(diag.SitePhotoId, diag.LocalImageName, diag.LocalImageIsNew, SyncPhotoType.Diagnostic, diag.SiteId);
+            Delete(diag.SitePhotoId, diag.LocalImageName, diag.LocalImageIsNew, SyncPhotoType.Site, diag.SiteId);
 
             diag.DeleteImage();
 
@@ -183,9 +182,9 @@ namespace dorvefen.crossplatform.services.Images
         {
             foreach (var device in devices)
             {
-                Delete(siteId, device, SyncPhotoType.Local, useGivenDevices);
+                Delete(siteId, device, SyncPhotoType.Device, useGivenDevices);
                 Delete(siteId, device, SyncPhotoType.Technical, useGivenDevices);
-                Delete(siteId, device, SyncPhotoType.ImminentDanger, useGivenDevices);
+                Delete(siteId, device, SyncPhotoType.Danger, useGivenDevices);
             }
         }
 
@@ -202,7 +201,7 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (photoType)
             {
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                     name = dev.LocalImageName;
                     photoId = dev.PhotoId;
                     isNew = dev.LocalImageIsNew;
@@ -220,7 +219,7 @@ namespace dorvefen.crossplatform.services.Images
 
                     properties = Device.TechnicalPhotoProperties();
                     break;
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     name = dev.ImminentDangerImageName;
                     photoId = dev.ImminentDangerPhotoId;
                     isNew = dev.ImminentDangerImageIsNew;
@@ -272,7 +271,7 @@ namespace dorvefen.crossplatform.services.Images
             // path is stored even if the upload runs later or fails.
             diagnosticsService.UpdateOnly(diagnostic, Diagnostic.SyncPhotoProperties());
 
-            Upload(diagnostic.LocalImageName, SyncPhotoType.Diagnostic, diagnostic.SiteId, null, null);
+            Upload(diagnostic.LocalImageName, SyncPhotoType.Site, diagnostic.SiteId, null, null);
         }
 
         public void Upload(Device device, Site site, SyncPhotoType photoType)
@@ -282,7 +281,7 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (photoType)
             {
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                     filePath = device.LocalImageName;
                     properties = Device.LocalPhotoProperties();
                     break;
@@ -290,7 +289,7 @@ namespace dorvefen.crossplatform.services.Images
                     filePath = device.TechnicalImageName;
                     properties = Device.TechnicalPhotoProperties();
                     break;
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     filePath = device.ImminentDangerImageName;
                     properties = Device.DangerPhotoProperties();
                     break;
@@ -321,7 +320,7 @@ namespace dorvefen.crossplatform.services.Images
             Queue(new PhotoQueueItem
                 {
                     Action = SyncAction.Upload,
-                    Priority = SyncPriority.Normal,
+                    Priority = SyncPriority.Medium,
                     PhotoType = photoType,
                     FilePath = filePath,
                     UserId = settingsService.GetCurrentLoguedUser().Id,
@@ -345,7 +344,7 @@ namespace dorvefen.crossplatform.services.Images
             // Delete items are left alone, so cancelling a site's queued work never drops a
             // pending server deletion. Items already being processed are also kept, since only
             // Queued status matches.
-            var itemsToRemove = QueueItemService.GetAll().Where(item => item.SiteId == siteId && item.Status == SyncStatus.Queued && item.Action != SyncAction.Delete);
+            var itemsToRemove = QueueItemService.GetAll().Where(item => item.SiteId == siteId && item.Status == SyncStatus.Waiting && item.Action != SyncAction.Delete);
 
             foreach (var item in itemsToRemove)
             {
@@ -358,7 +357,7 @@ namespace dorvefen.crossplatform.services.Images
             var itemsToRemove = QueueItemService.GetAll().Where(
                 item =>
                     item.SiteId == siteId &&
-                    item.Status == SyncStatus.Queued &&
+                    item.Status == SyncStatus.Waiting &&
                     item.Action == syncAction);
 
             foreach (var item in itemsToRemove)
@@ -432,16 +431,16 @@ namespace dorvefen.crossplatform.services.Images
             {
                 switch (item.PhotoType)
                 {
-                    case SyncPhotoType.Diagnostic:
+                    case SyncPhotoType.Site:
                         item.PhotoId = diagnosticsService.GetBySite(item.SiteId.Value)?.SitePhotoId;
                         break;
-                    case SyncPhotoType.Local:
+                    case SyncPhotoType.Device:
                         item.PhotoId = devicesService.GetById(item.DeviceId.Value)?.PhotoId;
                         break;
                     case SyncPhotoType.Technical:
                         item.PhotoId = devicesService.GetById(item.DeviceId.Value)?.TechnicalPhotoId;
                         break;
-                    case SyncPhotoType.ImminentDanger:
+                    case SyncPhotoType.Danger:
                         item.PhotoId = devicesService.GetById(item.DeviceId.Value)?.ImminentDangerPhotoId;
                         break;
                     case SyncPhotoType.Finding:
@@ -468,12 +467,12 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (item.PhotoType)
             {
-                case SyncPhotoType.Diagnostic:
+                case SyncPhotoType.Site:
                     UpdateDiagnosticPhoto(idPhoto, item);
                     break;
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                 case SyncPhotoType.Technical:
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     UpdateDevicePhoto(idPhoto, item);
                     break;
 
@@ -503,15 +502,15 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (item.PhotoType)
             {
-                case SyncPhotoType.Diagnostic:
+                case SyncPhotoType.Site:
                     // Passing a path makes the update set the file path, photo id and isNew (false
                     // by default) together, and persist the full photo property set instead of
                     // only the id.
                     UpdateDiagnosticPhoto(item.PhotoId, item, temporaryFilePath);
                     break;
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                 case SyncPhotoType.Technical:
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     UpdateDevicePhoto(item.PhotoId, item, temporaryFilePath);
                     break;
                 case SyncPhotoType.Finding:
@@ -529,9 +528,9 @@ namespace dorvefen.crossplatform.services.Images
 
         private void Download(int siteId, Device device)
         {
-            Download(siteId, device, SyncPhotoType.Local, SyncPriority.Normal);
-            Download(siteId, device, SyncPhotoType.Technical, SyncPriority.Normal);
-            Download(siteId, device, SyncPhotoType.ImminentDanger, SyncPriority.Normal);
+            Download(siteId, device, SyncPhotoType.Device, SyncPriority.Medium);
+            Download(siteId, device, SyncPhotoType.Technical, SyncPriority.Medium);
+            Download(siteId, device, SyncPhotoType.Danger, SyncPriority.Medium);
         }
 
         private void UpdateDiagnosticPhoto(int? photoId, PhotoQueueItem item, string path = null, bool isNew = false)
@@ -566,7 +565,7 @@ namespace dorvefen.crossplatform.services.Images
 
             switch (item.PhotoType)
             {
-                case SyncPhotoType.Local:
+                case SyncPhotoType.Device:
                     if (String.IsNullOrWhiteSpace(path))
                     {
                         device.SetPhotoId(photoId);
@@ -590,7 +589,7 @@ namespace dorvefen.crossplatform.services.Images
                         properties = Device.TechnicalPhotoProperties();
                     }
                     break;
-                case SyncPhotoType.ImminentDanger:
+                case SyncPhotoType.Danger:
                     if (String.IsNullOrWhiteSpace(path))
                     {
                         device.SetImminentDangerPhotoId(photoId);
@@ -654,7 +653,7 @@ namespace dorvefen.crossplatform.services.Images
                 var same_imagen_queue_item = QueueItemService.GetAll().FirstOrDefault(item => item != null && !string.IsNullOrEmpty(item.FilePath) && item.FilePath.EndsWith(photoName));
 
                 // Si esta en la queue y no esta siendo subida, se limpia de la queue 
-                if (same_imagen_queue_item != null && SyncStatus.Queued.Equals(same_imagen_queue_item.Status))
+                if (same_imagen_queue_item != null && SyncStatus.Waiting.Equals(same_imagen_queue_item.Status))
                 {
                     Dequeue(same_imagen_queue_item);
                     return;
@@ -667,7 +666,7 @@ namespace dorvefen.crossplatform.services.Images
             Queue(new PhotoQueueItem
             {
                 Action = SyncAction.Delete,
-                Priority = SyncPriority.Normal,
+                Priority = SyncPriority.Medium,
                 PhotoType = photoType,
                 UserId = settingsService.GetCurrentLoguedUser().Id,
                 SiteId = siteId,

@@ -1,9 +1,7 @@
 using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Sites;
-using dorvefen.crossplatform.core.Interfaces.Vintages;
 using dorvefen.crossplatform.core.Sites;
-using dorvefen.crossplatform.core.Vintages;
 using dorvefen.services;
 using MvvmCross.Plugin.File;
 using System;

@@ -35,9 +35,9 @@ namespace dorvefen.crossplatform.services.Synchronization
         /// </summary>
         public void ResetAll()
         {
-            var items = QueueItemService.GetByStatus(SyncStatus.Synchronizing);
+            var items = QueueItemService.GetByStatus(SyncStatus.Running);
 
-            foreach (var item in items) item.Status = SyncStatus.PendingSync;
+            foreach (var item in items) item.Status = SyncStatus.Waiting;
 
             QueueItemService.UpdateAll(items);
         }
@@ -72,7 +72,7 @@ namespace dorvefen.crossplatform.services.Synchronization
                 if (fromSyncLoop) Paused?.Invoke(this, EventArgs.Empty);
                 logger.Info("Synchronization stopped");
             }
-            else if (QueueItemService.AnyByStatus(SyncStatus.Synchronizing))
+            else if (QueueItemService.AnyByStatus(SyncStatus.Running))
             {
                 logger.Info("An item is synchronizing");
             }
@@ -87,7 +87,7 @@ namespace dorvefen.crossplatform.services.Synchronization
                 {
                     // Marked and saved before the background run so a concurrent Start sees an
                     // item Synchronizing and does not pick a second one.
-                    item.Status = SyncStatus.Synchronizing;
+                    item.Status = SyncStatus.Running;
                     QueueItemService.Update(item);
 #pragma warning disable 4014
                     // Fire-and-forget; exceptions are handled inside Run.
@@ -143,7 +143,7 @@ namespace dorvefen.crossplatform.services.Synchronization
                 return true;
             }
 
-            item.Status = SyncStatus.PendingSync;
+            item.Status = SyncStatus.Waiting;
             QueueItemService.Update(item);
             return false;
         }

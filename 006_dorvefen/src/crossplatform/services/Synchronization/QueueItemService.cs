@@ -39,7 +39,7 @@ namespace dorvefen.crossplatform.services.Synchronization
 
         public T GetBestQueueItem(Func<TableQuery<T>, T> query)
         {
-            return query(GetTableByUser().Where(item => SyncStatus.PendingSync.Equals(item.Status)));
+            return query(GetTableByUser().Where(item => SyncStatus.Waiting.Equals(item.Status)));
         }
 
         public List<T> GetAll()

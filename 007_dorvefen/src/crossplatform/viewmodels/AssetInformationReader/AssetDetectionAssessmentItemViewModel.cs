@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using dorvefen.crossplatform.core.AssetInformationReader;
 using dorvefen.crossplatform.core.Expertise;
-using dorvefen.crossplatform.core.extensions.Common;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Settings;
 using dorvefen.viewmodels;

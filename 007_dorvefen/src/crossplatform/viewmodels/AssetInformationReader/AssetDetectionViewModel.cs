@@ -113,17 +113,17 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
 
             // A product range on its own is too broad to identify a device, so it counts as a
             // failed detection.
-            if (productInformationResults.All(p => p.Type == core.AssetInformationReader.RegexModels.ProductInformationResultType.ProductRange))
+            if (productInformationResults.All(p => p.Type == core.AssetInformationReader.RegexModels.ProductInformationResultType.RANGE))
             {
                 UpdateStatus(AssetDetectionStatus.Error);
                 return null;
             }
 
             var searchProperties = new List<SearchProperty>();
-            AddToSearchProperties(searchProperties, ExpPropertyDefType.PRODUCT_RANGE, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.ProductRange));
-            AddToSearchProperties(searchProperties, ExpPropertyDefType.DEVICE_MODEL, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.DeviceModel));
-            AddToSearchProperties(searchProperties, ExpPropertyDefType.PRODUCT_REFERENCE, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.ProductReference));
-            AddToSearchProperties(searchProperties, ExpPropertyDefType.BREAKING_CAPACITY, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.BreakingCapacity));
+            AddToSearchProperties(searchProperties, ExpPropertyDefType.RANGE, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.RANGE));
+            AddToSearchProperties(searchProperties, ExpPropertyDefType.TYPE, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.SUB_RANGE));
+            AddToSearchProperties(searchProperties, ExpPropertyDefType.REFERENCE, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.SKU));
+            AddToSearchProperties(searchProperties, ExpPropertyDefType.BREAKING_CAPACITY, GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.BREAKING_CAPACITY));
 
 
             // If we have no search parameters besides the serial number we can't search anything
@@ -135,7 +135,7 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
 
             // A breaking capacity narrows the search to one device type. Without it, up to
             // LimitToleratedDeviceType types can be offered for the user to choose from.
-            var limit = productInformationResults.Any(v => v.Type == dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.BreakingCapacity) ? 1 : LimitToleratedDeviceType;
+            var limit = productInformationResults.Any(v => v.Type == dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.BREAKING_CAPACITY) ? 1 : LimitToleratedDeviceType;
 
             var referencesByDeviceTypes = new Dictionary<string, List<string>>();
             // The scan stops at limit + 1 matches. One match over the limit is enough to tell that
@@ -167,7 +167,7 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
 
             UpdateStatus(AssetDetectionStatus.Completed);
 
-            var serialNumber = GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.SerialNumber);
+            var serialNumber = GetDetectedPropertyCodeByType(productInformationResults, dorvefen.crossplatform.core.AssetInformationReader.RegexModels.ProductInformationResultType.SERIAL_NUMBER);
 
             if (referencesByDeviceTypes.Count == 1)
             {

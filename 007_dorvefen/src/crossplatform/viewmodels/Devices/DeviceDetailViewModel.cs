@@ -99,7 +99,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices
         {
             SetDeviceInformation();
             RegisterTabs();
-            _syncPhotoService.UpdatePriorityByDeviceId(parameter.DeviceId, SyncPriority.MEDIUM);
+            _syncPhotoService.UpdatePriorityByDeviceId(parameter.DeviceId, SyncPriority.Medium);
             return base.Initialize();
         }
 
@@ -275,7 +275,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices
                 device.TXRStatus = _devicesHelper.ComputeDeviceTXRStatus(device);
 
 
-                if(device.TXRStatus == (int) DeviceTXRStatusType.Error)
+                if(device.TXRStatus == (int) dorvefen.crossplatform.core.Sites.DeviceTXRStatus.Error)
                 {
                     _errorDevices.Add(device.Id);
                 }

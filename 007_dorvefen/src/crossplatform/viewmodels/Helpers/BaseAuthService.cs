@@ -17,9 +17,9 @@ namespace dorvefen.crossplatform.viewmodels.Helpers
                 "CLIENT_ID_PLACEHOLDER",
                 "CLIENT_SECRET_PLACEHOLDER",
                 string.Empty,
-                new Uri("https://identity.example/identity/services/apexrest/App/Mobile/services/oauth2/authorize?response_type=code&client_id=CLIENT_ID_PLACEHOLDER&redirect_uri=https://app.example/Identity/Callback"),
-                new Uri("https://app.example/Identity/Callback"),
-                new Uri("https://identity.example/identity/services/oauth2/token"));
+                new Uri(dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://identity.example/identity/services/apexrest/App/Mobile/services/oauth2/authorize?response_type=code&client_id=CLIENT_ID_PLACEHOLDER&redirect_uri=https://app.example/Identity/Callback")),
+                new Uri(dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://app.example/Identity/Callback")),
+                new Uri(dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://identity.example/identity/services/oauth2/token")));
 
             // Handlers attach before Launch so no completion or error event is missed.
             auth.Completed += onCompleted;

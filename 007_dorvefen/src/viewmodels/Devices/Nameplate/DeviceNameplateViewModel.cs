@@ -19,8 +19,12 @@ using dorvefen.crossplatform.core.Synchronization.Photo;
 using dorvefen.viewmodels.Photo;
 using dorvefen.crossplatform.core.WorkModel.Nameplate;
 using dorvefen.crossplatform.viewmodels.Helpers.Photos;
-using dorvefen.viewmodels.Photo.Parameters;
-using dorvefen.crossplatform.core.extensions.EnumExtensions;
+using dorvefen.crossplatform.viewmodels.Photo.Parameters;
+using dorvefen.crossplatform.viewmodels;
+using dorvefen.crossplatform.viewmodels.Devices;
+using dorvefen.crossplatform.viewmodels.Devices.Nameplate;
+using dorvefen.crossplatform.core.Sites;
+using MvvmCross.Logging;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.extensions.InstalledBase;
 using MvvmCross.Commands;
@@ -271,7 +275,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             // ImminentDanger it returns at once, so that call has no effect.
             ManagePhotoSynchronization(SyncPhotoType.Device);
             ManagePhotoSynchronization(SyncPhotoType.Technical);
-            ManagePhotoSynchronization(SyncPhotoType.ImminentDanger);
+            ManagePhotoSynchronization(SyncPhotoType.Danger);
             SetViewRights();
 
             var devicePropertyValues = devicePropertyValuesService.Get(device.Id);
@@ -335,10 +339,10 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         /// </summary>
         private DevicePropertyValueViewModel CreateProperty(ExpPropertyDef propertyDef)
         {
-            var deviceProperty = CreateProperty(propertyDef.ExpPropertyDefType);
+            var deviceProperty = CreateProperty((ExpPropertyDefType)propertyDef.ExpPropertyDefType);
             if (deviceProperty == null)
             {
-                deviceProperty = CreateProperty(propertyDef.ExpPropertyDefFormat);
+                deviceProperty = CreateProperty((ExpPropertyDefFormat)propertyDef.ExpPropertyDefFormat);
             }
             if (deviceProperty == null)
             {
@@ -409,7 +413,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
                 // Short pause after the scanner returns before handling the result.
                 await Task.Delay(250);
 
-                if (scanResult.ScanStatus == ScanStatus.OK && !string.IsNullOrWhiteSpace(scanResult.Result?.Text))
+                if (scanResult.ScanStatus == ScanStatus.Success && !string.IsNullOrWhiteSpace(scanResult.Result?.Text))
                 {
                     await ManageQrCodeResult(scanResult.Result.Text);
                 }
@@ -511,7 +515,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             waitForImminentDangerImage = true;
 
             Logger.Info($"Navigate to {nameof(PhotoManagerViewModel)} for device {device.Id}");
-            var parameter = new PhotoManagerParameter(device.Id, device.ImminentDangerPhotoId, device.ImminentDangerImageName, SyncPhotoType.ImminentDanger, site.GetNewImageFilePath(), site.Id);
+            var parameter = new PhotoManagerParameter(device.Id, device.ImminentDangerPhotoId, device.ImminentDangerImageName, SyncPhotoType.Danger, site.GetNewImageFilePath(), site.Id);
             var result = await navigationService.Navigate<PhotoManagerViewModel, PhotoManagerParameter, PhotoManagerResult>(parameter);
             ManageImminentDangerPhotoResult(result);
         }
@@ -569,14 +573,14 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
             if (photoResult.PhotoRemoved)
             {
-                photoSyncService.Delete(site.Id, device, SyncPhotoType.ImminentDanger);
+                photoSyncService.Delete(site.Id, device, SyncPhotoType.Danger);
                 // The local record is cleared through the callback given to DeletePicture.
                 imageHelper.DeletePicture(photoResult.Path, () => device.DeleteImminentDangerImage());
             }
             else if (photoResult.PhotoHasChanged)
             {
                 device.SetImminentDangerImageFilePath(photoResult.Path);
-                photoSyncService.Upload(device, site, SyncPhotoType.ImminentDanger);
+                photoSyncService.Upload(device, site, SyncPhotoType.Danger);
             }
             RaisePropertyChanged(() => ImminentDangerHasImage);
         }
@@ -638,7 +642,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             // Obsolescence, visual state and technical photo are hidden for site, sub-site and
             // substation devices. Imminent danger is also shown for substation devices.
             ShowObsolescence = !isSubstationDevice && !isSubSiteDevice && !isSiteDevice && LoguedUser.HasRight("mobile.site.device.obsolescence") && expertiseService.Expertise.HasObsolescence(device.DeviceTypeCode, parameter.AuditType);
-            ShowVisualState = !isSubstationDevice && !isSubSiteDevice && !isSiteDevice && LoguedUser.HasRight("mobile.site.device.visualstate") && expertiseService.Expertise.HasFindings(device.DeviceTypeCode, ConceptTypes.VisualState, parameter.AuditType);
+            ShowVisualState = !isSubstationDevice && !isSubSiteDevice && !isSiteDevice && LoguedUser.HasRight("mobile.site.device.visualstate") && expertiseService.Expertise.HasFindings(device.DeviceTypeCode, (int)ExpConstatRecType.VisualAppreciation, parameter.AuditType);
             ShowImminentDanger = !isSubSiteDevice && !isSiteDevice && LoguedUser.HasRight("mobile.site.device.imminentdanger");
             ShowTechnicalPhoto = !isSubstationDevice && !isSubSiteDevice && !isSiteDevice;
         }
@@ -649,7 +653,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 return;
             }
-            var findings = expertiseService.Expertise.GetFindings(device.DeviceTypeCode, ConceptTypes.VisualState, parameter.AuditType);
+            var findings = expertiseService.Expertise.GetFindings(device.DeviceTypeCode, (int)ExpConstatRecType.VisualAppreciation, parameter.AuditType);
             VisualStates.Clear();
 
             foreach (var visualState in from u in findings orderby u.Ordre select u)
@@ -951,7 +955,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
             // The serial number is set from its own field of the result after the loop, so it
             // takes precedence over any serial number property in PropertyValues.
-            var serialNumberViewModel = GetDevicePropertyValues().FirstOrDefault(p => p.GetPropertyCode().Equals(expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.SerialNumberValue)));
+            var serialNumberViewModel = GetDevicePropertyValues().FirstOrDefault(p => p.GetPropertyCode().Equals(expertiseService.Expertise.GetPropertyDefCodeByType(ExpPropertyDefType.SerialNumber)));
             if (serialNumberViewModel != null)
             {
                 serialNumberViewModel.UpdateValue(qrCodeResults.SerialNumberValue);
@@ -959,7 +963,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Rules of type AllProperties are not watched. For every other rule, both the condition
+        /// Arbitrary rules (no condition) are not watched. For every other rule, both the condition
         /// property and the target property are watched, and each code is subscribed once.
         /// </summary>
         private void SubscriptionToUpdateMandatoryProperties()
@@ -969,7 +973,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
                 return;
             }
 
-            var sourceRules = mandatoryRules.Where(x => x.SourceType != MandatorySourceType.AllProperties);
+            var sourceRules = mandatoryRules.Where(x => x.SourceType != MandatoryRuleSourceTypeFlag.Arbitrary);
             var subscriptedProperties = sourceRules.Select(x => x.ConditionPropertyCode).Concat(sourceRules.Select(x => x.PropertyDefCode)).Distinct();
 
             foreach (var propertyCode in subscriptedProperties)
@@ -1174,9 +1178,9 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
         private void PhotoSyncService_SynchronizedDevicePhoto(object sender, SyncEventArgs<PhotoQueueItem> e)
         {
-            // Reacts only to a create or update of this device's current photo. Other queue items
+            // Reacts only to a download of this device's current photo. Other queue items
             // are ignored and the handler stays subscribed.
-            if (device?.PhotoId is null || (e.QueueItem.Action != SyncAction.Create && e.QueueItem.Action != SyncAction.Update) || e.QueueItem.PhotoType != SyncPhotoType.Device || e.QueueItem.PhotoId != device.PhotoId)
+            if (device?.PhotoId is null || e.QueueItem.Action != SyncAction.Download || e.QueueItem.PhotoType != SyncPhotoType.Device || e.QueueItem.PhotoId != device.PhotoId)
             {
                 return;
             }
@@ -1206,7 +1210,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
         private void PhotoSyncService_SynchronizedTechnicalPhoto(object sender, SyncEventArgs<PhotoQueueItem> e)
         {
-            if (device?.TechnicalPhotoId is null || (e.QueueItem.Action != SyncAction.Create && e.QueueItem.Action != SyncAction.Update) || e.QueueItem.PhotoType != SyncPhotoType.Technical || e.QueueItem.PhotoId != device.TechnicalPhotoId)
+            if (device?.TechnicalPhotoId is null || e.QueueItem.Action != SyncAction.Download || e.QueueItem.PhotoType != SyncPhotoType.Technical || e.QueueItem.PhotoId != device.TechnicalPhotoId)
             {
                 return;
             }
@@ -1232,9 +1236,9 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
         private void PhotoSyncService_ErrorDevicePhoto(object sender, SyncEventArgs<PhotoQueueItem> e)
         {
-            // Only a failed Update of the current photo marks it as an error. Failed creates keep
+            // Only a failed download of the current photo marks it as an error. Other failures keep
             // the current status.
-            if (e.QueueItem.Action != SyncAction.Update || e.QueueItem.PhotoId != device.PhotoId)
+            if (e.QueueItem.Action != SyncAction.Download || e.QueueItem.PhotoId != device.PhotoId)
             {
                 return;
             }
@@ -1249,7 +1253,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
         private void PhotoSyncService_ErrorTechnicalPhoto(object sender, SyncEventArgs<PhotoQueueItem> e)
         {
-            if (e.QueueItem.Action != SyncAction.Update || e.QueueItem.PhotoId != device.TechnicalPhotoId)
+            if (e.QueueItem.Action != SyncAction.Download || e.QueueItem.PhotoId != device.TechnicalPhotoId)
             {
                 return;
             }

@@ -8,7 +8,8 @@ using dorvefen.crossplatform.core.Sites;
 using dorvefen.crossplatform.viewmodels.Devices.Findings.Items;
 using dorvefen.crossplatform.viewmodels.Devices.Findings.Navigation;
 using dorvefen.crossplatform.viewmodels.Devices.Parameters;
-using dorvefen.resources.Labels;
+using dorvefen.resources.labels;
+using MvvmCross.Logging;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
@@ -224,13 +225,13 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings
         {
             switch (parameter.FindingType)
             {
-                case ExpConstatRecType.CONSTATS:
+                case ExpConstatRecType.FindingTypeConstat:
                     return GetLabel("mobile.DeviceDetailView.Tabs.Constats.Title");
 
-                case ExpConstatRecType.SECURITE:
+                case ExpConstatRecType.FindingTypeSecurity:
                     return GetLabel("mobile.DeviceDetailView.Tabs.Security.Title");
 
-                case ExpConstatRecType.ENVIRONNEMENT:
+                case ExpConstatRecType.FindingTypeEnvironment:
                     return GetLabel("mobile.DeviceDetailView.Tabs.Environment.Title");
 
                 // Types without their own case use the general findings title.
@@ -243,13 +244,13 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings
         {
             switch (parameter.FindingType)
             {
-                case ExpConstatRecType.CONSTATS:
+                case ExpConstatRecType.FindingTypeConstat:
                     return "constat_icon.png";
 
-                case ExpConstatRecType.SECURITE:
+                case ExpConstatRecType.FindingTypeSecurity:
                     return "securite_icone.png";
 
-                case ExpConstatRecType.ENVIRONNEMENT:
+                case ExpConstatRecType.FindingTypeEnvironment:
                     return "environnement_icon.png";
 
                 // Types without their own case use the general findings icon.

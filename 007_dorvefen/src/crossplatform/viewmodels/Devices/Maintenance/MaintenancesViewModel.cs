@@ -95,7 +95,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
                 var maintenanceItemVM = Mvx.IoCProvider.IoCConstruct<MaintenanceItemViewModel>();
                 // A placeholder of the ten-year type with no dates. It lives only in the list
                 // until the item saves it.
-                var deviceMaintenance = new DeviceMaintenance(device.Id, baseMaintenance.MaintenanceCode, null, null, (int)MaintenanceType.TXR10Years);
+                var deviceMaintenance = new DeviceMaintenance(device.Id, baseMaintenance.MaintenanceCode, null, null, (int)dorvefen.crossplatform.core.Expertise.MaintenanceFrequence.TXR10Years);
                 maintenanceItemVM.Initialize(
                     deviceMaintenance,
                     true,

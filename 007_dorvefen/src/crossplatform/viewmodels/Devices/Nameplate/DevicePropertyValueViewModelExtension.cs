@@ -66,17 +66,17 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Nameplate
 
         public static bool IsBrand(this DevicePropertyValueViewModel deviceProperty)
         {
-            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.Brand;
+            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.BRAND;
         }
 
         public static bool IsRange(this DevicePropertyValueViewModel deviceProperty)
         {
-            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.Range;
+            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.RANGE;
         }
 
         public static bool IsType(this DevicePropertyValueViewModel deviceProperty)
         {
-            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.Type;
+            return deviceProperty.PropertyDef.ExpPropertyDefType == (int)ExpPropertyDefType.TYPE;
         }
     }
 }

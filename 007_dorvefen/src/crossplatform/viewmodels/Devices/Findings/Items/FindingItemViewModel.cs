@@ -232,7 +232,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings.Items
                 {
                     // The local file name comes from the stored row, because the sync service
                     // writes it to storage rather than to this instance.
-                    finding.SetImageFilePath(sqlDeviceFinding.LocalImageName, finding.PhotoId);
+                    finding.SetImageFilePath(sqlDeviceFinding.LocalImageName, finding.PhotoId, false);
                 }
                 else
                 {

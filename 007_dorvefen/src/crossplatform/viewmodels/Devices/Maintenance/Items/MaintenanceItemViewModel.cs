@@ -1,7 +1,6 @@
 using dorvefen.crossplatform.core.extensions;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Devices;
-using dorvefen.crossplatform.ressources.Enums;
 using dorvefen.crossplatform.viewmodels.Devices.Findings;
 using dorvefen.crossplatform.viewmodels.Devices.Findings.Items;
 using dorvefen.crossplatform.viewmodels.Devices.Findings.Navigation;
@@ -225,7 +224,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance.Items
                 if (expFinding != null && (expFinding.Risques.Any() || expFinding.Recommandations.Any()))
                 {
                     var item = MvvmCross.Mvx.IoCProvider.IoCConstruct<MaintenanceSubItemViewModel>();
-                    item.Initialize(maintenance, expFinding, (int) FindingTypeEnum.GARDIEN);
+                    item.Initialize(maintenance, expFinding, (int) dorvefen.crossplatform.core.Expertise.ExpConstatRecType.Maintenance);
                     SubItems.Add(item);
                 }
             }
@@ -314,8 +313,8 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance.Items
             // A fresh key links the new risk to its recommendation; LoadCustomItems groups stored
             // custom items by this key, so both must share it.
             var key = Guid.NewGuid().ToString();
-            var risk = new dorvefen.crossplatform.core.Devices.DeviceRisque(maintenance.DeviceId, key, maintenance.MaintenanceCode, result.RiskValue, (int) FindingTypeEnum.GARDIEN, true);
-            var recommendation = new dorvefen.crossplatform.core.Devices.DeviceRecommandation(maintenance.DeviceId, key, maintenance.MaintenanceCode, result.RecommendationValue, (int) FindingTypeEnum.GARDIEN, true);
+            var risk = new dorvefen.crossplatform.core.Devices.DeviceRisque(maintenance.DeviceId, key, maintenance.MaintenanceCode, result.RiskValue, (int) dorvefen.crossplatform.core.Expertise.ExpConstatRecType.Maintenance, true);
+            var recommendation = new dorvefen.crossplatform.core.Devices.DeviceRecommandation(maintenance.DeviceId, key, maintenance.MaintenanceCode, result.RecommendationValue, (int) dorvefen.crossplatform.core.Expertise.ExpConstatRecType.Maintenance, true);
             // Both items are stored at once so the finding outlasts this screen even when Save is
             // never called.
             deviceRisksService.Insert(risk);

@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
+using dorvefen.host;
+using Microsoft.AspNetCore.Builder;
+using MvvmCross.Navigation;
+using MvvmCross.ViewModels;
+using Xunit;
+
+namespace dorvefen.Tests.Jobs
+{
+    /// <summary>
+    /// Starts the server stand-in on a free loopback port once, and points the app at it.
+    /// </summary>
+    public sealed class ServerFixture : IAsyncLifetime
+    {
+        private WebApplication server;
+
+        public string Url { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            server = dorvefen.server.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", Path.Combine(AppContext.BaseDirectory, "data") });
+            await server.StartAsync();
+            Url = server.Urls.First();
+            Environment.SetEnvironmentVariable("DORVEFEN_SERVER_URL", Url);
+        }
+
+        public async Task DisposeAsync()
+        {
+            Environment.SetEnvironmentVariable("DORVEFEN_SERVER_URL", null);
+            await server.DisposeAsync();
+        }
+    }
+
+    [CollectionDefinition("Global")]
+    public class GlobalCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+
+    /// <summary>
+    /// One run of the app, from the start, as the host sets it up, on a data folder of its own.
+    /// </summary>
+    public class AppRun
+    {
+        public ScriptedUserDialogs Dialogs { get; } = new ScriptedUserDialogs(TextWriter.Null);
+
+        public string DataFolder { get; }
+
+        public MvxNavigationService Navigation { get; private set; }
+
+        public AppRun(string dataFolder = null)
+        {
+            DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("dorvefen-").FullName;
+        }
+
+        public async Task<AppRun> Start(string login)
+        {
+            Environment.SetEnvironmentVariable("DORVEFEN_LOGIN", login);
+            Navigation = await HostSetup.Start(DataFolder, Dialogs, TextWriter.Null);
+            return this;
+        }
+
+        /// <summary>
+        /// Waits until the shown screen is a <typeparamref name="T"/>: sign-in and navigation go on
+        /// in the background, as they do behind a phone's screen.
+        /// </summary>
+        public async Task<T> WaitFor<T>(int seconds = 30) where T : class, IMvxViewModel
+        {
+            for (var waited = 0; waited < seconds * 10; waited++)
+            {
+                if (Navigation.CurrentViewModel is T viewModel)
+                {
+                    return viewModel;
+                }
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("Still on " + Navigation.CurrentViewModel?.GetType().Name + "; messages: " + string.Join(" | ", Dialogs.Messages));
+        }
+    }
+}
