@@ -2,23 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using Acr.UserDialogs;
+using dorvefen.client;
+using dorvefen.host;
 using dorvefen.crossplatform.core.Expertise;
-using dorvefen.crossplatform.core.Interfaces;
-using dorvefen.crossplatform.core.Interfaces.AssetInformationReader;
 using dorvefen.crossplatform.core.Interfaces.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Settings;
-using dorvefen.crossplatform.core.Interfaces.Synchronization;
 using dorvefen.crossplatform.core.Settings;
-using dorvefen.crossplatform.core.Synchronization.Photo;
 using dorvefen.crossplatform.core.Users;
-using dorvefen.crossplatform.services.Synchronization;
-using MvvmCross.Base;
-using MvvmCross.IoC;
-using MvvmCross.Logging;
+using MvvmCross;
 using MvvmCross.Plugin.File;
 using Newtonsoft.Json;
-using SolmeTec.Plugins.Pdf;
 using SQLite;
 
 namespace dorvefen.Tests.Helpers
@@ -32,22 +26,13 @@ namespace dorvefen.Tests.Helpers
         public const int CountryId = 7;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "helpers-" + Path.GetRandomFileName());
         public readonly MvxFileStore Store;
-        private readonly MvxIoCContainer ioc = new MvxIoCContainer();
 
         public HelperEnvironment(Action<ExpertiseModel> configure = null, params string[] rights)
         {
             Directory.CreateDirectory(Root);
-            Store = new MvxFileStore(Root);
-            ioc.RegisterSingleton<IMvxFileStore>(Store);
-            ioc.RegisterSingleton<IMvxLog>(new MvxConsoleLog());
-            ioc.RegisterSingleton<Cheesebaron.MvxPlugins.Settings.ISettings>(new Cheesebaron.MvxPlugins.Settings.FileSettings(Path.Combine(Root, "settings.json")));
-            ioc.RegisterSingleton<IPdf>(new PdfGenerator());
-            ioc.RegisterSingleton<IRegexDatabaseInitializer>(new ExistingRegexDatabase());
-            ioc.RegisterSingleton<IMvxMainThreadAsyncDispatcher>(new MvxInlineMainThreadDispatcher());
-            foreach (var name in new[] { "dorvefen.crossplatform.services", "dorvefen.crossplatform.helpers" })
-                foreach (var pair in Assembly.Load(name).CreatableTypes().Inherits(typeof(IService)).AsInterfaces())
-                    ioc.LazyConstructAndRegisterSingleton(pair.ServiceTypes, pair.ImplementationType);
-            ioc.LazyConstructAndRegisterSingleton<IQueueItemService<PhotoQueueItem>, QueueItemService<PhotoQueueItem>>();
+            HostSetup.Setup(Root, new ScriptedUserDialogs(TextWriter.Null), TextWriter.Null);
+            new App().Initialize();
+            Store = (MvxFileStore)Get<IMvxFileStore>();
 
             var settings = Get<ISettingsService>();
             settings.SetLoguedUser(new LoguedUserSettings { Login = "tech", FirstName = "Ann", LastName = "Lee", CountryId = CountryId, Culture = "en", Rights = rights.ToList() });
@@ -79,7 +64,7 @@ namespace dorvefen.Tests.Helpers
             Get<IExpertiseLabelsService>().LoadConnection();
         }
 
-        public T Get<T>() where T : class => ioc.Resolve<T>();
+        public T Get<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
 
         public void Write(string path, string content)
         {
@@ -94,15 +79,5 @@ namespace dorvefen.Tests.Helpers
         }
 
         private static ExpPropertyDef Def(string code, ExpPropertyDefType type) => new ExpPropertyDef { PropertyDefCode = code, ExpPropertyDefType = (int)type };
-
-        /// <summary>
-        /// The regex database is written by the test before the helper opens it.
-        /// </summary>
-        private class ExistingRegexDatabase : IRegexDatabaseInitializer
-        {
-            public void InitializeDatabase(string databaseFolder, string databaseFileName)
-            {
-            }
-        }
     }
 }
