@@ -209,6 +209,24 @@ namespace dorvefen.server
             return Change(() => site.LinkedSyncSiteId = id);
         }
 
+        /// <summary>
+        /// The back office's failure switch: the next photo posts answer a server error.
+        /// </summary>
+        public int PhotoPostsToFail { get; set; }
+
+        public bool TakePhotoPostFailure()
+        {
+            lock (locker)
+            {
+                if (PhotoPostsToFail == 0)
+                {
+                    return false;
+                }
+                PhotoPostsToFail--;
+                return true;
+            }
+        }
+
         public int AddFile(bool photo, byte[] content)
         {
             return Change(() =>

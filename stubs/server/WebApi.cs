@@ -168,6 +168,10 @@ namespace dorvefen.server
             {
                 return Results.BadRequest();
             }
+            if (photo && store.TakePhotoPostFailure())
+            {
+                return Results.StatusCode(500);
+            }
             var form = await request.ReadFormAsync();
             var file = form.Files["file"];
             if (file == null)

@@ -1,0 +1,109 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using dorvefen.crossplatform.core.Interfaces.Sites;
+using dorvefen.crossplatform.core.Sites;
+using dorvefen.viewmodels.sites;
+using dorvefen.viewmodels.Sites;
+using MvvmCross;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.Advanced;
+using PdfSharpCore.Pdf.Content;
+using PdfSharpCore.Pdf.Content.Objects;
+using PdfSharpCore.Pdf.IO;
+using Xunit;
+
+namespace dorvefen.Tests.Jobs
+{
+    [Collection("Global")]
+    public class ExportPdfTests
+    {
+        private static async Task<(AppRun run, Site site, ExportPdfViewModel export)> OpenExport()
+        {
+            var (run, site) = await PhotosTests.SignInAndSync();
+            await run.Navigation.Navigate<ExportPdfViewModel, int>(site.Id);
+            var export = await run.WaitFor<ExportPdfViewModel>();
+            // The view points it at the device's Exports folder.
+            export.ExportPdfReportPath = run.DataFolder;
+            return (run, site, export);
+        }
+
+        [Fact]
+        public async Task ThePreReportHoldsTheSiteItsTreeAndFindingsAndGoesUpWithTheSite()
+        {
+            var (run, site, export) = await OpenExport();
+            Assert.Equal(new[] { "en", "fr" }, export.Cultures);
+            Assert.Equal("fr", export.SelectedCultureCode);
+            export.SelectedCultureCode = "en";
+            Assert.Equal("Diagnostic pre-report", Assert.Single(export.Templates).Label);
+
+            await export.GenerateReportCommand.ExecuteAsync();
+
+            var text = ReadText(Path.Combine(run.DataFolder, "Report.pdf"));
+            Assert.Contains("Pre-report", text);
+            Assert.Contains("Lyon plant", text);
+            Assert.Contains("Substation NorthMain LV boardIncomerOutgoing line 1", text);
+            // The visual state findings of the three devices, one share each in the chart.
+            Assert.Contains("33 %33 %33 %", text);
+
+            // The next synchronisation sends the report with the site.
+            var list = run.Navigation.ShownViewModels.OfType<SitesListViewModel>().Last();
+            list.ChangeSynchronizationStateCommand.Execute(list.Sites.Single(s => s.Id == site.Id));
+            await list.SyncSitesCommand.ExecuteAsync();
+            var attachmentId = Mvx.IoCProvider.Resolve<ISitesService>().GetById(site.Id).PdfReportAttachementId;
+            Assert.Contains(attachmentId.Value, (await PhotosTests.ServerState())[3].AsArray().Select(n => (int)n));
+        }
+
+        [Fact]
+        public async Task WithoutATemplateOrADeviceTypeImageNoReportIsMade()
+        {
+            var (run, site, export) = await OpenExport();
+            export.SelectedCultureCode = "de";
+            Assert.Empty(export.Templates);
+            Assert.False(export.GenerateReportCommand.CanExecute(null));
+
+            export.SelectedCultureCode = "en";
+            var expertise = Path.Combine(run.DataFolder, "RessourcesExpertises-" + site.CountryId);
+            File.Delete(Path.Combine(expertise, "images", "circuit_breaker.png"));
+            await export.GenerateReportCommand.ExecuteAsync();
+            File.Delete(Path.Combine(expertise, "templates", "diagnostic.json"));
+            await export.GenerateReportCommand.ExecuteAsync();
+
+            Assert.Equal(2, run.Dialogs.Messages.Count(m => m.Contains("Erreur lors de la génération du rapport")));
+            Assert.False(File.Exists(Path.Combine(run.DataFolder, "Report.pdf")));
+        }
+
+        /// <summary>
+        /// The text of the pages and of the charts drawn in them.
+        /// </summary>
+        private static string ReadText(string path)
+        {
+            var text = new StringBuilder();
+            foreach (var page in PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly).Pages)
+            {
+                Collect(ContentReader.ReadContent(page), text);
+                var forms = page.Elements.GetDictionary("/Resources")?.Elements.GetDictionary("/XObject")?.Elements.Values;
+                foreach (var form in (forms ?? Enumerable.Empty<PdfItem>()).Select(f => ((PdfReference)f).Value).OfType<PdfDictionary>())
+                {
+                    if (form.Elements.GetName("/Subtype") == "/Form")
+                        Collect(ContentReader.ReadContent(form.Stream.UnfilteredValue), text);
+                }
+            }
+            return text.ToString();
+        }
+
+        private static void Collect(CSequence objects, StringBuilder text)
+        {
+            for (int i = 0; i < objects.Count; i++)
+            {
+                if (objects[i] is CString s)
+                    text.Append(s.Value);
+                else if (objects[i] is COperator op && (op.OpCode.OpCodeName == OpCodeName.Tj || op.OpCode.OpCodeName == OpCodeName.TJ))
+                    Collect(op.Operands, text);
+                else if (objects[i] is CSequence sequence)
+                    Collect(sequence, text);
+            }
+        }
+    }
+}
