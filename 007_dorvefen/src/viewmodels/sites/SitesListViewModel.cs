@@ -329,9 +329,8 @@ namespace dorvefen.viewmodels.sites
                 return;
             }
 
-            // This includes the FOR_DELETION entries, unlike the download list below, so a site
-            // whose entry is marked for deletion still counts as present for the delete check.
-            var synchroIds = listSynchros.Select(e => e.Id).ToList();
+            // FOR_DELETION entries are left out, so a site whose entry is marked for deletion is deleted.
+            var synchroIds = listSynchros.Where(o => o.SyncSiteStatus != (int)SyncSiteStatus.ForDeletion).Select(e => e.Id).ToList();
             var sitesToDelete = new List<Site>();
             var sitesToLock = new List<Site>();
             // Filter sites to lock/delete
@@ -705,7 +704,7 @@ namespace dorvefen.viewmodels.sites
 
         /// <summary>
         /// The option indexes depend on which options were added. When only the sync option is
-        /// shown, it has index 0.
+        /// shown, its index 0 is taken as 1.
         /// </summary>
         private async Task ShowSiteOptionsExecute(SiteListItemViewModel currentSite)
         {
@@ -720,6 +719,10 @@ namespace dorvefen.viewmodels.sites
             }
 
             var result = await ShowMultipleChoicesDialog(null, options, GetLabel("mobile.dialog.cancel"));
+            if (result == 0 && !currentSite.CanBeDeleted)
+            {
+                result = 1;
+            }
             switch (result)
             {
                 case 0:
