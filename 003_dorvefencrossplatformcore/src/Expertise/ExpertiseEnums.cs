@@ -26,12 +26,13 @@ namespace dorvefen.crossplatform.core.Expertise
     }
 
     /// <summary>
-    /// How a property value is entered (ExpPropertyDef.ExpPropertyDefFormat).
+    /// How a property value is entered (ExpPropertyDef.ExpPropertyDefFormat); String and Text
+    /// are two names of the free text format.
     /// </summary>
     public enum ExpPropertyDefFormat
     {
         String = 1,
-        Text = 2,
+        Text = String,
         Number = 3,
         Year = 4
     }

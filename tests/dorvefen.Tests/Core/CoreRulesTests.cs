@@ -311,9 +311,9 @@ namespace dorvefen.Tests.Core
             Assert.Equal("BRAND", expertise.GetPropertyDefCodeByType(ExpPropertyDefType.BRAND));
             Assert.Null(expertise.GetPropertyDefCodeByType(ExpPropertyDefType.SerialNumber));
             Assert.Equal(new[] { "BRAND" }, expertise.GetPropertyDefs(new[] { ExpPropertyDefType.SerialNumber, ExpPropertyDefType.BRAND }));
-            Assert.Equal(new[] { "FIND" }, expertise.GetProductIdentifiers().Select(p => p.PropertyDefCode));
-            Assert.True(expertise.IsPropertyProductIdentifier("FIND"));
-            Assert.False(expertise.IsPropertyProductIdentifier("BRAND"));
+            Assert.Equal(new[] { "BRAND" }, expertise.GetProductIdentifiers().Select(p => p.PropertyDefCode));
+            Assert.True(expertise.IsPropertyProductIdentifier("BRAND"));
+            Assert.False(expertise.IsPropertyProductIdentifier("FIND"));
         }
 
         [Fact]

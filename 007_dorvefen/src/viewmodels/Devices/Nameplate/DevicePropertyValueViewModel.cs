@@ -183,13 +183,13 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Unlike the Value setter, this neither sets HasChanged nor notifies dependent mandatory
-        /// properties.
+        /// Like the Value setter, this sets HasChanged and notifies dependent mandatory properties,
+        /// so a value read from a QR code is saved.
         /// </summary>
         internal virtual void UpdateValue(string value)
         {
             propertyValue = value;
-            RaisePropertyChanged(nameof(Value));
+            NotifyPropertyChanged(nameof(Value));
         }
 
         /// <summary>

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using dorvefen.crossplatform.core.Interfaces.Devices;
+using dorvefen.crossplatform.core.Interfaces.Settings;
+using dorvefen.crossplatform.core.Interfaces.Sites;
+using dorvefen.crossplatform.core.Sites;
+using dorvefen.crossplatform.viewmodels.Devices;
+using dorvefen.crossplatform.viewmodels.Devices.Nameplate;
+using dorvefen.crossplatform.viewmodels.Devices.Parameters;
+using dorvefen.viewmodels.Devices.Nameplate;
+using dorvefen.viewmodels.sites;
+using MvvmCross;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+using ZXing;
+using ZXing.QrCode;
+
+namespace dorvefen.Tests.Jobs
+{
+    [Collection("Global")]
+    public class DeviceDetailTests
+    {
+        /// <summary>
+        /// Signs in, downloads the sites and opens the device named <paramref name="name"/> of Lyon
+        /// with its tabs.
+        /// </summary>
+        public static async Task<(AppRun Run, DeviceDetailViewModel Detail, DeviceNameplateViewModel Nameplate)> OpenDevice(string name, params string[] errorDevices)
+        {
+            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
+            var sites = await run.WaitFor<SitesListViewModel>();
+            await sites.SyncSitesCommand.ExecuteAsync();
+            var siteId = Mvx.IoCProvider.Resolve<ISitesService>().GetSitesList(Mvx.IoCProvider.Resolve<ISettingsService>().GetCurrentLoguedUser().Id).First(s => s.Name == "Lyon plant").Id;
+            var diagnostic = Mvx.IoCProvider.Resolve<IDiagnosticsService>().GetBySite(siteId);
+            var devices = Mvx.IoCProvider.Resolve<IDevicesService>().GetByDiagnostic(diagnostic.Id);
+            var errors = devices.Where(d => errorDevices.Contains(d.Name)).Select(d => d.Id).ToList();
+            await run.Navigation.Navigate<DeviceDetailViewModel, DeviceDetailParameter>(new DeviceDetailParameter(siteId, devices.First(d => d.Name == name).Id, diagnostic.AuditType, errors));
+            var detail = await run.WaitFor<DeviceDetailViewModel>();
+            await detail.LoadViewModelsCommand.ExecuteAsync();
+            return (run, detail, detail.ViewModels.OfType<DeviceNameplateViewModel>().Single());
+        }
+
+        private static DevicePropertyValueViewModel Property(DeviceNameplateViewModel nameplate, string code)
+        {
+            return nameplate.PrimaryDeviceProperties.Concat(nameplate.SecondaryDeviceProperties).Single(p => p.GetPropertyCode() == code);
+        }
+
+        private static string QrImage(string text)
+        {
+            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 200, 200);
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (var image = new Image<Rgba32>(matrix.Width, matrix.Height))
+            {
+                for (var y = 0; y < matrix.Height; y++)
+                {
+                    for (var x = 0; x < matrix.Width; x++)
+                    {
+                        image[x, y] = matrix[x, y] ? new Rgba32(0, 0, 0) : new Rgba32(255, 255, 255);
+                    }
+                }
+                image.SaveAsPng(path);
+            }
+            return path;
+        }
+
+        private static async Task Scan(DeviceNameplateViewModel nameplate, string image)
+        {
+            Environment.SetEnvironmentVariable("DORVEFEN_QRCODE_IMAGE", image);
+            try
+            {
+                await nameplate.CaptureQRCodeCommand.ExecuteAsync();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DORVEFEN_QRCODE_IMAGE", null);
+            }
+        }
+
+        private static Dictionary<string, string> Stored(int deviceId)
+        {
+            return Mvx.IoCProvider.Resolve<IDevicePropertyValuesService>().Get(deviceId).ToDictionary(p => p.PropertyDefCode, p => p.Value);
+        }
+
+        [Fact]
+        public async Task ATechnicianFillsANameplateAndAQrCodeAndTheDeviceKeepsThem()
+        {
+            var (run, detail, nameplate) = await OpenDevice("Outgoing line 1");
+            Assert.Equal(new[] { "Plaque signalétique", "Constats", "Maintenance" }, detail.ViewModels.Select(vm => vm.TabTitle));
+            Assert.Equal("MN9-16", Property(nameplate, "REFERENCE").Value);
+
+            Property(nameplate, "YEAR_OF_MANUFACTURE").Value = "2015";
+            await Scan(nameplate, QrImage("https://qr.example/ref=MN9-32/sn=SN-777"));
+            var care = Property(nameplate, "CARE_LEVEL");
+            care.SelectedValueItem = care.PossibleValues.First(v => v.Code == "CRITICAL");
+            Assert.Equal("32", Property(nameplate, "RATED_CURRENT").Value);
+            var deviceId = detail.Id;
+            await detail.CloseCommand.ExecuteAsync();
+
+            Assert.DoesNotContain(detail, run.Navigation.ShownViewModels);
+            var stored = Stored(deviceId);
+            Assert.Equal(("MN9-32", "SN-777", "2015", "32", "CRITICAL"), (stored["REFERENCE"], stored["SERIAL_NUMBER"], stored["YEAR_OF_MANUFACTURE"], stored["RATED_CURRENT"], stored["CARE_LEVEL"]));
+            Assert.Equal((int)DeviceTXRStatus.MediumFilled, Mvx.IoCProvider.Resolve<IDevicesService>().GetById(deviceId).TXRStatus);
+        }
+
+        [Fact]
+        public async Task AnInvalidNumberIsRefusedABlankYearPutsTheDeviceInErrorAndAFailedScanChangesNothing()
+        {
+            var (run, detail, nameplate) = await OpenDevice("Incomer");
+            var year = (YearPropertyValueViewModel)Property(nameplate, "YEAR_OF_MANUFACTURE");
+            Assert.Equal((DateTime.Now.Year - 60, DateTime.Now.Year), (year.MinYear, year.MaxYear));
+            Property(nameplate, "RATED_CURRENT").Value = "abc";
+            year.Value = " ";
+            Assert.Equal(("100", null), (Property(nameplate, "RATED_CURRENT").Value, year.Value));
+
+            await Scan(nameplate, null);
+            var blank = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (var image = new Image<Rgba32>(50, 50))
+            {
+                image.SaveAsPng(blank);
+            }
+            await Scan(nameplate, blank);
+            await Scan(nameplate, QrImage("https://qr.example/ref=NONE/sn=SN-1"));
+            Assert.Equal(new[] { "Toast: mobile.view.DeviceNameplateViewModel.ErrorWhileQrCodeReading", "Toast: mobile.view.DeviceNameplateViewModel.QRCodeNotMatchingToCurrentDevice" }, run.Dialogs.Messages.Where(m => m.StartsWith("Toast: mobile.view.DeviceNameplate")));
+            Assert.Equal(("CX100", "SN-0042"), (Property(nameplate, "REFERENCE").Value, Property(nameplate, "SERIAL_NUMBER").Value));
+
+            var deviceId = detail.Id;
+            await detail.CloseCommand.ExecuteAsync();
+            Assert.Equal("100", Stored(deviceId)["RATED_CURRENT"]);
+            Assert.True(string.IsNullOrEmpty(Stored(deviceId).GetValueOrDefault("YEAR_OF_MANUFACTURE")));
+            Assert.Equal((int)DeviceTXRStatus.Error, Mvx.IoCProvider.Resolve<IDevicesService>().GetById(deviceId).TXRStatus);
+        }
+
+        [Fact]
+        public async Task TheTechnicianMovesToTheNextDeviceInErrorUntilThereIsNone()
+        {
+            var (run, detail, _) = await OpenDevice("Incomer", "Outgoing line 1");
+            Assert.True(detail.CanLoadNextErrorDevice);
+            await detail.LoadNextErrorDeviceCommand.ExecuteAsync();
+
+            var next = await run.WaitFor<DeviceDetailViewModel>();
+            Assert.NotSame(detail, next);
+            Assert.DoesNotContain(detail, run.Navigation.ShownViewModels);
+            Assert.Equal("Outgoing line 1", next.Name);
+            Assert.False(next.CanLoadNextErrorDevice);
+        }
+    }
+}
