@@ -18,11 +18,7 @@ namespace dorvefen.crossplatform.core.Expertise
         PROPERTY_NUMBER = 8,
         BREAKING_CAPACITY = 9,
         Nameplate = 10,
-        Diagnostic = 11,
-        Finding = 12,
-        Maintenance = 13,
-        Risk = 14,
-        Recommendation = 15
+        Diagnostic = 11
     }
 
     /// <summary>
