@@ -1,6 +1,7 @@
 // Stands in for the back office's own screens, so a test or an operator can act as the back
 // office: see what the stand-in holds, offer a site to a customer, mark a site for deletion (or any
-// status), withdraw it, and link a temporary site to an account. Not called by the app.
+// status), withdraw it, link a temporary site to an account, and slow the next identity check
+// down. Not called by the app.
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -22,6 +23,8 @@ namespace dorvefen.server
             });
             app.MapPut("admin/synchrosites/{id:int}/status/{status:int}", (int id, int status) => store.SetStatus(id, null, status) ? Results.Ok() : Results.NotFound());
             app.MapDelete("admin/synchrosites/{id:int}", (int id) => store.RemoveSyncSite(id) ? Results.Ok() : Results.NotFound());
+            // Makes the next identity check answer after this many milliseconds (0: at once).
+            app.MapPut("admin/delay/{ms:int}", (int ms) => store.IdentityCheckDelay = ms);
             app.MapPost("admin/temporarysites/{code}/link", (string code) =>
             {
                 int? id = store.Link(code);

@@ -62,6 +62,12 @@ namespace dorvefen.server
     public class Store
     {
         private readonly object locker = new object();
+
+        /// <summary>
+        /// How long the next identity check (GET api/Identity) waits before it answers, in
+        /// milliseconds: a slow server, once.
+        /// </summary>
+        public int IdentityCheckDelay { get; set; }
         private readonly string stateFile;
         private readonly StoreState state;
 

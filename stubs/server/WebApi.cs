@@ -27,7 +27,13 @@ namespace dorvefen.server
         public static void Map(WebApplication app, ServerData data, Store store)
         {
             var api = new WebApi(data, store);
-            app.MapGet("api/Identity", () => Results.Json("Hello"));
+            app.MapGet("api/Identity", async () =>
+            {
+                int delay = store.IdentityCheckDelay;
+                store.IdentityCheckDelay = 0;
+                await Task.Delay(delay);
+                return Results.Json("Hello");
+            });
             app.MapPost("api/Identity", api.Login);
             app.MapPut("api/Identity", api.Bind);
             app.MapGet("api/Users", (HttpRequest request) => api.ForCaller(request, (user, profile) => Results.Json(new

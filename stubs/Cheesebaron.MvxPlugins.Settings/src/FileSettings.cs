@@ -12,14 +12,18 @@ namespace Cheesebaron.MvxPlugins.Settings
     {
         private readonly string filePath;
         private readonly Dictionary<string, JsonElement> values;
-        private readonly object sync = new object();
+        // One lock for every instance: a run started again over the same file never reads it half written.
+        private static readonly object sync = new object();
 
         public FileSettings(string filePath)
         {
             this.filePath = filePath;
-            values = File.Exists(filePath)
-                ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(filePath))
-                : new Dictionary<string, JsonElement>();
+            lock (sync)
+            {
+                values = File.Exists(filePath)
+                    ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(filePath))
+                    : new Dictionary<string, JsonElement>();
+            }
         }
 
         public T GetValue<T>(string key, T defaultValue = default)

@@ -25,6 +25,11 @@ namespace dorvefen.Tests.Jobs
             server = dorvefen.server.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", Path.Combine(AppContext.BaseDirectory, "data") });
             await server.StartAsync();
             Url = server.Urls.First();
+            // A first answer while cold can outlast the app's identity check timer: warm it up.
+            using (var client = new System.Net.Http.HttpClient())
+            {
+                await client.GetStringAsync(Url + "/api/Identity");
+            }
             Environment.SetEnvironmentVariable("DORVEFEN_SERVER_URL", Url);
         }
 
