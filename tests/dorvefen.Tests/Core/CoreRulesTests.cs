@@ -241,7 +241,7 @@ namespace dorvefen.Tests.Core
             breaker.PropertyDefCodes.Add(new ExpProperty { Code = "X", Ordre = 0, AuditTypeCodes = { 2 } });
             var expertise = new ExpertiseModel { DeviceTypeCodes = { site, sub, station, breaker } };
             expertise.PropertyDefs.Add(new ExpPropertyDef { PropertyDefCode = "BRAND", ExpPropertyDefType = (int)ExpPropertyDefType.BRAND });
-            expertise.PropertyDefs.Add(new ExpPropertyDef { PropertyDefCode = "FIND", ExpPropertyDefType = (int)ExpPropertyDefType.SerialNumber });
+            expertise.PropertyDefs.Add(new ExpPropertyDef { PropertyDefCode = "FIND", ExpPropertyDefType = (int)ExpPropertyDefType.CareLevel });
             return expertise;
         }
 

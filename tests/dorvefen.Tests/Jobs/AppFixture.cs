@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using dorvefen.host;
+using dorvefen.viewmodels.sites;
 using Microsoft.AspNetCore.Builder;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
@@ -61,8 +62,17 @@ namespace dorvefen.Tests.Jobs
             DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("dorvefen-").FullName;
         }
 
+        private static AppRun last;
+
         public async Task<AppRun> Start(string login)
         {
+            // The previous run's site list stops its timer, as the screen does when it goes away,
+            // so it cannot save its user into this run.
+            foreach (var sites in last?.Navigation.ShownViewModels.OfType<SitesListViewModel>() ?? Enumerable.Empty<SitesListViewModel>())
+            {
+                sites.StopTimer();
+            }
+            last = this;
             Environment.SetEnvironmentVariable("DORVEFEN_LOGIN", login);
             Navigation = await HostSetup.Start(DataFolder, Dialogs, TextWriter.Null);
             return this;

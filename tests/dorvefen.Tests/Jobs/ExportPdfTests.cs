@@ -43,7 +43,7 @@ namespace dorvefen.Tests.Jobs
             var text = ReadText(Path.Combine(run.DataFolder, "Report.pdf"));
             Assert.Contains("Pre-report", text);
             Assert.Contains("Lyon plant", text);
-            Assert.Contains("Substation NorthMain LV boardIncomerOutgoing line 1", text);
+            Assert.Contains("Substation NorthMain LV board StandardIncomer CriticalOutgoing line 1 Standard", text);
             // The visual state findings of the three devices, one share each in the chart.
             Assert.Contains("33 %33 %33 %", text);
 
