@@ -6,12 +6,15 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
+using dorvefen.crossplatform.core.Interfaces.Images;
 using dorvefen.crossplatform.core.Interfaces.Sites;
+using dorvefen.crossplatform.core.Synchronization.Photo;
 using dorvefen.crossplatform.viewmodels.Sites;
 using dorvefen.viewmodels.sites;
 using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using MvvmCross.Commands;
+using MvvmCross.ViewModels;
 using Xunit;
 
 namespace dorvefen.Tests.Jobs
@@ -27,7 +30,7 @@ namespace dorvefen.Tests.Jobs
             var run = await SignInTests.SignInFirstTime(login);
             var sites = await run.WaitFor<SitesListViewModel>();
             await sites.CreateTemporarySite.ExecuteAsync();
-            return (run, await run.WaitFor<SiteDetailViewModel>());
+            return (run, await Opened<SiteDetailViewModel>(run));
         }
 
         /// <summary>
@@ -36,13 +39,14 @@ namespace dorvefen.Tests.Jobs
         public static async Task<SiteArborescenceViewModel> OpenTree(AppRun run, SiteDetailViewModel detail, string name = "Test plant")
         {
             detail.CustomerName = name;
-            detail.StreetAdress ??= "1 test street";
-            detail.ZipCode ??= "75001";
-            detail.CityAdress ??= "Paris";
-            detail.CountryFree ??= "FR";
+            string Or(string value, string otherwise) => string.IsNullOrWhiteSpace(value) ? otherwise : value;
+            detail.StreetAdress = Or(detail.StreetAdress, "1 test street");
+            detail.ZipCode = Or(detail.ZipCode, "75001");
+            detail.CityAdress = Or(detail.CityAdress, "Paris");
+            detail.CountryFree = Or(detail.CountryFree, "FR");
             detail.SelectedAuditType ??= detail.AuditTypes.First();
             await detail.ShowTreeviewCommand.ExecuteAsync();
-            return await run.WaitFor<SiteArborescenceViewModel>();
+            return await Opened<SiteArborescenceViewModel>(run);
         }
 
         [Fact]
@@ -85,6 +89,12 @@ namespace dorvefen.Tests.Jobs
             Assert.Equal(("Test plant", "2 quai Test", "69002", "Lyon", "France", "45.76 4.83"), (site.Name, site.Street, site.ZipCode, site.City, site.CountryFree, site.GPS));
             Assert.Equal(("Ann", detail.AuditTypes.Last().AuditTypeCode), (diagnostic.ContactName, diagnostic.AuditType));
             Assert.False(string.IsNullOrEmpty(diagnostic.LocalImageName));
+            // The photo was queued and goes up to the server: it then has the server's photo id.
+            for (var i = 0; i < 100 && Mvx.IoCProvider.Resolve<IPhotoSyncService>().AnyQueueItemForSite(site.Id, SyncAction.Upload); i++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.NotNull(Mvx.IoCProvider.Resolve<IDiagnosticsService>().GetById(diagnostic.Id).SitePhotoId);
             Assert.NotEmpty(tree.Devices);
         }
     
@@ -130,7 +140,7 @@ namespace dorvefen.Tests.Jobs
         }
 
         [Fact]
-        public async Task TheAuditScopeIsAskedForABigDownloadedSiteAndItsCancelChangesNothing()
+        public async Task TheAuditScopeOfABigDownloadedSiteIsCancelledThenChosen()
         {
             // The back office offers a site with more devices than the scope limit (50).
             var devices = new JsonArray(Device(1, null, "SITE"));
@@ -157,12 +167,12 @@ namespace dorvefen.Tests.Jobs
                 await sites.SyncSitesCommand.ExecuteAsync();
                 var siteItem = sites.Sites.Single(s => s.Name == "Big plant");
                 await sites.ShowSiteDetailCommand.ExecuteAsync(siteItem);
-                var detail = await run.WaitFor<SiteDetailViewModel>();
+                var detail = await Opened<SiteDetailViewModel>(run);
 
                 // The user asks for a specific scope, then cancels it: no scope is stored, no tree opens.
                 run.Dialogs.ConfirmAnswers.Enqueue(true);
                 var showing = detail.ShowTreeviewCommand.ExecuteAsync();
-                var chooser = await run.WaitFor<SiteRootChooserViewModel>();
+                var chooser = await Opened<SiteRootChooserViewModel>(run);
                 await chooser.CancelCommand.ExecuteAsync();
                 await showing;
                 Assert.Same(detail, run.Navigation.CurrentViewModel);
@@ -173,20 +183,44 @@ namespace dorvefen.Tests.Jobs
                 // Chosen again, one switchboard is the scope: it alone is stored and shown.
                 run.Dialogs.ConfirmAnswers.Enqueue(true);
                 showing = detail.ShowTreeviewCommand.ExecuteAsync();
-                chooser = await run.WaitFor<SiteRootChooserViewModel>();
+                chooser = await Opened<SiteRootChooserViewModel>(run);
                 var board = chooser.Devices.First(d => d.IsEnabled);
                 board.SelectedCommand.Execute(null);
                 await chooser.ValidateCommand.ExecuteAsync();
                 await showing;
-                var tree = await run.WaitFor<SiteArborescenceViewModel>();
+                var tree = await Opened<SiteArborescenceViewModel>(run);
                 var root = Mvx.IoCProvider.Resolve<IDevicesService>().GetById((await roots.GetByDiagnosticId(diagnosticId)).Single().DeviceId);
                 Assert.Equal(board.Name, root.Name);
                 Assert.Equal(new[] { board.Name }, tree.Devices.Select(d => d.Name));
+
+                // From the tree's menu a second board joins the scope.
+                Assert.True(tree.IsRootItemSelectionAvailable && !tree.IsTemporary);
+                showing = tree.OpenRootChoserCommand.ExecuteAsync();
+                chooser = await Opened<SiteRootChooserViewModel>(run);
+                Assert.True(chooser.Devices.Single(d => d.Name == board.Name).IsSelected);
+                chooser.Devices.First(d => d.IsEnabled && !d.IsSelected).SelectedCommand.Execute(null);
+                await chooser.ValidateCommand.ExecuteAsync();
+                await showing;
+                Assert.Equal(2, tree.Devices.Count);
             }
             finally
             {
                 await http.DeleteAsync("admin/synchrosites/" + syncId);
             }
+        }
+
+        /// <summary>
+        /// Waits until a <typeparamref name="T"/> is shown and its Initialize has run, as a view waits before binding.
+        /// </summary>
+        public static async Task<T> Opened<T>(AppRun run) where T : MvxViewModel
+        {
+            var viewModel = await run.WaitFor<T>();
+            while (viewModel.InitializeTask == null)
+            {
+                await Task.Delay(20);
+            }
+            await viewModel.InitializeTask;
+            return viewModel;
         }
 
         public static void Shown(AppRun run, string text)
