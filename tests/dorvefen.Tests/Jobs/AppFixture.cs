@@ -88,6 +88,15 @@ namespace dorvefen.Tests.Jobs
             {
                 if (Navigation.CurrentViewModel is T viewModel)
                 {
+                    // A screen is shown before its Initialize ends: wait for it, and for its failure.
+                    if (viewModel is MvxViewModel shown)
+                    {
+                        while (shown.InitializeTask == null)
+                        {
+                            await Task.Delay(20);
+                        }
+                        await shown.InitializeTask;
+                    }
                     return viewModel;
                 }
                 await Task.Delay(100);

@@ -30,7 +30,7 @@ namespace dorvefen.Tests.Jobs
             var run = await SignInTests.SignInFirstTime(login);
             var sites = await run.WaitFor<SitesListViewModel>();
             await sites.CreateTemporarySite.ExecuteAsync();
-            return (run, await Opened<SiteDetailViewModel>(run));
+            return (run, await run.WaitFor<SiteDetailViewModel>());
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace dorvefen.Tests.Jobs
             detail.CountryFree = Or(detail.CountryFree, "FR");
             detail.SelectedAuditType ??= detail.AuditTypes.First();
             await detail.ShowTreeviewCommand.ExecuteAsync();
-            return await Opened<SiteArborescenceViewModel>(run);
+            return await run.WaitFor<SiteArborescenceViewModel>();
         }
 
         [Fact]
@@ -167,12 +167,12 @@ namespace dorvefen.Tests.Jobs
                 await sites.SyncSitesCommand.ExecuteAsync();
                 var siteItem = sites.Sites.Single(s => s.Name == "Big plant");
                 await sites.ShowSiteDetailCommand.ExecuteAsync(siteItem);
-                var detail = await Opened<SiteDetailViewModel>(run);
+                var detail = await run.WaitFor<SiteDetailViewModel>();
 
                 // The user asks for a specific scope, then cancels it: no scope is stored, no tree opens.
                 run.Dialogs.ConfirmAnswers.Enqueue(true);
                 var showing = detail.ShowTreeviewCommand.ExecuteAsync();
-                var chooser = await Opened<SiteRootChooserViewModel>(run);
+                var chooser = await run.WaitFor<SiteRootChooserViewModel>();
                 await chooser.CancelCommand.ExecuteAsync();
                 await showing;
                 Assert.Same(detail, run.Navigation.CurrentViewModel);
@@ -183,12 +183,12 @@ namespace dorvefen.Tests.Jobs
                 // Chosen again, one switchboard is the scope: it alone is stored and shown.
                 run.Dialogs.ConfirmAnswers.Enqueue(true);
                 showing = detail.ShowTreeviewCommand.ExecuteAsync();
-                chooser = await Opened<SiteRootChooserViewModel>(run);
+                chooser = await run.WaitFor<SiteRootChooserViewModel>();
                 var board = chooser.Devices.First(d => d.IsEnabled);
                 board.SelectedCommand.Execute(null);
                 await chooser.ValidateCommand.ExecuteAsync();
                 await showing;
-                var tree = await Opened<SiteArborescenceViewModel>(run);
+                var tree = await run.WaitFor<SiteArborescenceViewModel>();
                 var root = Mvx.IoCProvider.Resolve<IDevicesService>().GetById((await roots.GetByDiagnosticId(diagnosticId)).Single().DeviceId);
                 Assert.Equal(board.Name, root.Name);
                 Assert.Equal(new[] { board.Name }, tree.Devices.Select(d => d.Name));
@@ -196,7 +196,7 @@ namespace dorvefen.Tests.Jobs
                 // From the tree's menu a second board joins the scope.
                 Assert.True(tree.IsRootItemSelectionAvailable && !tree.IsTemporary);
                 showing = tree.OpenRootChoserCommand.ExecuteAsync();
-                chooser = await Opened<SiteRootChooserViewModel>(run);
+                chooser = await run.WaitFor<SiteRootChooserViewModel>();
                 Assert.True(chooser.Devices.Single(d => d.Name == board.Name).IsSelected);
                 chooser.Devices.First(d => d.IsEnabled && !d.IsSelected).SelectedCommand.Execute(null);
                 await chooser.ValidateCommand.ExecuteAsync();
@@ -212,17 +212,6 @@ namespace dorvefen.Tests.Jobs
         /// <summary>
         /// Waits until a <typeparamref name="T"/> is shown and its Initialize has run, as a view waits before binding.
         /// </summary>
-        public static async Task<T> Opened<T>(AppRun run) where T : MvxViewModel
-        {
-            var viewModel = await run.WaitFor<T>();
-            while (viewModel.InitializeTask == null)
-            {
-                await Task.Delay(20);
-            }
-            await viewModel.InitializeTask;
-            return viewModel;
-        }
-
         public static void Shown(AppRun run, string text)
         {
             Assert.True(run.Dialogs.Messages.Any(m => m.Contains(text, StringComparison.OrdinalIgnoreCase)), text + " not in: " + string.Join(" | ", run.Dialogs.Messages));

@@ -31,7 +31,7 @@ namespace dorvefen.Tests.Jobs
         public static async Task AddDevices(AppRun run, SiteArborescenceViewModel tree, SiteArborescenceItemViewModel parent, params (string type, int count)[] counts)
         {
             var adding = tree.ShowAddDeviceCommand.ExecuteAsync(parent);
-            var bulk = await SiteDetailTests.Opened<SiteDevicesBulkInsertViewModel>(run);
+            var bulk = await run.WaitFor<SiteDevicesBulkInsertViewModel>();
             foreach (var (type, count) in counts)
             {
                 var row = bulk.SiteDevicesBulkInsert.Single(r => r.DeviceTypeCode == type);
@@ -126,7 +126,7 @@ namespace dorvefen.Tests.Jobs
             var (run, tree) = await OpenNewSiteTree();
             await AddDevices(run, tree, tree.Devices.Single(), ("SWITCHBOARD", 1));
             var opening = tree.ShowAddDeviceCommand.ExecuteAsync(Items(tree, "SWITCHBOARD").Single());
-            var bulk = await SiteDetailTests.Opened<SiteDevicesBulkInsertViewModel>(run);
+            var bulk = await run.WaitFor<SiteDevicesBulkInsertViewModel>();
             if (!bulk.FilterVisible)
             {
                 bulk.ToggleFilterCommand.Execute(null);
@@ -135,7 +135,7 @@ namespace dorvefen.Tests.Jobs
 
             // No reference starts with "zz": closing returns cancelled and nothing is filtered.
             var searching = bulk.SelectReferenceFilterCommand.ExecuteAsync();
-            var search = await SiteDetailTests.Opened<SearchCatalogViewModel>(run);
+            var search = await run.WaitFor<SearchCatalogViewModel>();
             search.FilterValue = "zz";
             await WaitUntil(() => !search.InProgress && !search.HasValues);
             Assert.Empty(search.Values);
@@ -147,7 +147,7 @@ namespace dorvefen.Tests.Jobs
             // By nameplate, the range "Mini 9" implies its brand and type: only circuit breakers remain offered.
             bulk.DisplayNameplateFilterCommand.Execute(null);
             searching = bulk.SelectRangeFilterCommand.ExecuteAsync();
-            search = await SiteDetailTests.Opened<SearchCatalogViewModel>(run);
+            search = await run.WaitFor<SearchCatalogViewModel>();
             search.FilterValue = "mini";
             await WaitUntil(() => !search.InProgress && search.Values.Count == 1);
             search.SelectedValue = search.Values.Single();
@@ -182,12 +182,12 @@ namespace dorvefen.Tests.Jobs
             Assert.Equal((int)DiagnosticState.New, diagnostics.GetById(diagnosticId).DiagnosticState);
 
             await tree.ShowDeviceDetailCommand.ExecuteAsync(tree.Devices.Single());
-            await run.Navigation.Close(await SiteDetailTests.Opened<DeviceDetailViewModel>(run));
+            await run.Navigation.Close(await run.WaitFor<DeviceDetailViewModel>());
             await tree.NavigateToExportPdfPageCommand.ExecuteAsync();
-            await run.Navigation.Close(await SiteDetailTests.Opened<ExportPdfViewModel>(run));
+            await run.Navigation.Close(await run.WaitFor<ExportPdfViewModel>());
 
             tree.ClosingRequestedCommand.Execute(null);
-            var detail = await SiteDetailTests.Opened<SiteDetailViewModel>(run);
+            var detail = await run.WaitFor<SiteDetailViewModel>();
             await detail.CloseCommand.ExecuteAsync();
             var sites = await run.WaitFor<SitesListViewModel>();
             await sites.LoadSites();
