@@ -1,13 +1,9 @@
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Reporting;
 using dorvefen.crossplatform.core.Interfaces.Sites;
-using PdfSharpCore.Pdf.Content;
-using PdfSharpCore.Pdf.Content.Objects;
-using PdfSharpCore.Pdf.IO;
 using Xunit;
 
 namespace dorvefen.Tests.Helpers
@@ -43,32 +39,11 @@ namespace dorvefen.Tests.Helpers
             Assert.False(await helper.GenerateReleveReport(path, "missing.json", site.Id, "en"));
             Assert.True(await helper.GenerateReleveReport(path, "pre.json", site.Id, "en"));
 
-            string text = ReadText(path);
+            string text = Jobs.ExportPdfTests.ReadText(path);
             Assert.Contains("Pre-report Alpha by Ann Lee", text);
             Assert.Contains("Root " + site.TemporaryCode, text);
             Assert.Contains("Substation P1", text);
             Assert.DoesNotContain("Danger!", text);
-        }
-
-        private static string ReadText(string path)
-        {
-            var text = new StringBuilder();
-            foreach (var page in PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly).Pages)
-                Collect(ContentReader.ReadContent(page), text);
-            return text.ToString();
-        }
-
-        private static void Collect(CSequence objects, StringBuilder text)
-        {
-            for (int i = 0; i < objects.Count; i++)
-            {
-                if (objects[i] is CString s)
-                    text.Append(s.Value);
-                else if (objects[i] is COperator op && (op.OpCode.OpCodeName == OpCodeName.Tj || op.OpCode.OpCodeName == OpCodeName.TJ))
-                    Collect(op.Operands, text);
-                else if (objects[i] is CSequence sequence)
-                    Collect(sequence, text);
-            }
         }
     }
 }

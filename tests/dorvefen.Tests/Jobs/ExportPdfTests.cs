@@ -77,7 +77,7 @@ namespace dorvefen.Tests.Jobs
         /// <summary>
         /// The text of the pages and of the charts drawn in them.
         /// </summary>
-        private static string ReadText(string path)
+        internal static string ReadText(string path)
         {
             var text = new StringBuilder();
             foreach (var page in PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly).Pages)
