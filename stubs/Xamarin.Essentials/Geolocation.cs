@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Essentials' Geolocation, Geocoding, Location and Placemark, and the feature exceptions.
-// The position is the setting DORVEFEN_LOCATION ("lat;lon"); the address is DORVEFEN_PLACEMARK, either
+// The position is the setting DORVEFEN_LOCATION ("lat;lon", or "unsupported" or "disabled" for a device
+// without GPS or with it off; a denied LocationWhenInUse permission refuses it); the address is DORVEFEN_PLACEMARK, either
 // "street;postal code;city;area;country" or the path of a file holding such lines, one placemark a line.
 using System;
 using System.Collections.Generic;
@@ -74,17 +75,31 @@ namespace Xamarin.Essentials
     public static class Geolocation
     {
         /// <summary>The position set in DORVEFEN_LOCATION; null when there is none.</summary>
-        public static Task<Location> GetLocationAsync(GeolocationRequest request)
+        public static async Task<Location> GetLocationAsync(GeolocationRequest request)
         {
-            var parts = (Environment.GetEnvironmentVariable("DORVEFEN_LOCATION") ?? string.Empty).Split(';');
+            var setting = Environment.GetEnvironmentVariable("DORVEFEN_LOCATION") ?? string.Empty;
+            if (setting == "unsupported")
+            {
+                throw new FeatureNotSupportedException();
+            }
+            if (setting == "disabled")
+            {
+                throw new FeatureNotEnabledException();
+            }
+            if (await Permissions.RequestAsync<Permissions.LocationWhenInUse>() != PermissionStatus.Granted)
+            {
+                throw new PermissionException("LocationWhenInUse");
+            }
+
+            var parts = setting.Split(';');
             if (parts.Length == 2
                 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
                 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
             {
-                return Task.FromResult(new Location(latitude, longitude));
+                return new Location(latitude, longitude);
             }
 
-            return Task.FromResult<Location>(null);
+            return null;
         }
     }
 

@@ -36,6 +36,8 @@ namespace Xamarin.Essentials
 
         public class Photos : BasePermission { }
 
+        public class LocationWhenInUse : BasePermission { }
+
         public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new()
         {
             return new TPermission().CheckStatusAsync();

@@ -123,18 +123,24 @@ namespace dorvefen.Tests.Jobs
         {
             var (run, detail) = await OpenNewSite();
             var command = (IMvxAsyncCommand)detail.SetAddressFromLocationCommand;
-            Environment.SetEnvironmentVariable("DORVEFEN_NETWORK", "None");
-            try
+            var failures = new[] { ("DORVEFEN_NETWORK", "None"), ("DORVEFEN_LOCATION", "unsupported"), ("DORVEFEN_LOCATION", "disabled"), ("DORVEFEN_PERMISSIONS_DENIED", "LocationWhenInUse"), ("DORVEFEN_LOCATION", null) };
+            foreach (var (setting, value) in failures)
             {
-                await command.ExecuteAsync();
+                Environment.SetEnvironmentVariable(setting, value);
+                try
+                {
+                    await command.ExecuteAsync();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable(setting, null);
+                }
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DORVEFEN_NETWORK", null);
-            }
-            await command.ExecuteAsync();
 
             Shown(run, "Nonetwork");
+            Shown(run, "gpsnotsupported");
+            Shown(run, "gpsnotenabled");
+            Shown(run, "gpspermissiondenied");
             Shown(run, "Gpsadressnotfound");
             Assert.Null(detail.CityAdress);
         }
