@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
-using dorvefen.crossplatform.core.Interfaces.Settings;
-using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.viewmodels.AssetInformationReader;
-using dorvefen.viewmodels.sites;
 using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using Xunit;
@@ -16,17 +13,14 @@ namespace dorvefen.Tests.Jobs
     public class AssetDetectionTests
     {
         /// <summary>
-        /// Signs in, downloads the sites and opens the bulk insert under Lyon's "Main LV board".
+        /// Opens Lyon's tree and, from it, the bulk insert under "Main LV board".
         /// </summary>
-        private static async Task<(AppRun Run, int ParentId, Task<bool> BulkClosed, SiteDevicesBulkInsertViewModel Bulk)> OpenBulkInsert()
+        private static async Task<(AppRun Run, SiteArborescenceViewModel Tree, int ParentId, Task Adding, SiteDevicesBulkInsertViewModel Bulk)> OpenBulkInsert()
         {
-            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
-            await (await run.WaitFor<SitesListViewModel>()).SyncSitesCommand.ExecuteAsync();
-            var siteId = Mvx.IoCProvider.Resolve<ISitesService>().GetSitesList(Mvx.IoCProvider.Resolve<ISettingsService>().GetCurrentLoguedUser().Id).First(s => s.Name == "Lyon plant").Id;
-            var diagnostic = Mvx.IoCProvider.Resolve<IDiagnosticsService>().GetBySite(siteId);
-            var parentId = Mvx.IoCProvider.Resolve<IDevicesService>().GetByDiagnostic(diagnostic.Id).First(d => d.Name == "Main LV board").Id;
-            var bulkClosed = run.Navigation.Navigate<SiteDevicesBulkInsertViewModel, int, bool>(parentId);
-            return (run, parentId, bulkClosed, await run.WaitFor<SiteDevicesBulkInsertViewModel>());
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            var parent = SiteTreeTests.Row(tree, "Main LV board");
+            var adding = tree.ShowAddDeviceCommand.ExecuteAsync(parent);
+            return (run, tree, parent.Id, adding, await run.WaitFor<SiteDevicesBulkInsertViewModel>());
         }
 
         private static IList<string> Children(int parentId)
@@ -39,7 +33,7 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task TheLinesOfANameplateGiveDevicesWithTheirReferenceAndSerialNumber()
         {
-            var (run, parentId, bulkClosed, bulk) = await OpenBulkInsert();
+            var (run, tree, parentId, adding, bulk) = await OpenBulkInsert();
             var opened = bulk.OpenAssetInformationReaderCommand.ExecuteAsync();
             var detection = await run.WaitFor<AssetDetectionViewModel>();
             await detection.OnTextDetected(new List<string> { "VOLTA", "MINI 9 C", "MN9-32", "S/N: AB123456" });
@@ -53,14 +47,16 @@ namespace dorvefen.Tests.Jobs
             await assessment.ValidateCommand.ExecuteAsync();
             await opened;
 
-            Assert.True(await bulkClosed);
+            // The bulk insert closes with the devices added: the tree shows them.
+            await adding;
+            Assert.Equal(4, SiteTreeTests.Items(tree, "CIRCUIT_BREAKER").Length);
             Assert.Equal(2, Children(parentId).Count(c => c == "CIRCUIT_BREAKER MN9-32 AB123456"));
         }
 
         [Fact]
         public async Task TextThatMatchesNothingAddsNothingAndSeveralDeviceTypesAreAsked()
         {
-            var (run, parentId, bulkClosed, bulk) = await OpenBulkInsert();
+            var (run, _, parentId, _, bulk) = await OpenBulkInsert();
             var before = Children(parentId);
             var opened = bulk.OpenAssetInformationReaderCommand.ExecuteAsync();
             var detection = await run.WaitFor<AssetDetectionViewModel>();

@@ -4,14 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
-using dorvefen.crossplatform.core.Interfaces.Settings;
-using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
 using dorvefen.crossplatform.viewmodels.Devices;
 using dorvefen.crossplatform.viewmodels.Devices.Nameplate;
-using dorvefen.crossplatform.viewmodels.Devices.Parameters;
 using dorvefen.viewmodels.Devices.Nameplate;
-using dorvefen.viewmodels.sites;
+using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -25,22 +22,14 @@ namespace dorvefen.Tests.Jobs
     public class DeviceDetailTests
     {
         /// <summary>
-        /// Signs in, downloads the sites and opens the device named <paramref name="name"/> of Lyon
-        /// with its tabs.
+        /// Opens the named device of the tree with its tabs, as the user taps its row.
         /// </summary>
-        public static async Task<(AppRun Run, DeviceDetailViewModel Detail, DeviceNameplateViewModel Nameplate)> OpenDevice(string name, params string[] errorDevices)
+        public static async Task<(DeviceDetailViewModel Detail, DeviceNameplateViewModel Nameplate)> OpenDevice(AppRun run, SiteArborescenceViewModel tree, string name)
         {
-            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
-            var sites = await run.WaitFor<SitesListViewModel>();
-            await sites.SyncSitesCommand.ExecuteAsync();
-            var siteId = Mvx.IoCProvider.Resolve<ISitesService>().GetSitesList(Mvx.IoCProvider.Resolve<ISettingsService>().GetCurrentLoguedUser().Id).First(s => s.Name == "Lyon plant").Id;
-            var diagnostic = Mvx.IoCProvider.Resolve<IDiagnosticsService>().GetBySite(siteId);
-            var devices = Mvx.IoCProvider.Resolve<IDevicesService>().GetByDiagnostic(diagnostic.Id);
-            var errors = devices.Where(d => errorDevices.Contains(d.Name)).Select(d => d.Id).ToList();
-            await run.Navigation.Navigate<DeviceDetailViewModel, DeviceDetailParameter>(new DeviceDetailParameter(siteId, devices.First(d => d.Name == name).Id, diagnostic.AuditType, errors));
+            await tree.ShowDeviceDetailCommand.ExecuteAsync(SiteTreeTests.Row(tree, name));
             var detail = await run.WaitFor<DeviceDetailViewModel>();
             await detail.LoadViewModelsCommand.ExecuteAsync();
-            return (run, detail, detail.ViewModels.OfType<DeviceNameplateViewModel>().Single());
+            return (detail, detail.ViewModels.OfType<DeviceNameplateViewModel>().Single());
         }
 
         private static DevicePropertyValueViewModel Property(DeviceNameplateViewModel nameplate, string code)
@@ -87,7 +76,8 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task ATechnicianFillsANameplateAndAQrCodeAndTheDeviceKeepsThem()
         {
-            var (run, detail, nameplate) = await OpenDevice("Outgoing line 1");
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            var (detail, nameplate) = await OpenDevice(run, tree, "Outgoing line 1");
             Assert.Equal(new[] { "Plaque signalétique", "Constats", "Maintenance" }, detail.ViewModels.Select(vm => vm.TabTitle));
             Assert.Equal("MN9-16", Property(nameplate, "REFERENCE").Value);
 
@@ -108,7 +98,8 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task AnInvalidNumberIsRefusedABlankYearPutsTheDeviceInErrorAndAFailedScanChangesNothing()
         {
-            var (run, detail, nameplate) = await OpenDevice("Incomer");
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            var (detail, nameplate) = await OpenDevice(run, tree, "Incomer");
             var year = (YearPropertyValueViewModel)Property(nameplate, "YEAR_OF_MANUFACTURE");
             Assert.Equal((DateTime.Now.Year - 60, DateTime.Now.Year), (year.MinYear, year.MaxYear));
             Property(nameplate, "RATED_CURRENT").Value = "abc";
@@ -136,7 +127,16 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task TheTechnicianMovesToTheNextDeviceInErrorUntilThereIsNone()
         {
-            var (run, detail, _) = await OpenDevice("Incomer", "Outgoing line 1");
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            // A blank year puts both breakers in error; the technician then mends the first and moves on.
+            foreach (var name in new[] { "Incomer", "Outgoing line 1" })
+            {
+                var (broken, plate) = await OpenDevice(run, tree, name);
+                Property(plate, "YEAR_OF_MANUFACTURE").Value = " ";
+                await broken.CloseCommand.ExecuteAsync();
+            }
+            var (detail, nameplate) = await OpenDevice(run, tree, "Incomer");
+            Property(nameplate, "YEAR_OF_MANUFACTURE").Value = "2001";
             Assert.True(detail.CanLoadNextErrorDevice);
             await detail.LoadNextErrorDeviceCommand.ExecuteAsync();
 

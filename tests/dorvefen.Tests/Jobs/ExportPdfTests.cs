@@ -21,12 +21,13 @@ namespace dorvefen.Tests.Jobs
     {
         private static async Task<(AppRun run, Site site, ExportPdfViewModel export)> OpenExport()
         {
-            var (run, site) = await PhotosTests.SignInAndSync();
-            await run.Navigation.Navigate<ExportPdfViewModel, int>(site.Id);
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            await tree.NavigateToExportPdfPageCommand.ExecuteAsync();
             var export = await run.WaitFor<ExportPdfViewModel>();
             // The view points it at the device's Exports folder.
             export.ExportPdfReportPath = run.DataFolder;
-            return (run, site, export);
+            var siteId = run.Navigation.ShownViewModels.OfType<SitesListViewModel>().Last().Sites.Single(s => s.Name == "Lyon plant").Id;
+            return (run, Mvx.IoCProvider.Resolve<ISitesService>().GetById(siteId), export);
         }
 
         [Fact]

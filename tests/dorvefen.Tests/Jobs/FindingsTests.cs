@@ -1,19 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using dorvefen.crossplatform.core.Devices;
-using dorvefen.crossplatform.core.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Devices;
-using dorvefen.crossplatform.core.Interfaces.Settings;
-using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.viewmodels.Devices;
 using dorvefen.crossplatform.viewmodels.Devices.Findings;
-using dorvefen.crossplatform.viewmodels.Devices.Parameters;
-using dorvefen.viewmodels.sites;
+using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using MvvmCross.Commands;
-using MvvmCross.ViewModels;
 using Xunit;
 
 namespace dorvefen.Tests.Jobs
@@ -22,28 +15,13 @@ namespace dorvefen.Tests.Jobs
     public class FindingsTests
     {
         /// <summary>
-        /// Signs in, syncs the site list (site 3, Lyon) and gives the named device with its tab parameter.
+        /// Opens the named device from Lyon's tree and gives its tab <typeparamref name="T"/>, as LoadViewModelsCommand shows it.
         /// </summary>
-        internal static async Task<(AppRun Run, Device Device, DeviceDetailParameter Parameter)> OpenDevice(string name)
+        internal static async Task<(AppRun Run, SiteArborescenceViewModel Tree, DeviceDetailViewModel Detail, T Tab)> OpenTab<T>(string name)
         {
-            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
-            await (await run.WaitFor<SitesListViewModel>()).SyncSitesCommand.ExecuteAsync();
-            var userId = Mvx.IoCProvider.Resolve<ISettingsService>().GetCurrentLoguedUser().Id;
-            var site = Mvx.IoCProvider.Resolve<ISitesService>().GetSitesList(userId).Single(s => s.SyncSiteId == 3);
-            var diagnostic = Mvx.IoCProvider.Resolve<IDiagnosticsService>().GetBySite(site.Id);
-            var device = Mvx.IoCProvider.Resolve<IDevicesService>().GetByDiagnostic(diagnostic.Id).Single(d => d.Name == name);
-            return (run, device, new DeviceDetailParameter(site.Id, device.Id, diagnostic.AuditType) { FindingType = ExpConstatRecType.FindingTypeConstat });
-        }
-
-        /// <summary>
-        /// Shows a tab as DeviceDetailViewModel.LoadViewModelsCommand does: built through the IoC, given its parameter.
-        /// </summary>
-        internal static async Task<T> OpenTab<T>(AppRun run, DeviceDetailParameter parameter) where T : class, IDeviceViewModel
-        {
-            var tab = Mvx.IoCProvider.IoCConstruct<T>();
-            tab.SetParameter(parameter);
-            await run.Navigation.Navigate(tab, new MvxBundle(new Dictionary<string, string> { { DeviceDetailViewModel.TabTitlePresentationKey, tab.TabTitle } }));
-            return tab;
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            var (detail, _) = await DeviceDetailTests.OpenDevice(run, tree, name);
+            return (run, tree, detail, detail.ViewModels.OfType<T>().Single());
         }
 
         internal static async Task Until(Func<bool> condition)
@@ -55,9 +33,8 @@ namespace dorvefen.Tests.Jobs
             Assert.True(condition());
         }
 
-        private static async Task<FindingsViewModel> OpenFindings(AppRun run, DeviceDetailParameter parameter, int count)
+        private static async Task<FindingsViewModel> Loaded(FindingsViewModel tab, int count)
         {
-            var tab = await OpenTab<FindingsViewModel>(run, parameter);
             await Until(() => tab.Findings.Count == count);
             return tab;
         }
@@ -65,8 +42,8 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task FindingsAreTickedACustomFindingIsAddedAndACommentStored()
         {
-            var (run, device, parameter) = await OpenDevice("Outgoing line 1");
-            var tab = await OpenFindings(run, parameter, 2);
+            var (run, tree, device, tab) = await OpenTab<FindingsViewModel>("Outgoing line 1");
+            await Loaded(tab, 2);
             Assert.Equal(new[] { "Accumulation de poussière", "Échauffement" }, tab.Findings.Select(f => f.Title));
 
             tab.Findings[0].Checked = true;
@@ -82,8 +59,7 @@ namespace dorvefen.Tests.Jobs
             await adding;
             tab.Findings[2].FindingOpened = true;
             tab.Findings[2].RiskItems[0].UpdatePersonalRiskCommand.Execute(null);
-            await tab.Save(true);
-            tab.Clean();
+            await device.CloseCommand.ExecuteAsync();
 
             var findings = Mvx.IoCProvider.Resolve<IDeviceFindingService>().GetByDevice(device.Id);
             var risks = Mvx.IoCProvider.Resolve<IDeviceRisksService>().GetByDevice(device.Id);
@@ -96,7 +72,7 @@ namespace dorvefen.Tests.Jobs
             Assert.Contains(recommendations, r => r.CustomKey == custom.CustomKey && r.CustomValue == "Tighten the terminals");
 
             // Reopened, the tab shows what was stored.
-            var again = await OpenFindings(run, parameter, 3);
+            var again = await Loaded((await DeviceDetailTests.OpenDevice(run, tree, "Outgoing line 1")).Detail.ViewModels.OfType<FindingsViewModel>().Single(), 3);
             Assert.True(again.Findings[0].Checked);
             Assert.True(again.Findings[0].HasComment);
             Assert.Equal("Loose cable", again.Findings[2].Title);
@@ -106,8 +82,8 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task AnEmptyFieldKeepsValidateDisabledAndCancelKeepsNothing()
         {
-            var (run, device, parameter) = await OpenDevice("Outgoing line 1");
-            var tab = await OpenFindings(run, parameter, 2);
+            var (run, _, device, tab) = await OpenTab<FindingsViewModel>("Outgoing line 1");
+            await Loaded(tab, 2);
 
             var adding = ((IMvxAsyncCommand)tab.AddFindingCommand).ExecuteAsync();
             var form = await run.WaitFor<CustomFindingViewModel>();

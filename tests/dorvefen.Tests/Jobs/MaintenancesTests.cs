@@ -24,8 +24,8 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task AMaintenanceAddedWithADateAndFrequencyGivesTheNextDatesOfTheRules()
         {
-            var (run, board, parameter) = await FindingsTests.OpenDevice("Main LV board");
-            var tab = await FindingsTests.OpenTab<MaintenancesViewModel>(run, parameter);
+            var (run, _, detail, tab) = await FindingsTests.OpenTab<MaintenancesViewModel>("Main LV board");
+            var board = Mvx.IoCProvider.Resolve<IDevicesService>().GetById(detail.Id);
             Assert.Empty(tab.Maintenances);
 
             var form = await StartAdding(run, tab);
@@ -58,8 +58,7 @@ namespace dorvefen.Tests.Jobs
         [Fact]
         public async Task AMandatoryMaintenanceShowsAsAPlaceholderAndARemovalAsksFirst()
         {
-            var (run, device, parameter) = await FindingsTests.OpenDevice("Outgoing line 1");
-            var tab = await FindingsTests.OpenTab<MaintenancesViewModel>(run, parameter);
+            var (run, _, device, tab) = await FindingsTests.OpenTab<MaintenancesViewModel>("Outgoing line 1");
             var service = Mvx.IoCProvider.Resolve<IDeviceMaintenancesService>();
 
             // The mandatory preventive maintenance is listed, not stored, and its type is fixed.

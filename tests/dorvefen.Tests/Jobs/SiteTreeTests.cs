@@ -26,6 +26,29 @@ namespace dorvefen.Tests.Jobs
         }
 
         /// <summary>
+        /// Signs in, downloads the sites and opens the tree of site 3, "Lyon plant", from its detail screen.
+        /// </summary>
+        public static async Task<(AppRun run, SiteArborescenceViewModel tree)> OpenSyncedSiteTree()
+        {
+            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
+            var sites = await run.WaitFor<SitesListViewModel>();
+            await sites.SyncSitesCommand.ExecuteAsync();
+            await sites.ShowSiteDetailCommand.ExecuteAsync(sites.Sites.Single(s => s.Name == "Lyon plant"));
+            await (await run.WaitFor<SiteDetailViewModel>()).ShowTreeviewCommand.ExecuteAsync();
+            return (run, await run.WaitFor<SiteArborescenceViewModel>());
+        }
+
+        /// <summary>The named row, its branches opened as the user taps them.</summary>
+        public static SiteArborescenceItemViewModel Row(SiteArborescenceViewModel tree, string name)
+        {
+            while (!tree.Devices.Any(d => d.Name == name))
+            {
+                tree.Devices.First(d => d.HasChildren && !d.SubTreeOpen).ExpandCommand.Execute(null);
+            }
+            return tree.Devices.Single(d => d.Name == name);
+        }
+
+        /// <summary>
         /// Adds devices under an item through the bulk insert screen: a count per device type code.
         /// </summary>
         public static async Task AddDevices(AppRun run, SiteArborescenceViewModel tree, SiteArborescenceItemViewModel parent, params (string type, int count)[] counts)
