@@ -57,6 +57,7 @@ namespace dorvefen.Tests.Jobs
             Assert.Equal("tech.fr@example.com", user.Login);
             Assert.Equal("1234", user.PinCode);
             Assert.False(string.IsNullOrEmpty(user.IdmsRefreshToken));
+            Assert.Equal(user.CountryId, Mvx.IoCProvider.Resolve<ISettingsService>().GetAppUser(user.Login).Countries.Single().Id);
             Assert.NotNull(Mvx.IoCProvider.Resolve<IExpertiseService>().Expertise);
         }
     }

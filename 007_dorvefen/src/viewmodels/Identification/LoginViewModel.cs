@@ -627,6 +627,11 @@ namespace dorvefen.viewmodels.Identification
             // stops below.
             settingsService.SetLoguedUser(LoguedUser);
 
+            // The server country id goes to the stored country of the profile, as UserSelection does.
+            var appUser = settingsService.GetAppUser(userLogin);
+            appUser.Countries.First(c => c.Code == profile.CountryName).Id = webUser.CountryId;
+            settingsService.SetAppUser(appUser);
+
             // Checks if at least one audit type available (SITE or SP)
             // If there is no audit type, an error message is displayed and no data synchro is executed
             if (!HasAvailableAudit())
