@@ -12,12 +12,16 @@ namespace dorvefen.crossplatform.core.Catalog
     }
 
     /// <summary>
-    /// A catalogue value with its translation (query row).
+    /// A catalogue value with its translation (query row). Two with the same value and translation are equal.
     /// </summary>
     public class CatalogProperty
     {
         public string Value { get; set; }
         public string Translation { get; set; }
+
+        public override bool Equals(object obj) => obj is CatalogProperty other && Value == other.Value && Translation == other.Translation;
+
+        public override int GetHashCode() => (Value, Translation).GetHashCode();
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Settings;
 using dorvefen.crossplatform.viewmodels.Identification;
 using dorvefen.resources.labels;
+using dorvefen.viewmodels;
 using dorvefen.viewmodels.Identification;
 using dorvefen.viewmodels.sites;
 using MvvmCross;
@@ -98,6 +99,14 @@ namespace dorvefen.Tests.Jobs
             await next.WaitFor<SetPinViewModel>();
             Assert.Null(settings.GetUser("tech.fr@example.com").IdmsRefreshToken);
             Assert.Equal("tech.en@example.com", settings.GetCurrentLoguedUser().Login);
+
+            // A saved token that the server refuses is dropped for good, though the sign-in after it fails.
+            var user = settings.GetCurrentLoguedUser();
+            user.IdmsRefreshToken = "refused";
+            settings.SetLoguedUser(user);
+            var refused = await new AppRun(first.DataFolder).Start("nobody@example.com");
+            await WaitForMessage(refused, ViewModel.loginViewModel_IncorrectAuthMsg);
+            Assert.Null(Mvx.IoCProvider.Resolve<ISettingsService>().GetUser("tech.en@example.com").IdmsRefreshToken);
         }
 
         [Fact]
@@ -136,6 +145,9 @@ namespace dorvefen.Tests.Jobs
                 pinCode.UserPinCode = "1234";
                 await pinCode.ConnectUserCommand.ExecuteAsync();
                 await ChooseCountry(offline, "FR");
+                (await offline.WaitFor<SitesListViewModel>()).ShowAboutScreenCommand.Execute(null);
+                var about = await offline.WaitFor<AboutScreenViewModel>();
+                Assert.Equal(about.GetLabel("mobile.role.User_SeFSR"), about.UserRole);
             });
         }
 

@@ -167,8 +167,19 @@ namespace dorvefen.Tests.Jobs
             Assert.False(bulk.HasReferenceValue);
             Assert.Equal(2, bulk.SiteDevicesBulkInsert.Count);
 
-            // By nameplate, the range "Mini 9" implies its brand and type: only circuit breakers remain offered.
+            // By nameplate, each brand is offered once; "Other brand" implies the range that a switchboard
+            // and a circuit breaker share, and then its type.
             bulk.DisplayNameplateFilterCommand.Execute(null);
+            searching = bulk.SelectBrandFilterCommand.ExecuteAsync();
+            search = await run.WaitFor<SearchCatalogViewModel>();
+            await WaitUntil(() => !search.InProgress && search.Values.Count > 1);
+            Assert.Equal(new[] { "Other brand", "Volta Electric" }, search.Values.Select(v => v.DisplayedLabel));
+            search.SelectedValue = search.Values.First();
+            await searching;
+            Assert.Equal(("Other brand", "XB series", "XB160"), (bulk.BrandValue, bulk.RangeValue, bulk.TypeValue));
+            bulk.BrandClearCommand.Execute(null);
+
+            // The range "Mini 9" implies its brand and type: only circuit breakers remain offered.
             searching = bulk.SelectRangeFilterCommand.ExecuteAsync();
             search = await run.WaitFor<SearchCatalogViewModel>();
             search.FilterValue = "mini";

@@ -403,8 +403,9 @@ namespace dorvefen.viewmodels.Identification
 
         private void ClearCurrentUserRefreshToken()
         {
-            LoguedUser.IdmsRefreshToken = null;
-            settingsService.SetLoguedUser(LoguedUser);
+            var user = LoguedUser;
+            user.IdmsRefreshToken = null;
+            settingsService.SetLoguedUser(user);
         }
 
         private void InteractiveOnlineLogin()

@@ -256,6 +256,7 @@ namespace dorvefen.crossplatform.viewmodels.Identification
             userSaved.Login = appUser.Login;
             userSaved.CountryId = SelectedCountry.Id;
             userSaved.Rights = SelectedRole.Rights ?? new System.Collections.Generic.List<string>();
+            userSaved.Role = SelectedRole.Id;
             
             // Missing cultures or no available audit stop the offline start with a
             // resource-missing message.
