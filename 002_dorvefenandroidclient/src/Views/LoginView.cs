@@ -114,6 +114,7 @@ namespace dorvefen.android.client.Views
         {
             TextView forgotPasswordLink = (TextView)this.FindViewById(Resource.Id.lnkForgotPassword);
             forgotPasswordLink.PaintFlags = forgotPasswordLink.PaintFlags | PaintFlags.UnderlineText;
+            forgotPasswordLink.Click += (s, e) => { ViewModel.ResetPinNeeded = true; ViewModel.LoginCommand.Execute(); };
         }
     }
 }
