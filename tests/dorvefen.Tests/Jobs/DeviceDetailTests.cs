@@ -106,6 +106,7 @@ namespace dorvefen.Tests.Jobs
             year.Value = " ";
             Assert.Equal(("100", null), (Property(nameplate, "RATED_CURRENT").Value, year.Value));
 
+            var shown = run.Dialogs.Messages.Count();
             await Scan(nameplate, null);
             var blank = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
             using (var image = new Image<Rgba32>(50, 50))
@@ -114,7 +115,7 @@ namespace dorvefen.Tests.Jobs
             }
             await Scan(nameplate, blank);
             await Scan(nameplate, QrImage("https://qr.example/ref=NONE/sn=SN-1"));
-            Assert.Equal(new[] { "Toast: mobile.view.DeviceNameplateViewModel.ErrorWhileQrCodeReading", "Toast: mobile.view.DeviceNameplateViewModel.QRCodeNotMatchingToCurrentDevice" }, run.Dialogs.Messages.Where(m => m.StartsWith("Toast: mobile.view.DeviceNameplate")));
+            Assert.Equal(new[] { "Toast: " + nameplate.GetLabel("mobile.view.DeviceNameplateViewModel.ErrorWhileQrCodeReading"), "Toast: " + nameplate.GetLabel("mobile.view.DeviceNameplateViewModel.QRCodeNotMatchingToCurrentDevice") }, run.Dialogs.Messages.Skip(shown).Where(m => m.StartsWith("Toast: ")));
             Assert.Equal(("CX100", "SN-0042"), (Property(nameplate, "REFERENCE").Value, Property(nameplate, "SERIAL_NUMBER").Value));
 
             var deviceId = detail.Id;

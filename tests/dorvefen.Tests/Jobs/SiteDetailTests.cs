@@ -105,7 +105,7 @@ namespace dorvefen.Tests.Jobs
             detail.CustomerName = "No address yet";
             await detail.ShowTreeviewCommand.ExecuteAsync();
             Assert.Same(detail, run.Navigation.CurrentViewModel);
-            Shown(run, "mandatory");
+            Shown(run, detail.GetLabel("mobile.view.sitedetail.redstar.mandatory"));
 
             // Left with data, the new site goes only once the user confirms; left empty, at once.
             run.Dialogs.ConfirmAnswers.Enqueue(false);
@@ -137,11 +137,10 @@ namespace dorvefen.Tests.Jobs
                 }
             }
 
-            Shown(run, "Nonetwork");
-            Shown(run, "gpsnotsupported");
-            Shown(run, "gpsnotenabled");
-            Shown(run, "gpspermissiondenied");
-            Shown(run, "Gpsadressnotfound");
+            foreach (var key in new[] { "nonetwork", "gpsnotsupported", "gpsnotenabled", "gpspermissiondenied", "gpsadressnotfound" })
+            {
+                Shown(run, detail.GetLabel("mobile.view.SiteDetailView." + key));
+            }
             Assert.Null(detail.CityAdress);
         }
 
