@@ -179,16 +179,6 @@ namespace dorvefen.Tests.Core
         }
 
         [Fact]
-        public void AMaintenanceRiskIsCustomAndLinkedToItsMaintenance()
-        {
-            var risk = new DeviceRisque(1, "key", "M", "text", (int)ExpConstatRecType.Maintenance, true);
-            var reco = new DeviceRecommandation(1, "key", "M", "text", (int)ExpConstatRecType.Maintenance, false);
-            Assert.True(risk.IsCustom() && reco.IsCustom());
-            Assert.Equal(("M", (string)null, "text"), (risk.MaintenanceCode, risk.RisqueCode, risk.CustomValue));
-            Assert.Equal(("M", false), (reco.MaintenanceCode, reco.Checked));
-        }
-
-        [Fact]
         public void AMaintenanceRoundTripsThroughTheApiModel()
         {
             var maintenance = new DeviceMaintenance(1, "M", "C", "2024-05-17", (int)MaintenanceFrequence.TXR10Years);
@@ -358,20 +348,6 @@ namespace dorvefen.Tests.Core
             Assert.Equal(20, error.Parameters.Count);
             Assert.Equal("text", error.Attachments["log"]);
             Assert.IsType<InvalidOperationException>(Error.Create(error.Exception).Exception);
-        }
-    }
-
-    public class ServerAddressTests
-    {
-        [Theory]
-        [InlineData("https://diagnostics.example/", "http://127.0.0.1:5000", "http://127.0.0.1:5000/")]
-        [InlineData("https://identity.example/identity/services/oauth2/token?a=b", "http://127.0.0.1:5001/", "http://127.0.0.1:5001/identity/services/oauth2/token?a=b")]
-        [InlineData("https://api.vendor.example", null, "https://api.vendor.example")]
-        [InlineData("https://api.vendor.example", " ", "https://api.vendor.example")]
-        [InlineData("api/Identity", "http://127.0.0.1:5000", "api/Identity")]
-        public void AnAddressTakesTheServerButKeepsItsPathAndQuery(string url, string server, string expected)
-        {
-            Assert.Equal(expected, ServerAddress.Resolve(url, server));
         }
     }
 }

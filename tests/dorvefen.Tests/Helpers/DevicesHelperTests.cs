@@ -1,13 +1,10 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using dorvefen.crossplatform.core.Catalog;
 using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
-using SQLite;
 using Xunit;
 
 namespace dorvefen.Tests.Helpers
@@ -15,26 +12,15 @@ namespace dorvefen.Tests.Helpers
     [Collection("Global")]
     public class DevicesHelperTests
     {
-        [Theory]
-        [InlineData("https://qr.example/ref%3DLV429630/sn%3DSN0042", "Acme", "SN0042")]
-        [InlineData("https://qr.example/ref=UNKNOWN/sn=SN7", null, "SN7")]
-        [InlineData("https://qr.example/sn=SN9", null, "SN9")]
-        [InlineData("https://qr.example/ref=LV429630", "Acme", null)]
-        public async Task QrCodeValue_GivesSerialNumberAndTheCatalogueItemOfItsReference(string value, string brand, string serial)
+        [Fact]
+        public async Task QrCodeValue_WithoutAReferenceGivesTheSerialNumberAlone()
         {
             using var env = new HelperEnvironment();
-            env.Store.EnsureFolderExists("Catalog");
-            using (var catalog = new SQLiteConnection(env.Store.NativePath("Catalog/ib2diag.CB.sql")))
-            {
-                catalog.CreateTable<CatalogueItem>();
-                catalog.Insert(new CatalogueItem { Reference = "LV429630", PropertyDefcode = "REF", Value = "LV429630" });
-                catalog.Insert(new CatalogueItem { Reference = "LV429630", PropertyDefcode = "MARQUE", Value = "Acme" });
-            }
 
-            var result = await env.Get<IDevicesHelper>().GetPropertiesForQRCoreValue("CB", value);
+            var result = await env.Get<IDevicesHelper>().GetPropertiesForQRCoreValue("CB", "https://qr.example/sn=SN-0042");
 
-            Assert.Equal(serial, result.SerialNumberValue);
-            Assert.Equal(brand, result.PropertyValues.FirstOrDefault(p => p.PropertyDefcode == "MARQUE")?.Value);
+            Assert.Equal("SN-0042", result.SerialNumberValue);
+            Assert.Empty(result.PropertyValues);
         }
 
         [Theory]

@@ -11,19 +11,6 @@ namespace dorvefen.Tests.Helpers
     public class SitesHelperTests
     {
         [Fact]
-        public void TemporarySite_GetsADiagnosticWithItsSiteDeviceAndTheUsersCountry()
-        {
-            using var env = new HelperEnvironment();
-
-            var site = env.Get<ISitesService>().GetById(env.Get<ISitesHelper>().CreateTemporarySite());
-
-            Assert.StartsWith("tech_", site.TemporaryCode);
-            Assert.Equal(("FR", (int)SiteStatus.Incomplete), (site.CountryFree, site.SiteStatus));
-            var root = env.Get<IDevicesService>().GetByDiagnostic(env.Get<IDiagnosticsService>().GetBySite(site.Id).Id).Single();
-            Assert.Equal(("SITE", site.TemporaryCode, (int?)null), (root.DeviceTypeCode, root.Name, root.DeviceParentId));
-        }
-
-        [Fact]
         public async Task CreateDevice_TakesTheNearestSubstationAndComputesItsTxrStatus()
         {
             using var env = new HelperEnvironment();

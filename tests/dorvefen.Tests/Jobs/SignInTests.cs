@@ -59,6 +59,7 @@ namespace dorvefen.Tests.Jobs
             Assert.False(string.IsNullOrEmpty(user.IdmsRefreshToken));
             Assert.Equal(user.CountryId, Mvx.IoCProvider.Resolve<ISettingsService>().GetAppUser(user.Login).Countries.Single().Id);
             Assert.NotNull(Mvx.IoCProvider.Resolve<IExpertiseService>().Expertise);
+            Assert.Equal("Continue", run.Navigation.ShownViewModels.OfType<LoginViewModel>().Single().LoginButtonLabel);
         }
     }
 }

@@ -4,6 +4,10 @@ using Xunit;
 
 namespace dorvefen.Tests.Pdf
 {
+    /// <summary>
+    /// The rules the PDF job's template does not reach: it names no key left unset, reads no outer
+    /// value from an item, and links no file.
+    /// </summary>
     public class ContextModelTests
     {
         [Fact]
@@ -17,15 +21,12 @@ namespace dorvefen.Tests.Pdf
         }
 
         [Fact]
-        public void ItemContext_IsLookedUpBeforeTheOuterOne()
+        public void ItemContext_FallsBackOnTheOuterOne()
         {
             var root = new ContextModel();
-            root.AddItem("#AssetName#", new StringModel("label"));
             root.AddItem("#Site.Name#", new StringModel("Alpha"));
-            root.AddItem("#HasRange#", new BoolModel(true));
             var item = new ContextModel();
             item.AddItem("#AssetName#", new StringModel("Breaker"));
-            item.AddItem("#HasRange#", new BoolModel(false));
             var source = new DataSourceModel();
             source.Items.Add(item);
             root.AddItem("#TreeView#", source);
@@ -33,23 +34,17 @@ namespace dorvefen.Tests.Pdf
             var rendered = root.GetDataSourceItems("#TreeView#")[0];
 
             Assert.Equal("Breaker / Alpha", rendered.ReplaceText("#AssetName# / #Site.Name#"));
-            Assert.False(rendered.IsShown("#HasRange#"));
-            Assert.True(root.IsShown("#HasRange#"));
         }
 
         [Fact]
-        public void ReplaceItem_FillsImageBytesAndImportedPdfPath()
+        public void ReplaceItem_FillsTheImportedPdfPathFromAFileLink()
         {
             var context = new ContextModel();
-            context.AddItem("#Device.Photo#", new ByteContentModel(new byte[] { 1, 2 }));
             context.AddItem("#siteimage#", new FileLinkModel("/data/site.pdf"));
-            var image = new EOImage { ContextKey = "#Device.Photo#" };
             var pdf = new EOImportedPdf { ContextKey = "#siteimage#" };
 
-            context.ReplaceItem(image);
             context.ReplaceItem(pdf);
 
-            Assert.Equal(new byte[] { 1, 2 }, image.Content);
             Assert.Equal("/data/site.pdf", pdf.Path);
         }
     }

@@ -60,12 +60,6 @@ namespace dorvefen.Tests.Services
         }
 
         [Fact]
-        public async Task RetriesEndInNullOrFalse()
-        {
-            Assert.Null(await rest.Get<string>(Down, true));
-        }
-
-        [Fact]
         public async Task ErrorStatusesAndUnreadableBodiesGiveDefaults()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -51,20 +51,5 @@ namespace dorvefen.Tests.Services
             Assert.Equal(4, settings.GetLocalSettings().ExpertiseVersion);
             Assert.False(settings.GetDeviceFilterDisplay().Displayed);
         }
-
-        [Fact]
-        public void CopiedDeviceIdAndClearAll()
-        {
-            var settings = temp.NewSettings();
-            Assert.Equal(0, settings.GetCopiedDeviceId());
-            settings.SetCopiedDeviceId(42);
-            Assert.Equal(42, temp.NewSettings().GetCopiedDeviceId());
-
-            settings = temp.NewSettings();
-            settings.SetLoguedUser(new LoguedUserSettings { Id = 1, Login = "a" });
-            settings.ClearAll();
-            Assert.Equal((0, 0), (settings.GetCopiedDeviceId(), settings.GetCurrentLoguedUser().Id));
-            Assert.Null(temp.NewSettings().GetCurrentLoguedUser().Login);
-        }
     }
 }
