@@ -16,7 +16,7 @@ namespace dorvefen.crossplatform.services.Expertise
     /// Works out a device's next maintenance result from the expertise rules and picks the most
     /// urgent of several results.
     /// </summary>
-    public class NextMaintenanceDateService
+    public class NextMaintenanceDateService : IService
     {
         private readonly ExpertiseModel expertise;
         private readonly SQLiteConnection connection;
