@@ -8,11 +8,9 @@ namespace SolmeTec.Plugins.Pdf.Models.Attributes
     [Flags]
     public enum BorderPositions
     {
-        NO_BORDER = 0,
         TOP = 1,
         BOTTOM = 2,
         LEFT = 4,
-        RIGHT = 8,
-        BOX = 15
+        RIGHT = 8
     }
 }

@@ -5,11 +5,6 @@ namespace SolmeTec.Plugins.Pdf.Models.Attributes
     /// </summary>
     public enum FontStyle
     {
-        NORMAL = 0,
-        BOLD = 1,
-        ITALIC = 2,
-        BOLDITALIC = 3,
-        UNDERLINE = 4,
-        STRIKETHRU = 8
+        NORMAL = 0
     }
 }
