@@ -4,7 +4,7 @@
 // and swaps scheme, host and port for DORVEFEN_SERVER_URL.
 // Start: dotnet run --project stubs/server/dorvefen.server.csproj -- --urls http://127.0.0.1:5080
 // Settings: --urls (or ASPNETCORE_URLS), --data <folder> (default: the data folder beside the
-// program), --state <folder> (optional: what the app sent is also kept there across restarts).
+// program).
 using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
@@ -32,7 +32,7 @@ namespace dorvefen.server
 
             string dataFolder = builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data");
             var data = new ServerData(dataFolder);
-            var store = new Store(builder.Configuration["state"], data);
+            var store = new Store(data);
 
             var app = builder.Build();
             WebApi.Map(app, data, store);

@@ -1,7 +1,6 @@
 // Stands in for the back office's database: the sites offered to each customer with their sync
 // status, the temporary sites the app created, photos, attachments, and the sign-in codes and
-// tokens. It starts from data/sites.json and keeps what the app sends; with a state folder it is
-// also saved there (state.json) and read back at the next start.
+// tokens. It starts from data/sites.json and keeps what the app sends, in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -68,22 +67,10 @@ namespace dorvefen.server
         /// milliseconds: a slow server, once.
         /// </summary>
         public int IdentityCheckDelay { get; set; }
-        private readonly string stateFile;
-        private readonly StoreState state;
+        private readonly StoreState state = new StoreState();
 
-        public Store(string stateFolder, ServerData data)
+        public Store(ServerData data)
         {
-            if (!string.IsNullOrWhiteSpace(stateFolder))
-            {
-                Directory.CreateDirectory(stateFolder);
-                stateFile = Path.Combine(stateFolder, "state.json");
-            }
-            if (stateFile != null && File.Exists(stateFile))
-            {
-                state = JsonSerializer.Deserialize<StoreState>(File.ReadAllText(stateFile));
-                return;
-            }
-            state = new StoreState();
             JsonNode seed = JsonNode.Parse(File.ReadAllText(data.PathOf("sites.json")), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
             foreach (var photo in seed["Photos"].AsObject())
             {
@@ -352,12 +339,7 @@ namespace dorvefen.server
         {
             lock (locker)
             {
-                T result = change();
-                if (stateFile != null)
-                {
-                    File.WriteAllText(stateFile, JsonSerializer.Serialize(state));
-                }
-                return result;
+                return change();
             }
         }
 
