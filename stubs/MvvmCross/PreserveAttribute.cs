@@ -7,6 +7,5 @@ namespace MvvmCross
     public sealed class PreserveAttribute : Attribute
     {
         public bool AllMembers;
-        public bool Conditional;
     }
 }

@@ -9,15 +9,11 @@ namespace MvvmCross.Commands
         void RaiseCanExecuteChanged();
 
         void Execute();
-
-        bool CanExecute();
     }
 
     public interface IMvxCommand<T> : IMvxCommand
     {
         void Execute(T parameter);
-
-        bool CanExecute(T parameter);
     }
 
     public interface IMvxAsyncCommand : IMvxCommand

@@ -76,11 +76,6 @@ namespace MvvmCross.Commands
             return CanStart(canExecute == null || canExecute());
         }
 
-        public bool CanExecute()
-        {
-            return CanExecute(null);
-        }
-
         public Task ExecuteAsync(object parameter = null)
         {
             return Run(canExecute == null || canExecute(), execute);
@@ -117,11 +112,6 @@ namespace MvvmCross.Commands
         public bool CanExecute(object parameter)
         {
             return CanExecute(Cast<T>(parameter));
-        }
-
-        public bool CanExecute()
-        {
-            return CanExecute(default(T));
         }
 
         public Task ExecuteAsync(T parameter)

@@ -34,11 +34,6 @@ namespace MvvmCross.Commands
             return canExecute == null || canExecute();
         }
 
-        public bool CanExecute()
-        {
-            return CanExecute(null);
-        }
-
         public void Execute(object parameter)
         {
             if (CanExecute(parameter))
@@ -72,11 +67,6 @@ namespace MvvmCross.Commands
         public bool CanExecute(object parameter)
         {
             return CanExecute(Cast<T>(parameter));
-        }
-
-        public bool CanExecute()
-        {
-            return CanExecute(default(T));
         }
 
         public void Execute(T parameter)

@@ -5,13 +5,7 @@ namespace MvvmCross.IoC
 {
     public interface IMvxIoCProvider
     {
-        bool CanResolve<T>() where T : class;
-
-        bool CanResolve(Type type);
-
         T Resolve<T>() where T : class;
-
-        object Resolve(Type type);
 
         bool TryResolve<T>(out T resolved) where T : class;
 
@@ -19,17 +13,7 @@ namespace MvvmCross.IoC
 
         object IoCConstruct(Type type);
 
-        void RegisterSingleton<TInterface>(TInterface instance) where TInterface : class;
-
-        void RegisterSingleton<TInterface>(Func<TInterface> constructor) where TInterface : class;
-
-        void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom;
-
-        void RegisterType(Type tFrom, Type tTo);
-
         void LazyConstructAndRegisterSingleton<TInterface, TType>() where TInterface : class where TType : class, TInterface;
-
-        void LazyConstructAndRegisterSingleton(Type tInterface, Type tType);
     }
 
     public class MvxIoCResolveException : Exception

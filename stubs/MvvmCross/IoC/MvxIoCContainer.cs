@@ -1,4 +1,4 @@
-// Stand-in for MvvmCross's IoC container: singletons, lazy singletons, types built on each resolve, constructor injection.
+// Stand-in for MvvmCross's IoC container: singletons, lazy singletons, constructor injection.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,11 +9,6 @@ namespace MvvmCross.IoC
     public class MvxIoCContainer : IMvxIoCProvider
     {
         private readonly Dictionary<Type, Func<object>> resolvers = new Dictionary<Type, Func<object>>();
-
-        public bool CanResolve<T>() where T : class
-        {
-            return CanResolve(typeof(T));
-        }
 
         public bool CanResolve(Type type)
         {
@@ -89,21 +84,6 @@ namespace MvvmCross.IoC
         public void RegisterSingleton(Type tInterface, object instance)
         {
             Register(tInterface, () => instance);
-        }
-
-        public void RegisterSingleton<TInterface>(Func<TInterface> constructor) where TInterface : class
-        {
-            Register(typeof(TInterface), Lazy(() => constructor()));
-        }
-
-        public void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom
-        {
-            RegisterType(typeof(TFrom), typeof(TTo));
-        }
-
-        public void RegisterType(Type tFrom, Type tTo)
-        {
-            Register(tFrom, () => IoCConstruct(tTo));
         }
 
         public void LazyConstructAndRegisterSingleton<TInterface, TType>() where TInterface : class where TType : class, TInterface

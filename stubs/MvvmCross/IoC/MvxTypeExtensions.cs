@@ -56,17 +56,7 @@ namespace MvvmCross.IoC
         {
             foreach (var pair in pairs)
             {
-                if (Mvx.IoCProvider is MvxIoCContainer container)
-                {
-                    container.LazyConstructAndRegisterSingleton(pair.ServiceTypes, pair.ImplementationType);
-                }
-                else
-                {
-                    foreach (var serviceType in pair.ServiceTypes)
-                    {
-                        Mvx.IoCProvider.LazyConstructAndRegisterSingleton(serviceType, pair.ImplementationType);
-                    }
-                }
+                ((MvxIoCContainer)Mvx.IoCProvider).LazyConstructAndRegisterSingleton(pair.ServiceTypes, pair.ImplementationType);
             }
         }
     }

@@ -5,12 +5,9 @@ namespace MvvmCross.Logging
 {
     public enum MvxLogLevel
     {
-        Trace,
-        Debug,
         Info,
         Warn,
-        Error,
-        Fatal
+        Error
     }
 
     public interface IMvxLog

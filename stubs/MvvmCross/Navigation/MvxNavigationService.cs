@@ -14,18 +14,9 @@ namespace MvvmCross.Navigation
 {
     public class MvxNavigationService : IMvxNavigationService
     {
-        private readonly IMvxIoCProvider ioCProvider;
         private readonly List<IMvxViewModel> stack = new List<IMvxViewModel>();
         private readonly Dictionary<IMvxViewModel, List<IMvxViewModel>> parts = new Dictionary<IMvxViewModel, List<IMvxViewModel>>();
         private readonly Dictionary<IMvxViewModel, TaskCompletionSource<bool>> closeSignals = new Dictionary<IMvxViewModel, TaskCompletionSource<bool>>();
-
-        /// <summary>
-        /// Without a provider, view models are built through Mvx.IoCProvider.
-        /// </summary>
-        public MvxNavigationService(IMvxIoCProvider ioCProvider = null)
-        {
-            this.ioCProvider = ioCProvider;
-        }
 
         public event AfterCloseEventHandler AfterClose;
 
@@ -60,7 +51,7 @@ namespace MvvmCross.Navigation
             }
         }
 
-        private IMvxIoCProvider IoC => ioCProvider ?? Mvx.IoCProvider;
+        private IMvxIoCProvider IoC => Mvx.IoCProvider;
 
         public Task<bool> Navigate(Type viewModelType, IMvxBundle presentationBundle = null)
         {
@@ -142,7 +133,6 @@ namespace MvvmCross.Navigation
 
             foreach (var closed in closing)
             {
-                closed.ViewDisappearing();
                 closed.ViewDisappeared();
                 closed.ViewDestroy(true);
             }
@@ -152,7 +142,6 @@ namespace MvvmCross.Navigation
                 foreach (var shown in WithParts(revealed))
                 {
                     shown.ViewAppearing();
-                    shown.ViewAppeared();
                 }
             }
 
@@ -208,7 +197,6 @@ namespace MvvmCross.Navigation
             {
                 foreach (var hiding in WithParts(hidden))
                 {
-                    hiding.ViewDisappearing();
                     hiding.ViewDisappeared();
                 }
             }
@@ -240,7 +228,6 @@ namespace MvvmCross.Navigation
             Shown?.Invoke(viewModel);
             viewModel.ViewCreated();
             viewModel.ViewAppearing();
-            viewModel.ViewAppeared();
             return true;
         }
 

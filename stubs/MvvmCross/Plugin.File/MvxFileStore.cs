@@ -19,8 +19,6 @@ namespace MvvmCross.Plugin.File
             Directory.CreateDirectory(root);
         }
 
-        public string RootFolder => root;
-
         public string NativePath(string path)
         {
             return string.IsNullOrEmpty(path) ? root : Path.Combine(root, path);

@@ -9,10 +9,6 @@ namespace MvvmCross.ViewModels
 
         void ViewAppearing();
 
-        void ViewAppeared();
-
-        void ViewDisappearing();
-
         void ViewDisappeared();
 
         void ViewDestroy(bool viewFinishing = true);

@@ -5,16 +5,15 @@ namespace MvvmCross.ViewModels
 {
     public interface IMvxBundle
     {
-        IDictionary<string, string> Data { get; }
     }
 
+    /// <summary>
+    /// The navigation reads only that a bundle is given (a tab), not its values.
+    /// </summary>
     public class MvxBundle : IMvxBundle
     {
-        public MvxBundle(IDictionary<string, string> data = null)
+        public MvxBundle(IDictionary<string, string> data)
         {
-            Data = data ?? new Dictionary<string, string>();
         }
-
-        public IDictionary<string, string> Data { get; }
     }
 }

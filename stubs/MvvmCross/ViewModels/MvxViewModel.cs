@@ -18,14 +18,6 @@ namespace MvvmCross.ViewModels
         {
         }
 
-        public virtual void ViewAppeared()
-        {
-        }
-
-        public virtual void ViewDisappearing()
-        {
-        }
-
         public virtual void ViewDisappeared()
         {
         }
