@@ -7,31 +7,21 @@ namespace MvvmCross.Plugin.PictureChooser
 {
     /// <summary>
     /// The camera gives the file named by DORVEFEN_CAMERA_IMAGE, the gallery the file named by
-    /// DORVEFEN_GALLERY_IMAGE (or the paths given to the constructor). No file set or found means the
-    /// user cancelled: the result is null.
+    /// DORVEFEN_GALLERY_IMAGE. No file set or found means the user cancelled: the result is null.
     /// </summary>
     public class MvxPictureChooserTask : IMvxPictureChooserTask
     {
         public const string CameraImageSetting = "DORVEFEN_CAMERA_IMAGE";
         public const string GalleryImageSetting = "DORVEFEN_GALLERY_IMAGE";
 
-        private readonly string cameraImage;
-        private readonly string galleryImage;
-
-        public MvxPictureChooserTask(string cameraImage = null, string galleryImage = null)
-        {
-            this.cameraImage = cameraImage;
-            this.galleryImage = galleryImage;
-        }
-
         public Task<Stream> TakePictureAsync(int maxPixelDimension, int percentQuality)
         {
-            return Task.FromResult(Open(cameraImage ?? Environment.GetEnvironmentVariable(CameraImageSetting)));
+            return Task.FromResult(Open(Environment.GetEnvironmentVariable(CameraImageSetting)));
         }
 
         public Task<Stream> ChoosePictureFromLibraryAsync(int maxPixelDimension, int percentQuality)
         {
-            return Task.FromResult(Open(galleryImage ?? Environment.GetEnvironmentVariable(GalleryImageSetting)));
+            return Task.FromResult(Open(Environment.GetEnvironmentVariable(GalleryImageSetting)));
         }
 
         private static Stream Open(string imagePath)
