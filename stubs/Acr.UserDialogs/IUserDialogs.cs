@@ -7,19 +7,11 @@ namespace Acr.UserDialogs
 {
     public enum MaskType
     {
-        Black,
-        Gradient,
-        Clear,
-        None
     }
 
     public interface IProgressDialog : IDisposable
     {
         string Title { get; set; }
-
-        bool IsShowing { get; }
-
-        void Show();
 
         void Hide();
     }
@@ -27,8 +19,6 @@ namespace Acr.UserDialogs
     public class PromptConfig
     {
         public string Title { get; set; }
-
-        public string Message { get; set; }
 
         public string OkText { get; set; }
 

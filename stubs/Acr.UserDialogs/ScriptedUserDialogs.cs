@@ -69,7 +69,7 @@ namespace Acr.UserDialogs
         public Task<PromptResult> PromptAsync(PromptConfig config, CancellationToken? cancelToken = null)
         {
             var answer = Next(PromptAnswers, null);
-            Record($"Prompt: {config.Title} - {config.Message} -> {answer ?? config.CancelText ?? "Cancel"}");
+            Record($"Prompt: {config.Title} -> {answer ?? config.CancelText ?? "Cancel"}");
             return Task.FromResult(answer == null ? new PromptResult(false, config.Text) : new PromptResult(true, answer));
         }
 
