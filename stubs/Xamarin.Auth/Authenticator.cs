@@ -17,15 +17,6 @@ namespace Xamarin.Auth
 
     public class AuthenticatorErrorEventArgs : EventArgs
     {
-        public AuthenticatorErrorEventArgs(string message, Exception exception = null)
-        {
-            Message = message;
-            Exception = exception;
-        }
-
-        public string Message { get; }
-
-        public Exception Exception { get; }
     }
 
     public abstract class Authenticator
@@ -62,11 +53,11 @@ namespace Xamarin.Auth
             }
         }
 
-        protected void OnError(string message, Exception exception = null)
+        protected void OnError()
         {
             if (!(HasCompleted && IgnoreErrorsWhenCompleted))
             {
-                Error?.Invoke(this, new AuthenticatorErrorEventArgs(message, exception));
+                Error?.Invoke(this, new AuthenticatorErrorEventArgs());
             }
         }
     }

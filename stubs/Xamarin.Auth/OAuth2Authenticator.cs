@@ -25,7 +25,6 @@ namespace Xamarin.Auth
         private readonly Uri authorizeUrl;
         private readonly Uri redirectUrl;
         private readonly Uri accessTokenUrl;
-        private readonly GetUsernameAsyncFunc getUsernameAsync;
         private readonly string requestState;
 
         public OAuth2Authenticator(string clientId, string clientSecret, string scope, Uri authorizeUrl, Uri redirectUrl, Uri accessTokenUrl, GetUsernameAsyncFunc getUsernameAsync = null, bool isUsingNativeUI = false)
@@ -36,12 +35,8 @@ namespace Xamarin.Auth
             this.authorizeUrl = authorizeUrl;
             this.redirectUrl = redirectUrl;
             this.accessTokenUrl = accessTokenUrl;
-            this.getUsernameAsync = getUsernameAsync;
-            IsUsingNativeUI = isUsingNativeUI;
             requestState = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         }
-
-        public bool IsUsingNativeUI { get; }
 
         /// <summary>
         /// The authorize address with response_type=code, client_id, redirect_uri, scope (when given) and
@@ -79,45 +74,26 @@ namespace Xamarin.Auth
             }
 
             var query = ParseQuery(url.Query);
-            if (query.TryGetValue("error", out var error))
+            if (query.ContainsKey("error") || (query.TryGetValue("state", out var state) && state != requestState) || !query.TryGetValue("code", out var code))
             {
-                OnError(query.TryGetValue("error_description", out var description) ? description : error);
-                return;
-            }
-
-            if (query.TryGetValue("state", out var state) && state != requestState)
-            {
-                OnError("Invalid state from server");
-                return;
-            }
-
-            if (!query.TryGetValue("code", out var code))
-            {
-                OnError("Expected code in the redirect");
+                OnError();
                 return;
             }
 
             try
             {
                 var properties = await RequestAccessTokenAsync(code);
-                if (properties.TryGetValue("error", out var tokenError))
+                if (properties.ContainsKey("error") || !properties.ContainsKey("access_token"))
                 {
-                    OnError(properties.TryGetValue("error_description", out var description) ? description : tokenError);
+                    OnError();
                     return;
                 }
 
-                if (!properties.ContainsKey("access_token"))
-                {
-                    OnError("Expected access_token in the token response");
-                    return;
-                }
-
-                var username = getUsernameAsync == null ? string.Empty : await getUsernameAsync(properties);
-                OnSucceeded(new Account(username, properties));
+                OnSucceeded(new Account(properties));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                OnError(ex.Message, ex);
+                OnError();
             }
         }
 
