@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.AppCenter.AppCenter: Start only records that the services were started and writes it to the log.
+// Stand-in for Microsoft.AppCenter.AppCenter: Start only writes the services started to the log.
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -7,11 +7,8 @@ namespace Microsoft.AppCenter
 {
     public static class AppCenter
     {
-        public static bool Started { get; private set; }
-
         public static void Start(string appSecret, params Type[] services)
         {
-            Started = true;
             Trace.WriteLine($"[AppCenter] Start: {string.Join(", ", services.Select(s => s.Name))}");
         }
     }

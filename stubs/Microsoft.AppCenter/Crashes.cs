@@ -11,7 +11,6 @@ namespace Microsoft.AppCenter.Crashes
 
     public class ErrorReport
     {
-        public Exception Exception { get; set; }
     }
 
     public class ErrorAttachmentLog
