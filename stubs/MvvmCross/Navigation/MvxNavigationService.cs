@@ -164,13 +164,12 @@ namespace MvvmCross.Navigation
         }
 
         /// <summary>
-        /// Init() (the older start method), Prepare(), the parameter, Initialize(); then the view's calls.
+        /// Init() (the older start method), the parameter, Initialize(); then the view's calls.
         /// A view model shown with a presentation bundle becomes a part (tab) of the current screen.
         /// </summary>
         private async Task<bool> Show(IMvxViewModel viewModel, IMvxBundle presentationBundle, Action prepareWithParameter)
         {
             CallInit(viewModel);
-            viewModel.Prepare();
             prepareWithParameter?.Invoke();
 
             IMvxViewModel hidden = null;

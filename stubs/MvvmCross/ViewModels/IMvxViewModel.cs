@@ -13,8 +13,6 @@ namespace MvvmCross.ViewModels
 
         void ViewDestroy(bool viewFinishing = true);
 
-        void Prepare();
-
         Task Initialize();
     }
 

@@ -26,10 +26,6 @@ namespace MvvmCross.ViewModels
         {
         }
 
-        public virtual void Prepare()
-        {
-        }
-
         public virtual Task Initialize()
         {
             return Task.CompletedTask;
