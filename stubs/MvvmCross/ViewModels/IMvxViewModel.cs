@@ -9,15 +9,9 @@ namespace MvvmCross.ViewModels
 
         void ViewAppearing();
 
-        void ViewAppeared();
-
-        void ViewDisappearing();
-
         void ViewDisappeared();
 
         void ViewDestroy(bool viewFinishing = true);
-
-        void Prepare();
 
         Task Initialize();
     }

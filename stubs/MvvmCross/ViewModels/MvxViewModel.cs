@@ -18,23 +18,11 @@ namespace MvvmCross.ViewModels
         {
         }
 
-        public virtual void ViewAppeared()
-        {
-        }
-
-        public virtual void ViewDisappearing()
-        {
-        }
-
         public virtual void ViewDisappeared()
         {
         }
 
         public virtual void ViewDestroy(bool viewFinishing = true)
-        {
-        }
-
-        public virtual void Prepare()
         {
         }
 
