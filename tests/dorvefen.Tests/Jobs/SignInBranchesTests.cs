@@ -92,8 +92,8 @@ namespace dorvefen.Tests.Jobs
             Assert.Equal("tech.fr@example.com", settings.GetCurrentLoguedUser().Login);
 
             // Back on the login screen, switch to another account: the saved token is dropped.
-            await next.Navigation.Close(sites);
-            var login = (LoginViewModel)next.Navigation.CurrentViewModel;
+            sites.BackCommand.Execute(null);
+            var login = await next.WaitFor<LoginViewModel>();
             Environment.SetEnvironmentVariable("DORVEFEN_LOGIN", "tech.en@example.com");
             await login.SwitchUserCommand.ExecuteAsync();
             await next.WaitFor<SetPinViewModel>();
