@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using dorvefen.host;
@@ -64,13 +65,19 @@ namespace dorvefen.Tests.Jobs
 
         private static AppRun last;
 
+        private static readonly FieldInfo LoadInProgress = typeof(SitesListViewModel).GetField("loadInProgress", BindingFlags.NonPublic | BindingFlags.Instance);
+
         public async Task<AppRun> Start(string login)
         {
             // The previous run's site list stops its timer, as the screen does when it goes away,
-            // so it cannot save its user into this run.
+            // and a tick already running ends, so neither can save its user into this run.
             foreach (var sites in last?.Navigation.ShownViewModels.OfType<SitesListViewModel>() ?? Enumerable.Empty<SitesListViewModel>())
             {
                 sites.StopTimer();
+                for (var waited = 0; waited < 50 && (bool)LoadInProgress.GetValue(sites); waited++)
+                {
+                    await Task.Delay(100);
+                }
             }
             last = this;
             Environment.SetEnvironmentVariable("DORVEFEN_LOGIN", login);
