@@ -47,15 +47,14 @@ namespace SolmeTec.Plugins.Pdf.Models.Elements
         public SpacingModel Margin { get; set; } = new SpacingModel { Left = 25,Right = 25,Top = 25, Bottom =25 };
 
         /// <summary>
-        /// These values are the font defaults that children pick up through HeriteFromParent. White
-        /// text matches the defaults elsewhere.
+        /// These values are the font defaults that children pick up through HeriteFromParent.
         /// </summary>
         public EODoc()
         {
             FontName = "Times-Roman";
             FontEncoding = "Cp1252"; //Unicode(semi-supported)
             FontSize = 16;
-            SetFontColor(255, 255, 255);
+            SetFontColor(0, 0, 0);
             FontStyle = Attributes.FontStyle.NORMAL;
         }
     }

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
@@ -73,6 +75,38 @@ namespace dorvefen.Tests.Jobs
 
             Assert.Equal(2, run.Dialogs.Messages.Count(m => m.Contains("Erreur lors de la génération du rapport")));
             Assert.False(File.Exists(Path.Combine(run.DataFolder, "Report.pdf")));
+        }
+
+        [Fact]
+        public async Task ATemplateThatSetsNoFontColourWritesItsTextInBlack()
+        {
+            var (run, site, export) = await OpenExport();
+            export.SelectedCultureCode = "en";
+            var template = Path.Combine(run.DataFolder, "RessourcesExpertises-" + site.CountryId, "templates", "diagnostic.json");
+            var json = JsonNode.Parse(File.ReadAllText(template)).AsObject();
+            json.Remove("FtCo");
+            File.WriteAllText(template, json.ToJsonString());
+
+            await export.GenerateReportCommand.ExecuteAsync();
+
+            var page = ContentReader.ReadContent(PdfReader.Open(Path.Combine(run.DataFolder, "Report.pdf"), PdfDocumentOpenMode.ReadOnly).Pages[0]);
+            Assert.Contains("0 0 0", TextColours(page));
+            Assert.DoesNotContain("1 1 1", TextColours(page));
+        }
+
+        /// <summary>
+        /// The fill colour each text of a page is shown in.
+        /// </summary>
+        private static IEnumerable<string> TextColours(CSequence objects)
+        {
+            string colour = null;
+            for (int i = 0; i < objects.Count; i++)
+            {
+                if (objects[i] is COperator op && op.OpCode.OpCodeName == OpCodeName.rg)
+                    colour = $"{op.Operands[0]} {op.Operands[1]} {op.Operands[2]}";
+                else if (objects[i] is COperator text && (text.OpCode.OpCodeName == OpCodeName.Tj || text.OpCode.OpCodeName == OpCodeName.TJ))
+                    yield return colour;
+            }
         }
 
         /// <summary>
