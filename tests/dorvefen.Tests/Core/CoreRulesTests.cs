@@ -91,7 +91,7 @@ namespace dorvefen.Tests.Core
         [Fact]
         public void TheApiModelTakesOnlyTheRowsOfItsDeviceAndTheAppModelDropsTheParent()
         {
-            var device = new Device { Id = 1, DeviceParentId = 9, Name = "D" };
+            var device = new Device { Id = 1, DeviceParentId = 9, Name = "D", ProductRefCode = "REF1" };
             var model = device.ToApiModel(
                 new[] { new DevicePropertyValue { DeviceId = 1, PropertyDefCode = "P", Value = "v" }, new DevicePropertyValue { DeviceId = 2 } },
                 new[] { new DeviceFinding(1, null, true, "F", null, null, 3, null), new DeviceFinding { DeviceId = 2 } },
@@ -106,7 +106,7 @@ namespace dorvefen.Tests.Core
             Assert.Equal(10, model.Maintenances.Single().Frequence);
 
             var back = model.ToAppModel(5);
-            Assert.Equal((0, (int?)null, 5, "D"), (back.Id, back.DeviceParentId, back.DiagnosticId, back.Name));
+            Assert.Equal((0, (int?)null, 5, "D", "REF1"), (back.Id, back.DeviceParentId, back.DiagnosticId, back.Name, back.ProductRefCode));
         }
     }
 
@@ -348,6 +348,9 @@ namespace dorvefen.Tests.Core
             Assert.Equal(20, error.Parameters.Count);
             Assert.Equal("text", error.Attachments["log"]);
             Assert.IsType<InvalidOperationException>(Error.Create(error.Exception).Exception);
+
+            var binary = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x00, 0xFF };
+            Assert.Equal(binary, Convert.FromBase64String(error.WithAttachment("image.png", binary).Attachments["image.png"]));
         }
     }
 }

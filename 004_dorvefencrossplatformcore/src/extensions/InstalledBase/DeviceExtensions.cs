@@ -92,6 +92,7 @@ namespace dorvefen.crossplatform.core.extensions.InstalledBase
         
         TechnicalPhotoId = deviceModel.TechnicalPhotoId,
 
+        ProductRefCode = deviceModel.ProductRefCode,
         NextRecommendedMaintenanceValue = deviceModel.NextRecommendedMaintenanceValue,
         NextRecommendedMaintenanceCode = deviceModel.NextRecommendedMaintenanceCode,
 

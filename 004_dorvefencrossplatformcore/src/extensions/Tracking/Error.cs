@@ -67,9 +67,9 @@ namespace dorvefen.crossplatform.core.extensions.Tracking
 
       try
       {
-        // The bytes are read as UTF-8 text, not Base64; if decoding throws, a fixed message is
-        // stored in place of the content.
-        base64AttachmentContent = Encoding.UTF8.GetString(attachmentContent);
+        // The bytes are stored as Base64 text; if encoding throws, a fixed message is stored in
+        // place of the content.
+        base64AttachmentContent = Convert.ToBase64String(attachmentContent);
       }
       catch
       {
