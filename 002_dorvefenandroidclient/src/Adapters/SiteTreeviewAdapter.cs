@@ -65,15 +65,15 @@ namespace dorvefen.android.client.Adapters
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
             var view = base.GetView(position, convertView, parent);
-            // Also set during binding, so until the popup re-reads it this points at the most
-            // recently bound row, not the tapped one.
-            itemViewModel = masterView.ViewModel.Devices[position];
+            // The row's own item; the shared field is set only when a row's popup opens, so
+            // binding other rows meanwhile does not move it.
+            var rowViewModel = masterView.ViewModel.Devices[position];
             
             var relativeLayout = view.FindViewById<RelativeLayout>(Resource.Id.rDevice);
 
             var actionIcon = view.FindViewById<View>(Resource.Id.vLLogo);
 
-            var listener = new DragListener(new DragDropHelper(), masterView, itemViewModel, list, relativeLayout);
+            var listener = new DragListener(new DragDropHelper(), masterView, rowViewModel, list, relativeLayout);
 
             actionIcon.SetOnTouchListener(listener);
 
@@ -81,24 +81,26 @@ namespace dorvefen.android.client.Adapters
             relativeLayout.SetOnClickListener(listener);
             var localParams = new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.MatchParent,
                 RelativeLayout.LayoutParams.MatchParent)
-            { LeftMargin = itemViewModel.Level * 20};
+            { LeftMargin = rowViewModel.Level * 20};
             relativeLayout.LayoutParameters = localParams;
-            var color = 255 - (itemViewModel.Level * 13);
+            var color = 255 - (rowViewModel.Level * 13);
             relativeLayout.SetBackgroundColor(Color.Rgb(color, color, color));
 
             View popupAction = view.FindViewById<View>(Resource.Id.Popup_Action);
 
-            popupAction.Click += (s, args) =>
+            // The handler is added once, when the row view is new; a recycled view keeps it, and
+            // the tag tells it which row the view shows now.
+            if (popupAction.Tag == null) popupAction.Click += (s, args) =>
             {
                 // The list may have shrunk since this row was bound; the click then only redraws
                 // the list.
-                if (position >= masterView.ViewModel.Devices.Count)
+                if ((int)popupAction.Tag >= masterView.ViewModel.Devices.Count)
                 {
                     list.PostInvalidateOnAnimation();
                     return;
                 }
 
-                itemViewModel = masterView.ViewModel.Devices[position];
+                itemViewModel = masterView.ViewModel.Devices[(int)popupAction.Tag];
 
                 if (!masterView.ViewModel.CheckPasteAvailable(itemViewModel.Id))
                 {
@@ -127,6 +129,7 @@ namespace dorvefen.android.client.Adapters
 
                 menu.ShowAsDropDown(popupAction, 0, 0);
             };
+            popupAction.Tag = position;
 
             // The popup's buttons are looked up and given handlers once, so each click runs its
             // command once.
