@@ -30,7 +30,10 @@ namespace dorvefen.host
                 if (!mvxFileStore.Exists(filePath))
                 {
                     var assets = Environment.GetEnvironmentVariable("DORVEFEN_ASSETS_DIR") ?? Path.Combine(AppContext.BaseDirectory, "Assets");
-                    File.Copy(Path.Combine(assets, databaseFileName), filePath);
+                    // Copied beside the destination and moved into place once complete, so a copy
+                    // that fails partway leaves no file for the existence check to keep.
+                    File.Copy(Path.Combine(assets, databaseFileName), filePath + ".tmp", true);
+                    File.Move(filePath + ".tmp", filePath);
                 }
             }
             catch (Exception e)

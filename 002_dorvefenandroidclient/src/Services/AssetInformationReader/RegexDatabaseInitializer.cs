@@ -32,14 +32,17 @@ namespace dorvefen.android.client.Services.AssetInformationReader
             {
                 if (!mvxFileStore.Exists(filePath))
                 {
-                    // The asset is looked up under the same file name used for the destination.
+                    // The asset is looked up under the same file name used for the destination. It
+                    // is copied beside it and moved into place once complete, so a copy that fails
+                    // partway leaves no file for the existence check to keep.
                     using (var inputStream = Application.Context.Assets.Open(databaseFileName))
                     {
-                        using (var outputStream = new FileStream(filePath, FileMode.OpenOrCreate))
+                        using (var outputStream = new FileStream(filePath + ".tmp", FileMode.Create))
                         {
                             inputStream.CopyTo(outputStream);
                         }
                     }
+                    File.Move(filePath + ".tmp", filePath);
                 }
             }
             catch (Exception e)
