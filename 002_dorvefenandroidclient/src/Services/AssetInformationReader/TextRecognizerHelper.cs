@@ -62,13 +62,15 @@ namespace dorvefen.android.client.Services.AssetInformationReader
                 textRequestResults.Clear();
                 barcodeRequestResults.Clear();
 
-                // Only success listeners are attached, so a failed task never sets its end flag
-                // and the working flag stays true.
+                // A failed task ends its request with no results, so its end flag is still set and
+                // the working flag is cleared.
                 textRecognizer.Process(input)
-                              .AddOnSuccessListener(new SuccessListener(TextRequestDetection));
+                              .AddOnSuccessListener(new SuccessListener(TextRequestDetection))
+                              .AddOnFailureListener(new FailureListener(e => TextRequestDetection(null)));
 
                 barcodeScanner.Process(input)
-                              .AddOnSuccessListener(new SuccessListener(BarCodeRequestDetection));
+                              .AddOnSuccessListener(new SuccessListener(BarCodeRequestDetection))
+                              .AddOnFailureListener(new FailureListener(e => BarCodeRequestDetection(null)));
             }
             catch (Exception e)
             {
