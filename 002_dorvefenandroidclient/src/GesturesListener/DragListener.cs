@@ -140,6 +140,13 @@ namespace dorvefen.android.client.GesturesListener
 
         public bool OnTouch(View v, MotionEvent e)
         {
+            // Only the touch that goes down on the handle starts a drag; the later events of that
+            // touch, and any other, are left to the row.
+            if (e.Action != MotionEventActions.Down)
+            {
+                return false;
+            }
+
             list.PostInvalidateOnAnimation();
 
             // The dragged id is stored on the view model because the clip data is empty and the
