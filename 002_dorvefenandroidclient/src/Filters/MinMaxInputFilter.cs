@@ -28,9 +28,10 @@ namespace dorvefen.android.client.Filters
         {
             try
             {
-                // Builds the prospective text by inserting the new characters at the cursor, e.g.
-                // "1" typed after "2" in "2" gives "21", then checks it parses as a number.
-                if (double.TryParse(dest.ToString().Insert(dstart, source.ToString()),
+                // Builds the prospective text by putting the new characters in place of the
+                // replaced range, e.g. "1" typed after "2" in "2" gives "21", or "3" typed over the
+                // selected "5" of "25" gives "23", then checks it parses as a number.
+                if (double.TryParse(dest.ToString().Remove(dstart, dend - dstart).Insert(dstart, source.ToString()),
                         NumberStyles.Any,
                         System.Globalization.CultureInfo.InvariantCulture, out double input) && IsInRange(min, max, input))
                 {
