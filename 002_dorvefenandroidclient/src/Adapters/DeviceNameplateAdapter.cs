@@ -116,8 +116,8 @@ namespace dorvefen.android.client.Adapters
             // adapter is bound to, or positions will mismatch.
             var currentProperty = properties[position];
 
-            // Handlers are added on every GetView call, so a recycled view gathers one more
-            // handler each time it is reused.
+            // The spinner and number rows add their handlers on every GetView call, so a recycled
+            // view gathers one more each time it is reused; the year row adds its own once.
             if (currentProperty.PossibleValues.Any())
             {
                 CreateSpinnerView(view, Resource.Id.sNameplateProperty);
@@ -126,7 +126,7 @@ namespace dorvefen.android.client.Adapters
 
             if (currentProperty.IsYearFormat())
             {
-                CreateInputView(view, currentProperty, Resource.Id.lDate, OnDatePropertyLayoutClick);
+                CreateInputView(view, position, Resource.Id.lDate, OnDatePropertyLayoutClick);
                 return view;
             }
 
@@ -139,15 +139,24 @@ namespace dorvefen.android.client.Adapters
             return view;
         }
 
-        private void CreateInputView(View view, DevicePropertyValueViewModel currentProperty, int resourceId, Action<DevicePropertyValueViewModel, View> onLayoutClick)
+        private void CreateInputView(View view, int position, int resourceId, Action<DevicePropertyValueViewModel, View> onLayoutClick)
         {
             // The lookup is typed as LinearLayout, so the year layout's lDate must be a
             // LinearLayout.
             View property = view.FindViewById<LinearLayout>(resourceId);
 
+            // The handlers are added once, when the view is new; a recycled view keeps them, and
+            // the tag tells them which property the view shows now.
+            var isNewView = property.Tag == null;
+            property.Tag = position;
+            if (!isNewView)
+            {
+                return;
+            }
+
             property.Click += (s, args) =>
             {
-                onLayoutClick.Invoke(currentProperty, view);
+                onLayoutClick.Invoke(properties[(int)property.Tag], view);
             };
 
             // Hides the soft keyboard when the date layout gains focus, since the value is picked
