@@ -60,6 +60,9 @@ namespace dorvefen.android.client.Views
             if (!ViewModel.IsWorking)
             {
                 SetContentView(Resource.Layout.AboutScreenView);
+                // The new spinner takes the handler, as in OnResume.
+                languageSpinner = FindViewById<MvxSpinner>(Resource.Id.spinnerLanguage);
+                languageSpinner.ItemSelected += LanguageSpinner_ItemSelected;
             }
         }
 

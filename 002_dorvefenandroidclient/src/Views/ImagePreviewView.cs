@@ -42,8 +42,13 @@ namespace dorvefen.android.client.Views
         public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
         {
             base.OnConfigurationChanged(newConfig);
-            // Recomputes the popup size for the new screen dimensions after rotation.
+            // Recomputes the popup size for the new screen dimensions after rotation. The layout
+            // is inflated again, so the shown image moves to the new image view (the old view is
+            // looked up again, as OnPause may have disposed its peer).
+            var drawable = FindViewById<ImageView>(Resource.Id.imgPreviewDevice).Drawable;
             ShowAsPopup(Resource.Layout.ImagePreviewView);
+            image = FindViewById<ImageView>(Resource.Id.imgPreviewDevice);
+            image.SetImageDrawable(drawable);
         }
 
         protected void ShowAsPopup(int resId)

@@ -49,6 +49,8 @@ namespace dorvefen.android.client.Views
             if (!ViewModel.IsWorking)
             {
                 this.ShowAsPopup(Resource.Layout.SiteDevicesBulkInsert);
+                // The layout is inflated again, so its new header takes the click handler.
+                this.FindViewById<TableLayout>(Resource.Id.lytFilterHeader).Click += OnHeaderClick;
             }
         }
 
