@@ -11,8 +11,8 @@ namespace dorvefen.android.client.Controls
     using Views;
 
     /// <summary>
-    /// Edit text with optional microphone and clear buttons; the right-hand drawable is shown only
-    /// while there is text.
+    /// Edit text with optional microphone and clear buttons; with clear shown, the right-hand
+    /// drawable is shown only while there is text.
     /// </summary>
     [Register("dorvefen.android.client.controls.EOEditText")]
     public class EOEditText : EditText
@@ -110,7 +110,7 @@ namespace dorvefen.android.client.Controls
         {
             // A release within twice the right padding from the right edge counts as a button tap;
             // GetX is relative to the view.
-            if ((ShowMicrophone || ShowClear) && (e.Action == MotionEventActions.Up && e.GetX() >= (this.Right - this.TotalPaddingRight * 2)))
+            if ((ShowMicrophone || ShowClear) && (e.Action == MotionEventActions.Up && e.GetX() >= (this.Width - this.TotalPaddingRight * 2)))
             {
                 if (ShowMicrophone)
                 { 
@@ -152,8 +152,9 @@ namespace dorvefen.android.client.Controls
 
         private void UpdateShowClear()
         {
-            // Empty text hides the right drawable; any text restores the saved one.
-            if (string.IsNullOrEmpty(Text))
+            // With clear shown, empty text hides the right drawable; any text restores the saved
+            // one. Without it the saved drawable (such as the microphone) always stays.
+            if (ShowClear && string.IsNullOrEmpty(Text))
             {
                 SetCompoundDrawablesWithIntrinsicBounds(leftDrawable, topDrawable, null, bottomDrawable);
                 return;

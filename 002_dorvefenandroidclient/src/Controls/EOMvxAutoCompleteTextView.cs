@@ -62,8 +62,8 @@ namespace dorvefen.android.client.Controls
         public override bool OnTouchEvent(MotionEvent e)
         {
             // A touch release within the right padding area, where the compound drawable sits,
-            // counts as a button tap; RawX is in screen coordinates.
-            if ((ShowMicrophone || ShowClear) && (e.Action == MotionEventActions.Up && e.RawX >= (this.Right - this.TotalPaddingRight)))
+            // counts as a button tap; GetX is relative to the view.
+            if ((ShowMicrophone || ShowClear) && (e.Action == MotionEventActions.Up && e.GetX() >= (this.Width - this.TotalPaddingRight)))
             {
                 // Microphone wins over clear; it falls back to clear only if the hosting context
                 // cannot start speech recognition.
