@@ -43,6 +43,7 @@ namespace dorvefen.android.client
 			
 			return new DisposableAction(() =>
 			{
+				toast.Cancel();
 				toast.Dispose();
 			});
 		}

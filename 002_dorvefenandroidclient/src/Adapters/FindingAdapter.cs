@@ -27,11 +27,14 @@ namespace dorvefen.android.client.Adapters
 
             ExpandMaxLines(view, itemViewModel);
             // Re-applies the line limit on toggle; this assumes the toggle changes FindingOpened
-            // first. A recycled view gains an extra handler each reuse.
-            view.FindViewById<ToggleButton>(Resource.Id.btnToggleExpand).Click += (o, e) =>
+            // first. The handler is added once, when the view is new; the tag tells it which
+            // finding a recycled view shows now.
+            var toggle = view.FindViewById<ToggleButton>(Resource.Id.btnToggleExpand);
+            if (toggle.Tag == null) toggle.Click += (o, e) =>
             {
-                ExpandMaxLines(view, itemViewModel);
+                ExpandMaxLines(view, mainView.ViewModel.Findings[(int)toggle.Tag]);
             };
+            toggle.Tag = position;
             return view;
         }
 

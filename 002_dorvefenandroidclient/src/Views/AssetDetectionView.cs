@@ -32,6 +32,7 @@ namespace dorvefen.android.client.Views
         private readonly IMvxLog loggerService;
 
         private TextRecognizerHelper textRecognizerHelper;
+        private IExecutorService analysisExecutor;
 
         public AssetDetectionView()
         {
@@ -77,8 +78,9 @@ namespace dorvefen.android.client.Views
 
                 var imageAnalyzer = new ImageAnalysis.Builder().Build();
                 // Analysis runs on its own single thread, so Analyze calls never overlap one
-                // another.
-                imageAnalyzer.SetAnalyzer(Executors.NewSingleThreadExecutor(), this);
+                // another; the thread is shut down when the screen is destroyed.
+                analysisExecutor = Executors.NewSingleThreadExecutor();
+                imageAnalyzer.SetAnalyzer(analysisExecutor, this);
                 
 
                 try
@@ -155,6 +157,12 @@ namespace dorvefen.android.client.Views
         public override void Finish()
         {
             base.Finish();
+        }
+
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            analysisExecutor?.Shutdown();
         }
     }
 }

@@ -44,8 +44,9 @@ namespace dorvefen.android.client.Views
 
             this.OverridePendingTransition(Resource.Animation.fadein, Resource.Animation.fadeout);
 
-            // App center log
-            Crashes.GetErrorAttachments += GetErrorAttachments;
+            // App center log; the callback is set, not added, so a later login screen replaces it
+            // and no earlier one is kept alive.
+            Crashes.GetErrorAttachments = GetErrorAttachments;
 
             AppCenter.Start("<appcenter-app-secret>", typeof(Analytics), typeof(Crashes));
 
