@@ -62,6 +62,7 @@ namespace dorvefen.Tests.Services
         [Fact]
         public async Task ErrorStatusesAndUnreadableBodiesGiveDefaults()
         {
+            File.WriteAllText(temp.Store.NativePath("p.jpg"), "photo");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -89,6 +90,9 @@ namespace dorvefen.Tests.Services
                 Assert.Null(await rest.Get<List<int>>(prefix + "blank", true, false));
                 Assert.Null(await rest.Get<List<int>>(prefix + "missing", true, false));
                 Assert.Null(await rest.Post<string, List<int>>(prefix + "bad", "d", true, false));
+                Assert.Null(await rest.Post<string, List<int>>(prefix + "missing", "d", true, false));
+                Assert.Null(await rest.Put<string, List<int>>(prefix + "missing", "d", true, false));
+                Assert.Null(await rest.UploadFile<List<int>>(prefix + "missing", temp.Store.NativePath("p.jpg"), false));
                 Assert.True(await rest.Delete(prefix + "ok", true, false));
                 Assert.False(await rest.Delete(prefix + "missing", true, false));
                 listener.Stop();

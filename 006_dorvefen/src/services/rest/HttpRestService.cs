@@ -234,8 +234,8 @@ namespace dorvefen.services.rest
         }
 
         /// <summary>
-        /// The response status is not checked here, so an error body is returned and handed to
-        /// FormatResult as if it were data. The same holds for POST and PUT.
+        /// A non-success status throws, as GetStringAsync does for GET, so it is retried or gives
+        /// a null result instead of an error body taken as data. The same holds for POST and PUT.
         /// </summary>
         private async Task<string> UploadFileExecute(string url, string filePath)
         {
@@ -251,6 +251,7 @@ namespace dorvefen.services.rest
                     content.Add(fileContent, "file", filePath);
                     using (HttpResponseMessage message = await client.PostAsync(UrlApiRefactor(url), content))
                     {
+                        message.EnsureSuccessStatusCode();
                         apiResult = await message.Content.ReadAsStringAsync();
                     }
                 }
@@ -269,6 +270,7 @@ namespace dorvefen.services.rest
                 using (HttpResponseMessage message = await client.PostAsync(UrlApiRefactor(url),
                                                                             new StringContent(jsonContent, Encoding.UTF8, "application/json")))
                 {
+                    message.EnsureSuccessStatusCode();
                     apiResult = await message.Content.ReadAsStringAsync();
                 }
             }
@@ -286,6 +288,7 @@ namespace dorvefen.services.rest
                 using (HttpResponseMessage message = await client.PutAsync(UrlApiRefactor(url),
                                                                            new StringContent(jsonContent, Encoding.UTF8, "application/json")))
                 {
+                    message.EnsureSuccessStatusCode();
                     apiResult = await message.Content.ReadAsStringAsync();
                 }
             }
