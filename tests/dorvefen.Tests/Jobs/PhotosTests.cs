@@ -129,6 +129,21 @@ namespace dorvefen.Tests.Jobs
         }
 
         [Fact]
+        public async Task ADownloadedFindingPhotoIsClearedWhenItsFindingsAreDeleted()
+        {
+            var (run, site) = await SignInAndSync();
+            var sync = Mvx.IoCProvider.Resolve<IPhotoSyncService>();
+            var finding = Mvx.IoCProvider.Resolve<IDeviceFindingService>().GetByDevice(DeviceOf(site, "Incomer").Id).Single();
+            sync.Download(2, SyncPhotoType.Finding, site.Id, null, finding.Id, SyncPriority.High);
+            var downloaded = await WaitFor(() => Finding(finding.Id), f => f.PhotoId.HasValue);
+            Assert.False(downloaded.LocalImageIsNew);
+
+            sync.Delete(site.Id, new List<DeviceFinding> { downloaded });
+            Assert.Null(Finding(finding.Id).LocalImageName);
+            Assert.Null(Finding(finding.Id).PhotoId);
+        }
+
+        [Fact]
         public async Task TheQueueWaitsForTheNetworkThenGoesByPriority()
         {
             var (run, site) = await SignInAndSync();

@@ -240,17 +240,14 @@ namespace dorvefen.crossplatform.services.Images
         }
 
         /// <summary>
-        /// Findings whose image is not new are skipped here, since the inner delete would not queue
-        /// anything for them anyway.
+        /// Every finding's image is cleared; the inner delete queues a server delete only for an
+        /// image flagged as new.
         /// </summary>
         public void Delete(int siteId, List<DeviceFinding> findings, bool useGivenFindings = false)
         {
             foreach (var finding in findings)
             {
-                if (finding.LocalImageIsNew)
-                {
-                    Delete(siteId, finding, useGivenFindings);
-                }
+                Delete(siteId, finding, useGivenFindings);
             }
         }
 
