@@ -66,12 +66,15 @@ namespace dorvefen.Tests.Services
         }
 
         [Fact]
-        public void InitFailsOnAMissingOrMalformedFileAndKeepsTheLoadedUnits()
+        public void InitFailsOnAMissingMalformedOrEmptyFileAndKeepsTheLoadedUnits()
         {
             Assert.True(service.Init());
-            WriteUnits("{ not json");
-            Assert.False(service.Init());
-            Assert.Equal(2.5, service.Convert(PhysicalQuantityTypes.Power, "Watt", 2500, "k"), 6);
+            foreach (var json in new[] { "{ not json", "null", "" })
+            {
+                WriteUnits(json);
+                Assert.False(service.Init());
+                Assert.Equal(2.5, service.Convert(PhysicalQuantityTypes.Power, "Watt", 2500, "k"), 6);
+            }
 
             File.Delete(temp.Store.NativePath("PhysicalQuantity/PhysicalQuantity.json"));
             Assert.False(service.Init());

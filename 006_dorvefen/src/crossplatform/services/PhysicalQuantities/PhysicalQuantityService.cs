@@ -98,8 +98,8 @@ namespace dorvefen.crossplatform.services.PhysicalQuantities
         }
 
         /// <summary>
-        /// Replaces the shared container with the file's content. A missing or unreadable file
-        /// returns false and keeps the previous container.
+        /// Replaces the shared container with the file's content. A missing, unreadable, empty or
+        /// null file returns false and keeps the previous container.
         /// </summary>
         public bool Init()
         {
@@ -118,7 +118,13 @@ namespace dorvefen.crossplatform.services.PhysicalQuantities
 
             try
             {
-                physicalQuantityContainer = JsonConvert.DeserializeObject<PhysicalQuantityContainer>(fileContent);
+                var container = JsonConvert.DeserializeObject<PhysicalQuantityContainer>(fileContent);
+                if (container == null)
+                {
+                    return false;
+                }
+
+                physicalQuantityContainer = container;
                 return true;
             }
             catch (Exception ex)
