@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Expertise;
+using dorvefen.crossplatform.core.Interfaces.Idms;
 using dorvefen.crossplatform.core.Interfaces.Settings;
 using dorvefen.crossplatform.viewmodels.Identification;
 using dorvefen.viewmodels.Identification;
@@ -60,6 +61,9 @@ namespace dorvefen.Tests.Jobs
             Assert.Equal(user.CountryId, Mvx.IoCProvider.Resolve<ISettingsService>().GetAppUser(user.Login).Countries.Single().Id);
             Assert.NotNull(Mvx.IoCProvider.Resolve<IExpertiseService>().Expertise);
             Assert.Equal("Continue", run.Navigation.ShownViewModels.OfType<LoginViewModel>().Single().LoginButtonLabel);
+
+            // A user token that the user info endpoint refuses (e.g. expired) gives no user.
+            Assert.Null(await Mvx.IoCProvider.Resolve<IIdmsService>().GetUserInfo("expired"));
         }
     }
 }

@@ -103,6 +103,7 @@ namespace dorvefen.crossplatform.services.Idms
                 try
                 {
                     var webResult = await client.GetAsync(getUserApi);
+                    webResult.EnsureSuccessStatusCode();
                     var result = await webResult.Content.ReadAsStringAsync();
                     response = JsonConvert.DeserializeObject<UserInfoResponse>(result);
                 }
