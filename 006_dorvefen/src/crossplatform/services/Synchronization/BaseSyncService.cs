@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core;
 using dorvefen.crossplatform.core.Interfaces.Synchronization;
@@ -64,6 +65,7 @@ namespace dorvefen.crossplatform.services.Synchronization
             Started?.Invoke(this, EventArgs.Empty);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Start(bool fromSyncLoop)
         {
             // Paused is only raised when the loop itself stops, not on an explicit Start call.
@@ -85,8 +87,9 @@ namespace dorvefen.crossplatform.services.Synchronization
                 }
                 else
                 {
-                    // Marked and saved before the background run so a concurrent Start sees an
-                    // item Synchronizing and does not pick a second one.
+                    // Marked and saved, within this synchronized method, before the background run
+                    // so a concurrent Start sees an item Synchronizing and does not pick a second
+                    // one.
                     item.Status = SyncStatus.Running;
                     QueueItemService.Update(item);
 #pragma warning disable 4014
