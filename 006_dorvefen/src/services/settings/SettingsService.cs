@@ -136,7 +136,7 @@ namespace dorvefen.services.settings
         public DeviceFilterSetting GetDeviceFilterDisplay()
         {
             var user = GetCurrentLoguedUser();
-            if (user == null)
+            if (string.IsNullOrEmpty(user?.Login))
             {
                 // Without a current user a default filter is returned and nothing is read.
                 return new DeviceFilterSetting();
@@ -148,7 +148,7 @@ namespace dorvefen.services.settings
         public void SetDeviceFilterDisplay(DeviceFilterSetting value)
         {
             var user = GetCurrentLoguedUser();
-            if (user == null)
+            if (string.IsNullOrEmpty(user?.Login))
             {
                 return;
             }
