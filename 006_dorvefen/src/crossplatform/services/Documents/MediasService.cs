@@ -25,9 +25,9 @@ namespace dorvefen.crossplatform.services.Documents
 
         public async Task<bool> Get(string fileName, string saveFileName)
         {
-            // The file name is appended to the query as is, without URL encoding; the third
-            // argument's meaning is set by IHttpRestService.
-            return await this.restService.DownloadFile(ApiPath + fileName, saveFileName, true);
+            // The file name is URL encoded into the query; the third argument's meaning is set by
+            // IHttpRestService.
+            return await this.restService.DownloadFile(ApiPath + Uri.EscapeDataString(fileName), saveFileName, true);
         }
     }
 }
