@@ -130,7 +130,7 @@ namespace dorvefen.crossplatform.services.Idms
                 "grant_type=refresh_token&client_id={0}&client_secret={1}&refresh_token={2}"
                 , "<IDENTITY_CONSUMER_KEY>"
                 , "<IDENTITY_CONSUMER_SECRET>"
-                , refreshToken);
+                , Uri.EscapeDataString(refreshToken));
 
             var accessToken = await GetAccessToken(ServerAddress.Resolve(identityBaseUrl + accessTokenApi) , parameters);
             // Any new refresh token in the response is discarded.
