@@ -244,10 +244,11 @@ namespace dorvefen.viewmodels
             }
             // Expiry is set 5 seconds early, so with 120 seconds the token counts as expired 115
             // seconds from now and is renewed before the server rejects it.
-            LoguedUser.WebTokenEndValidity = DateTime.Now.AddSeconds(webAppsettings.WebTokenValiditySeconds - 5);
-            // Needed because LoguedUser returns a fresh object from settings, and changes to it
-            // are lost unless saved.
-            settingsService.SetLoguedUser(LoguedUser);
+            var loguedUser = LoguedUser;
+            loguedUser.WebTokenEndValidity = DateTime.Now.AddSeconds(webAppsettings.WebTokenValiditySeconds - 5);
+            // Needed because LoguedUser returns a fresh object from settings, so the object read
+            // above is the one changed and saved.
+            settingsService.SetLoguedUser(loguedUser);
         }
 
         /// <summary>
