@@ -1,13 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Settings;
 using dorvefen.crossplatform.core.Interfaces.Sites;
+using dorvefen.resources.labels;
 using dorvefen.viewmodels;
 using dorvefen.viewmodels.Identification;
 using dorvefen.viewmodels.Sites;
@@ -21,6 +25,8 @@ namespace dorvefen.Tests.Jobs
     public class SitesListTests
     {
         private static readonly HttpClient Http = new HttpClient();
+
+        private static readonly FieldInfo LoadInProgress = typeof(SitesListViewModel).GetField("loadInProgress", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static string Server => Environment.GetEnvironmentVariable("DORVEFEN_SERVER_URL") + "/";
 
@@ -184,6 +190,47 @@ namespace dorvefen.Tests.Jobs
 
             list.BackCommand.Execute(null);
             await run.WaitFor<LoginViewModel>();
+        }
+
+        [Fact]
+        public async Task TheTimerCountsAgainAfterASiteIsOpenedAndAfterAFailedCheck()
+        {
+            var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
+            var list = await run.WaitFor<SitesListViewModel>();
+            for (var i = 0; i < 50 && (list.SitesToDownload == 0 || (bool)LoadInProgress.GetValue(list)); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            // Back from a site's screen, the list counts once itself, then on its timer's first tick.
+            await list.CreateTemporarySite.ExecuteAsync();
+            await run.Navigation.Close(await run.WaitFor<SiteDetailViewModel>());
+            var counted = 0;
+            list.PropertyChanged += (sender, e) => counted += e.PropertyName == nameof(list.SitesToDownload) ? 1 : 0;
+            await list.LoadSites();
+            for (var i = 0; i < 50 && counted < 2; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal(2, counted);
+
+            // A sync while the web API cannot be reached fails, and leaves the timer's next counts free to run.
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            var server = Environment.GetEnvironmentVariable("DORVEFEN_SERVER_URL");
+            Environment.SetEnvironmentVariable("DORVEFEN_SERVER_URL", "http://127.0.0.1:" + port);
+            try
+            {
+                await list.SyncSitesCommand.ExecuteAsync();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DORVEFEN_SERVER_URL", server);
+            }
+            Assert.Contains(run.Dialogs.Messages, m => m.Contains(ViewModel.loginViewModel_NetworkError));
+            Assert.False((bool)LoadInProgress.GetValue(list));
         }
 
         [Fact]

@@ -128,8 +128,9 @@ namespace dorvefen.viewmodels.sites
         }
 
         /// <summary>
-        /// The timer is created only once. Its first tick fires immediately and it then repeats at
-        /// the period given by SitesListTimerSyncCount. Later calls only set timerWork again.
+        /// The timer is created when none runs, so once after each StopTimer. Its first tick fires
+        /// immediately and it then repeats at the period given by SitesListTimerSyncCount. Later
+        /// calls only set timerWork again.
         /// </summary>
         private void StartTimer()
         {
@@ -149,22 +150,20 @@ namespace dorvefen.viewmodels.sites
             if (!loadInProgress && timerWork)
             {
 #pragma warning disable CS4014
-                Task.Run(async () =>
-                {
-                    await LoadSyncCounts();
-                });
+                MainThread.InvokeOnMainThreadAsync(LoadSyncCounts);
 #pragma warning restore CS4014
             }
         }
 
         /// <summary>
         /// Clears timerWork before disposing, so a tick that is already pending sees the flag and
-        /// does nothing.
+        /// does nothing; the next StartTimer creates a new timer.
         /// </summary>
         public void StopTimer()
         {
             timerWork = false;
-            timer.Dispose();
+            timer?.Dispose();
+            timer = null;
         }
 
         public IMvxCommand Logout { get; }
@@ -257,8 +256,8 @@ namespace dorvefen.viewmodels.sites
         }
 
         /// <summary>
-        /// Returns null, with loadInProgress left true, when the server connection check fails.
-        /// Otherwise it returns the server's sync list, which may be empty.
+        /// Returns null when the server connection check fails. Otherwise it returns the server's
+        /// sync list, which may be empty.
         /// </summary>
         private async Task<List<SynchroSiteModel>> LoadSyncCounts()
         {
@@ -267,16 +266,17 @@ namespace dorvefen.viewmodels.sites
 
             if (!await IsServerConnectionValid())
             {
+                loadInProgress = false;
                 return result;
             }
 
             result = await siteSynchroService.GetSiteSynchro();
 
-            if (result != null && result.Any())
+            if (result != null)
             {
                 // For example, 5 server entries that are not FOR_DELETION, of which 3 already
-                // exist locally, give SitesToDownload = 2. An empty or null result leaves the
-                // previous value in place.
+                // exist locally, give SitesToDownload = 2; an empty list gives 0. A null result
+                // leaves the previous value in place.
                 var synchroIds = result.Where(o => o.SyncSiteStatus != (int)SyncSiteStatus.ForDeletion).Select(e => e.Id);
                 SitesToDownload = synchroIds.Count() - sitesService.CountSitesWithSynchros(synchroIds);
             }
@@ -394,7 +394,10 @@ namespace dorvefen.viewmodels.sites
             {
                 // Each site's photo uploads are moved to high priority. The cache value is true
                 // when no photo upload is still queued for that site. Dictionary.Add throws if the
-                // id is already a key, so the cache must be empty when this loop starts.
+                // id is already a key, so the cache must be empty when this loop starts. The
+                // handler is subscribed first, so a site whose last photo finishes during the
+                // checks is still reported.
+                photoSyncService.UploadSiteSynchronized += OnSiteSynchronized;
                 foreach(var site in sitesToUpload)
                 {
                     photoSyncService.UpdatePriorityBySiteId(site.Id, SyncAction.Upload, SyncPriority.High);
@@ -405,13 +408,13 @@ namespace dorvefen.viewmodels.sites
                 if (siteSynchroCache.Any(i => !i.Value))
                 {
                     // Upload each site once it's synchronized
-                    photoSyncService.UploadSiteSynchronized += OnSiteSynchronized;
                     var message = ConstructCachedSiteProgessMessage();
                     ShowProgressMessage(message);
                 } 
                 else
                 {
                     // Everything is already synchronized, so we can upload immediately
+                    photoSyncService.UploadSiteSynchronized -= OnSiteSynchronized;
                     await UploadSites(sitesToUpload);
                     siteSynchroCache.Clear();
                 }
@@ -568,8 +571,9 @@ namespace dorvefen.viewmodels.sites
         /// </summary>
         private void LogoutExecute()
         {
-            LoguedUser.IdmsRefreshToken = null;
-            settingsService.SetLoguedUser(LoguedUser);
+            var loguedUser = LoguedUser;
+            loguedUser.IdmsRefreshToken = null;
+            settingsService.SetLoguedUser(loguedUser);
 
             this.TrackEvent("Logout user");
             BackExecute();
@@ -763,6 +767,12 @@ namespace dorvefen.viewmodels.sites
         /// </summary>
         private async void OnSiteSynchronized(object sender, SiteSynchronizedEventArgs e)
         {
+            // Only the sites this sync uploads are waited for
+            if (!siteSynchroCache.ContainsKey(e.SiteId))
+            {
+                return;
+            }
+
             // Update the cache with the new entry
             // Because it's all on the UI thread, we don't care that the cache might change between checks
             siteSynchroCache[e.SiteId] = true;
