@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Devices;
+using dorvefen.crossplatform.core.extensions.InstalledBase;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Images;
 using dorvefen.crossplatform.core.Interfaces.Settings;
@@ -14,6 +15,7 @@ using dorvefen.crossplatform.core.Sites;
 using dorvefen.crossplatform.core.Synchronization;
 using dorvefen.crossplatform.core.Synchronization.Photo;
 using dorvefen.crossplatform.viewmodels.Devices.Findings.Items;
+using dorvefen.crossplatform.viewmodels.Photo.Parameters;
 using dorvefen.viewmodels.Photo;
 using dorvefen.viewmodels.sites;
 using MvvmCross;
@@ -125,6 +127,37 @@ namespace dorvefen.Tests.Jobs
             finally
             {
                 Environment.SetEnvironmentVariable("DORVEFEN_CAMERA_IMAGE", null);
+            }
+        }
+
+        [Fact]
+        public async Task APhotoDeletedWhileItsDownloadWaitsStaysDeleted()
+        {
+            var (run, site) = await SignInAndSync();
+            var sync = Mvx.IoCProvider.Resolve<IPhotoSyncService>();
+            await WaitFor(() => sync.AnyQueueItemForSite(site.Id, SyncAction.Download), any => !any);
+            var findings = Mvx.IoCProvider.Resolve<IDeviceFindingService>();
+            var finding = findings.GetByDevice(DeviceOf(site, "Incomer").Id).Single();
+            finding.PhotoId = 2;
+            findings.Update(finding);
+            Connectivity.Change(NetworkAccess.None);
+            try
+            {
+                // The finding's photo is on the server only: its screen waits for the download, and
+                // the user deletes the photo before it comes.
+                var closing = run.Navigation.Navigate<PhotoManagerViewModel, PhotoManagerParameter, PhotoManagerResult>(
+                    new PhotoManagerParameter(finding.Id, finding.PhotoId, finding.LocalImageName, SyncPhotoType.Finding, site.GetNewImageFilePath(), site.Id));
+                var photo = await run.WaitFor<PhotoManagerViewModel>();
+                photo.DeleteRequestedCommand.Execute(null);
+                Connectivity.Change(NetworkAccess.Internet);
+                await WaitFor(() => sync.AnyQueueItemForSite(site.Id, SyncAction.Download), any => !any);
+                Assert.False(photo.HasImage);
+                await photo.CloseCommand.ExecuteAsync();
+                Assert.True((await closing).PhotoRemoved);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DORVEFEN_NETWORK", null);
             }
         }
 

@@ -258,10 +258,14 @@ namespace dorvefen.viewmodels.Photo
         private void DeleteRequestedExecute()
         {
             // The deletion is reported only on close. imagePath is kept, so the caller decides
-            // what to do with the file.
+            // what to do with the file. Like a local pick, it supersedes any pending download, so
+            // a late download does not bring the photo back.
             Bytes = null;
             imageHasChanged = false;
             imageDeleted = true;
+            DownloadInProgress = false;
+            photoSyncService.Synchronized -= PhotoSyncService_Synchronized;
+            photoSyncService.Error -= PhotoSyncService_Error;
         }
 
         private string GetPhotoPath() => photoStatus switch
