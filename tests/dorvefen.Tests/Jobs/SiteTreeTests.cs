@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Sites;
@@ -187,6 +190,17 @@ namespace dorvefen.Tests.Jobs
             search.SelectedValue = search.Values.Single();
             await searching;
             Assert.Equal(("Volta Electric", "Mini 9", "MN9 C curve"), (bulk.BrandValue, bulk.RangeValue, bulk.TypeValue));
+            Assert.Equal("CIRCUIT_BREAKER", bulk.SiteDevicesBulkInsert.Single().DeviceTypeCode);
+
+            // The type cleared on the screen's thread, brand and range still narrow the list, which
+            // is rebuilt on that thread, the one its bindings use.
+            var rebuiltOn = new List<int>();
+            bulk.SiteDevicesBulkInsert.CollectionChanged += (sender, e) => rebuiltOn.Add(Environment.CurrentManagedThreadId);
+            var screen = new Thread(() => bulk.TypeClearCommand.Execute(null));
+            screen.Start();
+            screen.Join();
+            Assert.NotEmpty(rebuiltOn);
+            Assert.All(rebuiltOn, thread => Assert.Equal(screen.ManagedThreadId, thread));
             Assert.Equal("CIRCUIT_BREAKER", bulk.SiteDevicesBulkInsert.Single().DeviceTypeCode);
             bulk.BrandClearCommand.Execute(null);
             Assert.Equal(2, bulk.SiteDevicesBulkInsert.Count);

@@ -275,15 +275,16 @@ namespace dorvefen.viewmodels.Sites
             {
                 // The catalogue check runs on the thread pool and is waited on synchronously, so
                 // callers see the rebuilt list on return; the collection is cleared and refilled
-                // from that pool thread.
+                // on the calling thread, the one the screen's bindings use.
+                List<string> validDeviceTypes = null;
                 Task t = Task.Run(async () =>
                 {
                     // Only base types that hold catalogue entries matching every selected property
                     // are kept, for example a brand plus a range.
-                    List<string> validDeviceTypes = await catalogService.VerifyIfDevicesTypesContains(BaseDeviceTypes, properties.ToArray());
-                    CreateAvailableDeviceList(validDeviceTypes);
+                    validDeviceTypes = await catalogService.VerifyIfDevicesTypesContains(BaseDeviceTypes, properties.ToArray());
                 });
                 t.Wait();
+                CreateAvailableDeviceList(validDeviceTypes);
             }
             else
             {
