@@ -171,7 +171,7 @@ namespace dorvefen.viewmodels.Sites
                 {
                     // The tree is told to reload only when the bulk insert screen reports that
                     // devices were actually added.
-                    OnDeviceAdded?.Invoke(this, new DeviceAddedEventArgs(Id));
+                    await (OnDeviceAdded?.Invoke(this, new DeviceAddedEventArgs(Id)) ?? Task.CompletedTask);
                 }
             }
         });

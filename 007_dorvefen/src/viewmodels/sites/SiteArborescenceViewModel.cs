@@ -541,10 +541,9 @@ namespace dorvefen.viewmodels.Sites
             {
                 var newDevice = CreateTreeDevice(device.Value);
                 var hasNoParent = !newDevice.DeviceParentId.HasValue || newDevice.DeviceParentId.Value == 0;
-                // An item is a root when it is a chosen root item, or, when any ManageAll entry
-                // exists, when it has no parent. With no root items at all nothing qualifies, so
-                // rootDeviceIds stays empty and the tree shows nothing.
-                if (rootItems.Any(r => r.DeviceId == device.Key && !r.ManageAll) || (rootItems.Any(r => r.ManageAll) && hasNoParent))
+                // An item is a root when it is a chosen root item, or, when there are no root
+                // items or any ManageAll entry exists, when it has no parent.
+                if (rootItems.Any(r => r.DeviceId == device.Key && !r.ManageAll) || ((!rootItems.Any() || rootItems.Any(r => r.ManageAll)) && hasNoParent))
                 {
                     tempRootDevices.Add(newDevice);
                 }
