@@ -60,13 +60,14 @@ namespace dorvefen.viewmodels.Sites
         }
 
         /// <summary>
-        /// Reads false while locked. Changing it can flip CanChangeSynchronizationState, hence the
-        /// extra notification.
+        /// Reads false while locked. Changing it can flip CanChangeSynchronizationState and
+        /// ImageLink, hence the extra notifications.
         /// </summary>
         public bool SiteIsSynchronized { get => siteIsSynchronized && !IsLocked; set
             {
                 SetProperty(ref siteIsSynchronized, value);
                 RaisePropertyChanged(nameof(CanChangeSynchronizationState));
+                RaisePropertyChanged(nameof(ImageLink));
             }
         }
         public bool CanChangeSynchronizationState { get => !SiteIsSynchronized && !IsLocked; }

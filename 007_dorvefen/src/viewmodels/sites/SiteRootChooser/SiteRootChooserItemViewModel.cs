@@ -61,13 +61,21 @@ namespace dorvefen.viewmodels.Sites.SiteRootChooser
         public bool IsEnabled
         {
             get => isEnabled;
-            set => SetProperty(ref isEnabled, value);
+            set
+            {
+                SetProperty(ref isEnabled, value);
+                RaisePropertyChanged(() => BackgroundColor);
+            }
         }
 
         public int Level
         {
             get => level;
-            set => SetProperty(ref level, value);
+            set
+            {
+                SetProperty(ref level, value);
+                RaisePropertyChanged(() => BackgroundColor);
+            }
         }
 
         public IMvxCommand SelectedCommand { get; }
