@@ -407,7 +407,7 @@ namespace dorvefen.viewmodels.Sites
             // Only the top DefaultLevelCount levels open by default. With 2, roots (level 0) and
             // their children (level 1) start expanded, and deeper nodes start closed unless they
             // lie on the path to a target item.
-            var subTreeOpen = level < DefaultLevelCount;
+            var subTreeOpen = child.Level < DefaultLevelCount;
             var in_parentsToInclude = parentsToInclude.Contains(child.Id);
             child.SubTreeOpen = subTreeOpen || in_parentsToInclude;
 
