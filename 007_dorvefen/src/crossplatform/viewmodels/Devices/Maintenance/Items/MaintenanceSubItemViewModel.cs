@@ -185,8 +185,9 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance.Items
 
             Logger.Info("Navigate to CustomFindingViewModel");
             var result = await navigationService.Navigate<CustomFindingViewModel, CustomItemParameter, CustomItemResult>(parameter);
-            // A cancelled edit leaves Updated and every item unchanged.
-            if (result.Cancelled) return;
+            // A cancelled edit, or one left with the back button (no result), leaves Updated and
+            // every item unchanged.
+            if (result == null || result.Cancelled) return;
 
             // Custom finding is updated
             Updated = true;
