@@ -107,11 +107,11 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
 
         private async Task AddMaintenanceCommandExecute()
         {
-            var nbAvailableMaintenances = expertiseService.Expertise.GetMaintenances(device.DeviceTypeCode, parameter.AuditType).Count;
+            var availableMaintenances = expertiseService.Expertise.GetMaintenances(device.DeviceTypeCode, parameter.AuditType);
 
-            // Adding is refused once the list holds as many items as the expertise offers for this
-            // device type and audit.
-            if (Maintenances.Count() == nbAvailableMaintenances)
+            // Adding is refused once the list holds every type the expertise offers for this
+            // device type and audit (stored or mandatory), so the detail screen has a type to offer.
+            if (availableMaintenances.All(m => IsMaintenanceLoaded(m.MaintenanceCode)))
             {
                 TranslateShowToast("mobile.view.DeviceMaintenancesViewModel.AllMaintenanceAdded");
             }
