@@ -142,9 +142,8 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
             if (string.IsNullOrWhiteSpace(resultMaintenanceCode) || Maintenances.Any(m => resultMaintenanceCode.Equals(m.MaintenanceCode))) return;
 
             var baseMaintenances = deviceMaintenancesService.Get(device.Id);
-            // Takes the first stored maintenance not yet shown, which may not match the code
-            // returned by the detail screen.
-            var newMaintenance = baseMaintenances.FirstOrDefault(m => !IsMaintenanceLoaded(m.MaintenanceCode));
+            // Takes the stored maintenance of the code returned by the detail screen, if not yet shown.
+            var newMaintenance = baseMaintenances.FirstOrDefault(m => m.MaintenanceCode == resultMaintenanceCode && !IsMaintenanceLoaded(m.MaintenanceCode));
             if (newMaintenance != null)
             {
                 var maintenanceItemVM = Mvx.IoCProvider.IoCConstruct<MaintenanceItemViewModel>();
