@@ -100,12 +100,12 @@ namespace dorvefen.viewmodels.Devices
 			{
 				foreach (ExpMaintenance maint in maintenances)
 				{
-					if (!mandatoryMaintenances.Any(h => h.MaintenanceCode == maint.MaintenanceCode))
+					if (!mandatoryMaintenances.Any(h => h.MaintenanceCode == maint.MaintenanceCode) &&
+						maint.MaintenanceCode != currentMaintenance.MaintenanceCode)
 					{
 						MaintenanceTypes.Add(expertiseLabelsService.GetString(maint.MaintenanceCode));
-						// Dictionary.Add throws if two codes share the same label, or if a label
-						// was already added in Initialize. This can happen when the edited code
-						// also appears here and the device has no entries.
+						// Dictionary.Add throws if two codes share the same label. The edited code,
+						// already added in Initialize, is skipped.
 						maintenancesTypesIndex.Add(expertiseLabelsService.GetString(maint.MaintenanceCode), maint.MaintenanceCode);
 					}
 				}
