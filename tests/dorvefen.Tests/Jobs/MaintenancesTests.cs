@@ -5,6 +5,7 @@ using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.viewmodels.Devices.Findings;
 using dorvefen.crossplatform.viewmodels.Devices.Maintenance;
 using dorvefen.viewmodels.Devices;
+using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using MvvmCross.Commands;
 using Xunit;
@@ -80,7 +81,13 @@ namespace dorvefen.Tests.Jobs
             finding.Recommendation = "Replace the contacts";
             await ((IMvxAsyncCommand)finding.ValidateCommand).ExecuteAsync();
             await adding;
-            Assert.Single(placeholder.SubItems).Checked = false;
+            // Its edit left with the back button gives no result and changes nothing.
+            var sub = Assert.Single(placeholder.SubItems);
+            var editing = ((IMvxAsyncCommand)sub.EditCustomFindingCommand).ExecuteAsync();
+            await (await run.WaitFor<CustomFindingViewModel>()).CloseCommand.ExecuteAsync();
+            await editing;
+            Assert.Equal("Worn contacts", Assert.Single(sub.RiskItems).Title);
+            sub.Checked = false;
             await tab.Save(true);
             Assert.Contains(Mvx.IoCProvider.Resolve<IDeviceRisksService>().GetCustomByMaintenanceCodeAndDeviceId(device.Id, "MAINT_PREVENTIVE"), r => r.CustomValue == "Worn contacts" && !r.Checked);
 
@@ -100,6 +107,33 @@ namespace dorvefen.Tests.Jobs
             Assert.Same(placeholder, Assert.Single(tab.Maintenances));
             Assert.Null(service.Get(device.Id, "MAINT_MANUFACTURER"));
             Assert.NotNull(service.Get(device.Id, "MAINT_PREVENTIVE"));
+        }
+
+        [Fact]
+        public async Task ATypeRecordedUnderAnotherAuditLeavesNothingToAddAndSaysSo()
+        {
+            // The manufacturer's maintenance, offered in the first audit type only, is recorded.
+            var (run, tree, detail, tab) = await FindingsTests.OpenTab<MaintenancesViewModel>("Outgoing line 1");
+            var form = await StartAdding(run, tab);
+            form.SelectedMaintenanceType = Assert.Single(form.MaintenanceTypes, t => t == "Maintenance constructeur");
+            await form.CloseCommand.ExecuteAsync();
+            await FindingsTests.Until(() => tab.Maintenances.Count == 2);
+            await detail.CloseCommand.ExecuteAsync();
+
+            // The site's audit turns to the second type, which offers only the mandatory preventive one.
+            tree.ClosingRequestedCommand.Execute(null);
+            var site = await run.WaitFor<SiteDetailViewModel>();
+            site.SelectedAuditType = site.AuditTypes.Single(a => a.AuditTypeCode == 2);
+            await site.ShowTreeviewCommand.ExecuteAsync();
+            (detail, _) = await DeviceDetailTests.OpenDevice(run, await run.WaitFor<SiteArborescenceViewModel>(), "Outgoing line 1");
+            tab = detail.ViewModels.OfType<MaintenancesViewModel>().Single();
+            Assert.Equal(2, tab.Maintenances.Count);
+
+            // Nothing is left to add: the user is told so and stays on the device.
+            var adding = ((IMvxAsyncCommand)tab.AddMaintenanceCommand).ExecuteAsync();
+            Assert.True(adding.IsCompleted);
+            Assert.Contains("Toast: " + tab.GetLabel("mobile.view.DeviceMaintenancesViewModel.AllMaintenanceAdded"), run.Dialogs.Messages);
+            Assert.Same(detail, run.Navigation.CurrentViewModel);
         }
     }
 }
