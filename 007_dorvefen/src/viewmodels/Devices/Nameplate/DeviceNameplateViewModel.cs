@@ -816,12 +816,11 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 return;
             }
-            device.ProductRefCode = newReference;
-
             // Clears the values that belong to the old reference before the new one is applied.
-            // ClearProperties reads device.ProductRefCode, which has just been set to
-            // newReference, so the clearing uses the new reference's property list.
+            // ClearProperties reads device.ProductRefCode, so it runs while that still holds the
+            // old reference.
             ClearProperties();
+            device.ProductRefCode = newReference;
 
             var catalogProperties = catalogService.GetDevicePropertiesByRef(device.DeviceTypeCode, newReference); ;
 
