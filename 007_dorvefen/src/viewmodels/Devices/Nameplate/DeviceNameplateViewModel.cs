@@ -670,8 +670,8 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Each call adds handlers to Synchronized and Error. Calling it again for the same type,
-        /// such as after a new photo, adds them a second time. A handler removes itself after its
+        /// Each call adds handlers to Synchronized and Error, first removing those of the same type,
+        /// so a call again after a new photo keeps one of each. A handler removes itself after its
         /// first matching event, and CloseExecute removes all of them.
         /// </summary>
         private void ManagePhotoSynchronization(SyncPhotoType photoType)
@@ -682,12 +682,16 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 case SyncPhotoType.Device:
                     photoId = device.PhotoId;
+                    photoSyncService.Synchronized -= PhotoSyncService_SynchronizedDevicePhoto;
+                    photoSyncService.Error -= PhotoSyncService_ErrorDevicePhoto;
                     photoSyncService.Synchronized += PhotoSyncService_SynchronizedDevicePhoto;
                     photoSyncService.Error += PhotoSyncService_ErrorDevicePhoto;
                     devicePhotoStatus = ComputePhotoStatus(photoId, device.LocalImageName, isDownloadInProgress);
                     break;
                 case SyncPhotoType.Technical:
                     photoId = device.TechnicalPhotoId;
+                    photoSyncService.Synchronized -= PhotoSyncService_SynchronizedTechnicalPhoto;
+                    photoSyncService.Error -= PhotoSyncService_ErrorTechnicalPhoto;
                     photoSyncService.Synchronized += PhotoSyncService_SynchronizedTechnicalPhoto;
                     photoSyncService.Error += PhotoSyncService_ErrorTechnicalPhoto;
                     technicalPhotoStatus = ComputePhotoStatus(photoId, device.TechnicalImageName, isDownloadInProgress);
