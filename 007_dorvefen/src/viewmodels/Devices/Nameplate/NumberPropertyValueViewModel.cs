@@ -118,11 +118,11 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 double value;
 
-                // Assigning through Value converts the stored number into display units, but it
-                // also marks the property as changed during loading.
+                // The stored number is converted into display units and written to the field, as
+                // the Value setter would, without marking the property as changed during loading.
                 if (ConvertToDouble(propertyValue, out value))
                 {
-                    Value = physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, value, expertiseProperty.ScalePrefix).ToString(CultureInfo.InvariantCulture);
+                    this.propertyValue = ManageAccuracy(physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, value, expertiseProperty.ScalePrefix).ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
