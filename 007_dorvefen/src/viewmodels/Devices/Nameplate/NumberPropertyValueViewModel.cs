@@ -236,16 +236,17 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Current culture is tried first, then invariant with NumberStyles.Any, so both "1,5" and
-        /// "1.5" parse where the current culture allows.
+        /// Invariant with a dot decimal and no thousands separator is tried first, so stored
+        /// values read the same in every culture, then the current culture, so "1,5" typed where
+        /// the comma is the decimal separator parses too.
         /// </summary>
         private static bool ConvertToDouble(string value, out double result)
         {
-            if (double.TryParse(value, out result))
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return true;
             }
-            else if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            else if (double.TryParse(value, out result))
             {
                 return true;
             }
