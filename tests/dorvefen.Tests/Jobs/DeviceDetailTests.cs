@@ -1,13 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Sites;
 using dorvefen.crossplatform.viewmodels.Devices;
 using dorvefen.crossplatform.viewmodels.Devices.Nameplate;
+using dorvefen.crossplatform.viewmodels.Selection.SearchCatalog;
 using dorvefen.viewmodels.Devices.Nameplate;
+using dorvefen.viewmodels.sites;
 using dorvefen.viewmodels.Sites;
 using MvvmCross;
 using SixLabors.ImageSharp;
@@ -93,6 +99,85 @@ namespace dorvefen.Tests.Jobs
             var stored = Stored(deviceId);
             Assert.Equal(("MN9-32", "SN-777", "2015", "32", "CRITICAL"), (stored["REFERENCE"], stored["SERIAL_NUMBER"], stored["YEAR_OF_MANUFACTURE"], stored["RATED_CURRENT"], stored["CARE_LEVEL"]));
             Assert.Equal((int)DeviceTXRStatus.MediumFilled, Mvx.IoCProvider.Resolve<IDevicesService>().GetById(deviceId).TXRStatus);
+        }
+
+        [Fact]
+        public async Task AReferenceChosenFromTheCatalogueClearsWhatThePreviousReferenceFilledIn()
+        {
+            var (run, tree) = await SiteTreeTests.OpenNewSiteTree();
+            await SiteTreeTests.AddDevices(run, tree, tree.Devices.Single(), ("SWITCHBOARD", 1));
+            await SiteTreeTests.AddDevices(run, tree, SiteTreeTests.Items(tree, "SWITCHBOARD").Single(), ("CIRCUIT_BREAKER", 1));
+            var (_, nameplate) = await OpenDevice(run, tree, SiteTreeTests.Items(tree, "CIRCUIT_BREAKER").Single().Name);
+            foreach (var code in new[] { "BRAND", "RANGE", "TYPE" })
+            {
+                run.Dialogs.ConfirmAnswers.Enqueue(true);
+                await ((ProductIdentifierPropertyValueViewModel)Property(nameplate, code)).FreeInputCommand.ExecuteAsync();
+            }
+
+            // With the brand, range and type typed freely, the reference alone is chosen from the catalogue.
+            async Task ChooseReference(string reference)
+            {
+                ((ProductIdentifierPropertyValueViewModel)Property(nameplate, "REFERENCE")).OpenCatalogCommand.Execute(null);
+                var search = await run.WaitFor<SearchCatalogViewModel>();
+                search.FilterValue = reference;
+                await FindingsTests.Until(() => search.Values.FirstOrDefault()?.DisplayedLabel == reference);
+                search.SelectedValue = search.Values.First();
+            }
+            await ChooseReference("MN9-16");
+            await FindingsTests.Until(() => Property(nameplate, "CARE_LEVEL").Value == "STANDARD");
+            Assert.Equal(("16", "6"), (Property(nameplate, "RATED_CURRENT").Value, Property(nameplate, "BREAKING_CAPACITY").Value));
+
+            // XB-160 has a rated current only: what MN9-16 filled in and XB-160 does not have goes.
+            await ChooseReference("XB-160");
+            await FindingsTests.Until(() => Property(nameplate, "RATED_CURRENT").Value == "160");
+            Assert.Equal((null, null), (Property(nameplate, "BREAKING_CAPACITY").Value, Property(nameplate, "CARE_LEVEL").Value));
+        }
+
+        [Fact]
+        public async Task AStoredDecimalReadsTheSameWhereTheCommaIsTheDecimalSeparator()
+        {
+            // The back office offers a site whose breaker's rated current is stored as 16.0.
+            JsonObject Device(int id, int? parentId, string type, JsonArray values) => new JsonObject
+            {
+                ["Id"] = id, ["DeviceParentId"] = parentId, ["DeviceTypeCode"] = type, ["Name"] = type + " " + id, ["Ordre"] = id, ["Quantite"] = 1,
+                ["SyncDeviceId"] = "DEC-" + id, ["SyncParentDeviceId"] = parentId == null ? null : "DEC-" + parentId,
+                ["DevicePropertyValues"] = values, ["Constats"] = new JsonArray(), ["Risques"] = new JsonArray(),
+                ["Recommandations"] = new JsonArray(), ["Maintenances"] = new JsonArray()
+            };
+            var rating = new JsonArray(new JsonObject { ["PropertyDefCode"] = "RATED_CURRENT", ["Value"] = "16.0" });
+            var devices = new JsonArray(Device(1, null, "SITE", new JsonArray()), Device(2, 1, "SWITCHBOARD", new JsonArray()), Device(3, 2, "CIRCUIT_BREAKER", rating));
+            var body = new JsonObject
+            {
+                ["CustomerId"] = 101,
+                ["Site"] = new JsonObject
+                {
+                    ["Name"] = "Decimal plant", ["Street"] = "4 rue Basse", ["ZipCode"] = "38000", ["City"] = "Grenoble", ["CountryFree"] = "FR", ["CountryId"] = 33,
+                    ["SiteRootItems"] = new JsonArray(),
+                    ["Diagnostic"] = new JsonObject { ["AuditType"] = 1, ["DiagnosticState"] = 1, ["Devices"] = devices }
+                }
+            };
+            using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DORVEFEN_SERVER_URL")) };
+            var syncId = await (await http.PostAsync("admin/synchrosites", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
+                var sites = await run.WaitFor<SitesListViewModel>();
+                await sites.SyncSitesCommand.ExecuteAsync();
+                await sites.ShowSiteDetailCommand.ExecuteAsync(sites.Sites.Single(s => s.Name == "Decimal plant"));
+                await (await run.WaitFor<SiteDetailViewModel>()).ShowTreeviewCommand.ExecuteAsync();
+                var tree = await run.WaitFor<SiteArborescenceViewModel>();
+
+                // Where the dot groups thousands, the stored 16.0 still shows as 16 amperes.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var (_, nameplate) = await OpenDevice(run, tree, "CIRCUIT_BREAKER 3");
+                Assert.Equal("16", Property(nameplate, "RATED_CURRENT").Value);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                await http.DeleteAsync("admin/synchrosites/" + syncId);
+            }
         }
 
         [Fact]
