@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using MvvmCross.Logging;
 using dorvefen.viewmodels;
 using dorvefen.crossplatform.core.Api;
 
@@ -120,31 +121,40 @@ namespace dorvefen.crossplatform.viewmodels.Selection
         private bool hasValues = true;
         private string lastUpdate = string.Empty;
         /// <summary>
-        /// Runs in the background and returns before results arrive. The loop repeats while the
-        /// filter changed during a search, so typing "ab" fast while "a" is loading gives a second
-        /// pass for "ab".
+        /// Runs in the background and returns before results arrive. InProgress is set before the
+        /// search starts, so a change made meanwhile does not start a second loop. The loop repeats
+        /// while the filter changed during a search, so typing "ab" fast while "a" is loading gives
+        /// a second pass for "ab". A failed search is logged and ends the loop, so the next change
+        /// searches again.
         /// </summary>
         protected virtual void UpdateValues()
         {
+            InProgress = true;
+
             Task.Run(async () =>
             {
-                InProgress = true;
-
-                do
+                try
                 {
-                    lastUpdate = filterValue;
+                    do
+                    {
+                        lastUpdate = filterValue;
 
-                    var newSearchValues = await GetSearchResults();
+                        var newSearchValues = await GetSearchResults();
 
-                    Values = newSearchValues.ToList();
+                        Values = newSearchValues.ToList();
 
-                    await RaisePropertyChanged(() => Values);
+                        await RaisePropertyChanged(() => Values);
 
-                    // The list counts as empty when search is disabled, even if Values holds
-                    // items.
-                    HasValues = Values != null && Values.Any() && SearchEnabled;
+                        // The list counts as empty when search is disabled, even if Values holds
+                        // items.
+                        HasValues = Values != null && Values.Any() && SearchEnabled;
+                    }
+                    while (!lastUpdate.Equals(filterValue));
                 }
-                while (!lastUpdate.Equals(filterValue));
+                catch (Exception e)
+                {
+                    Logger.Error(e, "Selection - search failed");
+                }
 
                 InProgress = false;
 
