@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using MvvmCross.Logging;
 using dorvefen.crossplatform.core.Catalog;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.Api;
@@ -119,54 +120,62 @@ namespace dorvefen.crossplatform.viewmodels.Selection.SearchCatalog
         /// <summary>
         /// Every unset property is checked, not only those after the current one; properties with
         /// exactly one possible value under the current dependencies are filled in automatically.
+        /// If this fails, the failure is logged and the screen closes with what was chosen.
         /// </summary>
         private void AutoFillOtherValues()
         {
             Task.Run(async () =>
             {
-
-                foreach (var propertiesToSet in parameter.PropertiesToSet)
+                try
                 {
-                    var currentPropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertiesToSet);
-                    var currentValue = parameter.DependencyProperties.FirstOrDefault(x => x.PropertyCode == currentPropertyCode);
-
-                    if (currentValue != null)
+                    foreach (var propertiesToSet in parameter.PropertiesToSet)
                     {
-                        continue;
+                        var currentPropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertiesToSet);
+                        var currentValue = parameter.DependencyProperties.FirstOrDefault(x => x.PropertyCode == currentPropertyCode);
+
+                        if (currentValue != null)
+                        {
+                            continue;
+                        }
+
+                        var cataloguePropertyValues = await GetPossibleValues(currentPropertyCode);
+
+
+                        // Zero or several choices leave the property for the user to pick later.
+                        if (cataloguePropertyValues.Count() == 1)
+                        {
+                            SetSelectedValue(propertiesToSet, cataloguePropertyValues.First());
+                        }
+
                     }
+                    var hasNextPropertyToSet = await HasNextPropertyToSet();
 
-                    var cataloguePropertyValues = await GetPossibleValues(currentPropertyCode);
-
-
-                    // Zero or several choices leave the property for the user to pick later.
-                    if (cataloguePropertyValues.Count() == 1)
+                    if (!hasNextPropertyToSet)
                     {
-                        SetSelectedValue(propertiesToSet, cataloguePropertyValues.First());
+                        await Close();
                     }
-
+                    else
+                    {
+                        // Clearing the cache and the filter makes the refresh load the newly current
+                        // property.
+                        catalogueProperties = null;
+                        Values.Clear();
+                        ResetFilter();
+                    }
                 }
-                var hasNextPropertyToSet = await HasNextPropertyToSet();
-
-                if (!hasNextPropertyToSet)
+                catch (Exception e)
                 {
+                    Logger.Error(e, "Search catalog - auto fill failed");
                     await Close();
                 }
-                else
-                {
-                    // Clearing the cache and the filter makes the refresh load the newly current
-                    // property.
-                    catalogueProperties = null;
-                    Values.Clear();
-                    ResetFilter();
-                }
-
             });
         }
 
         private void SetSelectedValue(ExpPropertyDefType propertyToSet, CatalogProperty value)
         {
-            // Dictionary.Add throws if this property already has a result.
-            result.Result.Add(propertyToSet, value);
+            // A second pick for the same property, made while the first one's auto-fill still
+            // runs, replaces its result.
+            result.Result[propertyToSet] = value;
             var currentPropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertyToSet);
             // The chosen value is also written into the dependencies so later catalogue queries
             // are narrowed by it.
