@@ -670,8 +670,8 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Each call adds handlers to Synchronized and Error. Calling it again for the same type,
-        /// such as after a new photo, adds them a second time. A handler removes itself after its
+        /// Each call adds handlers to Synchronized and Error, first removing those of the same type,
+        /// so a call again after a new photo keeps one of each. A handler removes itself after its
         /// first matching event, and CloseExecute removes all of them.
         /// </summary>
         private void ManagePhotoSynchronization(SyncPhotoType photoType)
@@ -682,12 +682,16 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 case SyncPhotoType.Device:
                     photoId = device.PhotoId;
+                    photoSyncService.Synchronized -= PhotoSyncService_SynchronizedDevicePhoto;
+                    photoSyncService.Error -= PhotoSyncService_ErrorDevicePhoto;
                     photoSyncService.Synchronized += PhotoSyncService_SynchronizedDevicePhoto;
                     photoSyncService.Error += PhotoSyncService_ErrorDevicePhoto;
                     devicePhotoStatus = ComputePhotoStatus(photoId, device.LocalImageName, isDownloadInProgress);
                     break;
                 case SyncPhotoType.Technical:
                     photoId = device.TechnicalPhotoId;
+                    photoSyncService.Synchronized -= PhotoSyncService_SynchronizedTechnicalPhoto;
+                    photoSyncService.Error -= PhotoSyncService_ErrorTechnicalPhoto;
                     photoSyncService.Synchronized += PhotoSyncService_SynchronizedTechnicalPhoto;
                     photoSyncService.Error += PhotoSyncService_ErrorTechnicalPhoto;
                     technicalPhotoStatus = ComputePhotoStatus(photoId, device.TechnicalImageName, isDownloadInProgress);
@@ -816,12 +820,11 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 return;
             }
-            device.ProductRefCode = newReference;
-
             // Clears the values that belong to the old reference before the new one is applied.
-            // ClearProperties reads device.ProductRefCode, which has just been set to
-            // newReference, so the clearing uses the new reference's property list.
+            // ClearProperties reads device.ProductRefCode, so it runs while that still holds the
+            // old reference.
             ClearProperties();
+            device.ProductRefCode = newReference;
 
             var catalogProperties = catalogService.GetDevicePropertiesByRef(device.DeviceTypeCode, newReference); ;
 

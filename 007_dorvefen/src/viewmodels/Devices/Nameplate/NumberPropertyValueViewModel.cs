@@ -118,11 +118,11 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             {
                 double value;
 
-                // Assigning through Value converts the stored number into display units, but it
-                // also marks the property as changed during loading.
+                // The stored number is converted into display units and written to the field, as
+                // the Value setter would, without marking the property as changed during loading.
                 if (ConvertToDouble(propertyValue, out value))
                 {
-                    Value = physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, value, expertiseProperty.ScalePrefix).ToString(CultureInfo.InvariantCulture);
+                    this.propertyValue = ManageAccuracy(physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, value, expertiseProperty.ScalePrefix).ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -236,16 +236,17 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         }
 
         /// <summary>
-        /// Current culture is tried first, then invariant with NumberStyles.Any, so both "1,5" and
-        /// "1.5" parse where the current culture allows.
+        /// Invariant with a dot decimal and no thousands separator is tried first, so stored
+        /// values read the same in every culture, then the current culture, so "1,5" typed where
+        /// the comma is the decimal separator parses too.
         /// </summary>
         private static bool ConvertToDouble(string value, out double result)
         {
-            if (double.TryParse(value, out result))
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return true;
             }
-            else if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            else if (double.TryParse(value, out result))
             {
                 return true;
             }

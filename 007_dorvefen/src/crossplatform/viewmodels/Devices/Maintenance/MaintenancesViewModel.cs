@@ -107,11 +107,11 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
 
         private async Task AddMaintenanceCommandExecute()
         {
-            var nbAvailableMaintenances = expertiseService.Expertise.GetMaintenances(device.DeviceTypeCode, parameter.AuditType).Count;
+            var availableMaintenances = expertiseService.Expertise.GetMaintenances(device.DeviceTypeCode, parameter.AuditType);
 
-            // Adding is refused once the list holds as many items as the expertise offers for this
-            // device type and audit.
-            if (Maintenances.Count() == nbAvailableMaintenances)
+            // Adding is refused once the list holds every type the expertise offers for this
+            // device type and audit (stored or mandatory), so the detail screen has a type to offer.
+            if (availableMaintenances.All(m => IsMaintenanceLoaded(m.MaintenanceCode)))
             {
                 TranslateShowToast("mobile.view.DeviceMaintenancesViewModel.AllMaintenanceAdded");
             }
@@ -142,9 +142,8 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
             if (string.IsNullOrWhiteSpace(resultMaintenanceCode) || Maintenances.Any(m => resultMaintenanceCode.Equals(m.MaintenanceCode))) return;
 
             var baseMaintenances = deviceMaintenancesService.Get(device.Id);
-            // Takes the first stored maintenance not yet shown, which may not match the code
-            // returned by the detail screen.
-            var newMaintenance = baseMaintenances.FirstOrDefault(m => !IsMaintenanceLoaded(m.MaintenanceCode));
+            // Takes the stored maintenance of the code returned by the detail screen, if not yet shown.
+            var newMaintenance = baseMaintenances.FirstOrDefault(m => m.MaintenanceCode == resultMaintenanceCode && !IsMaintenanceLoaded(m.MaintenanceCode));
             if (newMaintenance != null)
             {
                 var maintenanceItemVM = Mvx.IoCProvider.IoCConstruct<MaintenanceItemViewModel>();
