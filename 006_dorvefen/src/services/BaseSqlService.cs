@@ -31,10 +31,10 @@ namespace dorvefen.services
         protected AsyncTableQuery<T> AsyncTable => ConnectionAsync.Table<T>();
 
         /// <summary>
-        /// Static and private to this generic class, so there is one lock per item type T, not one
-        /// per database file.
+        /// Static to this generic class and shared with its subclasses, so there is one lock per
+        /// item type T, not one per database file.
         /// </summary>
-        private static readonly object locker = new object();
+        protected static readonly object locker = new object();
 
         /// <summary>
         /// Database name
@@ -255,13 +255,16 @@ namespace dorvefen.services
 
             try
             {
-                if (runInTransaction)
+                lock (locker)
                 {
-                    ExecuteUpdate(items, itemProperties);
-                }
-                else
-                {
-                    ExecuteUpdate(items.First(), itemProperties);
+                    if (runInTransaction)
+                    {
+                        ExecuteUpdate(items, itemProperties);
+                    }
+                    else
+                    {
+                        ExecuteUpdate(items.First(), itemProperties);
+                    }
                 }
             }
             catch (Exception ex)
@@ -272,13 +275,22 @@ namespace dorvefen.services
 
         private void ExecuteUpdate(IList<T> items, IList<PropertyInfo> itemProperties)
         {
-            // Items are written in one transaction; the update path takes no lock.
+            // Items are written in one transaction, under the lock the caller holds; a failed item
+            // rolls it back, so the connection is left with no open transaction.
             Connection.BeginTransaction();
-            foreach (var item in items)
+            try
             {
-                ExecuteUpdate(item, itemProperties);
+                foreach (var item in items)
+                {
+                    ExecuteUpdate(item, itemProperties);
+                }
+                Connection.Commit();
             }
-            Connection.Commit();
+            catch
+            {
+                Connection.Rollback();
+                throw;
+            }
         }
 
         private void ExecuteUpdate(T item, IList<PropertyInfo> itemProperties)
@@ -372,8 +384,8 @@ namespace dorvefen.services
                 {
                     var isSuccess = true;
                     var i = 0;
-                    // Stops at the first item that does not delete exactly one row; a caught
-                    // exception leaves isSuccess unchanged and moves on.
+                    // Stops at the first item that does not delete exactly one row or whose
+                    // delete throws.
                     while(i < items.Count & isSuccess)
                     {
                         try
@@ -383,6 +395,7 @@ namespace dorvefen.services
                         catch (SQLiteException ex)
                         {
                             Error.Track(Error.Create(ex));
+                            isSuccess = false;
                         }
                         i++;
                     }

@@ -100,6 +100,20 @@ namespace dorvefen.Tests.Services
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task FailedListWritesReportFailureAndLeaveNoTransactionOpen()
+        {
+            var site = Stored();
+            // Another connection to the same file drops the table, so each list write below fails.
+            new SitesService(temp.Store).ResetAndClose();
+            Assert.False(await sites.DeleteAllAsync(new List<Site> { site }));
+            await sites.UpdateOnlyAsync(new List<Site> { site }, nameof(Site.City));
+
+            // Once the table is back, a row this service inserts is committed for other connections.
+            var other = new SitesService(temp.Store);
+            Assert.NotNull(other.GetById(Stored("B").Id));
+        }
+
+        [Fact]
         public void SitesToUploadAreTheCustomersUnlockedSitesWaitingForSynchro()
         {
             var waiting = (int)SiteStatus.WaitForSynchro;
