@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
+using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Sites;
+using dorvefen.services.Devices;
 using dorvefen.services.Sites;
 using Xunit;
 
@@ -111,6 +114,18 @@ namespace dorvefen.Tests.Services
             // Once the table is back, a row this service inserts is committed for other connections.
             var other = new SitesService(temp.Store);
             Assert.NotNull(other.GetById(Stored("B").Id));
+        }
+
+        [Fact]
+        public void DeleteByDeviceIdsKeepsEveryRowWhenAnIdCannotBeRead()
+        {
+            var risks = new DeviceRisksService(temp.Store);
+            var risk = new DeviceRisque { DeviceId = 1 };
+            risks.Insert(risk);
+
+            // The ids are read as the deletes run; the second device is missing.
+            risks.DeleteByDeviceIds(new[] { new Device { Id = 1 }, null }.Select(d => d.Id));
+            Assert.NotNull(risks.GetById(risk.Id));
         }
 
         [Fact]

@@ -25,22 +25,26 @@ namespace dorvefen.crossplatform.services.Devices
             // own table.
             string query = $"DELETE FROM {Connection.GetMapping<T>().TableName} WHERE {nameof(BaseDeviceLink.DeviceId)} =?;";
 
-            try
+            lock (locker)
             {
-                // All deletes run in one transaction so that they are committed together.
-                Connection.BeginTransaction();
-                foreach (int deviceId in deviceIds)
+                try
                 {
-                    Connection.Execute(query, new object[] { deviceId });
-                }
+                    // All deletes run in one transaction so that they are committed together.
+                    Connection.BeginTransaction();
+                    foreach (int deviceId in deviceIds)
+                    {
+                        Connection.Execute(query, new object[] { deviceId });
+                    }
 
-                Connection.Commit();
-            }
-            catch (Exception e)
-            {
-                // On failure the error is only tracked; the open transaction is neither committed
-                // nor rolled back here, and the caller gets no exception.
-                Error.Track(Error.Create(e));
+                    Connection.Commit();
+                }
+                catch (Exception e)
+                {
+                    // On failure the transaction is rolled back, so no delete is kept, and the
+                    // error is only tracked; the caller gets no exception.
+                    Connection.Rollback();
+                    Error.Track(Error.Create(e));
+                }
             }
         }
     }
