@@ -129,6 +129,18 @@ namespace dorvefen.Tests.Services
         }
 
         [Fact]
+        public void TheWorstChildStatusReachesADeviceWhoseParentIdIsZero()
+        {
+            var devices = new DevicesService(temp.Store);
+            var root = new Device { DeviceParentId = 0, TXRStatus = 1 };
+            devices.Insert(root);
+            devices.Insert(new Device { DeviceParentId = root.Id, TXRStatus = 3 });
+
+            devices.SetWorstTXRChildren(root.Id);
+            Assert.Equal(3, devices.GetById(root.Id).TXRStatus);
+        }
+
+        [Fact]
         public void SitesToUploadAreTheCustomersUnlockedSitesWaitingForSynchro()
         {
             var waiting = (int)SiteStatus.WaitForSynchro;

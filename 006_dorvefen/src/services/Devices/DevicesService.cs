@@ -113,12 +113,13 @@ namespace dorvefen.services.Devices
             parent.TXRStatus = worstTXR;
             UpdateOnly(parent, nameof(Device.TXRStatus));
             // The substation link takes priority over the direct parent link when walking upward;
-            // each ancestor is recomputed in turn until one is unchanged.
+            // each ancestor is recomputed in turn until one is unchanged. A parent id of 0 counts
+            // as no parent, as in GetDevicesTree.
             if (parent.PosteId.HasValue)
             {
                 SetWorstTXRChildren(parent.PosteId.Value);
             }
-            else if (parent.DeviceParentId.HasValue)
+            else if (parent.DeviceParentId.HasValue && parent.DeviceParentId.Value != 0)
             {
                 SetWorstTXRChildren(parent.DeviceParentId.Value);
             }
