@@ -8,8 +8,10 @@ using dorvefen.crossplatform.core.Expertise;
 using dorvefen.crossplatform.core.extension.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Catalogue;
 using dorvefen.crossplatform.core.Interfaces.Expertise;
+using dorvefen.crossplatform.core.Settings;
 using dorvefen.crossplatform.core.WorkModel.Nameplate;
 using dorvefen.crossplatform.services.Expertise;
+using dorvefen.services.Expertise;
 using MvvmCross.Logging;
 using SQLite;
 using Xunit;
@@ -181,6 +183,25 @@ namespace dorvefen.Tests.Services
             var early = Result(4, "2027");
             Assert.Same(early, Service.GetWorst(new List<NextMaintenanceDateResult> { Result(3, "2030"), early, Result(3, "x") }));
             Assert.Throws<ArgumentNullException>(() => Service.GetWorst(new List<NextMaintenanceDateResult> { Result(3, " ") }));
+        }
+    }
+
+    public class ExpertiseLabelsTests
+    {
+        [Fact]
+        public void ACountryWithoutLabelsGetsAnEmptyTableAndTheCodesBack()
+        {
+            using (var temp = new TempStore())
+            {
+                var settings = temp.NewSettings();
+                settings.SetLoguedUser(new LoguedUserSettings { Login = "tech", CountryId = 5, Culture = "en" });
+                temp.Store.EnsureFolderExists("RessourcesExpertises-5");
+                var labels = new ExpertiseLabelsService(settings, temp.Store);
+
+                labels.LoadConnection();
+                Assert.False(labels.IsAvailable());
+                Assert.Equal("Report.Title", labels.GetString("Report.Title"));
+            }
         }
     }
 }

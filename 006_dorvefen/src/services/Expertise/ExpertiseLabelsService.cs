@@ -42,14 +42,15 @@ namespace dorvefen.services.Expertise
             int countryId = settingsService.GetCurrentLoguedUser().CountryId;
             string pathFile = storageService.NativePath($"RessourcesExpertises-{countryId}/expertiseLabels.sql");
 
-            // Opening with Create creates the file, so Exists below is normally true and
-            // CreateTable may not run on a fresh file.
+            // Opening with Create creates the file, so whether it existed is read before opening,
+            // and a fresh file gets its table.
+            bool fileExists = storageService.Exists(pathFile);
             connection = new SQLiteConnection(pathFile, SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.SharedCache, true)
             {
                 BusyTimeout = new TimeSpan(0, 0, 5, 0)
             };
 
-            if (!storageService.Exists(pathFile))
+            if (!fileExists)
             {
                 connection.CreateTable<ExpertiseLabelModel>();
             }
