@@ -89,9 +89,13 @@ namespace dorvefen.services.Catalog
             try
             {
                 // Cached connections must be disposed before unzipping, so the extracted files can
-                // overwrite the open database files and later queries reopen the new data.
-                this.ResetConnections();
-                zipService.UnZip(savedFilePath, this.storageService.NativePath(DatabaseFolder), true);
+                // overwrite the open database files and later queries reopen the new data. The
+                // lock every query takes keeps lookups off the connections and files meanwhile.
+                lock (locker)
+                {
+                    this.ResetConnections();
+                    zipService.UnZip(savedFilePath, this.storageService.NativePath(DatabaseFolder), true);
+                }
             }
             catch (Exception e)
             {
