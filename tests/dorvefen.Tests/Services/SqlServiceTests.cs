@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
+using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Sites;
+using dorvefen.services.Devices;
 using dorvefen.services.Sites;
 using Xunit;
 
@@ -97,6 +100,44 @@ namespace dorvefen.Tests.Services
             Assert.NotNull(sites.GetById(kept.Id));
             Assert.True(await sites.DeleteAllAsync(new List<Site> { kept }));
             Assert.Null(sites.GetById(kept.Id));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task FailedListWritesReportFailureAndLeaveNoTransactionOpen()
+        {
+            var site = Stored();
+            // Another connection to the same file drops the table, so each list write below fails.
+            new SitesService(temp.Store).ResetAndClose();
+            Assert.False(await sites.DeleteAllAsync(new List<Site> { site }));
+            await sites.UpdateOnlyAsync(new List<Site> { site }, nameof(Site.City));
+
+            // Once the table is back, a row this service inserts is committed for other connections.
+            var other = new SitesService(temp.Store);
+            Assert.NotNull(other.GetById(Stored("B").Id));
+        }
+
+        [Fact]
+        public void DeleteByDeviceIdsKeepsEveryRowWhenAnIdCannotBeRead()
+        {
+            var risks = new DeviceRisksService(temp.Store);
+            var risk = new DeviceRisque { DeviceId = 1 };
+            risks.Insert(risk);
+
+            // The ids are read as the deletes run; the second device is missing.
+            risks.DeleteByDeviceIds(new[] { new Device { Id = 1 }, null }.Select(d => d.Id));
+            Assert.NotNull(risks.GetById(risk.Id));
+        }
+
+        [Fact]
+        public void TheWorstChildStatusReachesADeviceWhoseParentIdIsZero()
+        {
+            var devices = new DevicesService(temp.Store);
+            var root = new Device { DeviceParentId = 0, TXRStatus = 1 };
+            devices.Insert(root);
+            devices.Insert(new Device { DeviceParentId = root.Id, TXRStatus = 3 });
+
+            devices.SetWorstTXRChildren(root.Id);
+            Assert.Equal(3, devices.GetById(root.Id).TXRStatus);
         }
 
         [Fact]
