@@ -192,12 +192,13 @@ namespace Reporting
             {
                 List<dorvefen.crossplatform.core.Devices.Device> baseDevice;
                 // Mirrors the device filter above: with no restriction the tree starts at devices
-                // without a parent, otherwise at the selected root devices.
+                // without a parent, otherwise at the selected root devices that are not in another
+                // selected root's subtree.
                 if (!rootItems.Any() || rootItems.Any(item => item.ManageAll))
                     baseDevice = devices.Where(d => !d.DeviceParentId.HasValue).ToList();
                 else
                 {
-                    baseDevice = devices.Where(d => rootItems.Any(item => item.DeviceId == d.Id)).ToList();
+                    baseDevice = devices.Where(d => rootItems.Any(item => item.DeviceId == d.Id) && !devices.Any(p => p.Id == d.DeviceParentId)).ToList();
                 }
 
                 DataSourceModel datasource = GenerateTreeViewContext(loguedUser.CountryId, baseDevice, devices);
@@ -224,12 +225,13 @@ namespace Reporting
                     rootDevices.AddRange(GetAllChildren(fullDeviceList, directChildren.Select(device => device.Id)));
                 }
             }
-            return rootDevices;
+            // A root that lies in another root's subtree is reached twice; each device is kept once.
+            return rootDevices.Distinct().ToList();
         }
 
         /// <summary>
-        /// Depth-first walk: each device is followed by its subtree. A device reachable from two
-        /// selected roots is added twice, and a parent cycle would never end the recursion.
+        /// Depth-first walk: each device is followed by its subtree. A parent cycle would never end
+        /// the recursion.
         /// </summary>
         static List<dorvefen.crossplatform.core.Devices.Device> GetAllChildren(IList<dorvefen.crossplatform.core.Devices.Device> devices, IEnumerable<int> rootIds)
         {
@@ -285,9 +287,11 @@ namespace Reporting
                 }
 
                 string imagePath = expertiseService.Expertise.GetLocalImagePath(device.DeviceTypeCode, countryId);
-                // Throws FileNotFoundException when the device type has no image on disk, which
-                // stops the whole report.
-                deviceCxtModel.AddItem("#DeviceImage#", GetFileContent(imagePath));
+                // A device type with no image on disk is shown without one.
+                if (storageService.Exists(imagePath))
+                {
+                    deviceCxtModel.AddItem("#DeviceImage#", GetFileContent(imagePath));
+                }
 
                 model.Items.Add(deviceCxtModel);
             }

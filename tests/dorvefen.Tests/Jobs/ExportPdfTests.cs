@@ -1,9 +1,12 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
+using dorvefen.crossplatform.viewmodels.Sites;
+using dorvefen.viewmodels.Helpers;
 using dorvefen.viewmodels.sites;
 using dorvefen.viewmodels.Sites;
 using MvvmCross;
@@ -57,7 +60,7 @@ namespace dorvefen.Tests.Jobs
         }
 
         [Fact]
-        public async Task WithoutATemplateOrADeviceTypeImageNoReportIsMade()
+        public async Task WithoutATemplateNoReportIsMadeAndWithoutADeviceTypeImageTheTreeGoesWithoutIt()
         {
             var (run, site, export) = await OpenExport();
             export.SelectedCultureCode = "de";
@@ -66,13 +69,56 @@ namespace dorvefen.Tests.Jobs
 
             export.SelectedCultureCode = "en";
             var expertise = Path.Combine(run.DataFolder, "RessourcesExpertises-" + site.CountryId);
+            var report = Path.Combine(run.DataFolder, "Report.pdf");
             File.Delete(Path.Combine(expertise, "images", "circuit_breaker.png"));
             await export.GenerateReportCommand.ExecuteAsync();
+            Assert.Contains("Main LV board StandardIncomer CriticalOutgoing line 1 Standard", ReadText(report));
+            File.Delete(report);
             File.Delete(Path.Combine(expertise, "templates", "diagnostic.json"));
             await export.GenerateReportCommand.ExecuteAsync();
 
-            Assert.Equal(2, run.Dialogs.Messages.Count(m => m.Contains("Erreur lors de la génération du rapport")));
-            Assert.False(File.Exists(Path.Combine(run.DataFolder, "Report.pdf")));
+            Assert.Equal(1, run.Dialogs.Messages.Count(m => m.Contains("Erreur lors de la génération du rapport")));
+            Assert.False(File.Exists(report));
+        }
+
+        /// <summary>
+        /// Two new switchboards are chosen as the scope, then one is dropped into the other's branch:
+        /// the tree of the pre-report holds it once, under its new parent.
+        /// </summary>
+        [Fact]
+        public async Task AChosenRootMovedUnderAnotherChosenRootIsReportedOnce()
+        {
+            var (run, tree) = await SiteTreeTests.OpenSyncedSiteTree();
+            async Task<SiteArborescenceItemViewModel[]> Add(SiteArborescenceItemViewModel parent, string type, int count)
+            {
+                var shown = SiteTreeTests.Items(tree, type).Select(d => d.Id).ToList();
+                await SiteTreeTests.AddDevices(run, tree, parent, (type, count));
+                return SiteTreeTests.Items(tree, type).Where(d => !shown.Contains(d.Id)).ToArray();
+            }
+            // A branch of four levels, the template's depth, and a second board beside it.
+            var boards = await Add(SiteTreeTests.Row(tree, "Lyon plant"), "SWITCHBOARD", 2);
+            var third = (await Add((await Add(boards[0], "SWITCHBOARD", 1)).Single(), "SWITCHBOARD", 1)).Single();
+            await Add(third, "CIRCUIT_BREAKER", 1);
+            var choosing = tree.OpenRootChoserCommand.ExecuteAsync();
+            var chooser = await run.WaitFor<SiteRootChooserViewModel>();
+            foreach (var board in chooser.Devices.Where(d => d.Level == 1 && d.Name == boards[0].Name).ToList())
+            {
+                board.SelectedCommand.Execute(null);
+            }
+            await chooser.ValidateCommand.ExecuteAsync();
+            await choosing;
+
+            run.Dialogs.ActionSheetAnswers.Enqueue(tree.GetLabel("mobile.view.SiteArborescenceViewModel.LblAddChild"));
+            tree.DraggedId = boards[1].Id;
+            await tree.DropCommand.ExecuteAsync(new DragDropHelper { DragId = boards[1].Id, DropId = third.Id });
+            await tree.NavigateToExportPdfPageCommand.ExecuteAsync();
+            var export = await run.WaitFor<ExportPdfViewModel>();
+            export.ExportPdfReportPath = run.DataFolder;
+            export.SelectedCultureCode = "en";
+            await export.GenerateReportCommand.ExecuteAsync();
+
+            // The four boards of the branch, each once.
+            Assert.Equal(4, Regex.Matches(ReadText(Path.Combine(run.DataFolder, "Report.pdf")), Regex.Escape(boards[0].Name)).Count);
         }
 
         /// <summary>
