@@ -78,7 +78,6 @@ namespace dorvefen.crossplatform.helpers.Application
             deviceRecommendationsService.ResetAndClose();
             textService.ResetAndClose();
             rootItemsService.ResetAndClose();
-            // The photo queue is closed here but is not among the stores re-initialized below.
             photoQueueItemService.ResetAndClose();
 
             // NativePath("") is the root of the app's file store; every folder under it is removed
@@ -92,8 +91,7 @@ namespace dorvefen.crossplatform.helpers.Application
                 storageService.DeleteFile(file);
 
 
-            // Re-creates the stores on the now-empty file system. The diagnostic root items store
-            // is closed above but not re-initialized here.
+            // Re-creates the stores on the now-empty file system.
             deviceConstatsService.Initialize();
             deviceMaintenancesService.Initialize();
             devicePropertyValuesService.Initialize();
@@ -103,6 +101,8 @@ namespace dorvefen.crossplatform.helpers.Application
             deviceRisksService.Initialize();
             deviceRecommendationsService.Initialize();
             textService.Initialize();
+            rootItemsService.Initialize();
+            photoQueueItemService.Initialize();
 
             // Settings are cleared last, after the files and stores have been reset.
             settingsService.ClearAll();
