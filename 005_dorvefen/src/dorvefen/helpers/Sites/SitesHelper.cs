@@ -484,10 +484,16 @@ namespace dorvefen.helpers.Sites
             foreach(DeviceFinding finding in findings)
             {
                 finding.DeviceId = deviceToCopy.Id;
-                CopyImage(site, finding, SyncPhotoType.Finding, finding.PhotoId, finding.LocalImageName);
             }
 
             await deviceConstatsService.InsertAllAsync(findings);
+
+            // As for the device, the images are copied once each finding has its own Id, so the
+            // image columns saved and the photo jobs queued are the copy's, not the source's.
+            foreach(DeviceFinding finding in findings)
+            {
+                CopyImage(site, finding, SyncPhotoType.Finding, finding.PhotoId, finding.LocalImageName);
+            }
 
             IList<DeviceRisque> risks = deviceRisksService.GetByDevice(oldDeviceId);
             foreach(DeviceRisque risk in risks)
