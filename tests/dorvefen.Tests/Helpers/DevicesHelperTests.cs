@@ -1,10 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using dorvefen.crossplatform.core.Application;
+using dorvefen.crossplatform.core.Catalog;
 using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.Expertise;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Sites;
 using dorvefen.crossplatform.core.Sites;
+using SQLite;
 using Xunit;
 
 namespace dorvefen.Tests.Helpers
@@ -66,6 +72,32 @@ namespace dorvefen.Tests.Helpers
             Assert.Equal(new[] { ("C", 1), ("A", 2), ("B", 3) },
                 devices.GetChildren(poste.Id).OrderBy(d => d.Ordre).Select(d => (d.Name, d.Ordre)));
             Assert.Equal(poste.Id, devices.GetById(moved.Id).PosteId);
+        }
+
+        /// <summary>
+        /// A downloaded device names its brand and reference and has an empty rating: the catalogue
+        /// fills that row and adds the range.
+        /// </summary>
+        [Fact]
+        public async Task UpdateCatalogProperties_FillsAnEmptyStoredValueAndAddsTheMissingOnes()
+        {
+            using var env = new HelperEnvironment(e => e.DeviceTypeCodes.Single(d => d.DeviceTypeCode == "CB").PropertyDefCodes
+                .AddRange(new[] { "MARQUE", "REF", "RATING", "RANGE" }.Select(code => new ExpProperty { Code = code })));
+            Directory.CreateDirectory(env.Store.NativePath("Catalog"));
+            using (var catalog = new SQLiteConnection(env.Store.NativePath("Catalog/ib2diag.CB.sql")))
+            {
+                catalog.CreateTable<CatalogueItem>();
+                catalog.InsertAll(new[] { ("MARQUE", "VOLTA"), ("REF", "CX100"), ("RATING", "100"), ("RANGE", "CX") }
+                    .Select(p => new CatalogueItem { Reference = "CX100", PropertyDefcode = p.Item1, Value = p.Item2 }));
+            }
+            var values = env.Get<IDevicePropertyValuesService>();
+            values.InsertAll(new[] { ("MARQUE", "VOLTA"), ("REF", "CX100"), ("RATING", "") }
+                .Select(p => new DevicePropertyValue { DeviceId = 5, PropertyDefCode = p.Item1, Value = p.Item2 }).ToList());
+
+            await env.Get<IDevicesHelper>().UpdateCatalogProperties(new List<Device> { new Device { Id = 5, DeviceTypeCode = "CB" } }, new Progress<SyncProgress>());
+
+            Assert.Equal(new[] { "MARQUE=VOLTA", "RANGE=CX", "RATING=100", "REF=CX100" },
+                values.Get(5).Select(p => p.PropertyDefCode + "=" + p.Value).OrderBy(p => p));
         }
     }
 }

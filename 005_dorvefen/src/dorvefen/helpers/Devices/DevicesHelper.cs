@@ -778,20 +778,22 @@ namespace dorvefen.helpers.Devices
 
                 var catalogProperties = await LoadCatalogProperties(catalogCache, deviceType, productIdentifierValues);
 
-                // Catalogue values are only inserted for codes the device has no non-empty value
-                // for. Existing values are never overwritten.
+                // Catalogue values are only saved for codes the device has no non-empty value
+                // for. Existing values are never overwritten; a stored empty row takes the value.
                 var catalogPropertiesToManage =
                     catalogProperties.Where(p => !propertiesGroup.Any(prop => prop.PropertyDefCode == p.PropertyDefcode));
 
                 devicePropertyValuesToSave.AddRange(catalogPropertiesToManage.Select(catalogProperty => new DevicePropertyValue
                 {
+                    Id = devicePropertiesGroup.Value.FirstOrDefault(prop => prop.PropertyDefCode == catalogProperty.PropertyDefcode)?.Id ?? 0,
                     DeviceId = devicePropertiesGroup.Key,
                     PropertyDefCode = catalogProperty.PropertyDefcode,
                     Value = catalogProperty.Value
                 }));
             }
 
-            this.devicePropertyValuesService.InsertAll(devicePropertyValuesToSave);
+            this.devicePropertyValuesService.UpdateAll(devicePropertyValuesToSave.Where(p => p.Id > 0).ToList());
+            this.devicePropertyValuesService.InsertAll(devicePropertyValuesToSave.Where(p => p.Id == 0).ToList());
         }
 
         private ExpDeviceTypeCode GetDeviceType(Dictionary<string, ExpDeviceTypeCode> deviceTypeDic, string deviceTypeCode)
