@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -121,6 +122,27 @@ namespace dorvefen.Tests.Jobs
 
             // The four boards of the branch, each once.
             Assert.Equal(4, Regex.Matches(ReadText(Path.Combine(run.DataFolder, "Report.pdf")), Regex.Escape(boards[0].Name)).Count);
+        }
+
+        [Fact]
+        public async Task TheBreakersOfANewSitesBoardAreReportedOnceEach()
+        {
+            var (run, tree) = await SiteTreeTests.OpenNewSiteTree();
+            await SiteTreeTests.AddDevices(run, tree, tree.Devices.Single(), ("SWITCHBOARD", 1));
+            await SiteTreeTests.AddDevices(run, tree, SiteTreeTests.Items(tree, "SWITCHBOARD").Single(), ("CIRCUIT_BREAKER", 2));
+            await tree.NavigateToExportPdfPageCommand.ExecuteAsync();
+            var export = await run.WaitFor<ExportPdfViewModel>();
+            export.ExportPdfReportPath = run.DataFolder;
+            export.SelectedCultureCode = "en";
+
+            var generating = export.GenerateReportCommand.ExecuteAsync();
+            Assert.Same(generating, await Task.WhenAny(generating, Task.Delay(TimeSpan.FromSeconds(60))));
+
+            var text = ReadText(Path.Combine(run.DataFolder, "Report.pdf"));
+            foreach (var breakers in SiteTreeTests.Items(tree, "CIRCUIT_BREAKER").GroupBy(b => b.Name))
+            {
+                Assert.Equal(breakers.Count(), Regex.Matches(text, Regex.Escape(breakers.Key)).Count);
+            }
         }
 
         [Fact]

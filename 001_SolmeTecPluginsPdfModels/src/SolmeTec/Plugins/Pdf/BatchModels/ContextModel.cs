@@ -63,12 +63,13 @@ namespace SolmeTec.Plugins.Pdf.BatchModels
         }
 
         /// <summary>
-        /// The items of the DataSourceModel under the key, each given this context as parent;
-        /// empty when the key holds no data source.
+        /// The items of the DataSourceModel under the key in this context, each given this context
+        /// as parent; empty when this context holds no data source under the key, so an item with
+        /// no children of its own loops over none, not over its parent's list that holds it.
         /// </summary>
         public IList<ContextModel> GetDataSourceItems(string key)
         {
-            if (!(GetItem(key) is DataSourceModel source))
+            if (key == null || !items.TryGetValue(key, out var found) || !(found is DataSourceModel source))
                 return new List<ContextModel>();
             foreach (var item in source.Items)
                 item.Parent = this;
