@@ -137,27 +137,10 @@ namespace dorvefen.Tests.Jobs
         public async Task AStoredDecimalReadsTheSameWhereTheCommaIsTheDecimalSeparator()
         {
             // The back office offers a site whose breaker's rated current is stored as 16.0.
-            JsonObject Device(int id, int? parentId, string type, JsonArray values) => new JsonObject
-            {
-                ["Id"] = id, ["DeviceParentId"] = parentId, ["DeviceTypeCode"] = type, ["Name"] = type + " " + id, ["Ordre"] = id, ["Quantite"] = 1,
-                ["SyncDeviceId"] = "DEC-" + id, ["SyncParentDeviceId"] = parentId == null ? null : "DEC-" + parentId,
-                ["DevicePropertyValues"] = values, ["Constats"] = new JsonArray(), ["Risques"] = new JsonArray(),
-                ["Recommandations"] = new JsonArray(), ["Maintenances"] = new JsonArray()
-            };
             var rating = new JsonArray(new JsonObject { ["PropertyDefCode"] = "RATED_CURRENT", ["Value"] = "16.0" });
-            var devices = new JsonArray(Device(1, null, "SITE", new JsonArray()), Device(2, 1, "SWITCHBOARD", new JsonArray()), Device(3, 2, "CIRCUIT_BREAKER", rating));
-            var body = new JsonObject
-            {
-                ["CustomerId"] = 101,
-                ["Site"] = new JsonObject
-                {
-                    ["Name"] = "Decimal plant", ["Street"] = "4 rue Basse", ["ZipCode"] = "38000", ["City"] = "Grenoble", ["CountryFree"] = "FR", ["CountryId"] = 33,
-                    ["SiteRootItems"] = new JsonArray(),
-                    ["Diagnostic"] = new JsonObject { ["AuditType"] = 1, ["DiagnosticState"] = 1, ["Devices"] = devices }
-                }
-            };
+            var devices = new JsonArray(SiteDetailTests.Device("DEC-", 1, null, "SITE"), SiteDetailTests.Device("DEC-", 2, 1, "SWITCHBOARD"), SiteDetailTests.Device("DEC-", 3, 2, "CIRCUIT_BREAKER", rating));
             using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DORVEFEN_SERVER_URL")) };
-            var syncId = await (await http.PostAsync("admin/synchrosites", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+            var syncId = await SiteDetailTests.PostSite(http, "Decimal plant", "4 rue Basse", devices);
             var culture = CultureInfo.CurrentCulture;
             try
             {

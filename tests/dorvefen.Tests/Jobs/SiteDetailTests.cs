@@ -148,23 +148,13 @@ namespace dorvefen.Tests.Jobs
         public async Task TheAuditScopeOfABigDownloadedSiteIsCancelledThenChosen()
         {
             // The back office offers a site with more devices than the scope limit (50).
-            var devices = new JsonArray(Device(1, null, "SITE"));
+            var devices = new JsonArray(Device("BIG-", 1, null, "SITE"));
             for (var id = 2; id <= 51; id++)
             {
-                devices.Add(Device(id, 1, "SWITCHBOARD"));
+                devices.Add(Device("BIG-", id, 1, "SWITCHBOARD"));
             }
-            var body = new JsonObject
-            {
-                ["CustomerId"] = 101,
-                ["Site"] = new JsonObject
-                {
-                    ["Name"] = "Big plant", ["Street"] = "3 rue Haute", ["ZipCode"] = "38000", ["City"] = "Grenoble", ["CountryFree"] = "FR", ["CountryId"] = 33,
-                    ["SiteRootItems"] = new JsonArray(),
-                    ["Diagnostic"] = new JsonObject { ["AuditType"] = 1, ["DiagnosticState"] = 1, ["Devices"] = devices }
-                }
-            };
             using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DORVEFEN_SERVER_URL")) };
-            var syncId = await (await http.PostAsync("admin/synchrosites", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+            var syncId = await PostSite(http, "Big plant", "3 rue Haute", devices);
             try
             {
                 var run = await SignInTests.SignInFirstTime("tech.fr@example.com");
@@ -222,15 +212,36 @@ namespace dorvefen.Tests.Jobs
             Assert.True(run.Dialogs.Messages.Any(m => m.Contains(text, StringComparison.OrdinalIgnoreCase)), text + " not in: " + string.Join(" | ", run.Dialogs.Messages));
         }
 
-        private static JsonObject Device(int id, int? parentId, string type)
+        /// <summary>
+        /// A device of a site the back office offers, named after its type and id.
+        /// </summary>
+        internal static JsonObject Device(string syncPrefix, int id, int? parentId, string type, JsonArray values = null)
         {
             return new JsonObject
             {
                 ["Id"] = id, ["DeviceParentId"] = parentId, ["DeviceTypeCode"] = type, ["Name"] = type + " " + id, ["Ordre"] = id, ["Quantite"] = 1,
-                ["SyncDeviceId"] = "BIG-" + id, ["SyncParentDeviceId"] = parentId == null ? null : "BIG-" + parentId,
-                ["DevicePropertyValues"] = new JsonArray(), ["Constats"] = new JsonArray(), ["Risques"] = new JsonArray(),
+                ["SyncDeviceId"] = syncPrefix + id, ["SyncParentDeviceId"] = parentId == null ? null : syncPrefix + parentId,
+                ["DevicePropertyValues"] = values ?? new JsonArray(), ["Constats"] = new JsonArray(), ["Risques"] = new JsonArray(),
                 ["Recommandations"] = new JsonArray(), ["Maintenances"] = new JsonArray()
             };
+        }
+
+        /// <summary>
+        /// The back office offers the technician's customer a site of these devices; its sync id, to delete it after.
+        /// </summary>
+        internal static async Task<string> PostSite(HttpClient http, string name, string street, JsonArray devices)
+        {
+            var body = new JsonObject
+            {
+                ["CustomerId"] = 101,
+                ["Site"] = new JsonObject
+                {
+                    ["Name"] = name, ["Street"] = street, ["ZipCode"] = "38000", ["City"] = "Grenoble", ["CountryFree"] = "FR", ["CountryId"] = 33,
+                    ["SiteRootItems"] = new JsonArray(),
+                    ["Diagnostic"] = new JsonObject { ["AuditType"] = 1, ["DiagnosticState"] = 1, ["Devices"] = devices }
+                }
+            };
+            return await (await http.PostAsync("admin/synchrosites", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
         }
     }
 }
