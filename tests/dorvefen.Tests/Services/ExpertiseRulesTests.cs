@@ -186,6 +186,10 @@ namespace dorvefen.Tests.Services
         }
     }
 
+    /// <summary>
+    /// Its settings service shares the static settings cache with the app's runs, so it runs with them.
+    /// </summary>
+    [Collection("Global")]
     public class ExpertiseLabelsTests
     {
         [Fact]
