@@ -248,22 +248,22 @@ namespace SolmeTec.Plugins.Pdf.Models.Elements
         /// <summary>
         /// Herite fields from upper element
         /// </summary>
-        /// <param name="eoElement">parent field</param>
-        public void HeriteFromParent(EOElement eoElement)
+        /// <param name="parent">parent field</param>
+        public void HeriteFromParent(EOElement parent)
         {
             // Copies only values that are unset; values already set on this element always win. A
             // null parent is ignored. Copying is one level deep, so parents must inherit before
             // children.
-            if (eoElement != null)
+            if (parent != null)
             {
-                if (fontColor == null) fontColor = eoElement.FontColor;
-                if(fontEncoding == null) fontEncoding = eoElement.FontEncoding;
-                if(fontName == null) fontName = eoElement.FontName;
+                if (fontColor == null) fontColor = parent.FontColor;
+                if(fontEncoding == null) fontEncoding = parent.FontEncoding;
+                if(fontName == null) fontName = parent.FontName;
                 // Zero means unset, so an explicit size of 0 is replaced by the parent's size.
-                if (fontSize == 0) fontSize = eoElement.FontSize;
+                if (fontSize == 0) fontSize = parent.FontSize;
                 // The property setter is used here, which gives the field a value, so a later call
                 // will not overwrite it.
-                if (!fontStyle.HasValue) FontStyle = eoElement.FontStyle;
+                if (!fontStyle.HasValue) FontStyle = parent.FontStyle;
             }
         }
 
