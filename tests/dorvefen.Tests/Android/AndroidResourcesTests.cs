@@ -35,11 +35,11 @@ namespace dorvefen.Tests.Android
         private static string FindClient()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "002_dorvefenandroidclient")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "dorvefen.android.client")))
             {
                 dir = dir.Parent;
             }
-            return Path.Combine(dir.FullName, "002_dorvefenandroidclient");
+            return Path.Combine(dir.FullName, "dorvefen.android.client");
         }
 
         private static IEnumerable<string> XmlFiles() =>
