@@ -143,25 +143,25 @@ namespace dorvefen.android.client.Adapters
         {
             // The lookup is typed as LinearLayout, so the year layout's lDate must be a
             // LinearLayout.
-            View property = view.FindViewById<LinearLayout>(resourceId);
+            View dateLayout = view.FindViewById<LinearLayout>(resourceId);
 
             // The handlers are added once, when the view is new; a recycled view keeps them, and
             // the tag tells them which property the view shows now.
-            var isNewView = property.Tag == null;
-            property.Tag = position;
+            var isNewView = dateLayout.Tag == null;
+            dateLayout.Tag = position;
             if (!isNewView)
             {
                 return;
             }
 
-            property.Click += (s, args) =>
+            dateLayout.Click += (s, args) =>
             {
-                onLayoutClick.Invoke(properties[(int)property.Tag], view);
+                onLayoutClick.Invoke(properties[(int)dateLayout.Tag], view);
             };
 
             // Hides the soft keyboard when the date layout gains focus, since the value is picked
             // in a dialog, not typed.
-            property.FocusChange += (r, args) =>
+            dateLayout.FocusChange += (r, args) =>
             {
                 if (args.HasFocus)
                 {
@@ -219,20 +219,20 @@ namespace dorvefen.android.client.Adapters
             // Defaults to the current month and year when the value is empty or cannot be parsed.
             var oldMonth = DateTime.Now.Month;
             var oldYear = DateTime.Now.Year;
-            var tempsdate = property.Value?.Split('/');
+            var dateParts = property.Value?.Split('/');
             // A bare year such as "2015" opens on December of that year; "3/2015" opens on March
             // 2015.
-            if (tempsdate != null && tempsdate.Length == 1 && !string.IsNullOrWhiteSpace(tempsdate[0]))
+            if (dateParts != null && dateParts.Length == 1 && !string.IsNullOrWhiteSpace(dateParts[0]))
             {
-                if (int.TryParse(tempsdate[0], out oldYear))
+                if (int.TryParse(dateParts[0], out oldYear))
                 {
                     oldMonth = 12;
                 }
             }
-            else if (tempsdate != null && tempsdate.Length == 2)
+            else if (dateParts != null && dateParts.Length == 2)
             {
-                int.TryParse(tempsdate[0], out oldMonth);
-                int.TryParse(tempsdate[1], out oldYear);
+                int.TryParse(dateParts[0], out oldMonth);
+                int.TryParse(dateParts[1], out oldYear);
             }
 
             // Clamps the start year into MinYear..MaxYear so the dialog never opens outside the
@@ -248,7 +248,7 @@ namespace dorvefen.android.client.Adapters
 
             // The result is stored as "month/year" with no leading zero, e.g. "3/2015"; the month
             // is passed 0-based, hence oldMonth - 1.
-            var datePickerLayout = new DatePickerDialog(view.Context, Resource.Style.NameplateDatePicker,
+            var datePickerDialog = new DatePickerDialog(view.Context, Resource.Style.NameplateDatePicker,
                 (ss, arg) => { property.Value = arg.Date.Month + "/" + arg.Date.Year; },
                 oldYear, oldMonth - 1, DateTime.Now.Day);
 
@@ -264,7 +264,7 @@ namespace dorvefen.android.client.Adapters
                 }
             }
             
-            var dayField = datePickerLayout.DatePicker.FindViewById(view.Resources.GetIdentifier("day", "id", "android"));
+            var dayField = datePickerDialog.DatePicker.FindViewById(view.Resources.GetIdentifier("day", "id", "android"));
             if (dayField != null)
             {
                 dayField.Visibility = ViewStates.Gone;
@@ -274,18 +274,18 @@ namespace dorvefen.android.client.Adapters
             // month, so e.g. in June with MinYear 2000 the earliest selectable date is June 1,
             // 2000.
             var epoch = new DateTime(1970, 1, 1);
-            datePickerLayout.DatePicker.MinDate =
+            datePickerDialog.DatePicker.MinDate =
                 (long) new DateTime(property.MinYear, DateTime.Now.Month, 1).Subtract(epoch).TotalMilliseconds;
-            datePickerLayout.DatePicker.MaxDate =
+            datePickerDialog.DatePicker.MaxDate =
                 (long) new DateTime(property.MaxYear, DateTime.Now.Month, 1).Subtract(epoch).TotalMilliseconds;
 
             // The neutral button clears the value to an empty string.
-            datePickerLayout.SetButton3(property.LblReset, (ss, arg) =>
+            datePickerDialog.SetButton3(property.LblReset, (ss, arg) =>
             {
                 property.Value = string.Empty;
             });
 
-            datePickerLayout.Show();
+            datePickerDialog.Show();
         }
     }
 }
