@@ -111,7 +111,7 @@ namespace dorvefen.android.client.Views
         /// When the extended properties are toggled, the scroll view jumps to the bottom of the
         /// show-more row so the newly shown list comes into view.
         /// </summary>
-        private void ViewModelT_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "ShowSecondaryProperties")
             {
@@ -128,21 +128,21 @@ namespace dorvefen.android.client.Views
             var listView = view.FindViewById<MvxListView>(listResourceId);
             listView.ItemsCanFocus = true;
             listView.Adapter = new DeviceNameplateAdapter(this, deviceProperties, BindingContext);
-            GetTotalHeightofListView(listView, Resource.Dimension.device_textview_height);
+            SetListViewHeight(listView, Resource.Dimension.device_textview_height);
         }
 
         /// <summary>
         /// Height is item count times (row dimension + 1 px divider); for example 8 items at 40 px
         /// give 8 * 41 = 328 px. Rows of other heights are not accounted for.
         /// </summary>
-        private void GetTotalHeightofListView(AbsListView listView, int dimensionId)
+        private void SetListViewHeight(AbsListView listView, int dimensionId)
         {
             var listAdapter = listView.Adapter;
-            int desiredWidth = (int)Resources.GetDimension(dimensionId);
-            ViewGroup.LayoutParams buttonLayoutParams = listView.LayoutParameters;
-            int totalHeight = listAdapter.Count * (desiredWidth + 1);
-            buttonLayoutParams.Height = totalHeight;
-            listView.LayoutParameters = buttonLayoutParams;
+            int rowHeight = (int)Resources.GetDimension(dimensionId);
+            ViewGroup.LayoutParams listLayoutParams = listView.LayoutParameters;
+            int totalHeight = listAdapter.Count * (rowHeight + 1);
+            listLayoutParams.Height = totalHeight;
+            listView.LayoutParameters = listLayoutParams;
             listView.RequestLayout();
         }
 
@@ -152,19 +152,19 @@ namespace dorvefen.android.client.Views
         /// </summary>
         private void SetVisualStateMargin()
         {
-            int standardMarginSidesInDp = (int)this.Resources.GetDimension(Resource.Dimension.visualStateIconMargin);
+            int iconSideMargin = (int)this.Resources.GetDimension(Resource.Dimension.visualStateIconMargin);
             int marginTopBottom = (int)this.Resources.GetDimension(Resource.Dimension.statusIconMargin);
-            DisplayMetrics displaysMetrics = new DisplayMetrics();
-            Activity.WindowManager.DefaultDisplay.GetMetrics(displaysMetrics);
+            DisplayMetrics displayMetrics = new DisplayMetrics();
+            Activity.WindowManager.DefaultDisplay.GetMetrics(displayMetrics);
             // Leftover = screen width - (side margin + top/bottom margin) * icon count; for
             // example 1080 - (20 + 10) * 4 = 960, giving 480 px each side.
-            int allMarginsWidth = displaysMetrics.WidthPixels - ((standardMarginSidesInDp + marginTopBottom) * ViewModel.VisualStates.Count);
+            int allMarginsWidth = displayMetrics.WidthPixels - ((iconSideMargin + marginTopBottom) * ViewModel.VisualStates.Count);
             // Clamped to zero so that many icons on a narrow screen never give negative margins.
             allMarginsWidth = allMarginsWidth >= 0 ? allMarginsWidth : 0;
-            RelativeLayout favoriteListLayout = this.View.FindViewById<RelativeLayout>(Resource.Id.lytVisualStates);
-            LinearLayout.LayoutParams favoritesListLayoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
-            favoritesListLayoutParams.SetMargins(allMarginsWidth / 2, marginTopBottom, allMarginsWidth / 2, marginTopBottom);
-            favoriteListLayout.LayoutParameters = favoritesListLayoutParams;
+            RelativeLayout visualStatesLayout = this.View.FindViewById<RelativeLayout>(Resource.Id.lytVisualStates);
+            LinearLayout.LayoutParams visualStatesLayoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
+            visualStatesLayoutParams.SetMargins(allMarginsWidth / 2, marginTopBottom, allMarginsWidth / 2, marginTopBottom);
+            visualStatesLayout.LayoutParameters = visualStatesLayoutParams;
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace dorvefen.android.client.Views
                 ViewModel.DownloadComplete += this.ViewModel_DownloadComplete;
             }
 
-            ViewModel.PropertyChanged += ViewModelT_PropertyChanged;
+            ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 
             SetVisualStateMargin();
 
@@ -257,7 +257,7 @@ namespace dorvefen.android.client.Views
         public override void OnPause()
         {
             base.OnPause();
-            ViewModel.PropertyChanged -= ViewModelT_PropertyChanged;
+            ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
 
             deviceImage.Click -= DeviceImageClick;
             deviceTechnicalImage.Click -= DeviceTechnicalImageClick;
