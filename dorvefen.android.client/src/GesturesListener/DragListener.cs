@@ -64,20 +64,17 @@ namespace dorvefen.android.client.GesturesListener
                     }
                     return true;
                 case DragAction.Location:
-                    var listViewParam = (ListView)list;
-
-
                     // positionOfDraggedItem is an int field, so it starts at 0, not -1. This check
                     // therefore runs only after the field has been set to -1.
                     if (positionOfDraggedItem == -1)
                     {
                         // Get position of the dragged item
-                        positionOfDraggedItem = listViewParam.GetPositionForView(v);
+                        positionOfDraggedItem = list.GetPositionForView(v);
                     }
 
-                    var itemAtPosition = listViewParam.GetPositionForView(v);
-                    var lastItemVisible = listViewParam.LastVisiblePosition;
-                    var firstItemVisible = listViewParam.FirstVisiblePosition;
+                    var itemAtPosition = list.GetPositionForView(v);
+                    var lastItemVisible = list.LastVisiblePosition;
+                    var firstItemVisible = list.FirstVisiblePosition;
 
                     if (itemAtPosition != -1)
                     {
@@ -87,13 +84,13 @@ namespace dorvefen.android.client.GesturesListener
 
                             if (itemAtPosition == lastItemVisible - 1 || itemAtPosition == lastItemVisible || itemAtPosition == lastItemVisible + 1)
                             {
-                                listViewParam.SmoothScrollToPosition(lastItemVisible + 1);
-                                listViewParam?.PostInvalidateOnAnimation();
+                                list.SmoothScrollToPosition(lastItemVisible + 1);
+                                list?.PostInvalidateOnAnimation();
                             }
                             else if (itemAtPosition == firstItemVisible - 1 || itemAtPosition == firstItemVisible + 1 || itemAtPosition == firstItemVisible)
                             {
-                                listViewParam.SmoothScrollToPosition(firstItemVisible - 1);
-                                listViewParam?.PostInvalidateOnAnimation();
+                                list.SmoothScrollToPosition(firstItemVisible - 1);
+                                list?.PostInvalidateOnAnimation();
                             }
                         }
                     }
