@@ -42,7 +42,7 @@ namespace dorvefen.android.client.Adapters
             this.masterView = masterView;
             this.list = list;
             var layoutInflater = (LayoutInflater)masterView.GetSystemService(Context.LayoutInflaterService);
-            layoutMenu = layoutInflater.Inflate(Resource.Layout.site_btn_popup, (ViewGroup)((Activity)masterView).FindViewById(Resource.Id.rPopupBtnlayout));
+            layoutMenu = layoutInflater.Inflate(Resource.Layout.site_btn_popup, (ViewGroup)masterView.FindViewById(Resource.Id.rPopupBtnlayout));
 
             // Measured with no size limit so the popup is created at the menu's natural size.
             layoutMenu.Measure(View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified), View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified));
