@@ -15,12 +15,12 @@ namespace dorvefen.android.client.GesturesListener
     internal class SiteItemListeners : Java.Lang.Object, View.IOnDragListener, View.IOnClickListener, View.IOnLongClickListener
     {
         private int siteId = 0;
-        private readonly SitesListViewModel viewModelT;
+        private readonly SitesListViewModel viewModel;
         private readonly int position;
 
-        public SiteItemListeners(SitesListViewModel viewModelT, int position)
+        public SiteItemListeners(SitesListViewModel viewModel, int position)
         {
-            this.viewModelT = viewModelT;
+            this.viewModel = viewModel;
             this.position = position;
         }
 
@@ -28,9 +28,9 @@ namespace dorvefen.android.client.GesturesListener
         {
             // The position is captured when the listener is made, so the list may have shrunk
             // since; a stale position is ignored instead of indexing past the end.
-            if (viewModelT.Sites.Count > position)
+            if (viewModel.Sites.Count > position)
             {
-                viewModelT.ShowSiteDetailCommand.Execute(viewModelT.Sites[position]);
+                viewModel.ShowSiteDetailCommand.Execute(viewModel.Sites[position]);
             } 
         }
 
