@@ -17,7 +17,7 @@ namespace dorvefen.android.client.GesturesListener
     {
         private const int shortTransitionDuration = 200;
         private const int transitionDuration = 500;
-        private const int icontTransitionDuration = 300;
+        private const int iconTransitionDuration = 300;
 
         /// <summary>
         /// This is non-null only when the drag in progress can act on this zone; Ended and Drop use
@@ -143,12 +143,12 @@ namespace dorvefen.android.client.GesturesListener
 
         private void Hide(View view)
         {
-            view.Animate().Alpha(0).SetDuration(icontTransitionDuration);
+            view.Animate().Alpha(0).SetDuration(iconTransitionDuration);
         }
 
         private void Show(View view)
         {
-            view.Animate().Alpha(1).SetDuration(icontTransitionDuration);
+            view.Animate().Alpha(1).SetDuration(iconTransitionDuration);
         }
 
     }
