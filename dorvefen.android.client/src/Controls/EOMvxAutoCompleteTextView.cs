@@ -72,7 +72,7 @@ namespace dorvefen.android.client.Controls
                     var speechable = Context as ISpeechable;
                     if (speechable != null)
                     {
-                        speechable.StartSpeechReconizer(this);
+                        speechable.StartSpeechRecognizer(this);
                         return true;
                     }
                 }

@@ -149,7 +149,7 @@ namespace dorvefen.android.client.Views
         /// </summary>
         private readonly int VOICE = 10;
 
-        public void StartSpeechReconizer(EditText editText, string extraMessage = null)
+        public void StartSpeechRecognizer(EditText editText, string extraMessage = null)
         {
             currentSpeechEditText = editText;
             var voiceIntent = new Intent(RecognizerIntent.ActionRecognizeSpeech);
@@ -181,7 +181,7 @@ namespace dorvefen.android.client.Views
                     // Dictated text is cut to its first 500 characters.
                     if (textInput.Length > 500)
                         textInput = textInput.Substring(0, 500);
-                    // Writes to the field passed to the most recent StartSpeechReconizer call.
+                    // Writes to the field passed to the most recent StartSpeechRecognizer call.
                     currentSpeechEditText.Text = textInput;
                 }
             }

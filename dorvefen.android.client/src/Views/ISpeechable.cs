@@ -7,6 +7,6 @@ namespace dorvefen.android.client.Views
     /// </summary>
     interface ISpeechable
     {
-        void StartSpeechReconizer(EditText editText, string extraMessage = null);
+        void StartSpeechRecognizer(EditText editText, string extraMessage = null);
     }
 }
