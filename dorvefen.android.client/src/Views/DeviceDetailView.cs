@@ -39,7 +39,7 @@ namespace dorvefen.android.client.Views
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            var basePremierOptionsMenu = base.OnCreateOptionsMenu(menu);
+            var showMenu = base.OnCreateOptionsMenu(menu);
 
             MenuInflater.Inflate(Resource.Menu.DeviceDetail, menu);
             var nextDeviceInErrorOption = menu.FindItem(Resource.Id.nextDeviceInError);
@@ -47,7 +47,7 @@ namespace dorvefen.android.client.Views
             // localized by the view model.
             nextDeviceInErrorOption.SetVisible(ViewModel.CanLoadNextErrorDevice);
             nextDeviceInErrorOption.SetTitle(ViewModel.LblLoadNextError);
-            return basePremierOptionsMenu;
+            return showMenu;
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)

@@ -49,7 +49,7 @@ namespace dorvefen.android.client.Views
 
         public override bool OnCreateOptionsMenu(Android.Views.IMenu menu)
         {
-            bool res = base.OnCreateOptionsMenu(menu);
+            bool showMenu = base.OnCreateOptionsMenu(menu);
 
             this.MenuInflater.Inflate(Resource.Menu.siteArborescence_options, menu);
             // The PDF entry is hidden only when both report kinds are denied; either right alone
@@ -67,7 +67,7 @@ namespace dorvefen.android.client.Views
 
             this.DisplayRootChooserMenuItem();
 
-            return res;
+            return showMenu;
         }
 
         private void DisplayRootChooserMenuItem()

@@ -105,7 +105,7 @@ namespace dorvefen.android.client.Views
         {
             // The base result is kept and returned, so the base class still decides whether the
             // menu is shown.
-            var basePremierOptionsMenu = base.OnCreateOptionsMenu(menu);
+            var showMenu = base.OnCreateOptionsMenu(menu);
             siteListMenu = menu;
             MenuInflater.Inflate(Resource.Menu.SitesList, menu);
             // Visibility is set before the titles, and the titles are set even on hidden items so
@@ -119,7 +119,7 @@ namespace dorvefen.android.client.Views
             menu.FindItem(Resource.Id.action_about).SetTitle(ViewModel.LblAbout);
             menu.FindItem(Resource.Id.action_switch).SetTitle(ViewModel.LblSwitchUser);
 
-            return basePremierOptionsMenu;
+            return showMenu;
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
