@@ -27,11 +27,11 @@ namespace dorvefen.android.client.Views
         {
             base.OnCreateView(inflater, container, savedInstanceState);
             // The layout is inflated with no parent, so it is not attached to the container here.
-            View ignored = this.BindingInflate(Resource.Layout.HomeScreenFindingsView, null);
+            View view = this.BindingInflate(Resource.Layout.HomeScreenFindingsView, null);
 
-            ignored.FindViewById<MvxListView>(Resource.Id.list_findings).Adapter = new FindingAdapter(this, (IMvxAndroidBindingContext)BindingContext);
+            view.FindViewById<MvxListView>(Resource.Id.list_findings).Adapter = new FindingAdapter(this, (IMvxAndroidBindingContext)BindingContext);
 
-            return ignored;
+            return view;
 
         }
     }
