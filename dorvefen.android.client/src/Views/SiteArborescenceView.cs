@@ -104,8 +104,7 @@ namespace dorvefen.android.client.Views
 
         public override bool OnOptionsItemSelected(Android.Views.IMenuItem item)
         {
-            int itemId = item.ItemId;
-            switch (itemId)
+            switch (item.ItemId)
             {
                 case Resource.Id.options_menu_generatePdfReport:
                     this.ViewModel.NavigateToExportPdfPageCommand.Execute();
