@@ -21,10 +21,10 @@ namespace dorvefen.android.client.Views
             SetContentView(Resource.Layout.ExportPdfView);
             // Folder setup runs on the UI thread after the layout is set, each time the screen
             // resumes.
-            RunOnUiThread(new System.Action(this.GenerateReport));
+            RunOnUiThread(new System.Action(this.PrepareExportFolder));
         }
 
-        private void GenerateReport()
+        private void PrepareExportFolder()
         {
             try
             {
