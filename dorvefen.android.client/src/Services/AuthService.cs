@@ -13,9 +13,9 @@ namespace dorvefen.android.client.Services
         {
             // The OAuth UI is started from whichever activity is on top, so a current top activity
             // must exist when this runs.
-            Activity a = Mvx.IoCProvider.Resolve<IMvxAndroidCurrentTopActivity>().Activity;
-            var intent = auth.GetUI(a);
-            a.StartActivity(intent);
+            Activity activity = Mvx.IoCProvider.Resolve<IMvxAndroidCurrentTopActivity>().Activity;
+            var intent = auth.GetUI(activity);
+            activity.StartActivity(intent);
         }
     }
 }
