@@ -29,9 +29,9 @@ namespace dorvefen.android.client.CallBacks
         /// <summary>
         /// The image proxy goes to the delegate as is; closing it is left to the receiver.
         /// </summary>
-        public override void OnCaptureSuccess(IImageProxy outputFileResults)
+        public override void OnCaptureSuccess(IImageProxy image)
         {
-            imageSaved?.Invoke(outputFileResults);
+            imageSaved?.Invoke(image);
         }
     }
 }
