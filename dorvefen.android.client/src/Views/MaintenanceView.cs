@@ -43,10 +43,10 @@ namespace dorvefen.android.client.Views
             int margin = (int)Resources.GetDimension(Resource.Dimension.fab_margin);
             DisplayMetrics displaymetrics = new DisplayMetrics();
             WindowManager.DefaultDisplay.GetMetrics(displaymetrics);
-            int visuaStateStackWidth = displaymetrics.WidthPixels - ((radius + margin) * ViewModel.VisualStates.Count);
+            int freeWidth = displaymetrics.WidthPixels - ((radius + margin) * ViewModel.VisualStates.Count);
             var visualStateLayout = FindViewById<RelativeLayout>(Resource.Id.layoutVisualState);
             var visualStateLayoutparams = new LinearLayout.LayoutParams(-1, -1);
-            visualStateLayoutparams.SetMargins(visuaStateStackWidth / 2, margin, visuaStateStackWidth / 2, margin);
+            visualStateLayoutparams.SetMargins(freeWidth / 2, margin, freeWidth / 2, margin);
             visualStateLayout.LayoutParameters = visualStateLayoutparams;
         }
 
@@ -71,10 +71,10 @@ namespace dorvefen.android.client.Views
             // The picker takes a zero-based month, while the stored month is one-based.
             var dialog = new DatePickerDialog(this, Resource.Style.MaintenanceDatePickerDialogTheme, OnDateSet, currentYear, currentMonth - 1, DateTime.Now.Day);
             // Hide the day spinner
-            int day = this.ApplicationContext.Resources.GetIdentifier("android:id/day", null, null);
-            if (day != 0)
+            int dayId = this.ApplicationContext.Resources.GetIdentifier("android:id/day", null, null);
+            if (dayId != 0)
             {
-                var dayPicker = this.FindViewById(day);
+                var dayPicker = this.FindViewById(dayId);
                 if (dayPicker != null)
                 {
                     dayPicker.Visibility = ViewStates.Gone;
