@@ -44,7 +44,7 @@ namespace dorvefen.android.client.Controls
         {
             // Saves the drawables from the layout before UpdateShowClear can remove the right one,
             // so it can be restored later.
-            SetDrawable();
+            SaveDrawables();
             UpdateShowClear();
             AfterTextChanged += EOEditText_AfterTextChanged;
         }
@@ -52,7 +52,7 @@ namespace dorvefen.android.client.Controls
         public EOEditText(Context context, IAttributeSet attrs) : base(context, attrs)
         {
             ReadAttributes(attrs);
-            SetDrawable();
+            SaveDrawables();
             UpdateShowClear();
             AfterTextChanged += EOEditText_AfterTextChanged;
         }
@@ -60,7 +60,7 @@ namespace dorvefen.android.client.Controls
         public EOEditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
             ReadAttributes(attrs);
-            SetDrawable();
+            SaveDrawables();
             UpdateShowClear();
             AfterTextChanged += EOEditText_AfterTextChanged;
         }
@@ -68,12 +68,12 @@ namespace dorvefen.android.client.Controls
         public EOEditText(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes)
         {
             ReadAttributes(attrs);
-            SetDrawable();
+            SaveDrawables();
             UpdateShowClear();
             AfterTextChanged += EOEditText_AfterTextChanged;
         }
 
-        private void SetDrawable()
+        private void SaveDrawables()
         {
             // Captured once; drawables set later in code are not tracked.
             leftDrawable = GetCompoundDrawables()?[leftDrawableIndex];
