@@ -113,8 +113,7 @@ namespace dorvefen.android.client.Views
             if (capturedImage == null)
             {
                 capturedImage = imageProxy;                
-                bool result = textRecognizerHelper.CallRequests(capturedImage);
-                if (!result)
+                if (!textRecognizerHelper.CallRequests(capturedImage))
                 {
                     capturedImage.Close();
                     capturedImage = null;

@@ -48,8 +48,7 @@ namespace dorvefen.android.client.Views
             }
             catch (Exception ex)
             {
-                var oError = Error.Create(ex);
-                Error.Track(oError);
+                Error.Track(Error.Create(ex));
             }
         }
 
