@@ -204,7 +204,7 @@ namespace dorvefen.android.client.Adapters
         private void HideKeyboard(View view)
         {
             var imm = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
-            imm.HideSoftInputFromWindow(view.WindowToken, 0);
+            imm.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
         }
 
         private void OnDatePropertyLayoutClick(DevicePropertyValueViewModel currentProperty, View view)
@@ -273,7 +273,7 @@ namespace dorvefen.android.client.Adapters
             // DatePicker bounds are milliseconds since the Unix epoch. Both bounds use the current
             // month, so e.g. in June with MinYear 2000 the earliest selectable date is June 1,
             // 2000.
-            var epoch = new DateTime(1970, 1, 1);
+            var epoch = DateTime.UnixEpoch;
             datePickerDialog.DatePicker.MinDate =
                 (long) new DateTime(property.MinYear, DateTime.Now.Month, 1).Subtract(epoch).TotalMilliseconds;
             datePickerDialog.DatePicker.MaxDate =

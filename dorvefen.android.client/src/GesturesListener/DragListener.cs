@@ -154,7 +154,7 @@ namespace dorvefen.android.client.GesturesListener
             var shadowBuilder = new CustomShadowBuilder(target);
 
             // StartDragAndDrop exists from API 24; older devices use StartDrag.
-            if ((int)Build.VERSION.SdkInt >= 24)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
             {
                 target.StartDragAndDrop(data, shadowBuilder, v, 0);
             }

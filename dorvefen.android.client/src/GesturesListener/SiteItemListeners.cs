@@ -70,7 +70,7 @@ namespace dorvefen.android.client.GesturesListener
 
                 // API 24 added StartDragAndDrop; older devices only have the StartDrag form, which
                 // takes the same arguments.
-                if ((int)Build.VERSION.SdkInt >= 24)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     v.StartDragAndDrop(dragData, shadowBuilder, v, 0);
                 else
                     v.StartDrag(dragData, shadowBuilder, v, 0);

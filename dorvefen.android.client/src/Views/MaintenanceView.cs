@@ -45,7 +45,7 @@ namespace dorvefen.android.client.Views
             WindowManager.DefaultDisplay.GetMetrics(displaymetrics);
             int freeWidth = displaymetrics.WidthPixels - ((radius + margin) * ViewModel.VisualStates.Count);
             var visualStateLayout = FindViewById<RelativeLayout>(Resource.Id.layoutVisualState);
-            var visualStateLayoutparams = new LinearLayout.LayoutParams(-1, -1);
+            var visualStateLayoutparams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.MatchParent);
             visualStateLayoutparams.SetMargins(freeWidth / 2, margin, freeWidth / 2, margin);
             visualStateLayout.LayoutParameters = visualStateLayoutparams;
         }
@@ -83,7 +83,7 @@ namespace dorvefen.android.client.Views
 
             // The newest date allowed is now, in milliseconds since the Unix epoch, so future
             // dates cannot be picked.
-            dialog.DatePicker.MaxDate = (long)DateTime.Now.ToUniversalTime().Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            dialog.DatePicker.MaxDate = (long)DateTime.Now.ToUniversalTime().Subtract(DateTime.UnixEpoch).TotalMilliseconds;
 
             // Only month and year are kept, so the day field is hidden when the platform exposes
             // it.
