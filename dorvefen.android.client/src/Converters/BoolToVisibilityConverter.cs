@@ -20,7 +20,7 @@ namespace dorvefen.android.client.Converters
         protected override bool ConvertBack(ViewStates value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Both Invisible and Gone convert back to false.
-            return value == ViewStates.Visible ? true : false;
+            return value == ViewStates.Visible;
         }
     }
       
