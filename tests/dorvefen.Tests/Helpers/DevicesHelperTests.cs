@@ -23,7 +23,7 @@ namespace dorvefen.Tests.Helpers
         {
             using var env = new HelperEnvironment();
 
-            var result = await env.Get<IDevicesHelper>().GetPropertiesForQRCoreValue("CB", "https://qr.example/sn=SN-0042");
+            var result = await env.Get<IDevicesHelper>().GetPropertiesForQRCodeValue("CB", "https://qr.example/sn=SN-0042");
 
             Assert.Equal("SN-0042", result.SerialNumberValue);
             Assert.Empty(result.PropertyValues);

@@ -38,7 +38,7 @@ namespace dorvefen.crossplatform.core.Interfaces.Devices
         /// </summary>
         Task MoveDevice(int deviceId, int referenceDeviceId, bool asNextDevice);
         Task SetNewParentDeviceId(int deviceId, int parentDeviceId);
-        Task<QrCodeResult> GetPropertiesForQRCoreValue(string deviceTypeCode, string value);
+        Task<QrCodeResult> GetPropertiesForQRCodeValue(string deviceTypeCode, string value);
         /// <summary>
         /// Reports its progress through progress while updating device properties from the
         /// catalogue.

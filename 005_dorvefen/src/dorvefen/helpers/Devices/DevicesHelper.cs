@@ -409,7 +409,7 @@ namespace dorvefen.helpers.Devices
             this.RefreshSubstationsTxr(device, previousParentId);
         }
 
-        public async Task<QrCodeResult> GetPropertiesForQRCoreValue(string deviceTypeCode, string value)
+        public async Task<QrCodeResult> GetPropertiesForQRCodeValue(string deviceTypeCode, string value)
         {
             this.ComputeQRCodeUrl(value, out var commercialReference, out var serialNumberValue);
             // Without a reference the catalogue is not queried, but any serial number is still

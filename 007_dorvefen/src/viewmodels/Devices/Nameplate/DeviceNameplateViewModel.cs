@@ -917,7 +917,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
         private async Task ManageQrCodeResult(string text)
         {
-            QrCodeResult qrCodeResults = await devicesHelper.GetPropertiesForQRCoreValue(device.DeviceTypeCode, text);
+            QrCodeResult qrCodeResults = await devicesHelper.GetPropertiesForQRCodeValue(device.DeviceTypeCode, text);
 
             // An empty result means the code does not match this device type, and nothing is
             // changed.
