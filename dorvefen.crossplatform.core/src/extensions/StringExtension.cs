@@ -9,7 +9,7 @@ namespace dorvefen.crossplatform.core.extensions{
         {
             if (hexaColor is null)
             {
-                return (int)0;
+                return 0;
             }
 
             string hexaColorWithoutHashTag = hexaColor.Replace("#", "");
