@@ -58,7 +58,7 @@ namespace dorvefen.crossplatform.core.extensions.InstalledBase
                 ZipCode = siteModel.ZipCode,
                 StateProvince = siteModel.StateProvince,
                 CountryFree = countryFree,
-                SiteStatus = 1,
+                SiteStatus = (int)SiteStatus.Default,
                 CountryId = siteModel.CountryId
             };
         }
