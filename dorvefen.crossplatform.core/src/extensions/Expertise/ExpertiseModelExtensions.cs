@@ -242,9 +242,7 @@ namespace dorvefen.crossplatform.core.extensions.Expertise
         public static List<ExpPropertyDef> GetProductIdentifiers(this ExpertiseModel expertise)
         {
             // The stored int is cast to the enum type before the product identifier check.
-            var list = expertise.PropertyDefs.Where(p => ((ExpPropertyDefType)p.ExpPropertyDefType).IsProductIdentifier());
-
-            return list.ToList();
+            return expertise.PropertyDefs.Where(p => ((ExpPropertyDefType)p.ExpPropertyDefType).IsProductIdentifier()).ToList();
         }
 
         public static List<string> GetInheritsProperties(this ExpertiseModel expertiseModel, string deviceTypeCodeParent, string deviceTypeCodeChild)
