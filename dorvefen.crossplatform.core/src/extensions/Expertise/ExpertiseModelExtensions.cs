@@ -361,12 +361,12 @@ namespace dorvefen.crossplatform.core.extensions.Expertise
                 return deviceTypeCodes;
             }
 
-            foreach (var d in expertiseModel.DeviceTypeCodes)
+            foreach (var expDeviceTypeCode in expertiseModel.DeviceTypeCodes)
             {
                 // A device type is listed once, however many findings of the type it has.
-                if (d.Constats.Any(e => e.ExpConstatRecType == (int) findingRecType))
+                if (expDeviceTypeCode.Constats.Any(e => e.ExpConstatRecType == (int) findingRecType))
                 {
-                    deviceTypeCodes.Add(d.DeviceTypeCode);
+                    deviceTypeCodes.Add(expDeviceTypeCode.DeviceTypeCode);
                 }
             }
 
