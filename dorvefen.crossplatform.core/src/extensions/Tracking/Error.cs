@@ -87,14 +87,14 @@ namespace dorvefen.crossplatform.core.extensions.Tracking
     {
       var attachements = new List<ErrorAttachmentLog>(); 
 
-      foreach(var a in error.Attachments)
+      foreach(var attachment in error.Attachments)
       {
         try
         {
           // Each attachment is re-encoded as ASCII, so characters outside ASCII do not come
           // through unchanged.
-          byte[] attachmentContentInByte =  System.Text.Encoding.ASCII.GetBytes(a.Value);
-          var attachmentLog = ErrorAttachmentLog.AttachmentWithBinary(attachmentContentInByte, a.Key, "application/text");
+          byte[] attachmentContentInByte =  System.Text.Encoding.ASCII.GetBytes(attachment.Value);
+          var attachmentLog = ErrorAttachmentLog.AttachmentWithBinary(attachmentContentInByte, attachment.Key, "application/text");
           attachements.Add(attachmentLog);
         }
         catch
