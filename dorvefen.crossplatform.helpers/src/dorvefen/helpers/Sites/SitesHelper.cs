@@ -7,6 +7,7 @@ using dorvefen.crossplatform.core.extensions.Customers;
 using dorvefen.crossplatform.core.extensions.Expertise;
 using dorvefen.crossplatform.core.extensions.InstalledBase;
 using dorvefen.crossplatform.core.extensions.Tracking;
+using dorvefen.crossplatform.core.Interfaces;
 using dorvefen.crossplatform.core.Interfaces.Devices;
 using dorvefen.crossplatform.core.Interfaces.Documents;
 using dorvefen.crossplatform.core.Interfaces.Expertise;
@@ -24,11 +25,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Interfaces_IService = dorvefen.crossplatform.core.Interfaces.IService;
 
 namespace dorvefen.helpers.Sites
 {
-    public class SitesHelper : Interfaces_IService, ISitesHelper
+    public class SitesHelper : IService, ISitesHelper
     {
         private readonly ISettingsService settingsService;
         private readonly ISitesService sitesService;
