@@ -983,16 +983,16 @@ namespace dorvefen.helpers.Sites
         /// Maps server device models to local devices keyed by server Id; a duplicate Id throws
         /// from Dictionary.Add.
         /// </summary>
-        private IDictionary<int, Device> CreateDevices(IList<DeviceModel> ids, int diagnosticId)
+        private IDictionary<int, Device> CreateDevices(IList<DeviceModel> deviceModels, int diagnosticId)
         {
-            if (ids == null)
-                throw new ArgumentNullException("ids");
+            if (deviceModels == null)
+                throw new ArgumentNullException(nameof(deviceModels));
 
             var devices = new Dictionary<int, Device>();
 
-            foreach (var id in ids)
+            foreach (var deviceModel in deviceModels)
             {
-                devices.Add(id.Id, id.ToAppModel(diagnosticId));
+                devices.Add(deviceModel.Id, deviceModel.ToAppModel(diagnosticId));
             }
 
             return devices;
