@@ -797,11 +797,11 @@ namespace dorvefen.helpers.Sites
                 {
                     // Only the first child maintenance with the same code is updated; others with
                     // that code are left as they are.
-                    var childrenMaintDeviceType = childrenMaint.Where(h => h.DeviceId == childDevice.Id).FirstOrDefault(g => g.MaintenanceCode == currentMaintenance.MaintenanceCode);
+                    var existingChildMaintenance = childrenMaint.Where(h => h.DeviceId == childDevice.Id).FirstOrDefault(g => g.MaintenanceCode == currentMaintenance.MaintenanceCode);
 
-                    if (childrenMaintDeviceType != null)
+                    if (existingChildMaintenance != null)
                     {
-                        var tempMaintenance = new DeviceMaintenance()
+                        var updatedMaintenance = new DeviceMaintenance()
                         {
                             DeviceId = childDevice.Id,
                             Auteur = currentMaintenance.Auteur,
@@ -809,10 +809,10 @@ namespace dorvefen.helpers.Sites
                             Date = currentMaintenance.Date,
                             Frequence = currentMaintenance.Frequence,
                             MaintenanceCode = currentMaintenance.MaintenanceCode,
-                            Id = childrenMaintDeviceType.Id,
+                            Id = existingChildMaintenance.Id,
                             ConstatCode = currentMaintenance.ConstatCode
                         };
-                        updateList.Add(tempMaintenance);
+                        updateList.Add(updatedMaintenance);
                     }
                     else
                     {
