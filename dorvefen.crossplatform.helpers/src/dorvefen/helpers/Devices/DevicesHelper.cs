@@ -310,13 +310,13 @@ namespace dorvefen.helpers.Devices
             {
                 var deviceMaintenances = this.deviceMaintenancesService.Get(device.Id);
                 var maintenanceMandatories = expDeviceTypeCode.TXRMaintenances;
-                // Despite its name, this counts mandatory maintenances that do have a constat
-                // code. Subtracting it from the mandatory count gives those still missing.
+                // Counts mandatory maintenances that do have a constat code. Subtracting it from
+                // the mandatory count gives those still missing.
                 // Example: 3 mandatory and 2 with a constat add 1.
-                var missingMaintenance =
+                var filledMandatoryMaintenances =
                     deviceMaintenances.Count(u => !string.IsNullOrEmpty(u.ConstatCode) &&
                                                   maintenanceMandatories.Contains(u.MaintenanceCode));
-                missingProperties += maintenanceMandatories.Count - missingMaintenance;
+                missingProperties += maintenanceMandatories.Count - filledMandatoryMaintenances;
             }
 
             // Missing properties, the visual state and maintenances are summed into one count
