@@ -270,13 +270,13 @@ namespace dorvefen.helpers.Devices
             // The async rule filling runs on a pool thread and is blocked on, so the caller's
             // synchronization context is never awaited back into; mandatoryProperties is only read
             // after Wait returns.
-            var tasks = Task.Run(async () =>
+            var fillTask = Task.Run(async () =>
             {
                 await this.expertiseMandatoryRulesService.FillMandatoryPropertyCodesList(device,
                     mandatoryProperties);
             });
 
-            tasks.Wait();
+            fillTask.Wait();
 
             // An empty mandatory list counts as complete. Otherwise every mandatory code needs a
             // stored value that is not blank.
@@ -715,9 +715,9 @@ namespace dorvefen.helpers.Devices
         {
             // The cache key combines the device type with every identifier code and value in
             // order. Devices sharing the same identifiers reuse one catalogue query.
-            var code = $"{deviceType.DeviceTypeCode}-{string.Join("||", productIdentifierValues.Select(p => p.PropertyDefCode + "_" + p.Value))}";
+            var cacheKey = $"{deviceType.DeviceTypeCode}-{string.Join("||", productIdentifierValues.Select(p => p.PropertyDefCode + "_" + p.Value))}";
 
-            if (!catalogCache.TryGetValue(code, out var catalogProperties))
+            if (!catalogCache.TryGetValue(cacheKey, out var catalogProperties))
             {
                 var searchProperties = productIdentifierValues.Select(p => new SearchProperty
                 {
@@ -733,7 +733,7 @@ namespace dorvefen.helpers.Devices
                 // Conflicting values are dropped.
                 catalogProperties = groupedCatalogProperties.Where(properties => properties.GroupBy(p => p.Value).Count() == 1).Select(properties => properties.First()).ToList();
 
-                catalogCache.Add(code, catalogProperties);
+                catalogCache.Add(cacheKey, catalogProperties);
             }
 
             return catalogProperties;
