@@ -411,7 +411,7 @@ namespace dorvefen.helpers.Devices
 
         public async Task<QrCodeResult> GetPropertiesForQRCodeValue(string deviceTypeCode, string value)
         {
-            this.ComputeQRCodeUrl(value, out var commercialReference, out var serialNumberValue);
+            this.ParseQRCodeUrl(value, out var commercialReference, out var serialNumberValue);
             // Without a reference the catalogue is not queried, but any serial number is still
             // returned.
             if (string.IsNullOrWhiteSpace(commercialReference))
@@ -568,12 +568,12 @@ namespace dorvefen.helpers.Devices
             foreach (var device in devices)
             {
                 device.PosteId = parentSubstationId;
-                var newPoste = this.expertiseService.Expertise.IsSubstationDeviceTypeCode(device.DeviceTypeCode)
+                var childSubstationId = this.expertiseService.Expertise.IsSubstationDeviceTypeCode(device.DeviceTypeCode)
                     ? (int?) device.Id
                     : parentSubstationId;
 
                 SetParentSubstationId(allDevices, allDevices.Where(e => e.DeviceParentId == device.Id).ToList(),
-                    newPoste);
+                    childSubstationId);
             }
         }
 
@@ -640,7 +640,7 @@ namespace dorvefen.helpers.Devices
         /// the reference and serial. Example: ".../ref=ABC/sn=123" gives "ABC" and "123". A missing
         /// segment leaves null.
         /// </summary>
-        private void ComputeQRCodeUrl(string url, out string commercialReference, out string serialNumber)
+        private void ParseQRCodeUrl(string url, out string commercialReference, out string serialNumber)
         {
             url = WebUtility.UrlDecode(url);
             var split = url.Split('/').Where(s => !string.IsNullOrEmpty(s));
