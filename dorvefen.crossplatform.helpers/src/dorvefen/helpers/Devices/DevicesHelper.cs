@@ -73,8 +73,7 @@ namespace dorvefen.helpers.Devices
             foreach (var device in allDevices)
             {
                 var properties = devicePropertyValuesService.Get(device.Id);
-                var obso = expertiseService.CalculateObsolescenceCode(properties, device);
-                device.ObsolescenceCode = obso;
+                device.ObsolescenceCode = expertiseService.CalculateObsolescenceCode(properties, device);
             }
 
             await devicesService.UpdateOnlyAsync(allDevices,
