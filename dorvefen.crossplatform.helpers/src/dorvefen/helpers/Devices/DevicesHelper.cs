@@ -568,7 +568,7 @@ namespace dorvefen.helpers.Devices
             {
                 device.PosteId = parentSubstationId;
                 var childSubstationId = this.expertiseService.Expertise.IsSubstationDeviceTypeCode(device.DeviceTypeCode)
-                    ? (int?) device.Id
+                    ? device.Id
                     : parentSubstationId;
 
                 SetParentSubstationId(allDevices, allDevices.Where(e => e.DeviceParentId == device.Id).ToList(),
