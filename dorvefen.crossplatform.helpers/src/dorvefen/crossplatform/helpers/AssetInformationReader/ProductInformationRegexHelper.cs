@@ -116,15 +116,15 @@ namespace dorvefen.crossplatform.helpers.AssetInformationReader
         {
             List<ProductInformationResult> products = new List<ProductInformationResult>();
             // SUB_RANGE is never searched directly; it only comes from a range match.
-            List<ProductInformationResultType> enumerable = Enum.GetValues(typeof(ProductInformationResultType)).Cast<ProductInformationResultType>().Where(p => p != ProductInformationResultType.SUB_RANGE).ToList();
+            List<ProductInformationResultType> typesToSearch = Enum.GetValues(typeof(ProductInformationResultType)).Cast<ProductInformationResultType>().Where(p => p != ProductInformationResultType.SUB_RANGE).ToList();
 
             // Stops early once every type has been found.
-            for (int index = 0; enumerable.Any() && index < values.Count(); index++)
+            for (int index = 0; typesToSearch.Any() && index < values.Count(); index++)
             {
-                var result = SearchForTypes(values[index], enumerable);
+                var result = SearchForTypes(values[index], typesToSearch);
                 products.AddRange(result);
-                var distinct = result.Select(r => r.Type);
-                enumerable = enumerable.Except(distinct).ToList();
+                var foundTypes = result.Select(r => r.Type);
+                typesToSearch = typesToSearch.Except(foundTypes).ToList();
             }
 
             return products;
