@@ -766,7 +766,7 @@ namespace Reporting
                     .ToList();
 
                 // Codes with no matching result are dropped so that the pie holds no zero slices.
-                List<(string Code, string Color)> constats = expertiseService.Expertise.GetExpObso()
+                List<(string Code, string Color)> obsolescenceColors = expertiseService.Expertise.GetExpObso()
                     .Select(e => (Code: e.Code, Color: e.ColorHexaCode))
                     .Distinct()
                     .Where(e => results.Where(f => f.Obsolescence == e.Code).Select(f => f.Count).Any())
@@ -783,13 +783,13 @@ namespace Reporting
                     Parts = new List<PiePart>()
                 };
 
-                foreach (var expConstatCode in constats)
+                foreach (var obsolescence in obsolescenceColors)
                 {
                     chartModel.Parts.Add(new PiePart
                     {
                         Label = string.Empty,
-                        rgbColor = expConstatCode.Color,
-                        Value = results.Where(f => f.Obsolescence == expConstatCode.Code).Sum(f => f.Count)
+                        rgbColor = obsolescence.Color,
+                        Value = results.Where(f => f.Obsolescence == obsolescence.Code).Sum(f => f.Count)
                     });
                 }
 
@@ -822,10 +822,10 @@ namespace Reporting
             if (categories.Any())
             {
 
-                List<(string Code, string Color)> constats = expertiseService.Expertise.GetExpObso()
+                List<(string Code, string Color)> obsolescenceColors = expertiseService.Expertise.GetExpObso()
                     .Select(e => (Code: e.Code, Color: e.ColorHexaCode))
                     .Distinct()
-                    .Where(constat => results.Any(r => r.Item2 == constat.Code && categories.Contains(r.Item1)))
+                    .Where(obsolescence => results.Any(r => r.Item2 == obsolescence.Code && categories.Contains(r.Item1)))
                     .ToList();
 
 
@@ -838,14 +838,14 @@ namespace Reporting
                     FontSize = 24
                 };
 
-                foreach (var constatCode in constats)
+                foreach (var obsolescence in obsolescenceColors)
                 {
                     chartModel.Values.Add(new BarSerie
                     {
                         LabelFormatString = "{0:#;-#;''}",
                         Label = string.Empty,
-                        rgbColor = constatCode.Color,
-                        Values = categories.Select(e => results.Where(r => r.Item2 == constatCode.Code && r.Item1 == e).Sum(f => (double)f.Item3)).ToList()
+                        rgbColor = obsolescence.Color,
+                        Values = categories.Select(e => results.Where(r => r.Item2 == obsolescence.Code && r.Item1 == e).Sum(f => (double)f.Item3)).ToList()
                     });
                 }
 
