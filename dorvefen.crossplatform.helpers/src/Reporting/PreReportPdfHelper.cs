@@ -174,10 +174,10 @@ namespace Reporting
 
             if (templateDynamicKeys.Contains("#Postes.Liste#"))
             {
-                IEnumerable<dorvefen.crossplatform.core.Expertise.ExpDeviceTypeCode> devicesPoste = expertiseService.Expertise.GetAllSubstationDeviceTypeCodes();
+                IEnumerable<dorvefen.crossplatform.core.Expertise.ExpDeviceTypeCode> substationDeviceTypes = expertiseService.Expertise.GetAllSubstationDeviceTypeCodes();
 
                 List<dorvefen.crossplatform.core.Devices.Device> postes = devices
-                    .Where(e => devicesPoste.Any(x => x.DeviceTypeCode == e.DeviceTypeCode))
+                    .Where(e => substationDeviceTypes.Any(x => x.DeviceTypeCode == e.DeviceTypeCode))
                     .OrderBy(e => e.Ordre)
                     .ToList();
 
