@@ -528,7 +528,7 @@ namespace dorvefen.services.Catalog
                     // the first with code only; 6 parameters give 3 full pairs.
                     int numberOfParameterPairs = numberOfParameters % 2 == 0 ? numberOfParameters / 2 : (numberOfParameters / 2) + 1;
                     string propertyToSearch = searchInTranslation ? "Translation" : "Value";
-                    var param = ConstructCatalogItemQuery(
+                    var query = ConstructCatalogItemQuery(
                         select,
                         connection,
                         firstPropertyHasValue,
@@ -536,7 +536,7 @@ namespace dorvefen.services.Catalog
                         propertyToSearch,
                         finalClause);
 
-                    return connection.Query<T>(param, properties).ToList();
+                    return connection.Query<T>(query, properties).ToList();
                 }
                 catch (Exception e)
                 {
