@@ -609,8 +609,7 @@ namespace dorvefen.services.Catalog
                 queryBuilder.Append($" {finalClause}");
             }
 
-            string param = queryBuilder.ToString();
-            return param;
+            return queryBuilder.ToString();
         }
     }
 }
