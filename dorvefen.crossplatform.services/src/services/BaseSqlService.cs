@@ -326,7 +326,7 @@ namespace dorvefen.services
             // dictionary order.
             sb.AppendFormat("WHERE {0} = {1}", nameof(item.Id), item.Id);
 
-            Connection.Execute(sb.ToString(), columns.Values.Select(p => p).ToArray());
+            Connection.Execute(sb.ToString(), columns.Values.ToArray());
         }
 
         private static List<PropertyInfo> GetUpdateProperties(bool only, params string[] propertyNames)
