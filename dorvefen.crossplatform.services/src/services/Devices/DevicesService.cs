@@ -168,11 +168,11 @@ namespace dorvefen.services.Devices
         {
             // The table name comes from the SQLite-net mapping, so the statement follows any table
             // attribute on Device.
-            string queryBuilder = $@"DELETE FROM {Connection.GetMapping<Device>().TableName} WHERE {nameof(Device.DiagnosticId)} = ?";
+            string query = $@"DELETE FROM {Connection.GetMapping<Device>().TableName} WHERE {nameof(Device.DiagnosticId)} = ?";
 
             try
             {
-                await ConnectionAsync.ExecuteAsync(queryBuilder, diagnosticId);
+                await ConnectionAsync.ExecuteAsync(query, diagnosticId);
             }
             catch (Exception e)
             {
