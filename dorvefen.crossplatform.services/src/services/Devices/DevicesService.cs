@@ -6,6 +6,7 @@ using dorvefen.crossplatform.core;
 using dorvefen.crossplatform.core.Devices;
 using dorvefen.crossplatform.core.extensions.Tracking;
 using dorvefen.crossplatform.core.Interfaces.Devices;
+using dorvefen.crossplatform.core.Sites;
 using MvvmCross.Plugin.File;
 using SQLite;
 
@@ -92,8 +93,8 @@ namespace dorvefen.services.Devices
 
         public void SetWorstTXRChildren(int substationId)
         {
-            // 1 is the status assigned when the device has no children.
-            int worstTXR = 1;
+            // FullyFilled is the status assigned when the device has no children.
+            int worstTXR = (int)DeviceTXRStatus.FullyFilled;
             // Children are devices attached to this one either as their substation or as their
             // direct parent.
             TableQuery<Device> children = Table.Where(e => e.PosteId == substationId || e.DeviceParentId == substationId);
