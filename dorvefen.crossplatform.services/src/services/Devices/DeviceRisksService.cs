@@ -85,10 +85,10 @@ namespace dorvefen.services.Devices
         /// <returns></returns>
         public List<DeviceRisque> GetCustomByMaintenanceCodeAndDeviceId(int deviceId, string maintenanceCode)
         {
-            var recommds = Table.Where(e => e.DeviceId == deviceId && e.MaintenanceCode == maintenanceCode).ToList();
+            var risks = Table.Where(e => e.DeviceId == deviceId && e.MaintenanceCode == maintenanceCode).ToList();
             // IsCustom is applied in memory because the query provider cannot translate that
             // extension method into SQL.
-            return recommds.Where(r => r.IsCustom()).ToList();
+            return risks.Where(r => r.IsCustom()).ToList();
         }
 
         public async Task<bool> DeleteIfExist(int deviceId, IEnumerable<string> codes)
