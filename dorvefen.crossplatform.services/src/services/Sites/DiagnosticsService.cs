@@ -28,11 +28,11 @@ namespace dorvefen.services.Sites
         {
             // Returns 0 when the site has no diagnostic, which callers can treat as "not found"
             // since valid ids are positive.
-            var siteExpertise = Table.Where(e => e.SiteId == siteId).FirstOrDefault();
+            var diagnostic = Table.Where(e => e.SiteId == siteId).FirstOrDefault();
 
-            if (siteExpertise != null)
+            if (diagnostic != null)
             {
-                return siteExpertise.Id;
+                return diagnostic.Id;
             }
             else
             {
