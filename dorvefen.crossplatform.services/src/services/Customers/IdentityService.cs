@@ -86,7 +86,7 @@ namespace dorvefen.services.Customers
         /// <returns></returns>
         public bool? CheckApi()
         {
-            WebAppSettingsModel service = settingsService.GetWebAppSettings();
+            WebAppSettingsModel webAppSettings = settingsService.GetWebAppSettings();
             // The request starts before the wait, so it keeps running in the background if the
             // wait times out.
             Task<string> result = restService.Get<string>(ApiName);
@@ -94,7 +94,7 @@ namespace dorvefen.services.Customers
             {
                 // Blocks up to StartOfflineModeTimer; Wait returns false on timeout without
                 // throwing, which leaves the task incomplete.
-                result.Wait(service.StartOfflineModeTimer);
+                result.Wait(webAppSettings.StartOfflineModeTimer);
             }
             catch (AggregateException e)
             {
