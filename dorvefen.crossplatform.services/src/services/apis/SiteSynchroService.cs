@@ -31,9 +31,9 @@ namespace dorvefen.services.apis
         {
             // Only Id and status are set; the PUT body carries the new status as an int for the
             // given synchronisation.
-            SynchroSiteModel status = new SynchroSiteModel() { Id = syncSiteId, SyncSiteStatus = (int)newStatus };
+            SynchroSiteModel synchroSite = new SynchroSiteModel() { Id = syncSiteId, SyncSiteStatus = (int)newStatus };
             // The id appears both in the URL and in the body.
-            await restService.Put<SynchroSiteModel, string>("api/SynchroSites/" + syncSiteId, status, true, true);
+            await restService.Put<SynchroSiteModel, string>("api/SynchroSites/" + syncSiteId, synchroSite, true, true);
         }
     }
 }
