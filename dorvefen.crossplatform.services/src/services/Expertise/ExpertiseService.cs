@@ -209,9 +209,9 @@ namespace dorvefen.services.Expertise
 
 			try
 			{
-				foreach (ExpObsolescence obsolescenceFormulas in deviceDeviceTypeCode.ObsolescenceFormulas.Where(o => !string.IsNullOrWhiteSpace(o.Formula)).OrderBy(e => e.Ordre))
+				foreach (ExpObsolescence obsolescence in deviceDeviceTypeCode.ObsolescenceFormulas.Where(o => !string.IsNullOrWhiteSpace(o.Formula)).OrderBy(e => e.Ordre))
 				{
-					string formula = FormatFormula(obsolescenceFormulas.Formula, properties);
+					string formula = FormatFormula(obsolescence.Formula, properties);
 
 					if (string.IsNullOrWhiteSpace(formula))
 					{
@@ -219,7 +219,7 @@ namespace dorvefen.services.Expertise
 					}
 
 					nbCase++;
-					switchCase.AppendFormat(" WHEN {0} {1} {2} THEN \'{3}\'", formula, GetFormulaComparer(obsolescenceFormulas.FormulaComparer), obsolescenceFormulas.FormulaResult, obsolescenceFormulas.Code);
+					switchCase.AppendFormat(" WHEN {0} {1} {2} THEN \'{3}\'", formula, GetFormulaComparer(obsolescence.FormulaComparer), obsolescence.FormulaResult, obsolescence.Code);
 				}
 			}
 			catch (Exception e)
