@@ -243,8 +243,7 @@ namespace dorvefen.services.Expertise
 			{
 				try
 				{
-					string result = connection.ExecuteScalar<string>("SELECT CASE " + switchCase + " ELSE \'\' END");
-					return result;
+					return connection.ExecuteScalar<string>("SELECT CASE " + switchCase + " ELSE \'\' END");
 				}
 				catch (Exception e)
 				{
