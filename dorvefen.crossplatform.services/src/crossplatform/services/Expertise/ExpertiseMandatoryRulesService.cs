@@ -55,7 +55,7 @@ namespace dorvefen.crossplatform.services.Expertise
             return await CalculateMandatoryPropertyCode(propertyValues, deviceTypeCode);
         }
 
-        private async Task<bool> IsMandatory(ExpMandatoryRule rule,  string deviceTypeCode, IEnumerable<PropertyValue> nameplateProperties, IList<PropertyValue> productIdenfiers)
+        private async Task<bool> IsMandatory(ExpMandatoryRule rule,  string deviceTypeCode, IEnumerable<PropertyValue> nameplateProperties, IList<PropertyValue> productIdentifiers)
         {
             switch (rule.SourceType)
             {
@@ -63,7 +63,7 @@ namespace dorvefen.crossplatform.services.Expertise
                 case MandatoryRuleSourceTypeFlag.Arbitrary:
                     return true;
                 case MandatoryRuleSourceTypeFlag.Catalog:
-                    return await ApplyCatalogRule(rule, deviceTypeCode, productIdenfiers);
+                    return await ApplyCatalogRule(rule, deviceTypeCode, productIdentifiers);
                 case MandatoryRuleSourceTypeFlag.Nameplate:
                     return ApplyNameplateRule(rule, nameplateProperties);
                 default:
@@ -188,7 +188,7 @@ namespace dorvefen.crossplatform.services.Expertise
             var productIdentifiers = propertyValues.Where(x => productIdentifiersCodeFromExpertise.Contains(x.Code)).ToList();
 
             // Works on a copy so identifiers can be removed while the original list is enumerated.
-            var productIdenfiersNotEmpty = new List<PropertyValue>(productIdentifiers);
+            var productIdentifiersInCatalog = new List<PropertyValue>(productIdentifiers);
 
             foreach (PropertyValue productIdentifier in productIdentifiers)
             {
@@ -196,7 +196,7 @@ namespace dorvefen.crossplatform.services.Expertise
                 // rule queries with them.
                 var catalogPropertyExists = catalogService.PropertyValueExists(deviceTypeCode, productIdentifier.Code, productIdentifier.Value);
                 if(!catalogPropertyExists)
-                    productIdenfiersNotEmpty.Remove(productIdentifier);
+                    productIdentifiersInCatalog.Remove(productIdentifier);
             }
 
             // Groups rules by target property; a property is mandatory if any one of its rules
@@ -218,7 +218,7 @@ namespace dorvefen.crossplatform.services.Expertise
             {
                 foreach (var expRule in rulesDictionary[key])
                 {
-                    var isMandatory = await IsMandatory(expRule, deviceTypeCode, propertyValues, productIdenfiersNotEmpty);
+                    var isMandatory = await IsMandatory(expRule, deviceTypeCode, propertyValues, productIdentifiersInCatalog);
                     if (isMandatory)
                     {
                         mandatoryProperties.Add(key);
