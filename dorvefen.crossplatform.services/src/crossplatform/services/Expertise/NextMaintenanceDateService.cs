@@ -74,8 +74,8 @@ namespace dorvefen.crossplatform.services.Expertise
             {
                 // The earliest parsable year wins, so 2025 beats 2027; non-numeric values never
                 // compete.
-                if (!(int.TryParse(result.ResultValue, out var worstNextYear) && worstNextYear < worstValue)) continue;
-                worstValue = worstNextYear;
+                if (!(int.TryParse(result.ResultValue, out var nextYear) && nextYear < worstValue)) continue;
+                worstValue = nextYear;
                 worstResult = result;
             }
 
