@@ -258,18 +258,18 @@ namespace dorvefen.crossplatform.services.Expertise
                             // The latest numeric year among dated maintenances with this result's
                             // maintenance code replaces the token; dates that do not parse as
                             // years are skipped.
-                            var maintenancesProperties =
+                            var maintenanceYears =
                                 maintenances.Where(maint => maint.MaintenanceCode == result.MaintenanceCode && !string.IsNullOrWhiteSpace(maint.Date)).Select(maint => maint.Date.GetFormattedDate());
-                            int compareYear = 0;
-                            foreach (var maintenanceProperty in maintenancesProperties)
+                            int latestYear = 0;
+                            foreach (var maintenanceYear in maintenanceYears)
                             {
-                                if (!int.TryParse(maintenanceProperty, out int resultYear) || resultYear <= compareYear) continue;
-                                compareYear = resultYear;
+                                if (!int.TryParse(maintenanceYear, out int year) || year <= latestYear) continue;
+                                latestYear = year;
                             }
 
-                            if (compareYear != 0)
+                            if (latestYear != 0)
                             {
-                                formula = formula.Replace(match.Value, compareYear.ToString());
+                                formula = formula.Replace(match.Value, latestYear.ToString());
                                 continue;
                             }
 
