@@ -233,10 +233,10 @@ namespace dorvefen.crossplatform.services.Expertise
             if (result == null) return null;
 
             // This is the same object, not a copy, so the passed result is changed as well.
-            var clonedResult = result;
+            var computedResult = result;
             if (string.IsNullOrWhiteSpace(result.NextYearFormula))
             {
-                clonedResult.ResultValue = result.ResultCode;
+                computedResult.ResultValue = result.ResultCode;
             }
             else
             {
@@ -275,32 +275,32 @@ namespace dorvefen.crossplatform.services.Expertise
 
                             // With no usable year, the token stays in the formula, and the SELECT
                             // below either fails or overwrites this value.
-                            clonedResult.ResultValue = result.ResultCode;
+                            computedResult.ResultValue = result.ResultCode;
                             continue;
                         }
 
-                        clonedResult.ResultValue = result.ResultCode;
+                        computedResult.ResultValue = result.ResultCode;
                     }
 
                     // The formula is run as a bare SELECT, for example "2021 + 3" gives "2024".
-                    clonedResult.ResultValue = connection.ExecuteScalar<string>("SELECT " + formula);
+                    computedResult.ResultValue = connection.ExecuteScalar<string>("SELECT " + formula);
                     // A computed year already in the past means maintenance is overdue, so the
                     // worst result is returned instead.
-                    if (int.TryParse(clonedResult.ResultValue, out int nextMaintenanceYear) && nextMaintenanceYear < DateTime.Now.Year)
+                    if (int.TryParse(computedResult.ResultValue, out int nextMaintenanceYear) && nextMaintenanceYear < DateTime.Now.Year)
                     {
-                        clonedResult = new NextMaintenanceDateResult(expertise.GetWorstNextMaintenanceDateResult());
-                        clonedResult.ResultValue = clonedResult.ResultCode;
+                        computedResult = new NextMaintenanceDateResult(expertise.GetWorstNextMaintenanceDateResult());
+                        computedResult.ResultValue = computedResult.ResultCode;
                     }
                 }
                 catch (Exception e)
                 {
                     Error.Track(Error.Create(e));
                     // On failure the result code itself is used as the value.
-                    clonedResult.ResultValue = result.ResultCode;
+                    computedResult.ResultValue = result.ResultCode;
                 }
             }
 
-            return clonedResult;
+            return computedResult;
         }
 
         #endregion
