@@ -198,10 +198,10 @@ namespace dorvefen.crossplatform.services.PhysicalQuantities
             {
                 // Serializing the container is best effort; if it fails, the report is still sent
                 // with an empty attachment.
-                var physicalQuantitiyContainerJson = string.Empty;
+                var physicalQuantityContainerJson = string.Empty;
                 try
                 {
-                    physicalQuantitiyContainerJson = JsonConvert.SerializeObject(physicalQuantityContainer);
+                    physicalQuantityContainerJson = JsonConvert.SerializeObject(physicalQuantityContainer);
                 }
                 catch
                 {
@@ -212,7 +212,7 @@ namespace dorvefen.crossplatform.services.PhysicalQuantities
                   .WithParameter("Physical quantity unit", physicalQuantity.Unit)
                   .WithParameter("Convert formula", formula)
                   .WithParameter("Value to convert", value)
-                  .WithAttachment("PhysicalQuantities.json", physicalQuantitiyContainerJson)
+                  .WithAttachment("PhysicalQuantities.json", physicalQuantityContainerJson)
                   .Track();
                 return value;
             }
