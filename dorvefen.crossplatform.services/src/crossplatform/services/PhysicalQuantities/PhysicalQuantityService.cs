@@ -227,14 +227,14 @@ namespace dorvefen.crossplatform.services.PhysicalQuantities
             }
 
             // With exponent 3, Convert turns 2500 into 2.5 and ConvertBack turns 2.5 into 2500.
-            var exponent = Math.Pow(10, scale.Exponent);
+            var factor = Math.Pow(10, scale.Exponent);
             if (convertBack)
             {
-                return baseValue * exponent;
+                return baseValue * factor;
             }
             else
             {
-                return baseValue / exponent;
+                return baseValue / factor;
             }
         }
     }
