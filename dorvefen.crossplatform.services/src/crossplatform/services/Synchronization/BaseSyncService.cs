@@ -110,10 +110,10 @@ namespace dorvefen.crossplatform.services.Synchronization
                 var success = await Do(item);
                 // ManageError is only called on failure; its true result means the retry limit was
                 // reached.
-                var resendNeeded = !success && await ManageError(item);
+                var retryLimitReached = !success && await ManageError(item);
                 // An item is removed when it succeeded or has used up its tries; otherwise it
                 // stays PendingSync for the next pass.
-                isToDelete = success || resendNeeded;
+                isToDelete = success || retryLimitReached;
                 await RaiseEventOnUIThread(Synchronized, new SyncEventArgs<T>(item));
             }
             catch (Exception ex)
