@@ -490,9 +490,9 @@ namespace dorvefen.crossplatform.services.Images
             // The file is fetched to a fresh path under the site. If the fetch fails, the method
             // returns before any record changes. After a success, the record points at this path
             // and the path is kept on the item.
-            var temporaryFilePath = site.GetNewImageFilePath();
+            var newImageFilePath = site.GetNewImageFilePath();
 
-            if (!await photosService.Get(item.PhotoId.Value, temporaryFilePath, false))
+            if (!await photosService.Get(item.PhotoId.Value, newImageFilePath, false))
             {
                 return false;
             }
@@ -503,22 +503,22 @@ namespace dorvefen.crossplatform.services.Images
                     // Passing a path makes the update set the file path, photo id and isNew (false
                     // by default) together, and persist the full photo property set instead of
                     // only the id.
-                    UpdateDiagnosticPhoto(item.PhotoId, item, temporaryFilePath);
+                    UpdateDiagnosticPhoto(item.PhotoId, item, newImageFilePath);
                     break;
                 case SyncPhotoType.Device:
                 case SyncPhotoType.Technical:
                 case SyncPhotoType.Danger:
-                    UpdateDevicePhoto(item.PhotoId, item, temporaryFilePath);
+                    UpdateDevicePhoto(item.PhotoId, item, newImageFilePath);
                     break;
                 case SyncPhotoType.Finding:
-                    UpdateFindingPhoto(item.PhotoId, item, temporaryFilePath);
+                    UpdateFindingPhoto(item.PhotoId, item, newImageFilePath);
                     break;
                 default:
                     return false;
             }
 
             // Set after the record update, so the item records where the downloaded file ended up.
-            item.FilePath = temporaryFilePath;
+            item.FilePath = newImageFilePath;
 
             return true;
         }
