@@ -38,8 +38,7 @@ namespace dorvefen.crossplatform.services.Idms
                 , publicApiKey
                 , publicApiSecret);
 
-            var token = await GetAccessToken(ServerAddress.Resolve(apiBaseUrl + accessTokenApi), parameters);
-            return token;
+            return await GetAccessToken(ServerAddress.Resolve(apiBaseUrl + accessTokenApi), parameters);
         }
 
 
