@@ -21,7 +21,7 @@ namespace dorvefen.crossplatform.core.Interfaces.Settings
         WebAppSettingsModel GetWebAppSettings();
         LoguedUserSettings GetCurrentLoguedUser();
         void SetLoguedUser(LoguedUserSettings user);
-        void SetWebAppSettings(WebAppSettingsModel settings);
+        void SetWebAppSettings(WebAppSettingsModel webAppSettings);
         LocalSettingsModel GetLocalSettings();
         void SetLocalSettings(LocalSettingsModel data);
         GlobalSettingsModel GetGlobalSettings();

@@ -72,9 +72,9 @@ namespace dorvefen.services.settings
             Set($"loguedUser.{user.Login.ToLowerInvariant()}", user);
         }
 
-        public void SetWebAppSettings(WebAppSettingsModel user)
+        public void SetWebAppSettings(WebAppSettingsModel webAppSettings)
         {
-            Set("webAppSettings", user);
+            Set("webAppSettings", webAppSettings);
         }
 
         /// <summary>
