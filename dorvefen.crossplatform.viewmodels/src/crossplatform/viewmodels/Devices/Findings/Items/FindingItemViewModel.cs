@@ -41,7 +41,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings.Items
         private ExpConstat expertiseFinding;
 
         private bool isChecked;
-        private bool constatClosed;
+        private bool findingOpened;
         private bool waitForPicture;
 
         #endregion
@@ -65,16 +65,15 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings.Items
         public string Title { get; private set; }
 
         /// <summary>
-        /// The getter and setter use a field named constatClosed, but true means the finding is
-        /// expanded; opening it is what triggers the first list load.
+        /// True means the finding is expanded; opening it is what triggers the first list load.
         /// </summary>
         public bool FindingOpened
         {
-            get => constatClosed;
+            get => findingOpened;
             set
             {
-                constatClosed = value;
-                if (constatClosed)
+                findingOpened = value;
+                if (findingOpened)
                     TryLoadList();
                 RaisePropertyChanged(nameof(FindingOpened));
             }
@@ -227,12 +226,12 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Findings.Items
                 e.QueueItem.PhotoType == SyncPhotoType.Finding &&
                 e.QueueItem.PhotoId == finding.PhotoId)
             {
-                var sqlDeviceFinding = deviceConstatsService.GetById(finding.Id);
-                if (sqlDeviceFinding != null)
+                var storedFinding = deviceConstatsService.GetById(finding.Id);
+                if (storedFinding != null)
                 {
                     // The local file name comes from the stored row, because the sync service
                     // writes it to storage rather than to this instance.
-                    finding.SetImageFilePath(sqlDeviceFinding.LocalImageName, finding.PhotoId, false);
+                    finding.SetImageFilePath(storedFinding.LocalImageName, finding.PhotoId, false);
                 }
                 else
                 {
