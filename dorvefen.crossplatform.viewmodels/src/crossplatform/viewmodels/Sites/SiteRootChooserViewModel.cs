@@ -251,8 +251,8 @@ namespace dorvefen.crossplatform.viewmodels.Sites
 
         private void ManageScopePhotoQueue(bool manageAll, IEnumerable<DiagnosticRootItem> rootItems)
         {
-            var newTreeIds = ComputeChildren(manageAll, rootItems.Select(r => r.DeviceId));
-            var devicesInScope = devicesService.GetByIds(newTreeIds.Select(d => d.Id));
+            var treeDevicesInScope = ComputeChildren(manageAll, rootItems.Select(r => r.DeviceId));
+            var devicesInScope = devicesService.GetByIds(treeDevicesInScope.Select(d => d.Id));
 
             var findings = findingService.GetByDeviceIds(devicesInScope.Select(d => d.Id).ToList());
 
@@ -273,7 +273,7 @@ namespace dorvefen.crossplatform.viewmodels.Sites
         /// Returns the chosen devices and all their descendants. With manageAll set, it returns
         /// every device of the site and skips the walk.
         /// </summary>
-        private IEnumerable<TreeViewDevice> ComputeChildren(bool manageAll, IEnumerable<int> rootItems)
+        private IEnumerable<TreeViewDevice> ComputeChildren(bool manageAll, IEnumerable<int> deviceIds)
         {
             if (manageAll)
             {
@@ -282,9 +282,9 @@ namespace dorvefen.crossplatform.viewmodels.Sites
 
             var result = new List<TreeViewDevice>();
 
-            foreach (var rootItem in rootItems)
+            foreach (var deviceId in deviceIds)
             {
-                var treeviewDevice = devices[rootItem];
+                var treeviewDevice = devices[deviceId];
                 result.Add(treeviewDevice);
                 result.AddRange(ComputeChildren(manageAll, treeviewDevice.Children.Select(d => d.Id)));
             }
