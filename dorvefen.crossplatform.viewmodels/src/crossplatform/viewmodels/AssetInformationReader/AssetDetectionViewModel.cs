@@ -266,13 +266,13 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
         /// Empty or blank detected values are skipped, so a type that was not detected never
         /// becomes a search filter.
         /// </summary>
-        private void AddToSearchProperties(List<SearchProperty> searchProperties, ExpPropertyDefType propertyCode, string value)
+        private void AddToSearchProperties(List<SearchProperty> searchProperties, ExpPropertyDefType propertyType, string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
             searchProperties.Add(
                             new SearchProperty
                             {
-                                PropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertyCode),
+                                PropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertyType),
                                 Value = value
                             }
                         );
