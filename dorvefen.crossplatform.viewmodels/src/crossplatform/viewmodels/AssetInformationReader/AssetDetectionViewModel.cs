@@ -200,8 +200,7 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
             var reference = referencesByDeviceTypes[deviceTypeCode].First();
             var catalogProperties = catalogService.GetDevicePropertiesByRef(deviceTypeCode, reference);
             var properties = GetPropertiesToSave(catalogProperties, deviceTypeCode);
-            var result = new AssetDetectionItem(deviceTypeCode, reference, properties, serialNumber);
-            return result;
+            return new AssetDetectionItem(deviceTypeCode, reference, properties, serialNumber);
         }
 
         /// <summary>
