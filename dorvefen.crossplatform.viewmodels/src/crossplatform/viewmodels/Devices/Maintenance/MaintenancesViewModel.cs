@@ -90,12 +90,12 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance
             var mandatoryFilteredMaintenances = mandatoryMaintenances.Where(mandatoryMaintenance =>
                 !baseMaintenances.Any(m => m.MaintenanceCode == mandatoryMaintenance.MaintenanceCode));
 
-            foreach (var baseMaintenance in mandatoryFilteredMaintenances)
+            foreach (var missingMaintenance in mandatoryFilteredMaintenances)
             {
                 var maintenanceItemVM = Mvx.IoCProvider.IoCConstruct<MaintenanceItemViewModel>();
                 // A placeholder of the ten-year type with no dates. It lives only in the list
                 // until the item saves it.
-                var deviceMaintenance = new DeviceMaintenance(device.Id, baseMaintenance.MaintenanceCode, null, null, (int)dorvefen.crossplatform.core.Expertise.MaintenanceFrequence.TXR10Years);
+                var deviceMaintenance = new DeviceMaintenance(device.Id, missingMaintenance.MaintenanceCode, null, null, (int)dorvefen.crossplatform.core.Expertise.MaintenanceFrequence.TXR10Years);
                 maintenanceItemVM.Initialize(
                     deviceMaintenance,
                     true,
