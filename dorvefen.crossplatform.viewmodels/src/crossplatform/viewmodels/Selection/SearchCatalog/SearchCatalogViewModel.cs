@@ -128,9 +128,9 @@ namespace dorvefen.crossplatform.viewmodels.Selection.SearchCatalog
             {
                 try
                 {
-                    foreach (var propertiesToSet in parameter.PropertiesToSet)
+                    foreach (var propertyToSet in parameter.PropertiesToSet)
                     {
-                        var currentPropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertiesToSet);
+                        var currentPropertyCode = expertiseService.Expertise.GetPropertyDefCodeByType(propertyToSet);
                         var currentValue = parameter.DependencyProperties.FirstOrDefault(x => x.PropertyCode == currentPropertyCode);
 
                         if (currentValue != null)
@@ -144,7 +144,7 @@ namespace dorvefen.crossplatform.viewmodels.Selection.SearchCatalog
                         // Zero or several choices leave the property for the user to pick later.
                         if (cataloguePropertyValues.Count() == 1)
                         {
-                            SetSelectedValue(propertiesToSet, cataloguePropertyValues.First());
+                            SetSelectedValue(propertyToSet, cataloguePropertyValues.First());
                         }
 
                     }
@@ -209,8 +209,8 @@ namespace dorvefen.crossplatform.viewmodels.Selection.SearchCatalog
 
                 if (currentValue == null)
                 {
-                    var cataloguePropertyValue = await GetPossibleValues(currentPropertyCode);
-                    if (cataloguePropertyValue.Any())
+                    var cataloguePropertyValues = await GetPossibleValues(currentPropertyCode);
+                    if (cataloguePropertyValues.Any())
                     {
                         return true;
                     }
