@@ -55,7 +55,7 @@ namespace dorvefen.crossplatform.viewmodels.Identification
                 selectedCountry = value;
                 // Offline, roles without stored cultures are dropped because the offline session
                 // cannot load texts for them.
-                RoleList = new ObservableCollection<RoleViewModel>(selectedCountry.Roles.Where(r => !isOffLine || r.Cultures != null).Select(ro => new RoleViewModel(){ Id = ro.Code,Cultures = ro.Cultures , IdUser = ro.IdUser, Rights = ro.Rights, AuditTypes = ro.AuditTypes }).OrderBy(r => r.Code));
+                RoleList = new ObservableCollection<RoleViewModel>(selectedCountry.Roles.Where(r => !isOffLine || r.Cultures != null).Select(role => new RoleViewModel(){ Id = role.Code,Cultures = role.Cultures , IdUser = role.IdUser, Rights = role.Rights, AuditTypes = role.AuditTypes }).OrderBy(r => r.Code));
 
                 // An empty role list leaves SelectedRole null from the RoleList setter, which
                 // keeps the command disabled.
@@ -223,13 +223,13 @@ namespace dorvefen.crossplatform.viewmodels.Identification
 
             // Copies fresh rights, cultures and audit types into the stored profile so a later
             // offline session can use this role.
-            foreach (var aCountry in appUser.Countries)
+            foreach (var country in appUser.Countries)
             {
-                if(aCountry.Roles.Any(r => r.IdUser == LoguedUser.Id))
+                if(country.Roles.Any(r => r.IdUser == LoguedUser.Id))
                 {
-                    aCountry.Roles.First(r => r.IdUser == LoguedUser.Id).Rights = LoguedUser.Rights;
-                    aCountry.Roles.First(r => r.IdUser == LoguedUser.Id).Cultures = LoguedUser.Cultures;
-                    aCountry.Roles.First(r => r.IdUser == LoguedUser.Id).AuditTypes = LoguedUser.AuditTypes;
+                    country.Roles.First(r => r.IdUser == LoguedUser.Id).Rights = LoguedUser.Rights;
+                    country.Roles.First(r => r.IdUser == LoguedUser.Id).Cultures = LoguedUser.Cultures;
+                    country.Roles.First(r => r.IdUser == LoguedUser.Id).AuditTypes = LoguedUser.AuditTypes;
                 }
             }
 
