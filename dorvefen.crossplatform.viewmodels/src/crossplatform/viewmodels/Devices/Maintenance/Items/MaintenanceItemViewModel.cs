@@ -261,7 +261,7 @@ namespace dorvefen.crossplatform.viewmodels.Devices.Maintenance.Items
             // storage.
             await this.Save();
             this.Logger.Info($"Navigate to {nameof(MaintenanceViewModel)}," + $" open maintenance {maintenance.Id}");
-            var resultMaintenanceCode = await navigationService.Navigate<MaintenanceViewModel, MaintenanceParameter, string>(new MaintenanceParameter(maintenance.DeviceId, maintenance.MaintenanceCode, IsMandatory, auditType)); ;
+            var resultMaintenanceCode = await navigationService.Navigate<MaintenanceViewModel, MaintenanceParameter, string>(new MaintenanceParameter(maintenance.DeviceId, maintenance.MaintenanceCode, IsMandatory, auditType));
             // The details page returns a maintenance code; a null or blank result leaves this item
             // as it is.
             this.Reload(resultMaintenanceCode);
