@@ -72,14 +72,14 @@ namespace dorvefen.viewmodels.Devices
 					// A code was passed but the device has no entry for it yet, so a fresh entry
 					// is built with that code and the same default frequency as an entry without a
 					// code.
-					currentMaintenance = new DeviceMaintenance { DeviceId = parameter.DeviceId, MaintenanceCode = parameter.MaintenanceCode, Frequence = 10 };
+					currentMaintenance = new DeviceMaintenance { DeviceId = parameter.DeviceId, MaintenanceCode = parameter.MaintenanceCode, Frequence = (int)MaintenanceFrequence.TXR10Years };
 				}
 
 				SetStateColors(parameter.MaintenanceCode);
 			}
 			else
 			{
-				currentMaintenance = new DeviceMaintenance { DeviceId = parameter.DeviceId, Frequence = 10 };
+				currentMaintenance = new DeviceMaintenance { DeviceId = parameter.DeviceId, Frequence = (int)MaintenanceFrequence.TXR10Years };
 			}
 			// These capture the finding and type as they were when the screen opened. CloseExecute
 			// compares against them to decide whether linked data must be removed.

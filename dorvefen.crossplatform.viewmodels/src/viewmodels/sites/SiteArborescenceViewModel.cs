@@ -157,10 +157,10 @@ namespace dorvefen.viewmodels.Sites
             // Title
             PageTitle = site.Name;
 
-            // A TXRStatus of 4 marks a faulty item here and in the detail navigation. The tree
+            // A TXRStatus of Error marks a faulty item here and in the detail navigation. The tree
             // opens down to every faulty item at start.
             var errorDevices =
-                devicesService.GetByDiagnostic(diagnostic.Id).Where(d => d.TXRStatus == 4)
+                devicesService.GetByDiagnostic(diagnostic.Id).Where(d => d.TXRStatus == (int)DeviceTXRStatus.Error)
                     .Select(d => (int?)d.Id).ToArray();
             await RefreshDevices(errorDevices);
         }
@@ -334,7 +334,7 @@ namespace dorvefen.viewmodels.Sites
 
             IList<int> errorDevices = new List<int>();
 
-            if (device.TXRStatus == 4)
+            if (device.TXRStatus == (int)DeviceTXRStatus.Error)
             {
                 errorDevices = GetErrorDeviceList(device.Id);
             }
@@ -483,7 +483,7 @@ namespace dorvefen.viewmodels.Sites
 
         private IList<int> GetErrorDeviceList(int startId)
         {
-            var errorDevices = cache.Values.Where(d => d.TXRStatus == 4).ToList();
+            var errorDevices = cache.Values.Where(d => d.TXRStatus == (int)DeviceTXRStatus.Error).ToList();
             // The start item must be present in both Devices and the cache. IndexOf returns -1 if
             // the cache holds a different instance, and GetRange then throws on the negative
             // index.

@@ -320,11 +320,11 @@ namespace dorvefen.viewmodels.Sites
             diagnostic = diagnosticsService.GetBySite(parameter.siteId);
             SetAuditTypes();
 
-            // An already uploaded site with status 3 is put back to status 1 and saved as soon as
-            // the view opens, before any edit.
-            if (site.AlreadyUploaded && site.SiteStatus == 3)
+            // An already uploaded site with status Synchronized is put back to Default and saved
+            // as soon as the view opens, before any edit.
+            if (site.AlreadyUploaded && site.SiteStatus == (int)SiteStatus.Synchronized)
             {
-                site.SiteStatus = 1;
+                site.SiteStatus = (int)SiteStatus.Default;
                 sitesService.Update(site);
             }
 

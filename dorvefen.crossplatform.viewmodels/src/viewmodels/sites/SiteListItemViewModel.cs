@@ -86,10 +86,9 @@ namespace dorvefen.viewmodels.Sites
             Id = site.Id;
             Name = site.Name;
             City = site.City;
-            // Status 2 maps to waiting-for-sync and status 3 to synchronized. Any other value
-            // leaves both false.
-            SiteIsWaitingForSynchro = site.SiteStatus == 2;
-            SiteIsSynchronized = site.SiteStatus == 3;
+            // Any other status leaves both false.
+            SiteIsWaitingForSynchro = site.SiteStatus == (int)SiteStatus.WaitForSynchro;
+            SiteIsSynchronized = site.SiteStatus == (int)SiteStatus.Synchronized;
             IsTemporary = site.IsTemporarySite();
             IsLocked = site.IsLocked;
             DiagnosticState = diagnosticState;
