@@ -75,7 +75,7 @@ namespace dorvefen.viewmodels.Devices
 					currentMaintenance = new DeviceMaintenance { DeviceId = parameter.DeviceId, MaintenanceCode = parameter.MaintenanceCode, Frequence = (int)MaintenanceFrequence.TXR10Years };
 				}
 
-				SetStateColors(parameter.MaintenanceCode);
+				SetVisualStates(parameter.MaintenanceCode);
 			}
 			else
 			{
@@ -110,7 +110,7 @@ namespace dorvefen.viewmodels.Devices
 					}
 				}
 				// First() throws when every type is mandatory and the index is empty.
-				SetStateColors(maintenancesTypesIndex.First().Value);
+				SetVisualStates(maintenancesTypesIndex.First().Value);
 			}
 			else
 			{
@@ -126,11 +126,11 @@ namespace dorvefen.viewmodels.Devices
 			}
 
 			// A new entry defaults to the first offered type. This throws if nothing is offered.
-			// SetStateColors runs again because the code only now exists.
+			// SetVisualStates runs again because the code only now exists.
 			if (string.IsNullOrWhiteSpace(currentMaintenance.MaintenanceCode))
 			{
 				currentMaintenance.MaintenanceCode = maintenancesTypesIndex.First().Value;
-				SetStateColors(maintenancesTypesIndex.First().Value);
+				SetVisualStates(maintenancesTypesIndex.First().Value);
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace dorvefen.viewmodels.Devices
 				if (maintenancesTypesIndex.ContainsKey(value))
 				{
 					currentMaintenance.MaintenanceCode = maintenancesTypesIndex[value];
-					SetStateColors(maintenancesTypesIndex[value]);
+					SetVisualStates(maintenancesTypesIndex[value]);
 					// A finding code belongs to one maintenance type, so changing type clears it.
 					currentMaintenance.ConstatCode = null;
 					RaisePropertyChanged(() => SelectedMaintenanceType);
@@ -308,7 +308,7 @@ namespace dorvefen.viewmodels.Devices
 		/// Rebuilds the finding choices for the given type, marking the entry's current finding as
 		/// checked. Unknown codes leave the list untouched.
 		/// </summary>
-		private void SetStateColors(string maintenanceCode)
+		private void SetVisualStates(string maintenanceCode)
 		{
 			var maintenance = maintenances.FirstOrDefault(w => w.MaintenanceCode == maintenanceCode);
 			if (maintenance != null)

@@ -32,7 +32,7 @@ namespace dorvefen.viewmodels.Sites
         private int level;
         private bool canAddChildren;
         private bool hasChildren;
-        private bool subTreeClosed;
+        private bool subTreeOpen;
 
         public string Name
         {
@@ -103,15 +103,12 @@ namespace dorvefen.viewmodels.Sites
             }
         }
 
-        /// <summary>
-        /// The backing field name says closed, but true means the subtree is open.
-        /// </summary>
         public bool SubTreeOpen
         {
-            get => subTreeClosed;
+            get => subTreeOpen;
             set
             {
-                subTreeClosed = value;
+                subTreeOpen = value;
                 RaisePropertyChanged(() => SubTreeOpen);
             }
         }

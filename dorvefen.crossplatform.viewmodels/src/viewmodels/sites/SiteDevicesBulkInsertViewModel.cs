@@ -332,13 +332,13 @@ namespace dorvefen.viewmodels.Sites
         {
             SiteDevicesBulkInsert.Clear();
             
-            // Each item starts at the configured maximum quantity, which the item view model
+            // Each item is capped at the configured maximum quantity, which the item view model
             // receives as its first argument.
-            int defaultQuantity = settingsService.GetWebAppSettings().SiteDeviceBulkInsertMaxQuantity;
+            int maxQuantity = settingsService.GetWebAppSettings().SiteDeviceBulkInsertMaxQuantity;
             
             foreach (string deviceTypeCode in deviceTypes)
             {
-                SiteDevicesBulkInsert.Add(new SiteDevicesBulkInsertItemViewModel(defaultQuantity, deviceTypeCode, expertiseLabelsService.GetString(deviceTypeCode), GetDeviceTypeCodeImagecontent(deviceTypeCode)));
+                SiteDevicesBulkInsert.Add(new SiteDevicesBulkInsertItemViewModel(maxQuantity, deviceTypeCode, expertiseLabelsService.GetString(deviceTypeCode), GetDeviceTypeCodeImagecontent(deviceTypeCode)));
             }
 
             // When a single type remains, its quantity is forced to 1, so validating right away

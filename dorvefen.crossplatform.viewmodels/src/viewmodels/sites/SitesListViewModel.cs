@@ -809,14 +809,14 @@ namespace dorvefen.viewmodels.sites
         /// </summary>
         private string ConstructCachedSiteProgessMessage()
         {
-            var cache = siteSynchroCache.Where(item => !item.Value).Select(item => item.Key);
+            var pendingSiteIds = siteSynchroCache.Where(item => !item.Value).Select(item => item.Key);
 
-            if (!cache.Any())
+            if (!pendingSiteIds.Any())
             {
                 return string.Empty;
             }
 
-            var names = cache.Select(id => Sites.FirstOrDefault(s => s.Id == id)?.Name);
+            var names = pendingSiteIds.Select(id => Sites.FirstOrDefault(s => s.Id == id)?.Name);
             var mergeValue = $" {GetLabel("mobile.SiteListView.LoadingImageForSites.And")} ";
 
             return $"{GetLabel("mobile.SiteListView.LoadingImageForSites")} {string.Join(mergeValue, names)}";
