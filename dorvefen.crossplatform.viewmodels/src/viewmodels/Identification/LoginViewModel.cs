@@ -240,15 +240,15 @@ namespace dorvefen.viewmodels.Identification
         {
             // Only CustomOAuth2Authenticator senders are unsubscribed; any other sender is
             // ignored.
-            if (!(sender is CustomOAuth2Authenticator authen))
+            if (!(sender is CustomOAuth2Authenticator authenticator))
             {
                 return;
             }
 
             try
             {
-                authen.Completed -= LoginReception;
-                authen.Error -= ErrorReception;
+                authenticator.Completed -= LoginReception;
+                authenticator.Error -= ErrorReception;
             }
             catch (Exception ex)
             {

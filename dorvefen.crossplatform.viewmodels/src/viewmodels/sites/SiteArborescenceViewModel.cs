@@ -251,19 +251,19 @@ namespace dorvefen.viewmodels.Sites
             clicked = false;
         }
 
-        private async Task DropExecute(DragDropHelper drageDropHelper)
+        private async Task DropExecute(DragDropHelper dragDrop)
         {
-            await ManageDevicesReorder(drageDropHelper.DragId, drageDropHelper.DropId);
+            await ManageDevicesReorder(dragDrop.DragId, dragDrop.DropId);
         }
 
         private async Task PasteDeviceExecute(SiteArborescenceItemViewModel device)
         {
-            var device_ = devicesService.GetById(settingsService.GetCopiedDeviceId());
+            var copiedDevice = devicesService.GetById(settingsService.GetCopiedDeviceId());
 
-            if (device_ != null)
+            if (copiedDevice != null)
             {
                 this.TrackEvent("Paste device");
-                await ManageDevicesReorder(device_.Id, device.Id, true);
+                await ManageDevicesReorder(copiedDevice.Id, device.Id, true);
             }
             else
             {
@@ -408,14 +408,14 @@ namespace dorvefen.viewmodels.Sites
             // their children (level 1) start expanded, and deeper nodes start closed unless they
             // lie on the path to a target item.
             var subTreeOpen = child.Level < DefaultLevelCount;
-            var in_parentsToInclude = parentsToInclude.Contains(child.Id);
-            child.SubTreeOpen = subTreeOpen || in_parentsToInclude;
+            var isParentToInclude = parentsToInclude.Contains(child.Id);
+            child.SubTreeOpen = subTreeOpen || isParentToInclude;
 
             treeDevices.Add(child);
 
             // Each ancestor id is consumed once it is opened. Contains and Remove run on the
             // shared list that GetDevicesParents built, so that list is changed during the walk.
-            if (in_parentsToInclude)
+            if (isParentToInclude)
             {
                 parentsToInclude.Remove(child.Id);
             }
@@ -424,9 +424,9 @@ namespace dorvefen.viewmodels.Sites
             // cache but never reach Devices.
             if (child.HasChildren && child.SubTreeOpen)
             {
-                foreach (var childId_ in child.ChildrenIds)
+                foreach (var grandChildId in child.ChildrenIds)
                 {
-                    AddChildren(childId_, level, parentsToInclude, treeDevices);
+                    AddChildren(grandChildId, level, parentsToInclude, treeDevices);
                 }
             }
         }
@@ -492,12 +492,12 @@ namespace dorvefen.viewmodels.Sites
             // Rotates the fault list so it starts at the tapped item and wraps around: with faults
             // [A, B, C, D] and start C, the result is [C, D, A, B]. The start is looked up in
             // Devices, the visible rows, so it must be on screen or First throws.
-            var errorDevices_fromStartDevice = errorDevices.GetRange(index, errorDevices.Count - index);
-            errorDevices_fromStartDevice.AddRange(errorDevices.GetRange(0, index));
+            var errorDevicesFromStart = errorDevices.GetRange(index, errorDevices.Count - index);
+            errorDevicesFromStart.AddRange(errorDevices.GetRange(0, index));
 
             // Site, sub-site and substation items are left out, so only ordinary equipment stays
             // in the list handed to the detail page.
-            return errorDevices_fromStartDevice
+            return errorDevicesFromStart
                 .Where(d =>
                     !expertiseService.Expertise.IsSiteDeviceTypeCode(d.DeviceTypeCode) &&
                     !expertiseService.Expertise.IsSubSiteDeviceTypeCode(d.DeviceTypeCode) &&

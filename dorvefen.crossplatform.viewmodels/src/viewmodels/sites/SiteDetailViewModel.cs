@@ -441,12 +441,12 @@ namespace dorvefen.viewmodels.Sites
             if(!site.IsTemporarySite() && !hasDiagnosticRootitems && expertiseService.Expertise.IsRootItemSelectionAvailable()
                                        && await devicesService.CountByDiagnosticId(diagnostic.Id) >= settingsService.GetWebAppSettings().RestrictScopeLimit)
             {
-                var selectLocation = await ShowConfirm(GetLabel("mobile.SiteDetail.SelectSpecificScopeQuestion"),
+                var selectSpecificScope = await ShowConfirm(GetLabel("mobile.SiteDetail.SelectSpecificScopeQuestion"),
                     GetLabel("mobile.SiteDetail.SelectSpecificScopeTitle"),
                     GetLabel("mobile.SiteDetail.SelectSpecificScope.Yes"),
                     GetLabel("mobile.SiteDetail.SelectSpecificScope.ManageAll"));
                 
-                if (selectLocation)
+                if (selectSpecificScope)
                 {
                     var chooserResult = await navigationService.Navigate<SiteRootChooserViewModel, int, bool>(diagnostic.Id);
                     // A cancelled chooser aborts navigation and creates no default root.

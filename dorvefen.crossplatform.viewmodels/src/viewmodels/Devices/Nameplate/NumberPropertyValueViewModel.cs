@@ -164,21 +164,21 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         {
             PossibleValues.Clear();
 
-            foreach (var vItem in values)
+            foreach (var storedValue in values)
             {
                 // Code keeps the raw stored string, and only Value is converted and truncated for
                 // display.
-                var item = new ValueItem { Code = vItem };
+                var item = new ValueItem { Code = storedValue };
 
-                double tempValue;
-                if (ConvertToDouble(vItem, out tempValue))
+                double number;
+                if (ConvertToDouble(storedValue, out number))
                 {
-                    var displayValue = physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, tempValue, expertiseProperty.ScalePrefix);
+                    var displayValue = physicalQuantityService.Convert(physicalQuantityType, expertiseProperty.PhysicalQuantityUnit, number, expertiseProperty.ScalePrefix);
                     item.Value = ManageAccuracy(displayValue.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    item.Value = vItem;
+                    item.Value = storedValue;
                 }
 
                 PossibleValues.Add(item);
