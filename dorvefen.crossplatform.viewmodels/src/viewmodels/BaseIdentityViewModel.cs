@@ -174,8 +174,7 @@ namespace dorvefen.viewmodels
                 return false;
             }
 
-            bool isSucess = await catalogService.Download();
-            if (!isSucess)
+            if (!await catalogService.Download())
             {
                 ShowToast(ViewModel.loginViewModel_DownloadCatalogError);
                 return false;

@@ -190,7 +190,7 @@ namespace dorvefen.viewmodels.Sites
             var settings = settingsService.GetWebAppSettings();
             // Any status outside the four known values, including unknown integers, uses the
             // default level colour.
-            var color = (DeviceTXRStatus)TXRStatus switch
+            return (DeviceTXRStatus)TXRStatus switch
             {
                 DeviceTXRStatus.FullyFilled => GetColor(settings.TXRColorFullyFilled),
                 DeviceTXRStatus.MediumFilled => GetColor(settings.TXRColorMediumFilled),
@@ -198,7 +198,6 @@ namespace dorvefen.viewmodels.Sites
                 DeviceTXRStatus.Error => GetColor(settings.TXRColorError),
                 _ => GetColor(settings.TXRColorLevelDefault),
             };
-            return color;
         }
 
         /// <summary>

@@ -277,13 +277,12 @@ namespace dorvefen.viewmodels.Sites
                 // callers see the rebuilt list on return; the collection is cleared and refilled
                 // on the calling thread, the one the screen's bindings use.
                 List<string> validDeviceTypes = null;
-                Task t = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     // Only base types that hold catalogue entries matching every selected property
                     // are kept, for example a brand plus a range.
                     validDeviceTypes = await catalogService.VerifyIfDevicesTypesContains(BaseDeviceTypes, properties.ToArray());
-                });
-                t.Wait();
+                }).Wait();
                 CreateAvailableDeviceList(validDeviceTypes);
             }
             else
