@@ -357,7 +357,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
 
             if (propertyType.IsProductIdentifier())
             {
-                deviceProperty = Mvx.IoCProvider.IoCConstruct<ProductIdentifierPropertyValueViewModel>(); ;
+                deviceProperty = Mvx.IoCProvider.IoCConstruct<ProductIdentifierPropertyValueViewModel>();
             }
             
             return deviceProperty;
@@ -826,7 +826,7 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             ClearProperties();
             device.ProductRefCode = newReference;
 
-            var catalogProperties = catalogService.GetDevicePropertiesByRef(device.DeviceTypeCode, newReference); ;
+            var catalogProperties = catalogService.GetDevicePropertiesByRef(device.DeviceTypeCode, newReference);
 
             foreach (var deviceProperty in GetDevicePropertyValues().Where(p => !p.IsProductIdentifier()))
             {
