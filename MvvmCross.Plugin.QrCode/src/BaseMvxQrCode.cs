@@ -16,9 +16,7 @@ namespace MvvmCross.Plugin.QrCode
 
             try
             {
-                var result = await ScanNative(topText, bottomText, cameraUnsupportedMessage);
-
-                scanResult.Result = result;
+                scanResult.Result = await ScanNative(topText, bottomText, cameraUnsupportedMessage);
 
                 // A null result or empty text counts as cancelled. Otherwise the status keeps its
                 // default, which is Success because ScanResult is a struct.
