@@ -274,7 +274,7 @@ namespace Reporting
                     deviceCxtModel.AddItem("#HasNoRange#", new BoolModel(true));
                 }
 
-                List<dorvefen.crossplatform.core.Devices.Device> children = devices.Where(d => d.DeviceParentId.HasValue && d.DeviceParentId.Value == device.Id).ToList(); ;
+                List<dorvefen.crossplatform.core.Devices.Device> children = devices.Where(d => d.DeviceParentId.HasValue && d.DeviceParentId.Value == device.Id).ToList();
                 if (children.Any())
                 {
                     deviceCxtModel.AddItem("#HasChildren#", new BoolModel(true));
