@@ -408,7 +408,7 @@ namespace dorvefen.viewmodels.sites
                 if (siteSynchroCache.Any(i => !i.Value))
                 {
                     // Upload each site once it's synchronized
-                    var message = ConstructCachedSiteProgessMessage();
+                    var message = ConstructCachedSiteProgressMessage();
                     ShowProgressMessage(message);
                 } 
                 else
@@ -777,7 +777,7 @@ namespace dorvefen.viewmodels.sites
             // Because it's all on the UI thread, we don't care that the cache might change between checks
             siteSynchroCache[e.SiteId] = true;
 
-            var message = ConstructCachedSiteProgessMessage();
+            var message = ConstructCachedSiteProgressMessage();
             if (!string.IsNullOrWhiteSpace(message))
             {
                 ShowProgressMessage(message);
@@ -807,7 +807,7 @@ namespace dorvefen.viewmodels.sites
         /// loading label, then A, the "And" label, then B. A pending id with no row in Sites
         /// contributes a null name, which string.Join writes as empty.
         /// </summary>
-        private string ConstructCachedSiteProgessMessage()
+        private string ConstructCachedSiteProgressMessage()
         {
             var pendingSiteIds = siteSynchroCache.Where(item => !item.Value).Select(item => item.Key);
 

@@ -790,8 +790,8 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             // Only identifiers whose value came from the catalogue take part in the search.
             // Free-input values are ignored.
             var productIdentifiersFilled = productIdentifiers.Where(p => p.HasValueFromCatalog());
-            var searchProductIdenfiersProperties = productIdentifiersFilled.Select(p => new SearchProperty(p.GetPropertyCode(), p.Value));
-            var references = catalogService.GetReferences(device.DeviceTypeCode, searchProductIdenfiersProperties.ToList());
+            var searchProductIdentifiersProperties = productIdentifiersFilled.Select(p => new SearchProperty(p.GetPropertyCode(), p.Value));
+            var references = catalogService.GetReferences(device.DeviceTypeCode, searchProductIdentifiersProperties.ToList());
 
             // Mandatory flags are refreshed before the early returns below, so they follow the new
             // identifier values even when no single reference is found.
