@@ -235,8 +235,8 @@ namespace dorvefen.crossplatform.viewmodels.AssetInformationReader
         private List<CatalogueItem> GetPropertiesToSave(List<CatalogueItem> properties, string deviceTypeCode)
         {
             var result = new List<CatalogueItem>();
-            var deviceTypeProperties = expertiseService.Expertise.GetDeviceTypeCode(deviceTypeCode);
-            foreach (var propertyDef in deviceTypeProperties.PropertyDefCodes)
+            var expDeviceTypeCode = expertiseService.Expertise.GetDeviceTypeCode(deviceTypeCode);
+            foreach (var propertyDef in expDeviceTypeCode.PropertyDefCodes)
             {
                 var matchingProperty = properties.FirstOrDefault(p => p.PropertyDefcode == propertyDef.Code);
                 if (matchingProperty != null)

@@ -144,11 +144,9 @@ namespace dorvefen.crossplatform.viewmodels.Sites
 
             // Sorting by Ordre sets the sibling order in the tree; this relies on the dictionary
             // keeping insertion order.
-            var orderedListToDisplay = fullListToDisplay
+            return fullListToDisplay
                 .OrderBy(d => d.Key.Ordre)
                 .ToDictionary(d => d.Key, d => d.Value);
-
-            return orderedListToDisplay;
         }
 
         /// <summary>

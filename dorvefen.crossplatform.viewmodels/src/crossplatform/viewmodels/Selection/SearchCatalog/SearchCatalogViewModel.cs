@@ -222,10 +222,10 @@ namespace dorvefen.crossplatform.viewmodels.Selection.SearchCatalog
 
         private async Task<IEnumerable<CatalogProperty>> GetPossibleValues(string currentPropertyCode)
         {
-            var getResult = await catalogService.Get(parameter.DeviceTypeCodes.ToList(), currentPropertyCode,
+            var availableProperties = await catalogService.Get(parameter.DeviceTypeCodes.ToList(), currentPropertyCode,
                 parameter.DependencyProperties.ToList());
             // Flattens the grouped response and drops duplicates.
-            return getResult.SelectMany(x => x.Value).Distinct();
+            return availableProperties.SelectMany(x => x.Value).Distinct();
         }
     }
 }
