@@ -536,7 +536,7 @@ namespace dorvefen.viewmodels.Sites
                 filteredDevices = devices;
             }
 
-            var tempRootDevices = new List<SiteArborescenceItemViewModel>();
+            var rootDevices = new List<SiteArborescenceItemViewModel>();
             foreach (var device in filteredDevices)
             {
                 var newDevice = CreateTreeDevice(device.Value);
@@ -545,12 +545,12 @@ namespace dorvefen.viewmodels.Sites
                 // items or any ManageAll entry exists, when it has no parent.
                 if (rootItems.Any(r => r.DeviceId == device.Key && !r.ManageAll) || ((!rootItems.Any() || rootItems.Any(r => r.ManageAll)) && hasNoParent))
                 {
-                    tempRootDevices.Add(newDevice);
+                    rootDevices.Add(newDevice);
                 }
                 cache.Add(device.Key, newDevice);
             }
             // Roots are ordered by Rank. Children keep the order given by ChildrenIds.
-            rootDeviceIds.AddRange(tempRootDevices.OrderBy(r => r.Rank).Select(r => r.Id));
+            rootDeviceIds.AddRange(rootDevices.OrderBy(r => r.Rank).Select(r => r.Id));
         }
 
         private void RemoveDevice(SiteArborescenceItemViewModel deviceToRemove)
@@ -587,14 +587,14 @@ namespace dorvefen.viewmodels.Sites
 
         private void RemoveCacheChildren(int parentDeviceId)
         {
-            foreach (var childrenId in cache[parentDeviceId].ChildrenIds)
+            foreach (var childId in cache[parentDeviceId].ChildrenIds)
             {
-                if (cache[childrenId].HasChildren)
+                if (cache[childId].HasChildren)
                 {
-                    RemoveCacheChildren(childrenId);
+                    RemoveCacheChildren(childId);
                 }
 
-                cache.Remove(childrenId);
+                cache.Remove(childId);
             }
         }
 
@@ -919,10 +919,10 @@ namespace dorvefen.viewmodels.Sites
                 //reorder in the new parent
                 else if (targetDevice.DeviceParentId != null)
                 {
-                    var previousParent = devicesService.GetById(targetDevice.DeviceParentId.Value);
-                    if (previousParent != null)
+                    var targetParent = devicesService.GetById(targetDevice.DeviceParentId.Value);
+                    if (targetParent != null)
                     {
-                        if (expertiseService.Expertise.GetAvailableChildren(previousParent.DeviceTypeCode)
+                        if (expertiseService.Expertise.GetAvailableChildren(targetParent.DeviceTypeCode)
                             .Any(o => o.Equals(sourceDevice.DeviceTypeCode)))
                         {
                             choicesDictionary.Add(index, ReorderActions.MOVE_BEFORE);

@@ -526,7 +526,7 @@ namespace dorvefen.viewmodels.Sites
                 if 
                 (
                     (type != null) && 
-                    ((type.DeviceType == 0) ||
+                    ((type.DeviceType == (int)ExpDeviceType.Unknown) ||
                     (type.DeviceType == 4))
                 )
                 {
@@ -648,28 +648,28 @@ namespace dorvefen.viewmodels.Sites
         /// </summary>
         private void UpdateFilters(SearchCatalogResult result)
         {
-            foreach (var prop in result.Result.Keys)
+            foreach (var propertyType in result.Result.Keys)
             {
-                switch (prop)
+                switch (propertyType)
                 {
                     case ExpPropertyDefType.BRAND:
                         {
-                            UpdateSelectedBrand(result.Result[prop]);
+                            UpdateSelectedBrand(result.Result[propertyType]);
                             break;
                         }
                     case ExpPropertyDefType.RANGE:
                         {
-                            UpdateSelectedRange(result.Result[prop]);
+                            UpdateSelectedRange(result.Result[propertyType]);
                             break;
                         }
                     case ExpPropertyDefType.TYPE:
                         {
-                            UpdateSelectedType(result.Result[prop]);
+                            UpdateSelectedType(result.Result[propertyType]);
                             break;
                         }
                     case ExpPropertyDefType.REFERENCE:
                         {
-                            UpdateSelectedReference(result.Result[prop]);
+                            UpdateSelectedReference(result.Result[propertyType]);
                             break;
                         }
                 }

@@ -441,7 +441,7 @@ namespace dorvefen.viewmodels.sites
             IEnumerable<SynchroSiteModel> sitesToDownload,
             IList<Site> siteList)
         {
-            int sitesSynchroCount = 0;
+            int downloadedSitesCount = 0;
             foreach (var siteSynchro in sitesToDownload)
             {
                 if (!siteList.Any(e => e.SyncSiteId.HasValue && e.SyncSiteId.Value == siteSynchro.Id))
@@ -470,12 +470,12 @@ namespace dorvefen.viewmodels.sites
                     }
                     else
                     {
-                        sitesSynchroCount++;
+                        downloadedSitesCount++;
                     }
                 }
             }
 
-            return sitesSynchroCount;
+            return downloadedSitesCount;
         }
 
 
@@ -545,17 +545,17 @@ namespace dorvefen.viewmodels.sites
         /// Zero downloads shows no toast. Exactly 1 uses the singular label, and 2 or more use the
         /// plural label.
         /// </summary>
-        private void ShowDownloadStat(int sitesSynchroCount)
+        private void ShowDownloadStat(int downloadedSitesCount)
         {
-            if (sitesSynchroCount > 0)
+            if (downloadedSitesCount > 0)
             {
-                if (sitesSynchroCount < 2)
+                if (downloadedSitesCount < 2)
                 {
-                    ShowToast(sitesSynchroCount + " " + GetLabel("mobile.siteslist.syncsites.downloadedSite"));
+                    ShowToast(downloadedSitesCount + " " + GetLabel("mobile.siteslist.syncsites.downloadedSite"));
                 }
                 else
                 {
-                    ShowToast(sitesSynchroCount + " " + GetLabel("mobile.siteslist.syncsites.downloadedSites"));
+                    ShowToast(downloadedSitesCount + " " + GetLabel("mobile.siteslist.syncsites.downloadedSites"));
                 }
             }
         }

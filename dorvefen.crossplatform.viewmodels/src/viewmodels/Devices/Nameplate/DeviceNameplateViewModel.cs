@@ -977,9 +977,9 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             }
 
             var sourceRules = mandatoryRules.Where(x => x.SourceType != MandatoryRuleSourceTypeFlag.Arbitrary);
-            var subscriptedProperties = sourceRules.Select(x => x.ConditionPropertyCode).Concat(sourceRules.Select(x => x.PropertyDefCode)).Distinct();
+            var subscribedPropertyCodes = sourceRules.Select(x => x.ConditionPropertyCode).Concat(sourceRules.Select(x => x.PropertyDefCode)).Distinct();
 
-            foreach (var propertyCode in subscriptedProperties)
+            foreach (var propertyCode in subscribedPropertyCodes)
             {
                 SubscriptionToUpdateMandatoryProperties(GetDevicePropertyValues(), propertyCode);
             }
@@ -1163,16 +1163,16 @@ namespace dorvefen.viewmodels.Devices.Nameplate
         /// </summary>
         private void UpdateProductIdentifierProperties(IDictionary<ExpPropertyDefType, CatalogProperty> propertiesToUpdate)
         {
-            foreach (var property in propertiesToUpdate.Keys)
+            foreach (var propertyType in propertiesToUpdate.Keys)
             {
-                var item = productIdentifiers.FirstOrDefault(p => p.GetPropertyType() == property);
+                var item = productIdentifiers.FirstOrDefault(p => p.GetPropertyType() == propertyType);
                 if (item is object)
                 {
-                    item.SelectedProperty = propertiesToUpdate[property];
+                    item.SelectedProperty = propertiesToUpdate[propertyType];
                 }
                 else
                 {
-                    Logger.Error($"Update product identifier error - ExpPropertyDefType '{property}' not found.");
+                    Logger.Error($"Update product identifier error - ExpPropertyDefType '{propertyType}' not found.");
                 }
             }
         }

@@ -202,24 +202,24 @@ namespace dorvefen.viewmodels.Devices.Nameplate
             else
             {
                 //  Manage Accuracy on both formats (dot and comma)
-                var indexCurrent = value.IndexOf(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
-                if (indexCurrent == -1)
+                var decimalSeparatorIndex = value.IndexOf(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
+                if (decimalSeparatorIndex == -1)
                 {
-                    indexCurrent = value.IndexOf(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator);
-                    if (indexCurrent == -1)
+                    decimalSeparatorIndex = value.IndexOf(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator);
+                    if (decimalSeparatorIndex == -1)
                     {
                         return value; //  No need to manage accuracy
                     }
                 }
 
-                var lengthAccuracy = indexCurrent + this.Accuracy + 1;
+                var truncatedLength = decimalSeparatorIndex + this.Accuracy + 1;
                 if (Accuracy == 0)
                 {
-                    return value.Remove(indexCurrent);
+                    return value.Remove(decimalSeparatorIndex);
                 }
-                else if (value.Length > lengthAccuracy)
+                else if (value.Length > truncatedLength)
                 {
-                    return value.Remove(lengthAccuracy);
+                    return value.Remove(truncatedLength);
                 }
                 else return value;
             }
