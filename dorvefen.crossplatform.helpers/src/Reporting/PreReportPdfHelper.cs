@@ -215,10 +215,10 @@ namespace Reporting
             List<dorvefen.crossplatform.core.Devices.Device> rootDevices = new List<dorvefen.crossplatform.core.Devices.Device>();
             foreach (var rootId in rootIds)
             {
-                dorvefen.crossplatform.core.Devices.Device? deviceLink = fullDeviceList.FirstOrDefault(device => device.Id == rootId);
-                if (deviceLink != null)
+                dorvefen.crossplatform.core.Devices.Device? rootDevice = fullDeviceList.FirstOrDefault(device => device.Id == rootId);
+                if (rootDevice != null)
                 {
-                    rootDevices.Add(deviceLink);
+                    rootDevices.Add(rootDevice);
                     // Only a root found in the list adds its descendants; an unknown root id adds
                     // nothing.
                     var directChildren = fullDeviceList.Where(device => device.DeviceParentId == rootId);

@@ -129,8 +129,8 @@ namespace dorvefen.helpers.Devices
             {
                 // Must run before the update branch, because it may add items to
                 // propertiesToChange.
-                var propertiesToSave = EnsurePropertiesToAddAreNew(deviceId, propertiesToAdd, propertiesToChange);
-                devicePropertyValuesService.InsertAll(propertiesToSave);
+                var propertiesToInsert = EnsurePropertiesToAddAreNew(deviceId, propertiesToAdd, propertiesToChange);
+                devicePropertyValuesService.InsertAll(propertiesToInsert);
             }
 
             if (propertiesToChange.Any())
@@ -469,11 +469,11 @@ namespace dorvefen.helpers.Devices
 
         /// <summary>
         /// Ids of 0 can still match an existing row by PropertyDefCode. Such rows get the new value
-        /// and are appended to propertiesToSave, which is the caller's update list, so they are
+        /// and are appended to propertiesToChange, which is the caller's update list, so they are
         /// updated instead of duplicated.
         /// </summary>
         private IEnumerable<DevicePropertyValue> EnsurePropertiesToAddAreNew(int deviceId,
-            List<DevicePropertyValue> propertiesToCheck, ICollection<DevicePropertyValue> propertiesToSave)
+            List<DevicePropertyValue> propertiesToCheck, ICollection<DevicePropertyValue> propertiesToChange)
         {
             var linkedProperties = devicePropertyValuesService.Get(deviceId);
             var propertiesToAdd = new List<DevicePropertyValue>();
@@ -488,7 +488,7 @@ namespace dorvefen.helpers.Devices
                     if (linkedProperty != null)
                     {
                         linkedProperty.Value = propertyToCheck.Value;
-                        propertiesToSave.Add(linkedProperty);
+                        propertiesToChange.Add(linkedProperty);
                     }
                     else
                     {
@@ -663,13 +663,13 @@ namespace dorvefen.helpers.Devices
             }
 
             var allDevicePropertyValues = devicePropertyValuesService.Get(currentDevice.Id);
-            var foundedProductIdentifiers =
+            var foundProductIdentifiers =
                 allDevicePropertyValues.Where(
                     p => this.expertiseService.Expertise.IsPropertyProductIdentifier(p.PropertyDefCode)
                          && !productIdentifierProperties.Any(prop => prop.PropertyDefCode == p.PropertyDefCode)
                          && !string.IsNullOrEmpty(p.Value));
 
-            var usedProperties = productIdentifierProperties.Concat(foundedProductIdentifiers);
+            var usedProperties = productIdentifierProperties.Concat(foundProductIdentifiers);
 
             var searchCriterias = usedProperties.Select(p => new SearchProperty
             {
@@ -691,7 +691,7 @@ namespace dorvefen.helpers.Devices
             // or the child's own identifiers. Inherited values therefore win over catalogue ones.
             if (nbResult == 1)
             {
-                var propertiesToSelect = propertiesToInherit.Concat(foundedProductIdentifiers).ToList();
+                var propertiesToSelect = propertiesToInherit.Concat(foundProductIdentifiers).ToList();
                 var properties = catalogService.GetDevicePropertiesByRef(currentDevice.DeviceTypeCode, references.First());
 
                 propertiesToSelect.AddRange(properties.Where(item => !propertiesToSelect.Any(p => p.PropertyDefCode == item.PropertyDefcode)).Select(item => new DevicePropertyValue

@@ -890,12 +890,12 @@ namespace dorvefen.helpers.Sites
 
             if(diagnosticModel.SitePhotoId != null)
             {
-                var temporaryFilePath = site.GetNewImageFilePath();
+                var newImageFilePath = site.GetNewImageFilePath();
                 // The site photo is used only if the download succeeds; otherwise the diagnostic
                 // keeps no image.
-                if (await photosService.Get((int)diagnosticModel.SitePhotoId, temporaryFilePath, true))
+                if (await photosService.Get((int)diagnosticModel.SitePhotoId, newImageFilePath, true))
                 {
-                    diagnostic.SetImageFilePath(temporaryFilePath, diagnosticModel.SitePhotoId, false);
+                    diagnostic.SetImageFilePath(newImageFilePath, diagnosticModel.SitePhotoId, false);
                 }
             }
 

@@ -137,10 +137,10 @@ namespace dorvefen.crossplatform.helpers.AssetInformationReader
         private bool SearchRange(string value, out ProductInformationResult rangeResult, out ProductInformationResult subRangeResult)
         {
             List<RangeRegexModel> rangeRegexModels = GetAll<RangeRegexModel>();
-            var model = MatchInModels(value, rangeRegexModels);
+            var match = MatchInModels(value, rangeRegexModels);
             subRangeResult = null;
 
-            if (model == null)
+            if (match == null)
             {
                 rangeResult = null;
                 return false;
@@ -148,13 +148,13 @@ namespace dorvefen.crossplatform.helpers.AssetInformationReader
 
             rangeResult = new ProductInformationResult
             {
-                Code = model.RegexModel.Code,
+                Code = match.RegexModel.Code,
                 Type = ProductInformationResultType.RANGE
             };
 
             // An unmatched or absent "subrange" group gives an empty value. Prefix and suffix
             // alone can still form a lookup key, e.g. prefix "X" + "" + suffix "" gives "X".
-            string subRangeModelValue = model.RegexModel.Prefix + model.Match.Groups["subrange"]?.Value + model.RegexModel.Suffix;
+            string subRangeModelValue = match.RegexModel.Prefix + match.Match.Groups["subrange"]?.Value + match.RegexModel.Suffix;
 
             if (!string.IsNullOrWhiteSpace(subRangeModelValue))
             {
