@@ -331,11 +331,11 @@ namespace dorvefen.services
 
         private static List<PropertyInfo> GetUpdateProperties(bool only, params string[] propertyNames)
         {
-            var items = new List<PropertyInfo>();
+            var selectedProperties = new List<PropertyInfo>();
 
             if (only && (propertyNames == null || !propertyNames.Any()))
             {
-                return items;
+                return selectedProperties;
             }
 
             // All public properties of T are candidates, including the Id.
@@ -351,11 +351,11 @@ namespace dorvefen.services
                 if ((propertyNames.Contains(itemProperty.Name) && only)
                     || (!propertyNames.Contains(itemProperty.Name) && !only))
                 {
-                    items.Add(itemProperty);
+                    selectedProperties.Add(itemProperty);
                 }
             }
 
-            return items;
+            return selectedProperties;
         }
 
         public int DeleteById(int id)

@@ -451,12 +451,12 @@ namespace dorvefen.services.Catalog
             {
                 this.storageService.EnsureFolderExists(DatabaseFolder);
 
-                var devicePath = Path.Combine(DatabaseFolder, $"ib2diag.{deviceTypeCode}.sql");
+                var databasePath = Path.Combine(DatabaseFolder, $"ib2diag.{deviceTypeCode}.sql");
 
                 // One connection per device type database is cached until the next download.
                 // FullMutex and a five-minute busy timeout let it wait on a locked file instead of
                 // failing at once.
-                var newConnection = new SQLiteConnection(this.storageService.NativePath(devicePath), SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true) { BusyTimeout = new TimeSpan(0, 0, 5, 0) };
+                var newConnection = new SQLiteConnection(this.storageService.NativePath(databasePath), SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true) { BusyTimeout = new TimeSpan(0, 0, 5, 0) };
                 // Creating the table on open means a database file that is missing gives empty
                 // results rather than an error.
                 newConnection.CreateTable<CatalogueItem>();

@@ -200,16 +200,16 @@ namespace dorvefen.services.Expertise
 		{
 			var switchCase = new StringBuilder();
 			var nbCase = 0;
-			var deviceDeviceTypeCode = this.Expertise.GetDeviceTypeCode(device.DeviceTypeCode);
+			var expDeviceTypeCode = this.Expertise.GetDeviceTypeCode(device.DeviceTypeCode);
 
-			if (deviceDeviceTypeCode?.ObsolescenceFormulas == null)
+			if (expDeviceTypeCode?.ObsolescenceFormulas == null)
 			{
 				return string.Empty;
 			}
 
 			try
 			{
-				foreach (ExpObsolescence obsolescence in deviceDeviceTypeCode.ObsolescenceFormulas.Where(o => !string.IsNullOrWhiteSpace(o.Formula)).OrderBy(e => e.Ordre))
+				foreach (ExpObsolescence obsolescence in expDeviceTypeCode.ObsolescenceFormulas.Where(o => !string.IsNullOrWhiteSpace(o.Formula)).OrderBy(e => e.Ordre))
 				{
 					string formula = FormatFormula(obsolescence.Formula, properties);
 
@@ -227,7 +227,7 @@ namespace dorvefen.services.Expertise
 				logger.Error(e, $"Error while Compute the obsolescence code for device {device.Id} ({device.Name})");
 				
 				var errorToTrack = Error.Create(e);
-				errorToTrack = Error.WithParameter(errorToTrack, "Device type code", deviceDeviceTypeCode.DeviceTypeCode);
+				errorToTrack = Error.WithParameter(errorToTrack, "Device type code", expDeviceTypeCode.DeviceTypeCode);
 				errorToTrack = Error.WithParameter(errorToTrack, "Device Id", device.Id);
 				errorToTrack = Error.WithParameter(errorToTrack, "Device name", device.Name);
 
@@ -250,7 +250,7 @@ namespace dorvefen.services.Expertise
 					logger.Error(e, $"Error while Compute the obsolescence code for device {device.Id} ({device.Name})");
 
 					var errorToTrack = Error.Create(e);
-					errorToTrack = Error.WithParameter(errorToTrack, "Device type code", deviceDeviceTypeCode.DeviceTypeCode);
+					errorToTrack = Error.WithParameter(errorToTrack, "Device type code", expDeviceTypeCode.DeviceTypeCode);
 					errorToTrack = Error.WithParameter(errorToTrack, "Device Id", device.Id);
 					errorToTrack = Error.WithParameter(errorToTrack, "Device name", device.Name);
 					errorToTrack = Error.WithParameter(errorToTrack, "Sync device Id", device.SyncDeviceId);

@@ -65,7 +65,7 @@ namespace dorvefen.services.rest
         /// </summary>
         public async Task<bool> DownloadFile(string url, string finalFilePath, bool withRetry = true)
         {
-            string absoluteUrl = UrlApiRefactor(url);
+            string absoluteUrl = ToAbsoluteApiUrl(url);
             if (string.IsNullOrWhiteSpace(finalFilePath))
             {
                 return false;
@@ -218,7 +218,7 @@ namespace dorvefen.services.rest
             {
                 CustomizeClient(client, addAuthorization);
 
-                return await client.GetStringAsync(UrlApiRefactor(url));
+                return await client.GetStringAsync(ToAbsoluteApiUrl(url));
             }
         }
         private async Task<byte[]> DownloadExecute(string absoluteUrl)
@@ -249,7 +249,7 @@ namespace dorvefen.services.rest
                     // from the start.
                     var fileContent = new StreamContent(mvxFileStore.OpenRead(filePath));
                     content.Add(fileContent, "file", filePath);
-                    using (HttpResponseMessage message = await client.PostAsync(UrlApiRefactor(url), content))
+                    using (HttpResponseMessage message = await client.PostAsync(ToAbsoluteApiUrl(url), content))
                     {
                         message.EnsureSuccessStatusCode();
                         apiResult = await message.Content.ReadAsStringAsync();
@@ -267,7 +267,7 @@ namespace dorvefen.services.rest
             {
                 CustomizeClient(client, addAuthorization);
                 string jsonContent = JsonConvert.SerializeObject(data);
-                using (HttpResponseMessage message = await client.PostAsync(UrlApiRefactor(url),
+                using (HttpResponseMessage message = await client.PostAsync(ToAbsoluteApiUrl(url),
                                                                             new StringContent(jsonContent, Encoding.UTF8, "application/json")))
                 {
                     message.EnsureSuccessStatusCode();
@@ -285,7 +285,7 @@ namespace dorvefen.services.rest
             {
                 CustomizeClient(client, addAuthorization);
                 string jsonContent = JsonConvert.SerializeObject(data);
-                using (HttpResponseMessage message = await client.PutAsync(UrlApiRefactor(url),
+                using (HttpResponseMessage message = await client.PutAsync(ToAbsoluteApiUrl(url),
                                                                            new StringContent(jsonContent, Encoding.UTF8, "application/json")))
                 {
                     message.EnsureSuccessStatusCode();
@@ -303,7 +303,7 @@ namespace dorvefen.services.rest
             using (var client = new HttpClient())
             {
                 CustomizeClient(client, addAuthorization);
-                using (HttpResponseMessage message = await client.DeleteAsync(UrlApiRefactor(url)))
+                using (HttpResponseMessage message = await client.DeleteAsync(ToAbsoluteApiUrl(url)))
                 {
                     message.EnsureSuccessStatusCode();
                     success = true;
@@ -465,16 +465,16 @@ namespace dorvefen.services.rest
         #endregion
 
         #region Url Constructor
-        private string UrlApiRefactor(string url)
+        private string ToAbsoluteApiUrl(string url)
         {
-            return UrlRefactor(url, dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://diagnostics.example/"));
+            return ToAbsoluteUrl(url, dorvefen.crossplatform.core.extensions.ServerAddress.Resolve("https://diagnostics.example/"));
         }
 
         /// <summary>
         /// Absolute URLs pass through unchanged. Relative ones are simply appended to the base, so
         /// a leading slash gives a double slash.
         /// </summary>
-        private string UrlRefactor(string url, string baseUrl)
+        private string ToAbsoluteUrl(string url, string baseUrl)
         {
             if (Uri.TryCreate(url, UriKind.Absolute, out _))
             {
