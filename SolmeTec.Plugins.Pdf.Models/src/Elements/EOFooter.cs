@@ -58,8 +58,7 @@ namespace SolmeTec.Plugins.Pdf.Models.Elements
 
         public EOFooter()
         {
-            // The footer text is grey by default, unlike the white default font of the other
-            // elements.
+            // The footer text is grey by default, unlike the black default font of the document.
             TextFontColor = new PdfColor { Red = 128, Green = 128, Blue = 128 };
         }
     }
