@@ -68,11 +68,11 @@ namespace dorvefen.crossplatform.core.extensions.Expertise
                 return expMaintenances;
             }
 
-            foreach (var deviceTypeCode in expertiseModel.DeviceTypeCodes)
+            foreach (var expDeviceTypeCode in expertiseModel.DeviceTypeCodes)
             {
                 // Maintenances is not null-checked per device type, unlike the model-level
                 // DeviceTypeCodes check above.
-                var maintenances = deviceTypeCode.Maintenances.Where(m =>
+                var maintenances = expDeviceTypeCode.Maintenances.Where(m =>
                     HasAvailableMaintenance(m, auditType));
 
                 foreach (var maintenance in maintenances)
@@ -81,7 +81,7 @@ namespace dorvefen.crossplatform.core.extensions.Expertise
                     // maintenance code can appear once per device type.
                     expMaintenances.Add(new ExpMaintWithDeviceTypeCode
                     {
-                        DeviceTypeCode = deviceTypeCode.DeviceTypeCode,
+                        DeviceTypeCode = expDeviceTypeCode.DeviceTypeCode,
                         Maintenance = maintenance
                     });
                 }

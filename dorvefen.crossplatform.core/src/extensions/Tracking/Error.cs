@@ -85,7 +85,7 @@ namespace dorvefen.crossplatform.core.extensions.Tracking
     /// </summary>
     public static void Track(this ErrorModel error)
     {
-      var attachements = new List<ErrorAttachmentLog>(); 
+      var attachmentLogs = new List<ErrorAttachmentLog>(); 
 
       foreach(var attachment in error.Attachments)
       {
@@ -95,7 +95,7 @@ namespace dorvefen.crossplatform.core.extensions.Tracking
           // through unchanged.
           byte[] attachmentContentInByte =  System.Text.Encoding.ASCII.GetBytes(attachment.Value);
           var attachmentLog = ErrorAttachmentLog.AttachmentWithBinary(attachmentContentInByte, attachment.Key, "application/text");
-          attachements.Add(attachmentLog);
+          attachmentLogs.Add(attachmentLog);
         }
         catch
         {
@@ -105,7 +105,7 @@ namespace dorvefen.crossplatform.core.extensions.Tracking
       }
 
       // Attachments that failed to build are left out, but the error is still sent.
-      Crashes.TrackError(error.Exception, error.Parameters, attachements.ToArray());
+      Crashes.TrackError(error.Exception, error.Parameters, attachmentLogs.ToArray());
     }
   }
 }
