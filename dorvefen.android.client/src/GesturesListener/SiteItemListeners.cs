@@ -49,7 +49,7 @@ namespace dorvefen.android.client.GesturesListener
                 // Ended reaches every row that returned true for Started, so the dragged row is
                 // shown again whether or not the drop landed.
                 case DragAction.Ended:
-                    if (e.LocalState is View view2 && TryGetSiteViewModel(view2, out SiteListItemViewModel site1) && site1.Id == this.siteId)
+                    if (e.LocalState is View endedView && TryGetSiteViewModel(endedView, out SiteListItemViewModel endedSite) && endedSite.Id == this.siteId)
                     {
                         v.Visibility = ViewStates.Visible;
                     }

@@ -50,7 +50,7 @@ namespace dorvefen.android.client.Views
             // The helper and its handler must exist before the camera starts, because frames may
             // arrive as soon as the analyzer is bound.
             textRecognizerHelper = new TextRecognizerHelper();
-            textRecognizerHelper.RequestFinished += TextRequestResults;
+            textRecognizerHelper.RequestFinished += OnTextRequestFinished;
 
             viewFinder = FindViewById<PreviewView>(Resource.Id.viewFinder);
 
@@ -129,7 +129,7 @@ namespace dorvefen.android.client.Views
         /// Runs when recognition finishes. The pending frame is always closed and cleared, even
         /// with no results, so the next frame can be analysed.
         /// </summary>
-        private void TextRequestResults(object sender, RequestFinishedEventArgs e)
+        private void OnTextRequestFinished(object sender, RequestFinishedEventArgs e)
         {
             if (e.Values.Any())
             {

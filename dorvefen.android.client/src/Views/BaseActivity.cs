@@ -147,7 +147,7 @@ namespace dorvefen.android.client.Views
         /// <summary>
         /// The request code that tells the speech result apart in OnActivityResult.
         /// </summary>
-        private readonly int VOICE = 10;
+        private readonly int voiceRequestCode = 10;
 
         public void StartSpeechRecognizer(EditText editText, string extraMessage = null)
         {
@@ -165,14 +165,14 @@ namespace dorvefen.android.client.Views
             voiceIntent.PutExtra(RecognizerIntent.ExtraSpeechInputMinimumLengthMillis, 15000);
             voiceIntent.PutExtra(RecognizerIntent.ExtraMaxResults, 1);
             voiceIntent.PutExtra(RecognizerIntent.ExtraLanguage, Java.Util.Locale.Default);
-            StartActivityForResult(voiceIntent, VOICE);
+            StartActivityForResult(voiceIntent, voiceRequestCode);
         }
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Android.App.Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
             // Results for other request codes, or cancelled recognition, are ignored.
-            if (resultCode == Result.Ok && requestCode == VOICE)
+            if (resultCode == Result.Ok && requestCode == voiceRequestCode)
             {
                 var matches = data.GetStringArrayListExtra(RecognizerIntent.ExtraResults);
                 if (matches.Count != 0)

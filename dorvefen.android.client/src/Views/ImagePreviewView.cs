@@ -29,13 +29,13 @@ namespace dorvefen.android.client.Views
 
             // Reads a file path from the "deviceImage" intent extra; if it is null or blank the
             // image stays empty.
-            var deviceImage = Intent.GetStringExtra("deviceImage");
+            var imagePath = Intent.GetStringExtra("deviceImage");
 
             image = FindViewById<ImageView>(Resource.Id.imgPreviewDevice);
 
-            if (!string.IsNullOrWhiteSpace(deviceImage))
+            if (!string.IsNullOrWhiteSpace(imagePath))
             {
-                image.SetImageBitmap(BitmapFactory.DecodeFile(deviceImage));
+                image.SetImageBitmap(BitmapFactory.DecodeFile(imagePath));
             }
         }
 
