@@ -67,17 +67,28 @@ namespace dorvefen.Tests.Jobs
 
         private static readonly FieldInfo LoadInProgress = typeof(SitesListViewModel).GetField("loadInProgress", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        public async Task<AppRun> Start(string login)
+        /// <summary>
+        /// The run's site lists stop their timers, as the screen does when it goes away, and a
+        /// tick already running ends, so that no later server call comes from this run.
+        /// </summary>
+        public async Task StopSiteLists()
         {
-            // The previous run's site list stops its timer, as the screen does when it goes away,
-            // and a tick already running ends, so neither can save its user into this run.
-            foreach (var sites in last?.Navigation.ShownViewModels.OfType<SitesListViewModel>() ?? Enumerable.Empty<SitesListViewModel>())
+            foreach (var sites in Navigation.ShownViewModels.OfType<SitesListViewModel>())
             {
                 sites.StopTimer();
                 for (var waited = 0; waited < 50 && (bool)LoadInProgress.GetValue(sites); waited++)
                 {
                     await Task.Delay(100);
                 }
+            }
+        }
+
+        public async Task<AppRun> Start(string login)
+        {
+            // The previous run's site list stops, so that it cannot save its user into this run.
+            if (last != null)
+            {
+                await last.StopSiteLists();
             }
             last = this;
             Environment.SetEnvironmentVariable("DORVEFEN_LOGIN", login);

@@ -185,6 +185,8 @@ namespace dorvefen.Tests.Jobs
 
             // The stored StartOfflineModeTimer is 3 s; the next identity check answers after 4 s.
             // Asked whether to work offline, the user says no and the sign-in goes on online.
+            // The first run's site list stops first, so that its timer's check does not take the delay.
+            await first.StopSiteLists();
             await client.PutAsync("admin/delay/4000", null);
             var run = new AppRun(first.DataFolder);
             run.Dialogs.ConfirmAnswers.Enqueue(false);
