@@ -7,9 +7,9 @@ using dorvefen.crossplatform.viewmodels.Helpers.Authenticators;
 namespace dorvefen.host
 {
     /// <summary>
-    /// Plays the browser of 002's AuthService: it opens the sign-in address for the login named by
-    /// the setting DORVEFEN_LOGIN (or typed on the console) and hands the redirect to the
-    /// authenticator.
+    /// Plays the browser of the Android client's AuthService: it opens the sign-in address for the
+    /// login named by the setting DORVEFEN_LOGIN (or typed on the console) and hands the redirect to
+    /// the authenticator.
     /// </summary>
     public class AuthService : BaseAuthService
     {

@@ -7,8 +7,9 @@ using MvvmCross.Plugin.File;
 namespace dorvefen.host
 {
     /// <summary>
-    /// The host's side of 002's RegexDatabaseInitializer: the bundled asset comes from the client's
-    /// assets folder, copied next to the program (or the folder named by DORVEFEN_ASSETS_DIR).
+    /// The host's side of the Android client's RegexDatabaseInitializer: the bundled asset comes from
+    /// the client's assets folder, copied next to the program (or the folder named by
+    /// DORVEFEN_ASSETS_DIR).
     /// </summary>
     public class RegexDatabaseInitializer : IRegexDatabaseInitializer
     {

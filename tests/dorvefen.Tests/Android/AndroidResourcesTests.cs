@@ -9,7 +9,7 @@ using Xunit;
 namespace dorvefen.Tests.Android
 {
     /// <summary>
-    /// Part 002 (the Android client) is not built here, so these checks do what the Android
+    /// The Android client is not built here, so these checks do what the Android
     /// resource build would: each resource its code and resources name exists, and each XML file parses.
     /// </summary>
     public class AndroidResourcesTests
